@@ -1,0 +1,568 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using Resources;
+using tabletka.Features;
+using tabletka.Helpers;
+using tabletka.Interop;
+using tabletka.Services;
+using Application = System.Windows.Application;
+using Button = System.Windows.Controls.Button;
+using Brushes = System.Windows.Media.Brushes;
+using Clipboard = System.Windows.Clipboard;
+using Color = System.Windows.Media.Color;
+using ComboBox = System.Windows.Controls.ComboBox;
+using Cursors = System.Windows.Input.Cursors;
+using FontFamily = System.Windows.Media.FontFamily;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using Orientation = System.Windows.Controls.Orientation;
+using Panel = System.Windows.Controls.Panel;
+using ScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using TextBox = System.Windows.Controls.TextBox;
+using TextBlock = System.Windows.Controls.TextBlock;
+using UserControl = System.Windows.Controls.UserControl;
+using VerticalAlignment = System.Windows.VerticalAlignment;
+using Visibility = System.Windows.Visibility;
+using IoPath = System.IO.Path;
+using IoFile = System.IO.File;
+using IoDir = System.IO.Directory;
+
+namespace tabletka.Core
+{
+    public partial class OverlayWindow : System.Windows.Window
+    {
+        /// <summary>
+        /// Builds the modules view: a header with an optional enable-all button, a search box, a
+        /// two-column grid of module tiles, the sensor interval card, and a row of report,
+        /// diagnostics and exit buttons. Russian strings are used only when the current language
+        /// code matches the Russian code, ignoring case.
+        /// </summary>
+        private UIElement BuildDesktopModulesSettingsView()
+        {
+            bool poleRu = string.Equals(LocalizationService.CurrentLanguage, UiStrings.RussianLanguageCode(), StringComparison.OrdinalIgnoreCase);
+            var root = new StackPanel { Margin = new Thickness(2) };
+
+            var headerRow = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+            // The enable-all button is shown only while at least one module is off.
+            if (EnabledModuleCount < _allModules.Count)
+            {
+                var btnAll = new Button
+                {
+                    Content = poleRu ? UiStrings.EnableAllModulesRu() : UiStrings.EnableAllModulesEn(),
+                    FontSize = 11.5,
+                    FontWeight = FontWeights.SemiBold,
+                    Padding = new Thickness(12, 5, 12, 5),
+                    Margin = new Thickness(8, 0, 0, 0),
+                    Background = GetFrozenBrush(36, 56, 189, 248),
+                    Foreground = GetFrozenBrush(255, 125, 211, 252),
+                    BorderBrush = GetFrozenBrush(85, 56, 189, 248),
+                    Cursor = Cursors.Hand
+                };
+                btnAll.Click += (_, _) =>
+                {
+                    foreach (var r in _allModules)
+                    {
+                        // Entries with no FeatureRef are skipped, and modules already on are left
+                        // untouched.
+                        if (r.FeatureRef == null || IsModuleEnabled(r)) continue;
+                        SetModuleEnabled(r, true);
+                    }
+                    // After enabling, the panel is closed without restoring the previous view and
+                    // then built again, so every tile and the header show the new states.
+                    ClosePanel(restorePreviousView: false);
+                    BuildDesktopModulesPanel();
+                };
+                DockPanel.SetDock(btnAll, Dock.Right);
+                headerRow.Children.Add(btnAll);
+            }
+            headerRow.Children.Add(new TextBlock
+            {
+                Text = poleRu ? UiStrings.ModulesHeaderRu() : UiStrings.ModulesHeaderEn(),
+                Foreground = ModTitleOffFg,
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center,
+                TextWrapping = TextWrapping.Wrap
+            });
+            root.Children.Add(headerRow);
+
+            var searchRow = new Border
+            {
+                Background = GetFrozenBrush(20, 148, 163, 184),
+                BorderBrush = GetFrozenBrush(48, 148, 163, 184),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(10, 5, 10, 5),
+                Margin = new Thickness(0, 0, 0, 10)
+            };
+            var searchGrid = new Grid();
+            TextBlock? searchPlaceholder = null;
+            searchPlaceholder = new TextBlock
+            {
+                Text = poleRu ? UiStrings.ModuleSearchPlaceholderRu() : UiStrings.ModuleSearchPlaceholderEn(),
+                Foreground = ModBadgeOffFg,
+                FontSize = 11.5,
+                VerticalAlignment = VerticalAlignment.Center,
+                IsHitTestVisible = false,
+                Visibility = string.IsNullOrEmpty(_desktopModuleSearchQuery) ? Visibility.Visible : Visibility.Collapsed
+            };
+            var searchInput = new TextBox
+            {
+                Text = _desktopModuleSearchQuery,
+                Background = Brushes.Transparent,
+                BorderThickness = new Thickness(0),
+                Foreground = ModTitleOnFg,
+                CaretBrush = Brushes.White,
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            searchGrid.Children.Add(searchPlaceholder);
+            searchGrid.Children.Add(searchInput);
+            searchRow.Child = searchGrid;
+            root.Children.Add(searchRow);
+
+            // The negative side margins offset the 4-pixel margin on each tile, so the tile edges
+            // line up with the search box.
+            var grid = new UniformGrid { Columns = 2, Margin = new Thickness(-4, 0, -4, WindowGlowPad) };
+            var tileEntries = new List<(string Title, Button Tile)>(_allModules.Count);
+
+            foreach (var r in _allModules)
+            {
+                // Copies the loop variable so each tile's click handler toggles its own module.
+                var targetReg = r;
+                bool on = IsModuleEnabled(targetReg);
+                string title = targetReg.GetDisplayName();
+
+                var inner = new DockPanel { LastChildFill = true };
+
+                var badge = new Border
+                {
+                    CornerRadius = new CornerRadius(5),
+                    Padding = new Thickness(7, 2, 7, 2),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Background = on ? ModBadgeOnBg : ModBadgeOffBg,
+                    Child = new TextBlock
+                    {
+                        Text = on
+                            ? (poleRu ? UiStrings.ModuleOnBadgeRu() : UiStrings.ModuleOnBadgeEn())
+                            : (poleRu ? UiStrings.ModuleOffBadgeRu() : UiStrings.ModuleOffBadgeEn()),
+                        FontSize = 10,
+                        FontWeight = FontWeights.Bold,
+                        Foreground = on ? ModBadgeOnFg : ModBadgeOffFg
+                    }
+                };
+                DockPanel.SetDock(badge, Dock.Right);
+                inner.Children.Add(badge);
+
+                inner.Children.Add(new TextBlock
+                {
+                    Text = title,
+                    FontSize = 12.5,
+                    FontWeight = on ? FontWeights.SemiBold : FontWeights.Normal,
+                    Foreground = on ? ModTitleOnFg : ModTitleOffFg,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    Margin = new Thickness(0, 0, 8, 0)
+                });
+
+                var tile = new Button
+                {
+                    Content = inner,
+                    HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                    Padding = new Thickness(12, 9, 12, 9),
+                    Margin = new Thickness(4),
+                    Background = on ? ModTileOnBg : ModTileOffBg,
+                    BorderBrush = on ? ModTileOnBorder : ModTileOffBorder,
+                    BorderThickness = new Thickness(1),
+                    Cursor = Cursors.Hand,
+                    ToolTip = on ? LocalizationService.T(UiStrings.ModuleOnTooltipKey()) : LocalizationService.T(UiStrings.ModuleOffTooltipKey()),
+                };
+                // Clicking a tile toggles only that module.
+                tile.Click += (_, _) => ToggleDesktopModule(targetReg);
+
+                tileEntries.Add((title, tile));
+            }
+
+            void ApplyDesktopModulesFilter(string query)
+            {
+                // The grid is rebuilt from tileEntries on every change. The tiles are created once
+                // per view, so filtering never rebuilds buttons or their handlers.
+                grid.Children.Clear();
+                var raw = (query ?? string.Empty).Trim();
+                // A query of only whitespace counts as empty and shows every tile in its original
+                // order.
+                if (string.IsNullOrEmpty(raw))
+                {
+                    foreach (var (_, tile) in tileEntries)
+                        grid.Children.Add(tile);
+                    return;
+                }
+
+                // Splits on spaces, tabs and line breaks and drops empty pieces. Every piece must
+                // occur somewhere in the title, in any order and ignoring case, so "cpu temp"
+                // matches a title that contains both words.
+                string[] parts = raw.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (var (title, tile) in tileEntries)
+                {
+                    bool match = parts.All(p => title.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0);
+                    if (match)
+                        grid.Children.Add(tile);
+                }
+            }
+
+            searchInput.TextChanged += (_, _) =>
+            {
+                // The query is stored in a field so a rebuilt view reopens with the same text and
+                // the same filter.
+                _desktopModuleSearchQuery = searchInput.Text;
+                // The placeholder sits under the text box in the same grid cell and ignores hit
+                // tests, so clicks reach the box; it shows only while the query is null or empty.
+                searchPlaceholder!.Visibility = string.IsNullOrEmpty(_desktopModuleSearchQuery)
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+                ApplyDesktopModulesFilter(_desktopModuleSearchQuery);
+            };
+
+            // Applies the stored query once at build time; without this, a view rebuilt with a
+            // saved query would start with an empty grid until the user typed.
+            ApplyDesktopModulesFilter(_desktopModuleSearchQuery);
+
+            root.Children.Add(grid);
+
+            var sensorCard = new Border
+            {
+                Background = new SolidColorBrush(Color.FromArgb(18, 226, 232, 240)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(36, 148, 163, 184)),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(10),
+                Padding = new Thickness(12, 10, 12, 10),
+                Margin = new Thickness(0, 0, 0, 12),
+                Child = BuildSensorIntervalSelector()
+            };
+            root.Children.Add(sensorCard);
+            var btnRow = new WrapPanel { Orientation = Orientation.Horizontal };
+
+            var bugBtn = new Button
+            {
+                Content = UiStrings.ReportBugIcon() + LocalizationService.T(UiStrings.ReportBugKey()),
+                FontSize = 11.5,
+                FontWeight = FontWeights.SemiBold,
+                Padding = new Thickness(12, 7, 12, 7),
+                Margin = new Thickness(0, 0, 8, 6),
+                Cursor = Cursors.Hand,
+                Background = new SolidColorBrush(Color.FromArgb(32, 168, 85, 247)),
+                Foreground = new SolidColorBrush(Color.FromRgb(216, 180, 254)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(80, 168, 85, 247)),
+            };
+            bugBtn.Click += (_, _) =>
+            {
+                try
+                {
+                    // UseShellExecute is needed so the shell opens the address with the default
+                    // handler; without it, Process.Start treats the address as an executable. A
+                    // failure to launch is ignored.
+                    Process.Start(new ProcessStartInfo { FileName = UiStrings.IssuesUrl(), UseShellExecute = true });
+                }
+                catch
+                {
+                }
+            };
+            btnRow.Children.Add(bugBtn);
+
+            var diagBtn = new Button
+            {
+                Content = UiStrings.CopyDiagnosticsIcon() + LocalizationService.T(UiStrings.CopyDiagnosticsKey()),
+                FontSize = 11.5,
+                FontWeight = FontWeights.SemiBold,
+                Padding = new Thickness(12, 7, 12, 7),
+                Margin = new Thickness(0, 0, 8, 6),
+                Cursor = Cursors.Hand,
+                Background = new SolidColorBrush(Color.FromArgb(32, 56, 189, 248)),
+                Foreground = new SolidColorBrush(Color.FromRgb(125, 211, 252)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(80, 56, 189, 248)),
+            };
+            diagBtn.Click += OnCopyDiagnosticsClick;
+            btnRow.Children.Add(diagBtn);
+
+            var exitBtn = new Button
+            {
+                Content = LocalizationService.T(UiStrings.ExitKey()),
+                FontSize = 11.5,
+                FontWeight = FontWeights.SemiBold,
+                Padding = new Thickness(12, 7, 12, 7),
+                Margin = new Thickness(0, 0, 0, 6),
+                Cursor = Cursors.Hand,
+                Background = new SolidColorBrush(Color.FromArgb(34, 244, 63, 94)),
+                Foreground = new SolidColorBrush(Color.FromRgb(251, 113, 133)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(80, 244, 63, 94)),
+            };
+            exitBtn.Click += (_, _) => RequestExplicitExit();
+            btnRow.Children.Add(exitBtn);
+
+            root.Children.Add(btnRow);
+
+            return root;
+        }
+
+        /// <summary>
+        /// Builds a label row with minus and plus buttons around the value. Each click passes the
+        /// step, negated for minus, to deltaAction, then saves the configuration, then reads the
+        /// value again. Clamping is up to deltaAction, so the shown value always comes from
+        /// valueGetter after the change.
+        /// </summary>
+        private static DockPanel CreateStepperRow(string label, Func<string> valueGetter, Action<int> deltaAction, int step)
+        {
+            var row = new DockPanel { Margin = new Thickness(4, 2, 4, 3) };
+            var lbl = new TextBlock
+            {
+                Text = label,
+                Foreground = new SolidColorBrush(Color.FromRgb(226, 232, 240)),
+                FontSize = 10.5,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            DockPanel.SetDock(lbl, Dock.Left);
+
+            var rightStack = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            var valBlock = new TextBlock
+            {
+                Text = valueGetter(),
+                Foreground = CreateWindowsAccentGradient(255),
+                FontSize = 10.5,
+                FontWeight = FontWeights.Bold,
+                MinWidth = 64,
+                TextAlignment = TextAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(6, 0, 6, 0)
+            };
+
+            var btnDec = new Button
+            {
+                Content = UiStrings.MinusGlyph(),
+                Width = 22,
+                Height = 20,
+                Padding = new Thickness(0),
+                Background = new SolidColorBrush(Color.FromArgb(24, 226, 232, 240)),
+                Foreground = System.Windows.Media.Brushes.White,
+                FontSize = 11,
+                FontWeight = FontWeights.Bold,
+                Cursor = Cursors.Hand
+            };
+            btnDec.Click += (_, _) =>
+            {
+                // Saves after every step, so the configuration on disk follows each click.
+                deltaAction(-step);
+                ConfigService.Save();
+                valBlock.Text = valueGetter();
+            };
+            var btnInc = new Button
+            {
+                Content = UiStrings.PlusGlyph(),
+                Width = 22,
+                Height = 20,
+                Padding = new Thickness(0),
+                Background = new SolidColorBrush(Color.FromArgb(24, 226, 232, 240)),
+                Foreground = System.Windows.Media.Brushes.White,
+                FontSize = 11,
+                FontWeight = FontWeights.Bold,
+                Cursor = Cursors.Hand
+            };
+            btnInc.Click += (_, _) =>
+            {
+                deltaAction(step);
+                ConfigService.Save();
+                valBlock.Text = valueGetter();
+            };
+
+            rightStack.Children.Add(btnDec);
+            rightStack.Children.Add(valBlock);
+            rightStack.Children.Add(btnInc);
+
+            row.Children.Add(lbl);
+            row.Children.Add(rightStack);
+            return row;
+        }
+
+        /// <summary>
+        /// Builds the hydration settings: an auto or manual mode toggle, steppers for goal, sip
+        /// size, active hours and interval, and a summary line. Each change is saved to
+        /// ConfigService as soon as it is made.
+        /// </summary>
+        private UIElement BuildWaterSettingsView()
+        {
+            var panel = new StackPanel { Margin = new Thickness(2, 1, 2, 0) };
+
+            var modeRow = new DockPanel { Margin = new Thickness(4, 3, 4, 6) };
+            var modeTitle = new TextBlock
+            {
+                Text = tabletka.Services.LocalizationService.T(UiStrings.WaterModeLabelKey()),
+                Foreground = new SolidColorBrush(Color.FromRgb(203, 213, 225)),
+                FontSize = 11,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            DockPanel.SetDock(modeTitle, Dock.Left);
+
+            var toggles = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+
+            var autoBtn = new Button
+            {
+                Content = tabletka.Services.LocalizationService.T(UiStrings.WaterModeAutoKey()),
+                BorderThickness = new Thickness(0),
+                Padding = new Thickness(9, 3, 9, 3),
+                Margin = new Thickness(0, 0, 5, 0),
+                FontSize = 10.5,
+                FontWeight = FontWeights.SemiBold,
+                Cursor = Cursors.Hand
+            };
+            var manualBtn = new Button
+            {
+                Content = tabletka.Services.LocalizationService.T(UiStrings.WaterModeManualKey()),
+                BorderThickness = new Thickness(0),
+                Padding = new Thickness(9, 3, 9, 3),
+                FontSize = 10.5,
+                FontWeight = FontWeights.SemiBold,
+                Cursor = Cursors.Hand
+            };
+
+            var activeBg = new SolidColorBrush(Color.FromRgb(41, 182, 246));
+            var activeFg = System.Windows.Media.Brushes.White;
+            var inactiveBg = new SolidColorBrush(Color.FromArgb(24, 226, 232, 240));
+            var inactiveFg = new SolidColorBrush(Color.FromRgb(148, 163, 184));
+
+            // Any mode other than Manual counts as auto, so both buttons highlight the same way as
+            // the visibility logic below.
+            void ApplyModeUi()
+            {
+                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
+                autoBtn.Background = auto ? activeBg : inactiveBg;
+                autoBtn.Foreground = auto ? activeFg : inactiveFg;
+                manualBtn.Background = auto ? inactiveBg : activeBg;
+                manualBtn.Foreground = auto ? inactiveFg : activeFg;
+            }
+
+            toggles.Children.Add(autoBtn);
+            toggles.Children.Add(manualBtn);
+
+            modeRow.Children.Add(modeTitle);
+            modeRow.Children.Add(toggles);
+            panel.Children.Add(modeRow);
+
+            var summary = new TextBlock
+            {
+                Foreground = new SolidColorBrush(Color.FromRgb(110, 231, 183)),
+                FontSize = 10.5,
+                FontWeight = FontWeights.SemiBold,
+                Margin = new Thickness(4, 6, 4, 2),
+                TextWrapping = TextWrapping.Wrap
+            };
+
+            // The rows are declared before the refresh helpers that capture them; they stay null
+            // until the stepper rows are built below, which is why the helpers check for null.
+            DockPanel? activeHrsRow = null;
+            DockPanel? manualIntervalRow = null;
+
+            // In auto mode only the active-hours row is shown; in manual mode only the
+            // reminder-interval row is shown.
+            void RefreshWaterVisibility()
+            {
+                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
+                if (activeHrsRow != null)
+                    activeHrsRow.Visibility = auto ? Visibility.Visible : Visibility.Collapsed;
+                if (manualIntervalRow != null)
+                    manualIntervalRow.Visibility = auto ? Visibility.Collapsed : Visibility.Visible;
+            }
+
+            void RefreshSummary()
+            {
+                try
+                {
+                    var state = PerformanceService.Instance.WaterMonitorService?.State;
+                    // The value here is a count of seconds: the live monitor's interval when a
+                    // monitor and its state exist, otherwise the configured reminder minutes times
+                    // 60. For example, 45 configured minutes give 2700, which the next line turns
+                    // back into 45.0 minutes.
+                    int intakeMl = state?.IntervalSeconds ?? ConfigService.Current.WaterReminderMinutes * 60;
+                    // Rounds to one decimal for display, so an interval of 2730 seconds shows as
+                    // 45.5 minutes.
+                    double intakeMins = Math.Round(intakeMl / 60.0, 1);
+                    // Format arguments are the daily goal, the sip size and the interval in
+                    // minutes, in that order; the localized format string must use placeholders 0
+                    // to 2 in this order.
+                    summary.Text = string.Format(tabletka.Services.LocalizationService.T(UiStrings.WaterSummaryFormatKey()), ConfigService.Current.DailyWaterGoalMl, ConfigService.Current.WaterSipMl, intakeMins);
+                }
+                catch { }
+            }
+
+            autoBtn.Click += (_, _) =>
+            {
+                ConfigService.Current.WaterReminderMode = WaterReminderMode.Auto;
+                ConfigService.Save();
+                ApplyModeUi();
+                RefreshWaterVisibility();
+                RefreshSummary();
+                // The monitor is asked to recompute after the mode is saved, so it reads the new
+                // mode. Failures, and a missing monitor, are ignored.
+                try { PerformanceService.Instance.WaterMonitorService?.Refresh(); } catch { }
+            };
+            manualBtn.Click += (_, _) =>
+            {
+                ConfigService.Current.WaterReminderMode = WaterReminderMode.Manual;
+                ConfigService.Save();
+                ApplyModeUi();
+                RefreshWaterVisibility();
+                RefreshSummary();
+                try { PerformanceService.Instance.WaterMonitorService?.Refresh(); } catch { }
+            };
+
+            // Daily goal moves in 250 ml steps and never drops below 250; there is no upper bound.
+            panel.Children.Add(CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.DailyGoalLabelKey()),
+                () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.MillilitersFormatKey()), ConfigService.Current.DailyWaterGoalMl),
+                d => ConfigService.Current.DailyWaterGoalMl = Math.Max(250, ConfigService.Current.DailyWaterGoalMl + d), 250));
+            // Sip size moves in 50 ml steps with a floor of 50.
+            panel.Children.Add(CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.SipSizeLabelKey()),
+                () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.MillilitersFormatKey()), ConfigService.Current.WaterSipMl),
+                d => ConfigService.Current.WaterSipMl = Math.Max(50, ConfigService.Current.WaterSipMl + d), 50));
+
+            // Active hours stay within 1 to 23, one hour per click.
+            activeHrsRow = CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.ActiveHoursLabelKey()),
+                () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.HoursFormatKey()), ConfigService.Current.ActiveHoursPerDay),
+                d => ConfigService.Current.ActiveHoursPerDay = Math.Max(1, Math.Min(23, ConfigService.Current.ActiveHoursPerDay + d)), 1);
+            panel.Children.Add(activeHrsRow);
+
+            // The manual interval stays within 5 to 180 minutes in 5-minute steps. Starting at
+            // 180, a plus click keeps it at 180.
+            manualIntervalRow = CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.ReminderIntervalLabelKey()),
+                () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.MinutesFormatKey()), ConfigService.Current.WaterReminderMinutes),
+                d => ConfigService.Current.WaterReminderMinutes = Math.Max(5, Math.Min(180, ConfigService.Current.WaterReminderMinutes + d)), 5);
+            panel.Children.Add(manualIntervalRow);
+
+            panel.Children.Add(summary);
+
+            // Runs once so the initial highlight, row visibility and summary match the stored mode
+            // before the panel is shown.
+            ApplyModeUi();
+            RefreshWaterVisibility();
+            RefreshSummary();
+            return panel;
+        }
+    }
+}
