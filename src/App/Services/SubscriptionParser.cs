@@ -923,7 +923,7 @@ public static class SubscriptionParser
             });
         }
 
-        if (routingMode == VpnRoutingMode.BasicBypass)
+        if (routingMode == VpnRoutingMode.SmartRuDirect)
         {
             var bypassDomains = new JsonArray
             {

@@ -20,6 +20,10 @@ namespace App.Services;
 public sealed class VpnManager
 {
     public const string ShopBaseUrl = "https://store.example";
+    // The routing modes the settings tab stores in PcVpnState.RoutingMode; GetRoutingMode reads
+    // the full-tunnel value back as VpnRoutingMode.FullVpn and any other as SmartRuDirect.
+    public const string ModeSmartRuDirect = nameof(VpnRoutingMode.SmartRuDirect);
+    public static readonly string ModeFullTunnelGlobal = UiStrings.gbb();
     private const string CoreUserAgent = "v2rayNG/1.9.39";
     private const string CoreDownloadUrl = "https://github.com/XTLS/Xray-core/releases/latest/download/Xray-windows-64.zip";
     private static readonly string UserAgent = UiStrings.gbm();
@@ -158,7 +162,7 @@ public sealed class VpnManager
     {
         lock (sync)
         {
-            return string.Equals(state.RoutingMode, UiStrings.gbb(), StringComparison.OrdinalIgnoreCase) ? VpnRoutingMode.AllTraffic : VpnRoutingMode.ByDomains;
+            return string.Equals(state.RoutingMode, UiStrings.gbb(), StringComparison.OrdinalIgnoreCase) ? VpnRoutingMode.FullVpn : VpnRoutingMode.SmartRuDirect;
         }
     }
 

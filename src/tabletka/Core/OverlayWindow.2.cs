@@ -838,7 +838,7 @@ namespace tabletka.Core
                         || text.StartsWith(UiStrings.het())
                         || text.Contains(LocalizationService.T(UiStrings.heu()))
                         || text.Contains(LocalizationService.T(UiStrings.heu())))
-                        kind = MetricKind.Ram;
+                        kind = MetricKind.Memory;
                     else if (text.StartsWith(UiStrings.hev())
                         || text.StartsWith(UiStrings.hew())
                         || text.Contains(LocalizationService.T(UiStrings.hey()))

@@ -448,11 +448,10 @@ namespace tabletka.Core
             var inactiveBg = new SolidColorBrush(Color.FromArgb(24, 226, 232, 240));
             var inactiveFg = new SolidColorBrush(Color.FromRgb(148, 163, 184));
 
-            // Any mode other than Manual counts as auto, so both buttons highlight the same way as
-            // the visibility logic below.
+            // Both buttons highlight from the same flag as the visibility logic below.
             void ApplyModeUi()
             {
-                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
+                bool auto = ConfigService.Current.WaterAutoSchedule;
                 autoBtn.Background = auto ? activeBg : inactiveBg;
                 autoBtn.Foreground = auto ? activeFg : inactiveFg;
                 manualBtn.Background = auto ? inactiveBg : activeBg;
@@ -484,7 +483,7 @@ namespace tabletka.Core
             // reminder-interval row is shown.
             void RefreshWaterVisibility()
             {
-                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
+                bool auto = ConfigService.Current.WaterAutoSchedule;
                 if (activeHrsRow != null)
                     activeHrsRow.Visibility = auto ? Visibility.Visible : Visibility.Collapsed;
                 if (manualIntervalRow != null)
@@ -514,7 +513,7 @@ namespace tabletka.Core
 
             autoBtn.Click += (_, _) =>
             {
-                ConfigService.Current.WaterReminderMode = WaterReminderMode.Auto;
+                ConfigService.Current.WaterAutoSchedule = true;
                 ConfigService.Save();
                 ApplyModeUi();
                 RefreshWaterVisibility();
@@ -525,7 +524,7 @@ namespace tabletka.Core
             };
             manualBtn.Click += (_, _) =>
             {
-                ConfigService.Current.WaterReminderMode = WaterReminderMode.Manual;
+                ConfigService.Current.WaterAutoSchedule = false;
                 ConfigService.Save();
                 ApplyModeUi();
                 RefreshWaterVisibility();

@@ -428,7 +428,7 @@ namespace tabletka.Core
 
             internal void ApplyTargetMonitor()
             {
-                ConfigService.Current.MonitorMode = MonitorMode.PickMonitor;
+                ConfigService.Current.MonitorMode = MonitorMode.SelectedDisplay;
                 ConfigService.Current.TargetMonitorDeviceName = targetMon.DeviceName;
                 // Besides the config, this sets the owner's active monitor handle directly. Saving
                 // is left to the caller.

@@ -543,7 +543,7 @@ public partial class OverlayWindow : Window
         /// </summary>
         internal void SelectAutomaticMonitor()
         {
-            ConfigService.Current.MonitorMode = MonitorMode.Automatic;
+            ConfigService.Current.MonitorMode = MonitorMode.FollowCursorDisplay;
             ConfigService.Current.TargetMonitorDeviceName = string.Empty;
             Owner._activeMonitorHandle = IntPtr.Zero;
         }

@@ -48,12 +48,12 @@ public partial class OverlayWindow
 
         monitorButtonsPanel.Children.Add(CreatePresetButton(
             AppVersion.Current + LocalizationService.T("common.recommendation.open"), LocalizationService.T("common.recommendation.monitor_store_desc"),
-            currentMonitorMode == MonitorMode.Internal,
+            currentMonitorMode == MonitorMode.FollowCursorDisplay,
             SelectAutomaticMonitor));
 
         monitorButtonsPanel.Children.Add(CreatePresetButton(
             " • RTSS" + LocalizationService.T("system.monitor.perf.title"), LocalizationService.T("system.monitor.perf.subtitle"),
-            currentMonitorMode == MonitorMode.Rtss,
+            currentMonitorMode == MonitorMode.Manual,
             SelectManualMonitor));
 
         var connectedMonitors = EnumerateConnectedMonitors();

@@ -1,0 +1,10 @@
+namespace tabletka.Models;
+
+public enum VpnConnectionStatus
+{
+    Disconnected,
+    DownloadingCore,
+    Connecting,
+    Connected,
+    Error
+}
