@@ -37,7 +37,7 @@ public sealed class PcVpnState
     public bool BypassBitTorrent { get; set; } = true;
     public int SocksPort { get; set; } = 10808;
     public int HttpPort { get; set; } = 10809;
-    public string? CustomDirectDomains { get; set; } = DefaultDirectDomains;
-    public string? CustomProxyDomains { get; set; } = DefaultProxyDomains;
-    public string? CustomBlockDomains { get; set; } = DefaultBlockDomains;
+    public string CustomDirectDomains { get; set; } = DefaultDirectDomains;
+    public string CustomProxyDomains { get; set; } = DefaultProxyDomains;
+    public string CustomBlockDomains { get; set; } = DefaultBlockDomains;
 }
