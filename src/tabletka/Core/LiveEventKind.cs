@@ -11,5 +11,6 @@ public enum LiveEventKind
     Warning,
     Critical,
     News,
+    Tertiary,
     Compact
 }

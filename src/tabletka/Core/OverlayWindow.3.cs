@@ -448,10 +448,11 @@ namespace tabletka.Core
             var inactiveBg = new SolidColorBrush(Color.FromArgb(24, 226, 232, 240));
             var inactiveFg = new SolidColorBrush(Color.FromRgb(148, 163, 184));
 
-            // Both buttons highlight from the same flag as the visibility logic below.
+            // Any mode other than Manual counts as auto, so both buttons highlight the same way as
+            // the visibility logic below.
             void ApplyModeUi()
             {
-                bool auto = ConfigService.Current.WaterAutoSchedule;
+                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
                 autoBtn.Background = auto ? activeBg : inactiveBg;
                 autoBtn.Foreground = auto ? activeFg : inactiveFg;
                 manualBtn.Background = auto ? inactiveBg : activeBg;
@@ -483,7 +484,7 @@ namespace tabletka.Core
             // reminder-interval row is shown.
             void RefreshWaterVisibility()
             {
-                bool auto = ConfigService.Current.WaterAutoSchedule;
+                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
                 if (activeHrsRow != null)
                     activeHrsRow.Visibility = auto ? Visibility.Visible : Visibility.Collapsed;
                 if (manualIntervalRow != null)
@@ -513,7 +514,7 @@ namespace tabletka.Core
 
             autoBtn.Click += (_, _) =>
             {
-                ConfigService.Current.WaterAutoSchedule = true;
+                ConfigService.Current.WaterReminderMode = WaterReminderMode.Auto;
                 ConfigService.Save();
                 ApplyModeUi();
                 RefreshWaterVisibility();
@@ -524,7 +525,7 @@ namespace tabletka.Core
             };
             manualBtn.Click += (_, _) =>
             {
-                ConfigService.Current.WaterAutoSchedule = false;
+                ConfigService.Current.WaterReminderMode = WaterReminderMode.Manual;
                 ConfigService.Save();
                 ApplyModeUi();
                 RefreshWaterVisibility();

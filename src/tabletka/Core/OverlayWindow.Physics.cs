@@ -744,12 +744,12 @@ public partial class OverlayWindow
         if (vpnSvc.GetActiveNode() == null)
         {
             OpenSettingsTab("vpn");
-            TriggerLiveEvent("vpnnotconfigured" + LocalizationService.T("addvpnprofile"), LiveEventKind.Compact, 4);
+            TriggerLiveEvent("vpnnotconfigured" + LocalizationService.T("addvpnprofile"), LiveEventKind.Tertiary, 4);
             return;
         }
 
         bool turningOff = vpnSvc.IsConnected() || vpnSvc.IsActive();
-        TriggerLiveEvent(turningOff ? "vpndisconnecting" + LocalizationService.T("tearingdown") : "vpnconnecting" + LocalizationService.T("establishingtunnel"), LiveEventKind.Compact, 3);
+        TriggerLiveEvent(turningOff ? "vpndisconnecting" + LocalizationService.T("tearingdown") : "vpnconnecting" + LocalizationService.T("establishingtunnel"), LiveEventKind.Tertiary, 3);
 
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
@@ -765,7 +765,7 @@ public partial class OverlayWindow
             if (switched && !string.IsNullOrWhiteSpace(nextName))
             {
                 RefreshVolumeWatcherEndpoint();
-                TriggerLiveEvent("audiooutput" + nextName, LiveEventKind.Compact, 4);
+                TriggerLiveEvent("audiooutput" + nextName, LiveEventKind.Tertiary, 4);
             }
         }
         catch { }
@@ -782,11 +782,11 @@ public partial class OverlayWindow
 
             if (newMute)
             {
-                TriggerLiveEvent("micmuted" + LocalizationService.T("sourcemuted"), LiveEventKind.Compact, 3);
+                TriggerLiveEvent("micmuted" + LocalizationService.T("sourcemuted"), LiveEventKind.Tertiary, 3);
             }
             else
             {
-                TriggerLiveEvent("micunmuted" + LocalizationService.T("sourceactive"), LiveEventKind.Compact, 3);
+                TriggerLiveEvent("micunmuted" + LocalizationService.T("sourceactive"), LiveEventKind.Tertiary, 3);
             }
         }
         catch { }
@@ -838,7 +838,7 @@ public partial class OverlayWindow
         if (newVol >= 0)
         {
             string state = newVol == 0 ? "muted" : newVol < 35 ? "low" : newVol < 70 ? "medium" : "highspeaker";
-            TriggerLiveEvent(string.Format(LocalizationService.T("volume"), state, newVol), LiveEventKind.Compact, 2);
+            TriggerLiveEvent(string.Format(LocalizationService.T("volume"), state, newVol), LiveEventKind.Tertiary, 2);
         }
         e.Handled = true;
     }
