@@ -1,0 +1,7 @@
+namespace tabletka.Core;
+
+/// <summary>Language codes as LocalizationService.CurrentLanguage reports them.</summary>
+public static class AppLocalization
+{
+    public const string Ru = "ru";
+}
