@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using App.Services;
 using tabletka.Models;
-using tabletka.Modules.Games;
 using tabletka.Modules.Media;
 using tabletka.Modules.Recorder;
 using tabletka.Services;

@@ -23,9 +23,6 @@ using App.Services;
 using tabletka;
 using tabletka.Models;
 using tabletka.Services;
-using tabletka.UI.Dialogs;
-using tabletka.UI.Modules;
-using tabletka.UI.Views;
 
 namespace tabletka.Core;
 

@@ -5,16 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using tabletka.Modules.Air;
-using tabletka.Modules.Crypto;
-using tabletka.Modules.Currency;
 using tabletka.Modules.Media;
 using tabletka.Modules.News;
-using tabletka.Modules.Rates;
-using tabletka.Modules.SocialMedia;
 using tabletka.Modules.Torrents;
-using tabletka.Modules.VPN;
-using tabletka.Modules.Weather;
 using tabletka.Services;
 
 namespace tabletka.Core;

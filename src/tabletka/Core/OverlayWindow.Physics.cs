@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using App.Services;
 using tabletka.Modules.Recorder;
-using tabletka.Modules.ProcessInspector;
 using tabletka.Services;
 
 namespace tabletka.Core;

@@ -17,10 +17,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using tabletka.Core;
-using tabletka.Infrastructure;
 using tabletka.Models;
 using tabletka.Services;
-using tabletka.Views;
 using NAudio.CoreAudioApi;
 
 namespace tabletka.Modules.Media
