@@ -10,12 +10,17 @@ namespace App.Services
         /// </summary>
         public static HttpClient GetPrimaryClient()
         {
-            return HttpCache.ApiClient;
+            return HttpCache.ApiClient();
         }
 
         public static HttpClient GetSecondaryClient()
         {
             return HttpCache.PingClient;
+        }
+
+        public static HttpClient GetShared()
+        {
+            return HttpCache.ApiClient();
         }
     }
 }

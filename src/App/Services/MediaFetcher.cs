@@ -48,7 +48,7 @@ namespace App.Services
             return await TryDownloadViaToolAsync(query, audioDir, onProgress, ct, durationMs);
         }
 
-        private static HttpClient Http => HttpCache.ApiClient;
+        private static HttpClient Http => HttpCache.ApiClient();
 
         private static async Task<int> FetchTrackDurationAsync(string trackName, CancellationToken ct)
         {
