@@ -182,7 +182,7 @@ public partial class App : Application
         {
             try
             {
-                VpnManager.Instance().OnShutdown();
+                VpnManager.Instance.OnShutdown();
             }
             catch
             {
@@ -246,7 +246,7 @@ public partial class App : Application
             _overlay.WarmupBackgroundModules(relayPaired);
             RelayCommandRouter.Initialize(_overlay);
             RelaySyncService.Instance.Start();
-            VpnManager.Instance().OnStartup();
+            VpnManager.Instance.OnStartup();
         }, DispatcherPriority.ContextIdle);
         // The hook runs a non-silent check, so the user sees a dialog even when already on the
         // latest version.
@@ -350,7 +350,7 @@ public partial class App : Application
             }
 
             DisposeSingleInstanceShowListener();
-            VpnManager.Instance().OnShutdown();
+            VpnManager.Instance.OnShutdown();
             // The stop task is not awaited, so shutdown does not wait for the relay to finish
             // stopping.
             RelaySyncService.Instance.StopAsync();

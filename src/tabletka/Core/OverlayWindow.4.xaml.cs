@@ -399,7 +399,7 @@ public partial class OverlayWindow : Window
             // reported.
             if (!turningOff)
             {
-                var live = Vpn.LiveStatus();
+                var live = Vpn.LiveStatus;
                 string msg;
                 // Any status other than Connected is treated as a failure. The last error is shown
                 // if there is one, otherwise a localized fallback message.
@@ -411,7 +411,7 @@ public partial class OverlayWindow : Window
                 }
                 else
                 {
-                    msg = $"VPN: {live.ActiveNode?.Name ?? LocalizationService.T(LocalizationService.Keys.NoServerSelected)} | HTTP:{Vpn.Snapshot().HttpPort}";
+                    msg = $"VPN: {live.ActiveNode?.Name ?? LocalizationService.T(LocalizationService.Keys.NoServerSelected)} | HTTP:{Vpn.Snapshot.HttpPort}";
                 }
 
                 // The banner uses the Success colour even on the failure branch, because the kind

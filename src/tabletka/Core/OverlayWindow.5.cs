@@ -23,7 +23,7 @@ public partial class OverlayWindow : Window
         // references and handler state instead of sharing them with other views.
         var ui = new OverlayElements();
         ui.Owner = this;
-        ui.Vpn = VpnManager.Instance();
+        ui.Vpn = VpnManager.Instance;
 
         var connectBarBrush = ThemeBrushes.TopBarBrush;
         ui.textPrimary = ThemeBrushes.TextPrimary;

@@ -116,8 +116,8 @@ namespace tabletka.Core
 
             internal void RefreshState()
             {
-                var state = Vpn.Snapshot();
-                var live = Vpn.LiveStatus();
+                var state = Vpn.Snapshot;
+                var live = Vpn.LiveStatus;
 
                 bool hasNodes = state.Nodes.Count > 0;
                 bool isConnected = live.Status == VpnConnectionStatus.Connected;
@@ -509,7 +509,7 @@ namespace tabletka.Core
 
             internal void OnKeyInputChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
             {
-                var state = Vpn.Snapshot();
+                var state = Vpn.Snapshot;
                 // This must match the signed-in test in RefreshState so typing and refreshing
                 // agree on when Refresh is enabled.
                 bool isAuthed = state.Nodes.Count > 0 || !string.IsNullOrWhiteSpace(state.OrderId) || !string.IsNullOrWhiteSpace(state.SubscriptionUrlOrKey);

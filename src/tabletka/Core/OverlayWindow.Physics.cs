@@ -739,7 +739,7 @@ public partial class OverlayWindow
 
     private void HandleGlobalVpnToggleHotkey()
     {
-        var vpnSvc = VpnManager.Instance();
+        var vpnSvc = VpnManager.Instance;
         if (vpnSvc.GetActiveNode() == null)
         {
             OpenSettingsTab("vpn");
@@ -747,12 +747,12 @@ public partial class OverlayWindow
             return;
         }
 
-        bool turningOff = vpnSvc.IsConnected() || vpnSvc.IsActive();
+        bool turningOff = vpnSvc.IsConnected || vpnSvc.IsActive;
         TriggerLiveEvent(turningOff ? "vpndisconnecting" + LocalizationService.T("tearingdown") : "vpnconnecting" + LocalizationService.T("establishingtunnel"), LiveEventKind.Tertiary, 3);
 
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
-            await vpnSvc.ToggleVpnAsync();
+            await vpnSvc.ToggleAsync();
         });
     }
 
