@@ -137,14 +137,15 @@ public static class SubscriptionParser
         string? expiryText = null;
 
         // Values below 1e9 seconds are treated as no expiry. Values above 99,999,999,999 are taken
-        // as milliseconds: 1700000000000 becomes 1700000000 seconds. The date is formatted in UTC
-        // as dd.MM.yyyy, and an out-of-range value leaves it null.
+        // as milliseconds: 1700000000000 becomes 1700000000 seconds. The time is written as a UTC
+        // round-trip ISO timestamp, which VpnManager stores as ExpiresIso and ParseRemainingInfo
+        // reads back; an out-of-range value leaves it null.
         if (expireRaw >= 1_000_000_000L)
         {
             var seconds = expireRaw > 99_999_999_999L ? expireRaw / 1000L : expireRaw;
             try
             {
-                expiryText = DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime.ToString("dd.MM.yyyy");
+                expiryText = DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime.ToString("o");
             }
             catch
             {
