@@ -434,7 +434,7 @@ namespace tabletka.Core
                 IdleDetector.fqu(hwnd);
             }
 
-            TriggerSingleFlash(Color.FromRgb(96, 165, 250), Color.FromRgb(37, 99, 235), force: true);
+            TriggerSingleFlash(Color.FromRgb(96, 165, 250), Color.FromRgb(37, 99, 235), playSound: true);
         }
 
         public void RevealAndExpandFromRemote()
@@ -687,7 +687,7 @@ namespace tabletka.Core
                 }
             }
 
-            RecalculateCompactMarquee(forceReset: true);
+            RecalculateCompactMarquee(resetPosition: true);
 
             ModuleContentPresenter.Content = WrapCardWithVersion(module.ExpandedView);
 

@@ -72,7 +72,7 @@ namespace tabletka.Core
                     {
                         // Entries with no FeatureRef are skipped, and modules already on are left
                         // untouched.
-                        if (r.FeatureRef == null || IsModuleEnabled(r)) continue;
+                        if (r.Factory == null || IsModuleEnabled(r)) continue;
                         SetModuleEnabled(r, true);
                     }
                     // After enabling, the panel is closed without restoring the previous view and

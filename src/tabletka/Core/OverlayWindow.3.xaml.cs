@@ -404,13 +404,13 @@ namespace tabletka.Core
                 if (e.Key == Key.Left)
                 {
                     e.Handled = true;
-                    SwitchToModule(_currentIndex - 1, triggerToast: true);
+                    SwitchToModule(_currentIndex - 1, persist: true);
                     return;
                 }
                 if (e.Key == Key.Right)
                 {
                     e.Handled = true;
-                    SwitchToModule(_currentIndex + 1, triggerToast: true);
+                    SwitchToModule(_currentIndex + 1, persist: true);
                 }
             }
         }
@@ -485,7 +485,7 @@ namespace tabletka.Core
             // Wheel down (negative delta) moves to the previous module and wheel up moves to the
             // next.
             int direction = e.Delta < 0 ? -1 : 1;
-            SwitchToModule(_currentIndex + direction, triggerToast: true);
+            SwitchToModule(_currentIndex + direction, persist: true);
             e.Handled = true;
         }
 

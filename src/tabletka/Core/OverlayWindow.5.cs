@@ -149,11 +149,11 @@ public partial class OverlayWindow : Window
 
         // Tlačítka akcí subscription karty
         var subActionsRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
-        ui.importBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_connect"), ui.whiteBg, ui.darkFg, primary: true);
+        ui.importBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_connect"), ui.whiteBg, ui.darkFg, isBold: true);
         ui.pasteBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_paste"), ui.glassBtnBg, ui.textPrimary);
         ui.refreshBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_update"), ui.glassBtnBg, ui.accentCyan);
-        var profileBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_profile"), ui.emeraldBg, ui.emeraldFg, primary: true);
-        ui.clearBtn = CreateVpnSmallBtn("✕", ui.roseBg, ui.roseFg, primary: true);
+        var profileBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_profile"), ui.emeraldBg, ui.emeraldFg, isBold: true);
+        ui.clearBtn = CreateVpnSmallBtn("✕", ui.roseBg, ui.roseFg, isBold: true);
         ui.clearBtn.ToolTip = LocalizationService.T("vpn_clear_tooltip");
         subActionsRow.Children.Add(ui.importBtn);
         subActionsRow.Children.Add(ui.pasteBtn);

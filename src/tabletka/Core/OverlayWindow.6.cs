@@ -90,7 +90,7 @@ public partial class OverlayWindow : Window
 
     private string _cachedImagePath = string.Empty;
     private string _cachedProcName = string.Empty;
-    private readonly Dictionary<int, (string ImagePath, string ProcessName, long StartFileTimeUtc)> _pidIdentityCache = new();
+    private readonly Dictionary<int, (string name, string fullPath, long tsMs)> _pidIdentityCache = new();
     private readonly HashSet<string> _shownNewsAlerts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Stopwatch _marqueeClock = new Stopwatch();
     private readonly List<ModuleRegistration> _allModules = new();
@@ -299,7 +299,7 @@ public partial class OverlayWindow : Window
                 // The matching mouse-up is swallowed, so the expanding click does not also
                 // activate a control under the cursor.
                 _suppressNextMouseUpAfterExpand = true;
-                AnimateIsland(ExpandedWidth, ExpandedHeight, animate: true);
+                AnimateIsland(ExpandedWidth, ExpandedHeight, expanding: true);
                 e.Handled = true;
                 return;
             }
@@ -335,7 +335,7 @@ public partial class OverlayWindow : Window
 
         Deactivated += (_, _) =>
         {
-            ScheduleCollapseCheck(logicalChange: true);
+            ScheduleCollapseCheck(forceClearFocus: true);
         };
 
         // A short delay after the pointer leaves lets it briefly exit and re-enter without
@@ -371,7 +371,7 @@ public partial class OverlayWindow : Window
             }
             else
             {
-                RecalculateCompactMarquee(forceRestart: true);
+                RecalculateCompactMarquee(resetPosition: true);
                 if (!_isGlowIdleState && IsVisible)
                 {
                     SetGlowLayersVisible(true);
@@ -456,7 +456,7 @@ public partial class OverlayWindow : Window
             {
                 var back = _returnFromTrackIndex;
                 _returnFromTrackIndex = -1;
-                SwitchToModule(back, animateSwitch: false);
+                SwitchToModule(back, persist: false);
             }
             else
             {
@@ -485,7 +485,7 @@ public partial class OverlayWindow : Window
             if (ActiveModuleInstance is RecorderModule rec && rec.IsAnyRecordingActive) return;
             if (!_isExpanded && !_keepExpanded && _pinnedIndex >= 0 && _pinnedIndex < EnabledModuleCount && _currentIndex != _pinnedIndex)
             {
-                SwitchToModule(_pinnedIndex, animateSwitch: false);
+                SwitchToModule(_pinnedIndex, persist: false);
             }
         };
     }
@@ -531,12 +531,12 @@ public partial class OverlayWindow : Window
             {
                 _isExpanded = true;
                 _expandedAtUtc = DateTime.UtcNow;
-                AnimateIsland(ExpandedWidth, SettingsExpandedHeight, animate: true);
+                AnimateIsland(ExpandedWidth, SettingsExpandedHeight, expanding: true);
             }
             _isSettingsOpen = true;
             UpdateSettingsButtonVisual();
             ExpandedHeader.Text = LocalizationService.T(UiStrings.hjr());
-            AnimateIsland(ExpandedWidth, SettingsExpandedHeight, animate: true);
+            AnimateIsland(ExpandedWidth, SettingsExpandedHeight, expanding: true);
             RenderInlineSettings();
         };
         var closeItem = new MenuItem { Header = LocalizationService.T(UiStrings.hlj()) };
@@ -562,7 +562,7 @@ public partial class OverlayWindow : Window
         if (_isSettingsOpen)
         {
             ExpandedHeader.Text = LocalizationService.T(UiStrings.hjr());
-            AnimateIsland(ExpandedWidth, SettingsExpandedHeight, animate: true);
+            AnimateIsland(ExpandedWidth, SettingsExpandedHeight, expanding: true);
             RenderInlineSettings();
         }
         else if (ActiveModuleReg is { } reg)
@@ -632,7 +632,7 @@ public partial class OverlayWindow : Window
         _isSettingsOpen = true;
         UpdateSettingsButtonVisual();
         ExpandedHeader.Text = LocalizationService.T(UiStrings.hjr());
-        AnimateIsland(ExpandedWidth, SettingsExpandedHeight, animate: true);
+        AnimateIsland(ExpandedWidth, SettingsExpandedHeight, expanding: true);
         RenderInlineSettings();
         ScheduleMetricBindRefresh();
     }
@@ -645,7 +645,7 @@ public partial class OverlayWindow : Window
         if (_isSettingsOpen)
         {
             ExpandedHeader.Text = LocalizationService.T(UiStrings.hjr());
-            AnimateIsland(ExpandedWidth, SettingsExpandedHeight, animate: true);
+            AnimateIsland(ExpandedWidth, SettingsExpandedHeight, expanding: true);
             RenderInlineSettings();
             ScheduleMetricBindRefresh();
         }
@@ -670,7 +670,7 @@ public partial class OverlayWindow : Window
             // animation over rounding noise.
             if (_isExpanded && Math.Abs(IslandContainer.Height - ExpandedHeight) > 1.0)
             {
-                AnimateIsland(ExpandedWidth, ExpandedHeight, animate: true);
+                AnimateIsland(ExpandedWidth, ExpandedHeight, expanding: true);
             }
         }
 

@@ -509,7 +509,7 @@ public partial class OverlayWindow : Window
     private sealed partial class DisplaySettingsBuilder
     {
         public OverlayWindow Owner;
-        public Grid grid;
+        public Grid mapGrid;
         public List<(string, Border)> presetBorders;
         public WrapPanel customGamesChips;
         public TextBox customGameInput;
@@ -578,7 +578,7 @@ public partial class OverlayWindow : Window
             button.Click += context.HandleAnchorReset;
             Grid.SetRow(button, row);
             Grid.SetColumn(button, col);
-            grid.Children.Add(button);
+            mapGrid.Children.Add(button);
         }
     }
 }

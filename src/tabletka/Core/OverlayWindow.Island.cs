@@ -14,7 +14,7 @@ namespace tabletka.Core;
 
 public partial class OverlayWindow
 {
-    private void AnimateIsland(double targetWidth, double targetHeight, bool expanding)
+    private void AnimateIsland(double targetWidth, double targetHeight, bool expanding = true)
     {
         // Notify pill-mode module that expand/collapse is starting
         NotifyPillExpanded(expanding);

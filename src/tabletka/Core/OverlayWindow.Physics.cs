@@ -207,13 +207,13 @@ public partial class OverlayWindow
 
     // ▸ GAME DETECTION ENGINE - [Implementation of Fullscreen/GamingMode]
 
-    public static bool IsHiddenByFullscreen { get; private set; } = false;
+    public static bool IsHiddenByFullscreen { get => _isHiddenByFullscreen; private set => _isHiddenByFullscreen = value; }
 
     /// <summary>
     /// True while a game is detected in the foreground — set for the
     /// <b>entire gaming session</b>, not only while this overlay is hidden.
     /// </summary>
-    public static bool IsGamingModeActive { get; private set; } = false;
+    public static bool IsGamingModeActive { get => _isGamingModeActive; private set => _isGamingModeActive = value; }
 
     public static event Action<bool>? FullscreenStateChanged;
 

@@ -297,7 +297,7 @@ namespace tabletka.Core
             VerticalAlignment = VerticalAlignment.Center,
             Child = new Path
             {
-                Data = Geometry.Parse(Resources.UiStrings.BluetoothGlyphData()),
+                Data = Geometry.Parse(global::Resources.UiStrings.BluetoothGlyphData()),
                 Stroke = stroke,
                 StrokeThickness = 2,
                 StrokeLineJoin = PenLineJoin.Round,
@@ -329,7 +329,7 @@ namespace tabletka.Core
             var actionsPanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
             ui.powerBtn = new Button
             {
-                Content = LocalizationService.T(Resources.UiStrings.BluetoothPowerLabel()),
+                Content = LocalizationService.T(global::Resources.UiStrings.BluetoothPowerLabel()),
                 Background = ThemeBrushes.AccentButtonBackground,
                 Foreground = ThemeBrushes.AccentButtonForeground,
                 BorderThickness = new Thickness(0),
@@ -341,8 +341,8 @@ namespace tabletka.Core
 
             ui.refreshBtn = new Button
             {
-                Content = Resources.UiStrings.RefreshGlyph(),
-                ToolTip = LocalizationService.T(Resources.UiStrings.RefreshTooltip()),
+                Content = global::Resources.UiStrings.RefreshGlyph(),
+                ToolTip = LocalizationService.T(global::Resources.UiStrings.RefreshTooltip()),
                 Background = ThemeBrushes.SubtleButtonBackground,
                 Foreground = ThemeBrushes.PrimaryText,
                 BorderThickness = new Thickness(0),
@@ -354,8 +354,8 @@ namespace tabletka.Core
 
             var mediaSettingsButton = new Button
             {
-                Content = LocalizationService.T(Resources.UiStrings.ExternalSettingsLabel()),
-                ToolTip = LocalizationService.T(Resources.UiStrings.ExternalSettingsTooltip()),
+                Content = LocalizationService.T(global::Resources.UiStrings.ExternalSettingsLabel()),
+                ToolTip = LocalizationService.T(global::Resources.UiStrings.ExternalSettingsTooltip()),
                 Background = ThemeBrushes.ChipBackground,
                 Foreground = ThemeBrushes.ChipForeground,
                 BorderThickness = new Thickness(0),
@@ -374,13 +374,13 @@ namespace tabletka.Core
 
             var titlePanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             ui.iconBox = new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(8), Background = ThemeBrushes.ChipBackground, Margin = new Thickness(0, 0, 8, 0), Child = CreateBluetoothVectorGlyph(ThemeBrushes.ChipForeground, 15) };
-            ui.statusTxt = new TextBlock { Text = LocalizationService.T(Resources.UiStrings.BluetoothStatusLabel()), Foreground = ThemeBrushes.SecondaryText, FontSize = 10.5, Margin = new Thickness(0, 1, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+            ui.statusTxt = new TextBlock { Text = LocalizationService.T(global::Resources.UiStrings.BluetoothStatusLabel()), Foreground = ThemeBrushes.SecondaryText, FontSize = 10.5, Margin = new Thickness(0, 1, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
             titlePanel.Children.Add(ui.iconBox);
             titlePanel.Children.Add(new StackPanel
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 Children = {
-                    new TextBlock { Text = Resources.UiStrings.BluetoothTitle(), Foreground = ThemeBrushes.PrimaryText, FontSize = 12.5, FontWeight = FontWeights.Bold },
+                    new TextBlock { Text = global::Resources.UiStrings.BluetoothTitle(), Foreground = ThemeBrushes.PrimaryText, FontSize = 12.5, FontWeight = FontWeights.Bold },
                     ui.statusTxt
                 }
             });

@@ -25,7 +25,11 @@ public partial class OverlayWindow
     /// game glow, custom games, live events, update channel, language, data location,
     /// changelog, audio glow, autostart and resource usage.
     /// </summary>
-    private UIElement BuildSystemSettingsView()
+    private UIElement BuildSystemSettingsView() => new DisplaySettingsBuilder { Owner = this }.Build();
+
+    private sealed partial class DisplaySettingsBuilder
+    {
+    internal UIElement Build()
     {
         var panel = new StackPanel
         {
@@ -75,7 +79,7 @@ public partial class OverlayWindow
                 // The display subtitle's format string takes three arguments in order: index,
                 // width in pixels, then height in pixels.
                 string subtitle = string.Format(LocalizationService.T("system.monitor.display_subtitle"), capturedMonitor.Index, capturedMonitor.WidthPx, capturedMonitor.HeightPx);
-                monitorButtonsPanel.Children.Add(CreatePresetButton(headline, subtitle, selected, () => ApplyTargetMonitor(capturedMonitor)));
+                monitorButtonsPanel.Children.Add(CreatePresetButton(headline, subtitle, selected, new MonitorOptionHandler { targetMon = capturedMonitor, Panel = this }.ApplyTargetMonitor));
             }
         }
 
@@ -230,7 +234,7 @@ public partial class OverlayWindow
             
             // The name is copied so that each swatch's click handler applies its own preset.
             var targetPreset = preset;
-            borderElement.MouseLeftButtonUp += (_, _) => ApplyGlowPreset(targetPreset);
+            borderElement.MouseLeftButtonUp += new GlowPresetHandler { targetPreset = targetPreset, Panel = this }.ApplyGlowPreset;
             // The preset name is stored with its border so that highlight updates can find the
             // swatch that matches the active preset.
             presetBorders!.Add((targetPreset, borderElement));
@@ -444,7 +448,7 @@ public partial class OverlayWindow
                 Cursor        = Cursors.Hand,
                 ToolTip       = label
             };
-            langButton.Click += (_, _) => ApplyLanguage(langCode);
+            langButton.Click += new LanguageButtonHandler { targetCode = langCode, Panel = this }.ApplyLanguage;
             langCodes.Children.Add(langButton);
         }
 
@@ -577,7 +581,7 @@ public partial class OverlayWindow
                 BorderThickness = new Thickness(1),
                 Cursor          = Cursors.Hand
             };
-            modeButton.Click += (_, _) => ApplyAudioGlowMode(capturedMode);
+            modeButton.Click += new AudioGlowModeHandler { targetMode = capturedMode, Panel = this }.ApplyAudioGlowMode;
             glowModeButtons.Add((capturedMode, modeButton));
             modeButtonsPanel.Children.Add(modeButton);
         }
@@ -700,5 +704,6 @@ public partial class OverlayWindow
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = panel
         };
+    }
     }
 }

@@ -195,7 +195,7 @@ namespace tabletka.Modules.FileShelf
                 // DragOver fires repeatedly, so this attention request is repeated for as long as
                 // the drag hovers. The accent persists until ResetAccent is called on drop or
                 // clear.
-                _overlay.RequestAttention(this, Color.FromRgb(110, 231, 183), persistAccent: true);
+                _overlay.RequestAttention(this, Color.FromRgb(110, 231, 183), autoExpand: true);
             }
             else
             {
