@@ -109,6 +109,9 @@ public sealed class TraySettingsWindow : Window
 
     public string ActiveTabKey => _activeTab;
 
+    /// <summary>The overlay's relay settings tab (remote pairing by QR and the relay server).</summary>
+    public const string NetTabKey = "relay";
+
     /// <summary>
     /// This order drives Ctrl+Tab cycling.
     /// </summary>
@@ -509,7 +512,7 @@ public sealed class TraySettingsWindow : Window
         // Keys are lowercased and compared ignoring case so that they match the lowercased keys
         // passed to AddNavItem. Two tabs whose keys differ only by case would make ToDictionary
         // throw.
-        var rawTabs = tabs.ToDictionary(t => t.Key.ToLowerInvariant(), t => CleanTabLabel(t.Label), StringComparer.OrdinalIgnoreCase);
+        var rawTabs = tabs.ToDictionary(t => t.key.ToLowerInvariant(), t => CleanTabLabel(t.title), StringComparer.OrdinalIgnoreCase);
         // The launcher badge shows total first, then enabled, joined by the separator string.
         var (totalModules, enabledModules) = _overlay.GetModulesCountSummary();
 

@@ -1,8 +1,10 @@
 using NAudio.CoreAudioApi;
 using System.Diagnostics;
+using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using App.Services;
 using tabletka.Core;
 using tabletka.Services;

@@ -161,21 +161,21 @@ public sealed class BackdropRenderer : IDisposable
     }
 
     public void RenderScene(Graphics g, BackdropConfig cfg, int cw, int ch, Image? content,
-                            bool withUi,
-                            Rectangle? customFrame = null,
+                            bool drawHud,
+                            Rectangle? previewCropFrame = null,
                             bool isRecording = false,
                             TimeSpan recordingElapsed = default,
-                            float audioLevel = 0f,
-                            bool hasAudio = false,
+                            float audioPeakLevel = 0f,
+                            bool systemAudioChecked = false,
                             bool clickThrough = false,
-                            string? interactBadgeText = null)
+                            string? interactionBadge = null)
     {
         // The lock serialises rendering with Dispose and with other callers, because the cached
         // bitmaps are replaced inside a render.
         lock (_renderLock)
         {
-            RenderSceneCore(g, cfg, cw, ch, content, withUi, customFrame, isRecording, recordingElapsed,
-                            audioLevel, hasAudio, clickThrough, interactBadgeText);
+            RenderSceneCore(g, cfg, cw, ch, content, drawHud, previewCropFrame, isRecording, recordingElapsed,
+                            audioPeakLevel, systemAudioChecked, clickThrough, interactionBadge);
         }
     }
 

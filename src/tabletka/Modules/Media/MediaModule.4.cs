@@ -73,7 +73,7 @@ namespace tabletka.Modules.Media
         private enum LyricsDisplayMode
         {
             Off = 0,
-            Static = 1,
+            Plain = 1,
             Live = 2
         }
     }

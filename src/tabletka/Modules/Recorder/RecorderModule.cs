@@ -6,11 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using tabletka.Core;
 using tabletka.Models;
+using tabletka.Modules.Backdrop;
 using tabletka.Services;
 
-namespace tabletka.Modules.Backdrop;
+namespace tabletka.Modules.Recorder;
 
-public sealed class BackdropModule : IIslandModule, IDisposable
+public sealed class RecorderModule : IIslandModule, IDisposable
 {
     private readonly OverlayWindow _overlay;
     private readonly BackdropConfig _cfg = BackdropConfig.Load();
@@ -25,11 +26,14 @@ public sealed class BackdropModule : IIslandModule, IDisposable
     private readonly Button _shotBtn;
     private readonly Button _recBtn;
 
-    public string Name => LocalizationService.T("Backdrop");
+    public string Name => LocalizationService.T(OverlayTabNames.Recorder);
     public UIElement CompactView { get; }
     public UIElement ExpandedView { get; }
+    /// <summary>Screenshot and record buttons that the overlay shows on the compact pill.</summary>
+    public UIElement CompactActionsView { get; }
+    public bool IsAnyRecordingActive => _overlayForm is { IsDisposed: false, IsRecording: true };
 
-    public BackdropModule(OverlayWindow overlay, FileShelf.FileShelfModule? fileShelf = null)
+    public RecorderModule(OverlayWindow overlay, FileShelf.FileShelfModule? fileShelf = null)
     {
         _fileShelf = fileShelf;
         _overlay = overlay;
@@ -112,6 +116,28 @@ public sealed class BackdropModule : IIslandModule, IDisposable
 
         ((StackPanel)ExpandedView).Children.Add(_statusText);
         ((StackPanel)ExpandedView).Children.Add(btns);
+
+        var compactActions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        compactActions.Children.Add(CreateCompactActionButton("backdrop_shot", TriggerGlobalScreenshot));
+        compactActions.Children.Add(CreateCompactActionButton("backdrop_rec", TriggerGlobalRecording));
+        CompactActionsView = compactActions;
+    }
+
+    private static Button CreateCompactActionButton(string labelKey, Action onClick)
+    {
+        var button = new Button
+        {
+            Content = LocalizationService.T(labelKey),
+            Background = new SolidColorBrush(Color.FromArgb(28, 248, 250, 252)),
+            Foreground = new SolidColorBrush(Color.FromRgb(248, 250, 252)),
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(6, 2, 6, 2),
+            Margin = new Thickness(4, 0, 0, 0),
+            FontSize = 10,
+            Cursor = System.Windows.Input.Cursors.Hand,
+        };
+        button.Click += (_, _) => onClick();
+        return button;
     }
 
     public async void TriggerGlobalScreenshot()
@@ -155,6 +181,10 @@ public sealed class BackdropModule : IIslandModule, IDisposable
         if (_overlayForm != null && !_overlayForm.IsDisposed)
             await _overlayForm.ToggleRecordingAsync();
     }
+
+    // Stand-in: the voice memo (Ctrl+Alt+D) is completed by the issue for the Recorder tab.
+    public void TriggerGlobalVoiceRecording() { }
+
     // -- Launch / focus overlay --
 
     private void OpenOrFocusOverlay()
