@@ -15,7 +15,7 @@ public sealed class DeviceCatalog
     /// Counted on each read from the current list, so it follows later IsConnected changes and
     /// replacement of Devices; an empty list gives zero.
     /// </summary>
-    public int CountConnected => Devices.Count(d => d.IsConnected);
+    public int CountConnected() => Devices.Count(d => d.IsConnected);
     /// <summary>
     /// Set to UTC when the snapshot object is created, not when Devices is filled.
     /// </summary>

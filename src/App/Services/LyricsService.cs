@@ -25,10 +25,10 @@ namespace App.Services
         };
 
         /// <summary>
-        /// Matches mm:ss with an optional 2 or 3 digit fraction at the start of a line, ignoring
-        /// leading whitespace.
+        /// Matches each mm:ss stamp, with an optional 2 or 3 digit fraction, of the run of stamps
+        /// at the start of a line, ignoring whitespace before each; the text after them is kept.
         /// </summary>
-        private static readonly Regex LrcTimestampRegex = new(@"^\s*\[(\d{2}):(\d{2})(?:\.(\d{2,3}))?\]\s*(.*)$", RegexOptions.Compiled);
+        private static readonly Regex LrcTimestampRegex = new(@"\G\s*\[(\d{2}):(\d{2})(?:\.(\d{2,3}))?\]", RegexOptions.Compiled);
         /// <summary>
         /// Removes only one trailing marker word, and only after the bracket segments are gone.
         /// "Song Official Video" keeps "Official".

@@ -266,7 +266,7 @@ namespace App.Services
 
         // ---- Helpers ----------------------------------------------------
 
-        private static string SanitizeFileName(string name)
+        internal static string SanitizeFileName(string name)
         {
             // Every character that is invalid in a file name becomes an underscore, so a title
             // containing a slash still yields a single file name.

@@ -7,15 +7,15 @@ public sealed record LyricLine(
     TimeSpan Time,
     string Text);
 
-public sealed record LyricsResult(
-    bool IsSynced2,
-    bool IsPlain2,
-    List<LyricLine> Lines2,
-    string Title2,
-    string Source2 = "LRCLIB")
+public sealed record LyricsData(
+    bool FoundLyrics,
+    bool HasSyncedLyrics,
+    List<LyricLine> SyncedLines,
+    string PlainLyrics,
+    string Provider = "LRCLIB")
 {
     /// <summary>
-    /// Source2 is passed null here, so its default value does not apply.
+    /// Provider is passed null here, so its default value does not apply.
     /// </summary>
-    public static readonly LyricsResult Empty = new(false, false, new List<LyricLine>(0), string.Empty, null);
+    public static readonly LyricsData NotFound = new(false, false, new List<LyricLine>(0), string.Empty, null);
 }

@@ -228,7 +228,7 @@ public static class MediaStorageRouter
     /// Appends " (n)" from 1 upward until a free name is found: song.mp4 becomes song (1).mp4, then
     /// song (2).mp4. Another writer can still take the name before it is used.
     /// </summary>
-    private static string GetUniqueFilePath(string path)
+    internal static string GetUniqueFilePath(string path)
     {
         if (!File.Exists(path)) return path;
         var dir = Path.GetDirectoryName(path) ?? string.Empty;

@@ -54,13 +54,13 @@ namespace tabletka.Modules.Media
         public async Task SeekToLyricLineAsync()
         {
             var session = _currentSession;
-            if (session == null || _currentLyrics == null || !_currentLyrics.HasSyncedLines()) return;
+            if (session == null || _currentLyrics == null || !_currentLyrics.HasSyncedLyrics) return;
 
             // Next line after the current one; -1 as last index yields line 0.
             int nextIdx = _lastLyricIdx + 1;
-            if (nextIdx < 0 || nextIdx >= _currentLyrics.GetLines().Count) return;
+            if (nextIdx < 0 || nextIdx >= _currentLyrics.SyncedLines.Count) return;
 
-            TimeSpan jump = _currentLyrics.GetLines()[nextIdx].GetStartTime();
+            TimeSpan jump = _currentLyrics.SyncedLines[nextIdx].Time;
             // The local state and UI move before the session call, so the display jumps even if
             // the player rejects or throws on the seek.
             _trackPosition = jump;
