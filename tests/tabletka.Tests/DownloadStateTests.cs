@@ -1,0 +1,72 @@
+using App.Services;
+using tabletka.Services;
+using Xunit;
+
+namespace tabletka.Tests;
+
+public class DownloadQueueTests
+{
+    [Fact]
+    public void Enqueue_SameInputAndFlagIsOneItem_CompletionByInputClearsBothFlags()
+    {
+        var input = "https://example.test/" + Guid.NewGuid();
+
+        var first = DownloadQueuePersistence.Enqueue(input, "out-a", forceAudioOnly: false);
+        var again = DownloadQueuePersistence.Enqueue(input.ToUpperInvariant(), "out-b", forceAudioOnly: false, "title");
+        var audio = DownloadQueuePersistence.Enqueue(input, "out-a", forceAudioOnly: true);
+
+        Assert.Equal(first, again);
+        Assert.NotEqual(first, audio);
+        Assert.Equal(2, DownloadQueuePersistence.GetPending().Count(x => x.Input == input));
+
+        DownloadQueuePersistence.MarkCompleted(audio);
+        Assert.Equal(new[] { first }, DownloadQueuePersistence.GetPending().Where(x => x.Input == input).Select(x => x.Id));
+
+        DownloadQueuePersistence.Enqueue(input, "out-a", forceAudioOnly: true);
+        DownloadQueuePersistence.MarkCompleted("", input);
+        Assert.DoesNotContain(DownloadQueuePersistence.GetPending(), x => x.Input == input);
+    }
+}
+
+public class DownloadHistoryTests
+{
+    private static string[] Paths(int count) =>
+        Enumerable.Range(0, count).Select(i => Path.Combine("/music", Guid.NewGuid() + ".flac")).ToArray();
+
+    [Fact]
+    public void AddFiles_KeepsNewestFirstWithoutDuplicatesAndCapsAtSeven()
+    {
+        var paths = Paths(9);
+        DownloadHistory.AddFiles(paths.Take(8));
+        DownloadHistory.AddFiles(new[] { paths[8], "  ", paths[2].ToUpperInvariant() });
+
+        var entries = DownloadHistory.GetEntries();
+        Assert.Equal(DownloadHistory.MaxEntries, entries.Count);
+        Assert.Equal(
+            new[] { paths[2].ToUpperInvariant(), paths[8], paths[7], paths[6], paths[5], paths[4], paths[3] },
+            entries.Select(e => e.FilePath));
+        Assert.Equal("FLAC", entries[0].FormatTag);
+    }
+
+    [Fact]
+    public void RemoveEntry_DropsThatEntryAndNotifies()
+    {
+        DownloadHistory.AddFiles(Paths(2));
+        var before = DownloadHistory.GetEntries();
+        var notified = 0;
+        Action handler = () => notified++;
+        DownloadHistory.AddChangedHandler(handler);
+        try
+        {
+            DownloadHistory.RemoveEntry(before[0].Id);
+            DownloadHistory.RemoveEntry("no-such-id");
+        }
+        finally
+        {
+            DownloadHistory.RemoveChangedHandler(handler);
+        }
+
+        Assert.Equal(1, notified);
+        Assert.Equal(before.Skip(1).Select(e => e.Id), DownloadHistory.GetEntries().Select(e => e.Id));
+    }
+}
