@@ -250,7 +250,7 @@ public partial class App : Application
         }, DispatcherPriority.ContextIdle);
         // The hook runs a non-silent check, so the user sees a dialog even when already on the
         // latest version.
-        UpdateManager.BeforeInstallHook = () => CheckUpdatesAsync(silentIfLatest: false, _appCts.Token);
+        UpdateManager.BeforeInstallHook = () => UpdateManager2.UpdateAsync(cancellationToken: _appCts.Token);
         _ = RunStartupUpdateCheckSafeAsync(_appCts.Token);
     }
 
@@ -399,7 +399,7 @@ public partial class App : Application
         var tabSuffix = string.Equals(check.GetUpdateChannel(), UpdateManager.ChannelBeta, StringComparison.OrdinalIgnoreCase)
             ? UiStrings.BetaChannelSuffix()
             : string.Empty;
-        if (!check.HasUpdate())
+        if (!check.HasUpdate)
         {
             if (!silentIfLatest)
             {
@@ -418,7 +418,7 @@ public partial class App : Application
             ? string.Empty
             : UiStrings.ChangelogHeader() + changelog;
         var shouldUpdate = MessageBox.Show(
-            string.Format(LocalizationService.T("UpdateAvailableBody"), check.GetLatestVersion() + tabSuffix, tabletka.AppVersion.Display, changelogSuffix),
+            string.Format(LocalizationService.T("UpdateAvailableBody"), check.Version + tabSuffix, tabletka.AppVersion.Display, changelogSuffix),
             LocalizationService.T("CheckUpdates") + tabSuffix,
             MessageBoxButton.YesNo,
             MessageBoxImage.Information) == MessageBoxResult.Yes;
@@ -537,7 +537,7 @@ public partial class App : Application
         itemChannelRoot.DropDownItems.Add(itemChanRelease);
         itemChannelRoot.DropDownItems.Add(itemChanBeta);
 
-        var itemUpdates = new System.Windows.Forms.ToolStripMenuItem(LocalizationService.T("CheckUpdates"), null, (_, _) => _ = CheckUpdatesAsync(silentIfLatest: false, _appCts.Token));
+        var itemUpdates = new System.Windows.Forms.ToolStripMenuItem(LocalizationService.T("CheckUpdates"), null, (_, _) => _ = UpdateManager2.UpdateAsync(cancellationToken: _appCts.Token));
         var itemDiag = new System.Windows.Forms.ToolStripMenuItem(LocalizationService.T("TrayOpenDiagnostics"), null, async (_, _) => await UpdateHelper.CheckForUpdateAsync(null));
         var itemExit = new System.Windows.Forms.ToolStripMenuItem(LocalizationService.T("TrayExit"), null, (_, _) =>
         {

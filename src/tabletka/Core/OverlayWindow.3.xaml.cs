@@ -71,7 +71,7 @@ namespace tabletka.Core
             wrapper.Children.Add(content);
 
             // Comparing to true treats a missing package the same as no update.
-            bool updateAvailable = UpdateManager.CurrentPackage?.IsUpdateAvailable() == true;
+            bool updateAvailable = UpdateManager.CurrentPackage?.HasUpdate == true;
 
             StackPanel versionPanel = new StackPanel
             {
@@ -92,7 +92,7 @@ namespace tabletka.Core
                     Fill = UpdateAlertDotBrush,
                     Margin = new Thickness(0, 0, 5, 0),
                     VerticalAlignment = VerticalAlignment.Center,
-                    ToolTip = string.Format(LocalizationService.T(UiStrings.hly()), UpdateManager.CurrentPackage?.GetDisplayVersion())
+                    ToolTip = string.Format(LocalizationService.T(UiStrings.hly()), UpdateManager.CurrentPackage?.Version)
                 };
                 versionPanel.Children.Add(dot);
             }
@@ -106,7 +106,7 @@ namespace tabletka.Core
                 Foreground = CreateWindowsAccentGradient(184d),
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = updateAvailable
-                    ? string.Format(LocalizationService.T(UiStrings.hma()), UpdateManager.CurrentPackage?.GetDisplayVersion())
+                    ? string.Format(LocalizationService.T(UiStrings.hma()), UpdateManager.CurrentPackage?.Version)
                     : string.Format(LocalizationService.T(UiStrings.hlz()), UiStrings.gco())
             };
             versionPanel.Children.Add(version);

@@ -13,6 +13,8 @@ public sealed class AppConfig
     /// <summary>Language code ("ru", "en"); empty means the user's language is detected.</summary>
     public string Language { get; set; } = string.Empty;
     public string UpdateChannel { get; set; } = string.Empty;
+    /// <summary>Address of the update manifest (JSON, see UpdateManifest); empty means no update is looked for.</summary>
+    public string UpdateManifestUrl { get; set; } = string.Empty;
     public string? DownloadBaseDirectory { get; set; } = string.Empty;
     public string EncryptedDeezerArl { get; set; } = string.Empty;
 

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace tabletka.Services;
 
-public static class UpdateHelper
+public static partial class UpdateHelper
 {
     private static readonly object _logLock = new();
 
