@@ -14,10 +14,13 @@ public enum AnchorPosition
     BottomRight,
     BottomFarLeft,
     BottomFarRight,
-    BottomLeftPart1,
-    BottomLeftPart2,
-    BottomCenterPart1,
-    BottomCenterPart2,
-    BottomRightPart1,
-    BottomRightPart2
+
+    // The anchor grid names the six buttons of its bottom row by cell and part, left to right;
+    // they are the six bottom anchors above.
+    BottomLeftPart1 = BottomFarLeft,
+    BottomLeftPart2 = BottomLeft,
+    BottomCenterPart1 = Bottom,
+    BottomCenterPart2 = BottomCenter,
+    BottomRightPart1 = BottomRight,
+    BottomRightPart2 = BottomFarRight
 }
