@@ -44,21 +44,25 @@ public static class AnchorLayout
         return new Point(Math.Max(left, Math.Min(point.X, Math.Max(left, right))), point.Y);
     }
 
-    /// <summary>The title of the anchor's button in the anchor grid.</summary>
+    /// <summary>
+    /// The title of the anchor's button in the anchor grid; Left and Right, which the grid does
+    /// not offer, go by their own names.
+    /// </summary>
     public static string GetAnchorGridName(AnchorPosition anchor)
     {
-        return LocalizationService.T(anchor switch
+        string? key = anchor switch
         {
             AnchorPosition.TopLeft => "system.grid.top_left_title",
             AnchorPosition.TopRight => "system.grid.top_right_title",
+            AnchorPosition.TopCenter => "system.grid.top_center_title",
             AnchorPosition.BottomLeftPart1 => "system.grid.bottom1_title",
             AnchorPosition.BottomLeftPart2 => "system.grid.bottom2_title",
             AnchorPosition.BottomCenterPart1 => "system.grid.bottom4_title",
             AnchorPosition.BottomCenterPart2 => "system.grid.bottom5_title",
             AnchorPosition.BottomRightPart1 => "system.grid.bottom6_title",
             AnchorPosition.BottomRightPart2 => "system.grid.bottom7_title",
-            AnchorPosition.TopCenter => "system.grid.top_center_title",
-            _ => anchor.ToString()
-        });
+            _ => null
+        };
+        return key != null ? LocalizationService.T(key) : anchor.ToString();
     }
 }
