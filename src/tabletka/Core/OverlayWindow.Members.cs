@@ -26,7 +26,7 @@ namespace tabletka.Core
         /// Room left around the pill for the outer glow; also the padding the window box adds on
         /// each side (ComputeTargetWindowBox).
         /// </summary>
-        private const double WindowGlowPad = 14;
+        private const double WindowGlowPad = 12;
 
         // ------------------------------------------------------------------
         // Settings labels and codes
