@@ -39,6 +39,8 @@ public sealed class AppConfig
     public string? NewsCity { get; set; } = string.Empty;
     public string TrafficOrigin { get; set; } = string.Empty;
     public string TrafficDestination { get; set; } = string.Empty;
+    /// <summary>CoinGecko coin ids that the rates tab shows, in this order.</summary>
+    public List<string> CryptoRatesCoins { get; set; } = new() { "bitcoin", "ethereum", "solana", "the-open-network" };
     public List<SnippetEntry> SavedSnippets { get; set; } = new();
     public List<ServerNodeEntry> ServerNodes { get; set; } = new();
 
