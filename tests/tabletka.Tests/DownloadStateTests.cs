@@ -26,6 +26,31 @@ public class DownloadQueueTests
         DownloadQueuePersistence.MarkCompleted("", input);
         Assert.DoesNotContain(DownloadQueuePersistence.GetPending(), x => x.Input == input);
     }
+
+    [Fact]
+    public async Task ResumePending_ReportsItemsInStoredOrder_AndKeepsFailedOnesQueued()
+    {
+        // No downloader tool is installed here, so every resumed item fails.
+        var marker = Guid.NewGuid().ToString("N");
+        var outDir = Path.Combine(TestProfile.Root, "resume-" + marker);
+        var inputs = new[] { "first " + marker, "second " + marker, "third " + marker };
+        DownloadQueuePersistence.Enqueue(inputs[0], outDir, forceAudioOnly: true);
+        DownloadQueuePersistence.Enqueue(inputs[1], outDir, forceAudioOnly: false, "Titled " + marker);
+        DownloadQueuePersistence.Enqueue(inputs[2], outDir, forceAudioOnly: true);
+
+        var reported = new List<string>();
+        var delivered = 0;
+        await DownloadQueuePersistence.ResumePendingAsync(reported.Add, _ => delivered++);
+
+        Assert.Equal(
+            new[] { Resources.UiStrings.iil() + inputs[0], Resources.UiStrings.iil() + "Titled " + marker, Resources.UiStrings.iil() + inputs[2] },
+            reported.Where(x => x.EndsWith(marker)));
+        Assert.Equal(0, delivered);
+        Assert.Equal(inputs, DownloadQueuePersistence.GetPending().Select(x => x.Input).Where(x => x.EndsWith(marker)));
+
+        foreach (var input in inputs)
+            DownloadQueuePersistence.MarkCompleted("", input);
+    }
 }
 
 public class DownloadHistoryTests

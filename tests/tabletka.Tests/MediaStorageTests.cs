@@ -1,5 +1,6 @@
 using App.Services;
 using tabletka.Core;
+using tabletka.Modules.Backdrop;
 using tabletka.Services;
 using Xunit;
 
@@ -43,6 +44,22 @@ public class MediaStorageTests
         Assert.Equal(new[] { Path.Combine(videoDir, "clip (2).mp4"), Path.Combine(MediaStorageRouter.AudioDirectory, "song.mp3") }, routed);
         Assert.All(routed, path => Assert.True(File.Exists(path)));
         Assert.False(File.Exists(video));
+    }
+
+    [Fact]
+    public void CaptureFile_GoesToTheFolderOfItsKindUnderAFreeName()
+    {
+        UseFreshBase();
+        var memo = BackdropConfig.NewCaptureFilePath("memo_", ".wav");
+        File.WriteAllText(memo, "riff");
+        var nextMemo = BackdropConfig.NewCaptureFilePath("memo_", ".wav");
+        var video = BackdropConfig.NewCaptureFilePath("video_", ".mp4");
+
+        Assert.Equal(MediaStorageRouter.AudioDirectory, Path.GetDirectoryName(memo));
+        Assert.StartsWith("memo_", Path.GetFileName(memo));
+        Assert.NotEqual(memo, nextMemo);
+        Assert.False(File.Exists(nextMemo));
+        Assert.Equal(MediaStorageRouter.VideoDirectory, Path.GetDirectoryName(video));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Text.Json.Serialization;
 using App.Services;
@@ -72,6 +73,16 @@ public sealed class BackdropConfig
 
     /// <summary>Screenshots go to the images folder of the download base directory.</summary>
     public string ResolveImageDirectory() => MediaStorageRouter.ImagesDirectory;
+
+    /// <summary>
+    /// A new file for a recording: in the download folder for its extension (a video in the video
+    /// folder, a voice memo in the audio folder), named by the prefix and the local time, and never
+    /// the name of a file already there.
+    /// </summary>
+    public static string NewCaptureFilePath(string prefix, string extension)
+        => MediaStorageRouter.GetUniqueFilePath(Path.Combine(
+            MediaStorageRouter.GetTargetDirectoryForExtension(extension),
+            prefix + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + extension));
 
     /// <summary>
     /// Keeps the window between 64 and 4000 pixels a side and the paddings at zero or more,

@@ -4,6 +4,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using App.Services;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
 using tabletka.Core;
 using tabletka.Models;
 using tabletka.Modules.Backdrop;
@@ -19,6 +22,7 @@ public sealed class RecorderModule : IIslandModule, IDisposable
     private BackdropOverlayForm? _overlayForm;
     private string? _lastCapturedImagePath;
     private bool _statusCopyHooked;
+    private WasapiCapture? _voiceCapture;
 
     private readonly TextBlock _compactText;
     private readonly TextBlock _statusText;
@@ -31,7 +35,7 @@ public sealed class RecorderModule : IIslandModule, IDisposable
     public UIElement ExpandedView { get; }
     /// <summary>Screenshot and record buttons that the overlay shows on the compact pill.</summary>
     public UIElement CompactActionsView { get; }
-    public bool IsAnyRecordingActive => _overlayForm is { IsDisposed: false, IsRecording: true };
+    public bool IsAnyRecordingActive => _overlayForm is { IsDisposed: false, IsRecording: true } || _voiceCapture != null;
 
     public RecorderModule(OverlayWindow overlay, FileShelf.FileShelfModule? fileShelf = null)
     {
@@ -182,8 +186,63 @@ public sealed class RecorderModule : IIslandModule, IDisposable
             await _overlayForm.ToggleRecordingAsync();
     }
 
-    // Stand-in: the voice memo (Ctrl+Alt+D) is completed by the issue for the Recorder tab.
-    public void TriggerGlobalVoiceRecording() { }
+    /// <summary>
+    /// Ctrl+Alt+D: starts a voice memo from the default microphone into a WAV file in the audio
+    /// folder, or ends the one running; the finished memo goes onto the file shelf.
+    /// </summary>
+    public void TriggerGlobalVoiceRecording()
+    {
+        if (_voiceCapture != null)
+        {
+            _voiceCapture.StopRecording();
+            return;
+        }
+
+        WasapiCapture? capture = null;
+        WaveFileWriter? writer = null;
+        try
+        {
+            var filePath = BackdropConfig.NewCaptureFilePath(LocalizationService.T("recorder.voice.file"), ".wav");
+            capture = new WasapiCapture();
+            writer = new WaveFileWriter(filePath, capture.WaveFormat);
+            var fileWriter = writer;
+            capture.DataAvailable += (_, e) => fileWriter.Write(e.Buffer, 0, e.BytesRecorded);
+            // Raised once the capture has ended, by the hotkey or by a lost device.
+            capture.RecordingStopped += (sender, e) =>
+            {
+                fileWriter.Dispose();
+                ((WasapiCapture)sender!).Dispose();
+                if (e.Exception != null)
+                    UpdateHelper.LogMessage("recorder.voice", "voice memo ended: " + e.Exception.Message);
+                _overlay.Dispatcher.InvokeAsync(() => OnVoiceMemoSaved(filePath));
+            };
+            capture.StartRecording();
+            _voiceCapture = capture;
+            _compactText.Text = LocalizationService.T("recorder.voice.recording");
+            _statusText.Text = _compactText.Text;
+        }
+        catch (Exception ex)
+        {
+            writer?.Dispose();
+            capture?.Dispose();
+            UpdateHelper.LogMessage("recorder.voice", "voice memo not started: " + ex.Message);
+            _statusText.Text = LocalizationService.T("recorder.voice.error");
+        }
+    }
+
+    private void OnVoiceMemoSaved(string filePath)
+    {
+        _voiceCapture = null;
+        _compactText.Text = LocalizationService.T(_overlayForm == null ? "backdrop_watching" : "backdrop_overlay_open");
+        // A memo that holds no sound is only the WAV header.
+        if (!File.Exists(filePath) || new FileInfo(filePath).Length <= 44)
+        {
+            _statusText.Text = LocalizationService.T("recorder.voice.error");
+            return;
+        }
+        _statusText.Text = string.Format(LocalizationService.T("recorder.voice.saved_format"), Path.GetFileName(filePath));
+        _fileShelf?.AddFile(filePath);
+    }
 
     // -- Launch / focus overlay --
 
@@ -284,6 +343,7 @@ public sealed class RecorderModule : IIslandModule, IDisposable
     public void OnDeactivate() { }
     public void Dispose()
     {
+        _voiceCapture?.StopRecording();
         // Close raises FormClosed, which already clears the field; disposing afterwards still
         // frees the form's resources.
         if (_overlayForm != null && !_overlayForm.IsDisposed)
