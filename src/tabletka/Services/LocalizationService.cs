@@ -5,6 +5,19 @@ namespace tabletka.Services;
 /// </summary>
 public static class LocalizationService
 {
+    /// <summary>Font family for text the program draws itself (GDI+).</summary>
+    public static string Font => "Segoe UI";
+
+    /// <summary>Code of the Russian language, as CurrentLanguage gives it.</summary>
+    public static string LanguageRussian => Resources.UiStrings.LanguageRussian;
+
+    /// <summary>Locale keys the code names as constants.</summary>
+    public static class Keys
+    {
+        public const string NoServerSelected = "no_server_selected";
+        public const string VpnNotConnectedFallback = "vpn_not_connected_fallback";
+    }
+
     /// <summary>
     /// Forwards subscriptions straight to RemoteLocaleService, so handlers are stored there and
     /// removal must use the same delegate.
