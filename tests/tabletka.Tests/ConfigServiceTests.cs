@@ -1,0 +1,62 @@
+using System.Runtime.CompilerServices;
+using tabletka.Services;
+using Xunit;
+
+namespace tabletka.Tests;
+
+/// <summary>
+/// Points the per-user folders (ApplicationData, LocalApplicationData on Linux) at a temp
+/// directory before any test touches ConfigService, so no test writes the real profile.
+/// </summary>
+internal static class TestProfile
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "tabletka-profile-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        // GetFolderPath gives an empty path for a folder that does not exist yet.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, recursive: true); } catch { } };
+    }
+}
+
+[Collection("profile")]
+public class ConfigServiceTests
+{
+    private static readonly string ConfigPath = Path.Combine(TestProfile.Root, "config", "tabletka", "config.json");
+
+    [Theory]
+    [InlineData(-1, 0)]    // a counter saved on an earlier day starts over
+    [InlineData(0, 700)]   // today's counter is kept
+    public void Load_ResetsTheWaterCountersOnANewDay(int dayOffset, int expectedMl)
+    {
+        ConfigService.FlushPendingSave();
+        var saved = DateTime.Today.AddDays(dayOffset).ToString("yyyy-MM-dd");
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+        File.WriteAllText(ConfigPath,
+            $$"""{ "WaterDate": "{{saved}}", "DrankWaterMl": 700, "LastWaterDrinkUtcIso": "2000-01-01T00:00:00Z", "DailyWaterGoalMl": 3000 }""");
+
+        var cfg = ConfigService.Load();
+
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), cfg.WaterDate);
+        Assert.Equal(expectedMl, cfg.DrankWaterMl);
+        Assert.Equal(dayOffset != 0, cfg.LastWaterDrinkUtcIso != "2000-01-01T00:00:00Z");
+        Assert.Equal(3000, cfg.DailyWaterGoalMl);
+        Assert.Same(cfg, ConfigService.Current);
+    }
+
+    [Fact]
+    public void SaveDebounced_WritesWhenFlushed()
+    {
+        ConfigService.Save();
+        ConfigService.Current.NewsCity = "Kazan";
+
+        ConfigService.SaveDebounced(5000);
+        Assert.DoesNotContain("Kazan", File.ReadAllText(ConfigPath));
+
+        ConfigService.FlushPendingSave();
+        Assert.Contains("Kazan", File.ReadAllText(ConfigPath));
+    }
+}
