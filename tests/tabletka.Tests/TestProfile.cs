@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The services under test keep process-wide state (settings, language, data folders), so the
+// test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace tabletka.Tests;
 
 /// <summary>
