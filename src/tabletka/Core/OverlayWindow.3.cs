@@ -445,16 +445,10 @@ namespace tabletka.Core
             var inactiveBg = new SolidColorBrush(Color.FromArgb(24, 226, 232, 240));
             var inactiveFg = new SolidColorBrush(Color.FromRgb(148, 163, 184));
 
-            // Any mode other than Manual counts as auto, so both buttons highlight the same way as
-            // the visibility logic below.
-            void ApplyModeUi()
-            {
-                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
-                autoBtn.Background = auto ? activeBg : inactiveBg;
-                autoBtn.Foreground = auto ? activeFg : inactiveFg;
-                manualBtn.Background = auto ? inactiveBg : activeBg;
-                manualBtn.Foreground = auto ? inactiveFg : activeFg;
-            }
+            // The page's handlers are HydrationSettingsContext's: they write the settings that
+            // HydrationModule reads (WaterAutoSchedule and the rest) within the module's ranges,
+            // and reload the module after each change.
+            var hydration = new HydrationSettingsContext { autoBtn = autoBtn, manualBtn = manualBtn, activeBg = activeBg, activeFg = activeFg, inactiveBg = inactiveBg, inactiveFg = inactiveFg, HydrationOwner = this };
 
             toggles.Children.Add(autoBtn);
             toggles.Children.Add(manualBtn);
@@ -472,93 +466,39 @@ namespace tabletka.Core
                 TextWrapping = TextWrapping.Wrap
             };
 
-            // The rows are declared before the refresh helpers that capture them; they stay null
-            // until the stepper rows are built below, which is why the helpers check for null.
-            DockPanel? activeHrsRow = null;
-            DockPanel? manualIntervalRow = null;
+            autoBtn.Click += hydration.OnEnableAutoScheduleClick;
+            manualBtn.Click += hydration.OnDisableAutoScheduleClick;
 
-            // In auto mode only the active-hours row is shown; in manual mode only the
-            // reminder-interval row is shown.
-            void RefreshWaterVisibility()
-            {
-                bool auto = ConfigService.Current.WaterReminderMode != WaterReminderMode.Manual;
-                if (activeHrsRow != null)
-                    activeHrsRow.Visibility = auto ? Visibility.Visible : Visibility.Collapsed;
-                if (manualIntervalRow != null)
-                    manualIntervalRow.Visibility = auto ? Visibility.Collapsed : Visibility.Visible;
-            }
-
-            void RefreshSummary()
-            {
-                try
-                {
-                    var state = PerformanceService.Instance.WaterMonitorService?.State;
-                    // The value here is a count of seconds: the live monitor's interval when a
-                    // monitor and its state exist, otherwise the configured reminder minutes times
-                    // 60. For example, 45 configured minutes give 2700, which the next line turns
-                    // back into 45.0 minutes.
-                    int intakeMl = state?.IntervalSeconds ?? ConfigService.Current.WaterReminderMinutes * 60;
-                    // Rounds to one decimal for display, so an interval of 2730 seconds shows as
-                    // 45.5 minutes.
-                    double intakeMins = Math.Round(intakeMl / 60.0, 1);
-                    // Format arguments are the daily goal, the sip size and the interval in
-                    // minutes, in that order; the localized format string must use placeholders 0
-                    // to 2 in this order.
-                    summary.Text = string.Format(tabletka.Services.LocalizationService.T(UiStrings.WaterSummaryFormatKey()), ConfigService.Current.DailyWaterGoalMl, ConfigService.Current.WaterSipMl, intakeMins);
-                }
-                catch { }
-            }
-
-            autoBtn.Click += (_, _) =>
-            {
-                ConfigService.Current.WaterReminderMode = WaterReminderMode.Auto;
-                ConfigService.Save();
-                ApplyModeUi();
-                RefreshWaterVisibility();
-                RefreshSummary();
-                // The monitor is asked to recompute after the mode is saved, so it reads the new
-                // mode. Failures, and a missing monitor, are ignored.
-                try { PerformanceService.Instance.WaterMonitorService?.Refresh(); } catch { }
-            };
-            manualBtn.Click += (_, _) =>
-            {
-                ConfigService.Current.WaterReminderMode = WaterReminderMode.Manual;
-                ConfigService.Save();
-                ApplyModeUi();
-                RefreshWaterVisibility();
-                RefreshSummary();
-                try { PerformanceService.Instance.WaterMonitorService?.Refresh(); } catch { }
-            };
-
-            // Daily goal moves in 250 ml steps and never drops below 250; there is no upper bound.
+            // Daily goal moves in 250 ml steps within 500 to 6000.
             panel.Children.Add(CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.DailyGoalLabelKey()),
                 () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.MillilitersFormatKey()), ConfigService.Current.DailyWaterGoalMl),
-                d => ConfigService.Current.DailyWaterGoalMl = Math.Max(250, ConfigService.Current.DailyWaterGoalMl + d), 250));
-            // Sip size moves in 50 ml steps with a floor of 50.
+                d => hydration.AdjustDailyGoal(d), 250));
+            // Sip size moves in 50 ml steps within 50 to 1000.
             panel.Children.Add(CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.SipSizeLabelKey()),
                 () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.MillilitersFormatKey()), ConfigService.Current.WaterSipMl),
-                d => ConfigService.Current.WaterSipMl = Math.Max(50, ConfigService.Current.WaterSipMl + d), 50));
+                d => hydration.AdjustSipSize(d), 50));
 
-            // Active hours stay within 1 to 23, one hour per click.
-            activeHrsRow = CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.ActiveHoursLabelKey()),
+            // Active hours stay within 6 to 24, one hour per click.
+            var activeHrsRow = CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.ActiveHoursLabelKey()),
                 () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.HoursFormatKey()), ConfigService.Current.ActiveHoursPerDay),
-                d => ConfigService.Current.ActiveHoursPerDay = Math.Max(1, Math.Min(23, ConfigService.Current.ActiveHoursPerDay + d)), 1);
+                d => hydration.AdjustActiveHours(d), 1);
             panel.Children.Add(activeHrsRow);
 
-            // The manual interval stays within 5 to 180 minutes in 5-minute steps. Starting at
-            // 180, a plus click keeps it at 180.
-            manualIntervalRow = CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.ReminderIntervalLabelKey()),
+            // The manual interval stays within 10 to 240 minutes in 5-minute steps. Starting at
+            // 240, a plus click keeps it at 240.
+            var manualIntervalRow = CreateStepperRow(tabletka.Services.LocalizationService.T(UiStrings.ReminderIntervalLabelKey()),
                 () => string.Format(tabletka.Services.LocalizationService.T(UiStrings.MinutesFormatKey()), ConfigService.Current.WaterReminderMinutes),
-                d => ConfigService.Current.WaterReminderMinutes = Math.Max(5, Math.Min(180, ConfigService.Current.WaterReminderMinutes + d)), 5);
+                d => hydration.AdjustReminderInterval(d), 5);
             panel.Children.Add(manualIntervalRow);
 
             panel.Children.Add(summary);
 
-            // Runs once so the initial highlight, row visibility and summary match the stored mode
+            // Runs once so the initial highlight, row state and summary match the stored mode
             // before the panel is shown.
-            ApplyModeUi();
-            RefreshWaterVisibility();
-            RefreshSummary();
+            hydration.activeHrsRow = activeHrsRow;
+            hydration.manualIntervalRow = manualIntervalRow;
+            hydration.summaryText = summary;
+            hydration.RefreshWaterModeButtons();
             return panel;
         }
     }

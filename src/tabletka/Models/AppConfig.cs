@@ -49,7 +49,6 @@ public sealed class AppConfig
     public int WaterSipMl { get; set; } = 250;
     public int ActiveHoursPerDay { get; set; } = 16;
     public bool WaterAutoSchedule { get; set; } = true;
-    public WaterReminderMode WaterReminderMode { get; set; } = WaterReminderMode.Auto;
     public int WaterReminderMinutes { get; set; } = 60;
     /// <summary>Local calendar day (yyyy-MM-dd) that DrankWaterMl and the timestamps below belong to.</summary>
     public string WaterDate { get; set; } = string.Empty;
