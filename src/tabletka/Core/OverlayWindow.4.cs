@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using tabletka.Modules.SmokeTracker;
 using tabletka.Services;
 
 namespace tabletka.Core;
@@ -16,17 +17,19 @@ public partial class OverlayWindow : Window
     private UIElement BuildSmokeSettingsView()
     {
         var panel = new StackPanel { Margin = new Thickness(2, 1, 2, 0) };
+        // The page edits the tracker's own state, so the tab counts with what is set here.
+        var smoke = GetOrCreateRegisteredModule<SmokeTrackerModule>();
 
         panel.Children.Add(CreateStepperRow(
             LocalizationService.T(LocKeys.SettingsSmokeInterval),
-            () => string.Format(LocalizationService.T(LocKeys.SettingsSmokeIntervalValue), ConfigService.Current.SmokeIntervalMinutes),
-            d => ConfigService.Current.SmokeIntervalMinutes = Math.Clamp(ConfigService.Current.SmokeIntervalMinutes + d, 15, 480),
+            () => string.Format(LocalizationService.T(LocKeys.SettingsSmokeIntervalValue), smoke.TargetMinutes),
+            d => smoke.TargetMinutes = Math.Clamp(smoke.TargetMinutes + d, 15, 480),
             step: 15));
 
         var infoPanel = new DockPanel { Margin = new Thickness(4, 6, 4, 2) };
         var infoText = new TextBlock
         {
-            Text = string.Format(LocalizationService.T(LocKeys.SettingsSmokeCounter), ConfigService.Current.SmokesTodayCount),
+            Text = string.Format(LocalizationService.T(LocKeys.SettingsSmokeCounter), smoke.TodayCount),
             Foreground = new SolidColorBrush(Color.FromRgb(0x94, 0xA3, 0xB8)),
             FontSize = 10.5,
             VerticalAlignment = VerticalAlignment.Center
@@ -52,8 +55,7 @@ public partial class OverlayWindow : Window
             // The counter is reset and saved at once rather than through a separate apply step.
             // The label then shows a done message instead of the new count, and it does not return
             // to the count while this view is shown.
-            ConfigService.Current.SmokesTodayCount = 0;
-            ConfigService.Save();
+            smoke.TodayCount = 0;
             infoText.Text = LocalizationService.T(LocKeys.SettingsSmokeDone);
         };
 

@@ -42,9 +42,6 @@ public sealed class AppConfig
     public List<SnippetEntry> SavedSnippets { get; set; } = new();
     public List<ServerNodeEntry> ServerNodes { get; set; } = new();
 
-    public int SmokeIntervalMinutes { get; set; } = 60;
-    public int SmokesTodayCount { get; set; }
-
     public int DailyWaterGoalMl { get; set; } = 2000;
     public int WaterSipMl { get; set; } = 250;
     public int ActiveHoursPerDay { get; set; } = 16;

@@ -700,6 +700,22 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     }
 
     /// <summary>
+    /// The interval and today's count as the smoke settings page steps and resets them; a change
+    /// is saved, published to the relay and shown like one made in the tab.
+    /// </summary>
+    internal int TargetMinutes
+    {
+        get => _state.TargetMinutes;
+        set { _state.TargetMinutes = value; SaveState(); UpdateUiTick(); }
+    }
+
+    internal int TodayCount
+    {
+        get => _state.DailyCounts.TryGetValue(_state.ActiveDateKey, out var count) ? count : 0;
+        set { EvaluateDayBoundary(DateTime.Now); _state.DailyCounts[_state.ActiveDateKey] = value; SaveState(); UpdateUiTick(); }
+    }
+
+    /// <summary>
     /// The ratio is clamped to 0..1 so an overdue window fills the button exactly instead of
     /// overflowing.
     /// </summary>
