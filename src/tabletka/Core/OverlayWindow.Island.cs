@@ -313,7 +313,7 @@ public partial class OverlayWindow
             "water" => BuildWaterSettingsView(),
             "smoke" => BuildSmokeSettingsView(),
             "traffic" => BuildTrafficSettingsView(),
-            "city" => tabletka.Modules.News.NewsModule.BuildCitySettingsPanel(),
+            "city" => tabletka.Modules.News.NewsModule.BuildCitySettingsPanel(() => _ = GetRegisteredModuleInstance<tabletka.Modules.News.NewsModule>()?.ForceRefreshByGeoAsync()),
             "torr" => tabletka.Modules.Torrents.TorrentsModule.BuildTorrentSettingsPanel(),
             "rates" => tabletka.Modules.CryptoRates.CryptoRatesModule.BuildRatesSettingsPanel(),
             "relay" => BuildRelaySettingsView(),

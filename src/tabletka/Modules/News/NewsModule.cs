@@ -701,6 +701,9 @@ public class NewsModule : IIslandModule, IDisposable
                 _lastNewsSuccessAt = DateTime.Now;
                 RenderNewsList();
                 UpdateMarqueeText();
+                // Fresh loud headlines for this region go to the overlay, which raises an alert
+                // for one that holds a keyword of NewsAlertKeywords.
+                _overlay.CheckUrgentNewsTrigger(_items.Where(n => IsLoudRegionalNews(n.Title, n.Summary, geo.City)).Select(n => n.Title));
             }
             else if (_items.Count > 0 && _lastNewsSuccessAt.HasValue)
             {
