@@ -110,8 +110,17 @@ namespace tabletka.Modules.Traffic
             stackInfo.Children.Add(_summaryText);
             stackInfo.Children.Add(_detailsText);
 
+            // The ⇄ button swaps origin and destination and fetches the reversed route.
+            var reverseBtn = CreateReverseRouteButton(() =>
+            {
+                (_fromBox.Text, _toBox.Text) = (_toBox.Text, _fromBox.Text);
+                _ = UpdateTrafficAsync();
+            });
+            DockPanel.SetDock(reverseBtn, Dock.Right);
+
             topRow.Children.Add(openMapsBtn);
             topRow.Children.Add(refreshBtn);
+            topRow.Children.Add(reverseBtn);
             topRow.Children.Add(stackInfo);
             Grid.SetRow(topRow, 0);
 
