@@ -750,10 +750,8 @@ public partial class OverlayWindow
         bool turningOff = vpnSvc.IsConnected || vpnSvc.IsActive;
         TriggerLiveEvent(turningOff ? "vpndisconnecting" + LocalizationService.T("tearingdown") : "vpnconnecting" + LocalizationService.T("establishingtunnel"), LiveEventKind.Tertiary, 3);
 
-        _ = System.Threading.Tasks.Task.Run(async () =>
-        {
-            await vpnSvc.ToggleAsync();
-        });
+        // VpnToggleContext toggles and then reports the connect result in a banner.
+        _ = System.Threading.Tasks.Task.Run(new VpnToggleContext { Vpn = vpnSvc, turningOff = turningOff, Owner = this }.RefreshVpnStatusAsync);
     }
 
     private void HandleGlobalAudioCycleHotkey()
