@@ -130,8 +130,8 @@ public partial class OverlayWindow
 
         // Top Row
         CreateAnchorButton(AnchorPosition.TopLeft, 0, 0, LocalizationService.T("system.grid.top_left_title"), LocalizationService.T("system.grid.top_left_desc"));
-        CreateAnchorButton(AnchorPosition.TopRight, 0, 1, LocalizationService.T("system.grid.top_right_title"), LocalizationService.T("system.grid.top_right_desc"));
-        CreateAnchorButton(AnchorPosition.TopCenter, 0, 2, LocalizationService.T("system.grid.top_center_title"), LocalizationService.T("system.grid.top_center_desc"));
+        CreateAnchorButton(AnchorPosition.TopRight, 0, 2, LocalizationService.T("system.grid.top_right_title"), LocalizationService.T("system.grid.top_right_desc"));
+        CreateAnchorButton(AnchorPosition.TopCenter, 0, 1, LocalizationService.T("system.grid.top_center_title"), LocalizationService.T("system.grid.top_center_desc"));
 
         // Bottom row: left
         var bottomLeftLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
