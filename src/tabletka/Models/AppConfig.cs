@@ -44,14 +44,10 @@ public sealed class AppConfig
     public List<SnippetEntry> SavedSnippets { get; set; } = new();
     public List<ServerNodeEntry> ServerNodes { get; set; } = new();
 
-    public int SmokeIntervalMinutes { get; set; } = 60;
-    public int SmokesTodayCount { get; set; }
-
     public int DailyWaterGoalMl { get; set; } = 2000;
     public int WaterSipMl { get; set; } = 250;
     public int ActiveHoursPerDay { get; set; } = 16;
     public bool WaterAutoSchedule { get; set; } = true;
-    public WaterReminderMode WaterReminderMode { get; set; } = WaterReminderMode.Auto;
     public int WaterReminderMinutes { get; set; } = 60;
     /// <summary>Local calendar day (yyyy-MM-dd) that DrankWaterMl and the timestamps below belong to.</summary>
     public string WaterDate { get; set; } = string.Empty;
