@@ -196,7 +196,7 @@ namespace tabletka.Modules.Hydration
 
             _resetDrankBtn = new Button
             {
-                Content = "common.reset",
+                Content = LocalizationService.T("common.reset"),
                 Background = SubtleBtnBg,
                 Foreground = SubtleBtnFg,
                 BorderThickness = new Thickness(0),
@@ -1136,7 +1136,7 @@ namespace tabletka.Modules.Hydration
             _resetDrankBtn.Opacity = hasWater ? 1 : 0.35;
             
             var confirmReset = hasWater && now < _resetConfirmUntilUtc;
-            _resetDrankBtn.Content = confirmReset ? "hydration.reset.confirm" : "common.reset";
+            _resetDrankBtn.Content = LocalizationService.T(confirmReset ? "hydration.reset.confirm" : "common.reset");
             _resetDrankBtn.Background = confirmReset ? ConfirmResetBg : SubtleBtnBg;
             _resetDrankBtn.Foreground = confirmReset ? ConfirmResetFg : SubtleBtnFg;
             _resetDrankBtn.ToolTip = confirmReset ? LocalizationService.T("hydration.reset.day_confirm") : LocalizationService.T("hydration.reset.day");

@@ -830,7 +830,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             ? LocalizationService.T("smoke.status.prev")
             : (dayBoundarySign > 0 && manualNewDay
                 ? LocalizationService.T("smoke.status.new")
-                : "smoke.status.today");
+                : LocalizationService.T("smoke.status.today"));
         _countInfoText.Text = string.Format(LocalizationService.T("smoke.count.summary"), infoLabel, cntStat, _state.TargetMinutes);
 
         if (_thowingStatt)

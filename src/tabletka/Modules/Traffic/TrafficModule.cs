@@ -210,7 +210,7 @@ namespace tabletka.Modules.Traffic
 
                 string scoreBadge = yandexInfo.HasValue
                     ? string.Format(LocalizationService.T("score_badge"), GetTrafficEmoji(yandexInfo.Value.level), yandexInfo.Value.level)
-                    : "score_unknown";
+                    : LocalizationService.T("score_unknown");
 
                 // A route is attempted only when both addresses resolved. If either is missing, or
                 // OSRM returns nothing, control falls through to the score-only view below.
