@@ -206,7 +206,8 @@ public sealed class RecorderModule : IIslandModule, IDisposable
             capture = new WasapiCapture();
             writer = new WaveFileWriter(filePath, capture.WaveFormat);
             var fileWriter = writer;
-            capture.DataAvailable += (_, e) => fileWriter.Write(e.Buffer, 0, e.BytesRecorded);
+            // Each block also rewrites the WAV header, so a memo cut short by the exit stays playable.
+            capture.DataAvailable += (_, e) => { fileWriter.Write(e.Buffer, 0, e.BytesRecorded); fileWriter.Flush(); };
             // Raised once the capture has ended, by the hotkey or by a lost device.
             capture.RecordingStopped += (sender, e) =>
             {
