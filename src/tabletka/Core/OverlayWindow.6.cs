@@ -274,11 +274,11 @@ public partial class OverlayWindow : Window
         {
             if (e.OriginalSource is DependencyObject src)
             {
-                // Walks up from the hit element to the island. A press on a drag grip must not
-                // expand the pill.
+                // Walks up from the hit element to the island. A press on a drag grip, or on a
+                // button of the compact pill (next track, recorder actions), must not expand it.
                 for (DependencyObject node = src; node != null && node != IslandContainer; node = VisualTreeHelper.GetParent(node))
                 {
-                    if (node is FrameworkElement fe && Equals(fe.Tag, UiStrings.hxe()))
+                    if (node is Button || node is FrameworkElement fe && Equals(fe.Tag, UiStrings.hxe()))
                     {
                         return;
                     }

@@ -125,7 +125,8 @@ namespace tabletka.Core
 
         // Glow and accent
         private bool _hasAlertAccent;
-        private bool _isGlowIdleState;
+        // The island starts silent: no audio glow is shown until sound arrives.
+        private bool _isGlowIdleState = true;
         private float _smoothedAudioGlow;
         private long _lastAccentPaletteTick;
         private bool _invertAudioGradient;
