@@ -630,6 +630,9 @@ public partial class OverlayWindow : Window
         HideSubPill();
 
         _isSettingsOpen = true;
+        // Marked expanded like the other expand paths, so the animation's completion settles it.
+        if (!_isExpanded) _expandedAtUtc = DateTime.UtcNow;
+        _isExpanded = true;
         UpdateSettingsButtonVisual();
         ExpandedHeader.Text = LocalizationService.T(UiStrings.hjr());
         AnimateIsland(ExpandedWidth, SettingsExpandedHeight, expanding: true);
