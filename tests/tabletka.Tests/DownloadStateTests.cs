@@ -95,3 +95,39 @@ public class DownloadHistoryTests
         Assert.Equal(before.Skip(1).Select(e => e.Id), DownloadHistory.GetEntries().Select(e => e.Id));
     }
 }
+
+public class MediaResolverTests
+{
+    [Fact]
+    public async Task SearchAndDownload_FindsAFileWhosePathIsNotLatin()
+    {
+        // A stand-in for the downloader tool: it creates the file named by -o and prints its path,
+        // in UTF-8 only when asked for it, else in the Windows Cyrillic code page, as the tool does
+        // on a Windows pipe.
+        var toolDir = Directory.CreateDirectory(Path.Combine(TestProfile.Root, "tool-" + Guid.NewGuid().ToString("N"))).FullName;
+        var tool = Path.Combine(toolDir, Resources.UiStrings.kkp());
+        File.WriteAllText(tool, """
+            #!/bin/sh
+            enc=cp1251; out=
+            while [ $# -gt 0 ]; do case "$1" in --encoding) enc=$2; shift;; -o) out=$2; shift;; esac; shift; done
+            path=$(printf '%s' "$out" | sed 's/\.%(ext)s$/.mp3/')
+            : > "$path"
+            printf '%s\n' "$path" | iconv -f utf-8 -t "$enc"
+            """.Replace("\r", ""));
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var outDir = Directory.CreateDirectory(Path.Combine(TestProfile.Root, "Музыка")).FullName;
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", toolDir + Path.PathSeparator + path);
+        try
+        {
+            var (ok, files) = await MediaResolver.SearchAndDownloadAsync("https://example.test/v", outDir, false, "Песня", null, null, CancellationToken.None);
+
+            Assert.True(ok);
+            Assert.Equal(new[] { Path.Combine(outDir, "Песня.mp3") }, files);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+}

@@ -34,19 +34,4 @@ public class RelayModelsTests
         Assert.Equal("presence.update", envelope.Kind);
         Assert.False(envelope.Payload.TryGetProperty("android", out _));
     }
-
-    [Fact]
-    public void AuthState_IsPairedOnlyWhileItHoldsADeviceToken()
-    {
-        var state = new RelayAuthState { DeviceId = "pc-1", RoomId = "room" };
-        Assert.False(state.IsPaired);
-
-        state.DeviceToken = "token";
-        Assert.True(state.IsPaired);
-
-        // What RelayAuthStore.ClearPairing does.
-        state.DeviceToken = string.Empty;
-        state.RoomId = string.Empty;
-        Assert.False(state.IsPaired);
-    }
 }

@@ -90,7 +90,11 @@ public class UpdateTests
         var root = Directory.CreateTempSubdirectory("tabletka-tree-").FullName;
         try
         {
-            File.Copy(Path.Combine(repo.FullName, "tabletkav2.csproj"), Path.Combine(root, "tabletkav2.csproj"));
+            foreach (var rel in new[] { "tabletkav2.csproj", Path.Combine("localization", "en_us.json"), Path.Combine("src", "tabletka", "Services", "ReleaseInfoService.cs") })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, rel))!);
+                File.Copy(Path.Combine(repo.FullName, rel), Path.Combine(root, rel));
+            }
             const string desktop = "X-KDE-PluginInfo-Version=0.9.8.64\nName=tabletka 0.9.8.64\n";
             File.WriteAllText(Path.Combine(root, "tabletka.desktop"), desktop);
             Directory.CreateDirectory(Path.Combine(root, "sub"));
@@ -100,8 +104,10 @@ public class UpdateTests
 
             var updated = ReleaseInfoService.ApplyVersionAcrossProject(root, " v1.2.3.4 ");
 
-            Assert.Equal(new[] { "tabletka.desktop", "tabletkav2.csproj", Path.Combine("manifests", "sd61.6", "node.jsonc") }.Order(), updated.Order());
+            Assert.Equal(new[] { "tabletka.desktop", "tabletkav2.csproj", "localization/en_us.json", "src/tabletka/Services/ReleaseInfoService.cs", Path.Combine("manifests", "sd61.6", "node.jsonc") }.Order(), updated.Order());
             Assert.Contains("<Version>1.2.3.4</Version>", File.ReadAllText(Path.Combine(root, "tabletkav2.csproj")));
+            Assert.Contains("\"release_changelog_v09864\": \"tabletka 1.2.3.4\\n", File.ReadAllText(Path.Combine(root, "localization", "en_us.json")));
+            Assert.Contains("public const string CurrentVersion = \"1.2.3.4\";", File.ReadAllText(Path.Combine(root, "src", "tabletka", "Services", "ReleaseInfoService.cs")));
             Assert.Equal("X-KDE-PluginInfo-Version=1.2.3.4\nName=tabletka 1.2.3.4\n", File.ReadAllText(Path.Combine(root, "tabletka.desktop")));
             Assert.Equal(desktop, File.ReadAllText(Path.Combine(root, "sub", "nested.desktop")));
             Assert.Equal("\"https://host/1.2.3.4/win-x64/nssm.exe\"", File.ReadAllText(Path.Combine(root, "manifests", "sd61.6", "node.jsonc")));

@@ -649,7 +649,7 @@ namespace tabletka.Core
             // previous module stays interactive.
             HideSubPill();
 
-            _isVolumeOverlayActive = false;
+            DetachVolumeHud();
             _volumeHudHideTimer.Stop();
             bool wasSettingsOpen = _isSettingsOpen;
             _isSettingsOpen = false;

@@ -70,7 +70,7 @@ namespace tabletka.Core
                 {
                     foreach (var r in _allModules)
                     {
-                        // Entries with no FeatureRef are skipped, and modules already on are left
+                        // Entries with no factory are skipped, and modules already on are left
                         // untouched.
                         if (r.Factory == null || IsModuleEnabled(r)) continue;
                         SetModuleEnabled(r, true);

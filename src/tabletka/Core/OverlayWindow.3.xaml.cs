@@ -302,7 +302,7 @@ namespace tabletka.Core
                 IdleDetector.SetTopmostNoActivate(hwnd, false);
             }
             HideSubPill();
-            _isVolumeOverlayActive = false;
+            DetachVolumeHud();
             _volumeHudHideTimer.Stop();
             _isSettingsOpen = false;
             UpdateSettingsButtonVisual();
@@ -526,7 +526,7 @@ namespace tabletka.Core
                 IdleDetector.SetTopmostNoActivate(hwnd, false);
             }
             HideSubPill();
-            _isVolumeOverlayActive = false;
+            DetachVolumeHud();
             _volumeHudHideTimer.Stop();
             _isSettingsOpen = false;
             UpdateSettingsButtonVisual();

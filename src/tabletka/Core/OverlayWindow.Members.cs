@@ -23,8 +23,7 @@ namespace tabletka.Core
         private const double ExpandedHeight = 250;
         private const double SettingsExpandedHeight = 480;
         /// <summary>
-        /// Room left around the pill for the outer glow; also the padding the window box adds on
-        /// each side (ComputeTargetWindowBox).
+        /// Room left around the pill for the outer glow.
         /// </summary>
         private const double WindowGlowPad = 12;
 
@@ -145,6 +144,7 @@ namespace tabletka.Core
         private MMDeviceEnumerator? _volEnum;
         private MMDevice? _volDev;
         private bool _lastMute;
+        private MouseWheelHandler? _volumeHud;
 
         // ------------------------------------------------------------------
         // Modules settings page
@@ -209,8 +209,9 @@ namespace tabletka.Core
         // ------------------------------------------------------------------
 
         /// <summary>
-        /// Ends the volume overlay when its hide timer fires: the module view comes back, and the
-        /// island collapses unless the pointer is on it or it is kept open.
+        /// Ends the volume overlay when its hide timer fires: the module's compact and expanded
+        /// views come back, the HUD's handlers are unhooked, and the island collapses unless the
+        /// pointer is on it or it is kept open.
         /// </summary>
         private void RestoreFromVolumeOverlay()
         {
@@ -219,7 +220,7 @@ namespace tabletka.Core
                 return;
             }
 
-            _isVolumeOverlayActive = false;
+            DetachVolumeHud();
             RestoreCurrentModuleView();
             if (_isExpanded && !_keepExpanded && !IslandContainer.IsMouseOver && !SubPillContainer.IsMouseOver)
             {
@@ -228,9 +229,119 @@ namespace tabletka.Core
         }
 
         /// <summary>
-        /// Watches the default output device without showing anything: changes made outside the
-        /// overlay only update the cached level and mute state, so the volume controls start from
-        /// the real values.
+        /// Takes the volume HUD off the island: its wheel handler is unhooked and the active
+        /// module's compact view comes back.
+        /// </summary>
+        private void DetachVolumeHud()
+        {
+            _isVolumeOverlayActive = false;
+            if (_volumeHud == null)
+            {
+                return;
+            }
+
+            IslandContainer.MouseWheel -= _volumeHud.OnOverlayMouseWheel;
+            _volumeHud = null;
+            CompactContentPresenter.Content = ActiveModuleReg?.GetOrCreate().CompactView;
+        }
+
+        /// <summary>
+        /// Opens the volume HUD: a row in the compact pill and a card in the expanded island, both
+        /// wired to the HUD's handlers. A HUD that is already open is only updated.
+        /// UpdateVolumeVisuals starts the hide timer.
+        /// </summary>
+        private void ShowVolumeOverlay()
+        {
+            if (_isVolumeOverlayActive && _volumeHud != null)
+            {
+                _volumeHud.UpdateVolumeVisuals(_lastVol, _lastMute);
+                return;
+            }
+
+            var hud = new MouseWheelHandler { Owner = this, currentScalar = _lastVol };
+
+            // Compact row: icon, track and percent within the compact pill.
+            hud.cIcon = new TextBlock { FontSize = 13, Foreground = ThemeBrushes.TextPrimary, VerticalAlignment = VerticalAlignment.Center };
+            hud.cPct = new TextBlock { FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = ThemeBrushes.SecondaryText, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            hud.cFillCol = new ColumnDefinition();
+            hud.cEmptyCol = new ColumnDefinition();
+            hud.cTrackBg = new Border();
+            hud.cTrackFill = new Border();
+            hud.cTrack = VolumeTrack(hud.cFillCol, hud.cEmptyCol, hud.cTrackBg, hud.cTrackFill, CompactWidth / 2, 4);
+            hud.cTrack.Margin = new Thickness(8, 0, 0, 0);
+            var compactRow = new StackPanel { Orientation = Orientation.Horizontal, Children = { hud.cIcon, hud.cTrack, hud.cPct } };
+
+            // Expanded card: title with the icon, the level, and a wider track with a thumb.
+            hud.bigTitle = new TextBlock { FontSize = 13, Foreground = ThemeBrushes.TextTertiary };
+            hud.bigPct = new TextBlock { FontSize = 34, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 6, 0, 14) };
+            hud.bigFillCol = new ColumnDefinition();
+            hud.bigEmptyCol = new ColumnDefinition();
+            hud.bigTrackBg = new Border();
+            hud.bigTrackFill = new Border();
+            hud.bigTrack = VolumeTrack(hud.bigFillCol, hud.bigEmptyCol, hud.bigTrackBg, hud.bigTrackFill, ExpandedWidth - 60, 8);
+            hud.thumbLeftCol = new ColumnDefinition();
+            hud.thumbRightCol = new ColumnDefinition();
+            hud.bigThumb = new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = ThemeBrushes.PlainWhite, HorizontalAlignment = HorizontalAlignment.Right, IsHitTestVisible = false };
+            var thumbRow = new Grid { ColumnDefinitions = { hud.thumbLeftCol, hud.thumbRightCol }, Children = { hud.bigThumb } };
+            Grid.SetColumnSpan(thumbRow, 2);
+            hud.bigTrack.Children.Add(thumbRow);
+            var card = new Border
+            {
+                Background = ThemeBrushes.CardBackground,
+                BorderBrush = ThemeBrushes.CardBorder,
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(14),
+                Padding = new Thickness(16),
+                Child = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { hud.bigTitle, hud.bigPct, hud.bigTrack } }
+            };
+
+            hud.cIcon.MouseLeftButtonDown += hud.OnIconMouseDown;
+            hud.cTrack.MouseLeftButtonDown += hud.OnTrackMouseDown;
+            hud.cTrack.MouseMove += hud.OnTrackMouseMove;
+            hud.cTrack.MouseLeftButtonUp += hud.OnTrackMouseUp;
+            hud.cTrack.MouseWheel += hud.OnTrackMouseWheel;
+            hud.bigTitle.MouseLeftButtonDown += hud.OnBigIconMouseDown;
+            hud.bigTrack.MouseLeftButtonDown += hud.OnBigTrackMouseDown;
+            hud.bigTrack.MouseMove += hud.OnBigTrackMouseMove;
+            hud.bigTrack.MouseLeftButtonUp += hud.OnBigTrackMouseUp;
+            IslandContainer.MouseWheel += hud.OnOverlayMouseWheel;
+
+            CompactContentPresenter.Content = compactRow;
+            ModuleContentPresenter.Content = card;
+            if (_isExpanded)
+            {
+                ExpandedHeader.Text = LocalizationService.T("volume");
+            }
+
+            _volumeHud = hud;
+            _isVolumeOverlayActive = true;
+            hud.UpdateVolumeVisuals(_lastVol, _lastMute);
+
+            // A track is a grid whose two columns UpdateVolumeVisuals sizes as fill and empty; the
+            // background spans both, so a click's X over it is the new level. The transparent
+            // grid is taller than the bar, so it takes the mouse around it.
+            static Grid VolumeTrack(ColumnDefinition fillCol, ColumnDefinition emptyCol, Border bg, Border fill, double width, double barHeight)
+            {
+                bg.Height = fill.Height = barHeight;
+                bg.CornerRadius = fill.CornerRadius = new CornerRadius(barHeight / 2);
+                bg.Background = ThemeBrushes.ChipBackground;
+                Grid.SetColumnSpan(bg, 2);
+                return new Grid
+                {
+                    Width = width,
+                    Height = barHeight + 12,
+                    Background = Brushes.Transparent,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    ColumnDefinitions = { fillCol, emptyCol },
+                    Children = { bg, fill }
+                };
+            }
+        }
+
+        /// <summary>
+        /// Watches the default output device: a change made outside the overlay updates the cached
+        /// level and mute state and shows them in the volume HUD, while the overlay is visible and
+        /// neither hidden by a fullscreen program nor in ghost mode.
         /// </summary>
         private void InstallPassiveVolumeObserver()
         {
@@ -292,6 +403,10 @@ namespace tabletka.Core
 
                 _lastVol = data.MasterVolume;
                 _lastMute = data.Muted;
+                if (IsVisible && !_isHiddenByFullscreen && !_isGhostMode)
+                {
+                    ShowVolumeOverlay();
+                }
             }));
         }
     }

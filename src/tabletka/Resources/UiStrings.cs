@@ -27,6 +27,7 @@ public static class UiStrings
     public static string CODE_FW_BT_CONNECT => nameof(CODE_FW_BT_CONNECT);
     public static string CODE_FW_BT_DEVICE_LIST_REFRESH_HARD => nameof(CODE_FW_BT_DEVICE_LIST_REFRESH_HARD);
     public static string CODE_FW_BT_DISCONNECT => nameof(CODE_FW_BT_DISCONNECT);
+    public static string CODE_FW_BT_DISCONNECT_UNAVAILABLE => nameof(CODE_FW_BT_DISCONNECT_UNAVAILABLE);
     public static string CODE_FW_BT_ENABLE_RADIO_HINT => nameof(CODE_FW_BT_ENABLE_RADIO_HINT);
     public static string CODE_FW_BT_NO_DEVICES_HINT => nameof(CODE_FW_BT_NO_DEVICES_HINT);
     public static string CODE_FW_BT_NONE_KNOWN => nameof(CODE_FW_BT_NONE_KNOWN);
@@ -150,9 +151,12 @@ public static class UiStrings
     public static string TrayReleaseSuffix() => " (release)";
 
     // ------------------------------------------------------------------ settings window
-    // Tab keys are the lower-case keys the overlay's settings tabs use: the launcher tab is the
-    // overlay's "modules" tab (its label carries the module count) and the settings tab is its
-    // "system" tab (it holds the update channel picker that the channel badge opens).
+    // Tab keys are the lower-case keys the overlay's settings tabs use, in GetSettingsTabs()
+    // order: the launcher tab is the overlay's "modules" tab (its label carries the module count),
+    // the nine between it and the settings tab are "vpn" to "relay", and the settings tab is its
+    // "system" tab (it holds the update channel picker that the channel badge opens). Each rail
+    // item takes the overlay's label; the nine fallback labels return their own name and their
+    // subtitles are empty, as neither their names nor their callers fix a text.
 
     public static string AppNameEn() => "tabletka";
     public static string AppNameRu() => "Таблетка";
@@ -161,12 +165,12 @@ public static class UiStrings
     public static string OverlaySettingsFooterDoneRu() => "Готово";
     public static string OverlaySettingsFooterHint() => "Changes are saved automatically";
     public static string OverlaySettingsFooterHintRu() => "Изменения сохраняются автоматически";
-    public static string SettingsSectionAudioSubEn() => "Sound and audio devices";
-    public static string SettingsSectionAudioSubRu() => "Звук и аудиоустройства";
-    public static string SettingsSectionDiscordSubEn() => "Discord integration";
-    public static string SettingsSectionDiscordSubRu() => "Интеграция с Discord";
-    public static string SettingsSectionExtraSubEn() => "Extra settings";
-    public static string SettingsSectionExtraSubRu() => "Дополнительные настройки";
+    public static string SettingsSectionAudioSubEn() => string.Empty;
+    public static string SettingsSectionAudioSubRu() => string.Empty;
+    public static string SettingsSectionDiscordSubEn() => string.Empty;
+    public static string SettingsSectionDiscordSubRu() => string.Empty;
+    public static string SettingsSectionExtraSubEn() => string.Empty;
+    public static string SettingsSectionExtraSubRu() => string.Empty;
     public static string SettingsSectionGeneralEn() => "General";
     public static string SettingsSectionGeneralRu() => "Основное";
     public static string SettingsSectionInfoEn() => "Info";
@@ -175,54 +179,54 @@ public static class UiStrings
     public static string SettingsSectionIntegrationsRu() => "Интеграции";
     public static string SettingsSectionLauncherSubEn() => "Modules of the island";
     public static string SettingsSectionLauncherSubRu() => "Модули острова";
-    public static string SettingsSectionOperaSubEn() => "Opera integration";
-    public static string SettingsSectionOperaSubRu() => "Интеграция с Opera";
+    public static string SettingsSectionOperaSubEn() => string.Empty;
+    public static string SettingsSectionOperaSubRu() => string.Empty;
     public static string SettingsSectionSettingsSubEn() => "Program settings";
     public static string SettingsSectionSettingsSubRu() => "Настройки программы";
-    public static string SettingsSectionTelegramSubEn() => "Telegram integration";
-    public static string SettingsSectionTelegramSubRu() => "Интеграция с Telegram";
-    public static string SettingsSectionTheaterSubEn() => "YouTube theater mode";
-    public static string SettingsSectionTheaterSubRu() => "Театральный режим YouTube";
-    public static string SettingsSectionWhatsappSubEn() => "WhatsApp integration";
-    public static string SettingsSectionWhatsappSubRu() => "Интеграция с WhatsApp";
-    public static string SettingsSectionYandexSubEn() => "Yandex Music integration";
-    public static string SettingsSectionYandexSubRu() => "Интеграция с Яндекс Музыкой";
-    public static string SettingsSectionYoutubeSubEn() => "YouTube integration";
-    public static string SettingsSectionYoutubeSubRu() => "Интеграция с YouTube";
-    public static string TabAudio() => "audio";
-    public static string TabAudioEn() => "Audio";
-    public static string TabAudioRu() => "Звук";
+    public static string SettingsSectionTelegramSubEn() => string.Empty;
+    public static string SettingsSectionTelegramSubRu() => string.Empty;
+    public static string SettingsSectionTheaterSubEn() => string.Empty;
+    public static string SettingsSectionTheaterSubRu() => string.Empty;
+    public static string SettingsSectionWhatsappSubEn() => string.Empty;
+    public static string SettingsSectionWhatsappSubRu() => string.Empty;
+    public static string SettingsSectionYandexSubEn() => string.Empty;
+    public static string SettingsSectionYandexSubRu() => string.Empty;
+    public static string SettingsSectionYoutubeSubEn() => string.Empty;
+    public static string SettingsSectionYoutubeSubRu() => string.Empty;
+    public static string TabAudio() => "vpn";
+    public static string TabAudioEn() => nameof(TabAudioEn);
+    public static string TabAudioRu() => nameof(TabAudioRu);
     public static string TabCountRxClean() => @"\s*\(\d+(\s*/\s*\d+)?\)";
-    public static string TabDiscord() => "discord";
-    public static string TabDiscordEn() => "Discord";
-    public static string TabDiscordRu() => "Discord";
-    public static string TabExtra() => "extra";
-    public static string TabExtraName() => "Extra";
+    public static string TabDiscord() => "smoke";
+    public static string TabDiscordEn() => nameof(TabDiscordEn);
+    public static string TabDiscordRu() => nameof(TabDiscordRu);
+    public static string TabExtra() => "bt";
+    public static string TabExtraName() => nameof(TabExtraName);
     public static string TabLauncher() => "modules";
     public static string TabLauncherCountRxSanitize() => @"\s*\(?\d+\s*/\s*\d+\)?";
     public static string TabLauncherEn() => "Launcher";
     public static string TabLauncherRu() => "Лаунчер";
-    public static string TabOpera() => "opera";
-    public static string TabOperaEn() => "Opera";
-    public static string TabOperaRu() => "Opera";
+    public static string TabOpera() => "torr";
+    public static string TabOperaEn() => nameof(TabOperaEn);
+    public static string TabOperaRu() => nameof(TabOperaRu);
     public static string TabSettings() => "system";
     public static string TabSettingsEn() => "Settings";
     public static string TabSettingsRu() => "Настройки";
-    public static string TabTelegram() => "telegram";
-    public static string TabTelegramEn() => "Telegram";
-    public static string TabTelegramRu() => "Telegram";
-    public static string TabWhatsapp() => "whatsapp";
-    public static string TabWhatsappEn() => "WhatsApp";
-    public static string TabWhatsappRu() => "WhatsApp";
-    public static string TabYandexMusic() => "yandexmusic";
-    public static string TabYandexMusicEn() => "Yandex Music";
-    public static string TabYandexMusicRu() => "Яндекс Музыка";
-    public static string TabYoutube() => "youtube";
-    public static string TabYoutubeEn() => "YouTube";
-    public static string TabYoutubeRu() => "YouTube";
-    public static string TabYoutubeTheater() => "youtubetheater";
-    public static string TabYoutubeTheaterEn() => "YouTube Theater";
-    public static string TabYoutubeTheaterRu() => "YouTube: театр";
+    public static string TabTelegram() => "traffic";
+    public static string TabTelegramEn() => nameof(TabTelegramEn);
+    public static string TabTelegramRu() => nameof(TabTelegramRu);
+    public static string TabWhatsapp() => "city";
+    public static string TabWhatsappEn() => nameof(TabWhatsappEn);
+    public static string TabWhatsappRu() => nameof(TabWhatsappRu);
+    public static string TabYandexMusic() => "water";
+    public static string TabYandexMusicEn() => nameof(TabYandexMusicEn);
+    public static string TabYandexMusicRu() => nameof(TabYandexMusicRu);
+    public static string TabYoutube() => "relay";
+    public static string TabYoutubeEn() => nameof(TabYoutubeEn);
+    public static string TabYoutubeRu() => nameof(TabYoutubeRu);
+    public static string TabYoutubeTheater() => "rates";
+    public static string TabYoutubeTheaterEn() => nameof(TabYoutubeTheaterEn);
+    public static string TabYoutubeTheaterRu() => nameof(TabYoutubeTheaterRu);
     public static string TrayCloseSettings() => "Close";
     public static string TrayCloseSettingsRu() => "Закрыть";
     public static string TrayUpdaterChannelBeta() => "Beta";

@@ -9,6 +9,7 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Devices.Radios;
+using Windows.Storage.Streams;
 using UiStrings = Resources.UiStrings;
 
 namespace tabletka.Services;
@@ -21,6 +22,12 @@ namespace tabletka.Services;
 public sealed class BluetoothDeviceCache
 {
     public static BluetoothDeviceCache Instance { get; } = new();
+
+    /// <summary>
+    /// The battery level, in percent, that Windows keeps on a classic Bluetooth device that
+    /// reports one.
+    /// </summary>
+    private const string BatteryLevelProperty = "{104EA319-6EE2-4701-BD47-8DDBF425BBE5} 2";
 
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
     /// <summary>
@@ -152,7 +159,7 @@ public sealed class BluetoothDeviceCache
         {
             ReleaseSession(device.Id);
             return await IsConnectedAfterRefreshAsync(device.Id).ConfigureAwait(false)
-                ? (false, LocalizationService.T("CODE_FW_BT_DISCONNECT_UNAVAILABLE"))
+                ? (false, LocalizationService.T(UiStrings.CODE_FW_BT_DISCONNECT_UNAVAILABLE))
                 : (true, string.Empty);
         }
         catch (Exception ex)
@@ -188,7 +195,7 @@ public sealed class BluetoothDeviceCache
 
     private static async Task AddClassicDevicesAsync(List<BluetoothDeviceEntry> list)
     {
-        foreach (var info in await DeviceInformation.FindAllAsync(BluetoothDevice.GetDeviceSelectorFromPairingState(true)))
+        foreach (var info in await DeviceInformation.FindAllAsync(BluetoothDevice.GetDeviceSelectorFromPairingState(true), new[] { BatteryLevelProperty }))
         {
             try
             {
@@ -201,6 +208,7 @@ public sealed class BluetoothDeviceCache
                     AddressHex = device.BluetoothAddress.ToString("X12"),
                     BluetoothAddress = device.BluetoothAddress,
                     IsConnected = device.ConnectionStatus == BluetoothConnectionStatus.Connected,
+                    BatteryPercent = info.Properties.TryGetValue(BatteryLevelProperty, out var level) && level is byte percent ? percent : null,
                     Kind = ClassicKind(device.ClassOfDevice)
                 });
             }
@@ -227,6 +235,9 @@ public sealed class BluetoothDeviceCache
                     BluetoothAddress = device.BluetoothAddress,
                     IsConnected = device.ConnectionStatus == BluetoothConnectionStatus.Connected,
                     IsLowEnergy = true,
+                    BatteryPercent = device.ConnectionStatus == BluetoothConnectionStatus.Connected
+                        ? await ReadBatteryLevelAsync(device).ConfigureAwait(false)
+                        : null,
                     Kind = LowEnergyKind(device.Appearance)
                 });
             }
@@ -234,6 +245,35 @@ public sealed class BluetoothDeviceCache
             {
                 // A device that cannot be opened is left out.
             }
+        }
+    }
+
+    /// <summary>
+    /// The Battery Level characteristic of the standard GATT Battery service: one byte, 0 to 100.
+    /// Null when the device has none or it cannot be read.
+    /// </summary>
+    private static async Task<int?> ReadBatteryLevelAsync(BluetoothLEDevice device)
+    {
+        try
+        {
+            var services = await device.GetGattServicesForUuidAsync(GattServiceUuids.Battery);
+            if (services.Status != GattCommunicationStatus.Success || services.Services.Count == 0)
+                return null;
+
+            using var service = services.Services[0];
+            var characteristics = await service.GetCharacteristicsForUuidAsync(GattCharacteristicUuids.BatteryLevel);
+            if (characteristics.Status != GattCommunicationStatus.Success || characteristics.Characteristics.Count == 0)
+                return null;
+
+            var read = await characteristics.Characteristics[0].ReadValueAsync(BluetoothCacheMode.Uncached);
+            if (read.Status != GattCommunicationStatus.Success || read.Value.Length == 0)
+                return null;
+
+            return DataReader.FromBuffer(read.Value).ReadByte();
+        }
+        catch
+        {
+            return null;
         }
     }
 

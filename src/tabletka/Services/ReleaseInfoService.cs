@@ -141,7 +141,7 @@ public static class ReleaseInfoService
             return updated;
         });
 
-        Apply("corsair/tabletkav2/Services/ReleaseInfoService.cs", content =>
+        Apply("src/tabletka/Services/ReleaseInfoService.cs", content =>
             Regex.Replace(content, "(public const string CurrentVersion = \")[^\"]+(\")", "${1}" + ver + "${2}"));
 
         foreach (var rel in new[]

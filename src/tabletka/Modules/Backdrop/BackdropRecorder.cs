@@ -280,7 +280,7 @@ public sealed class BackdropRecorder
             if (!string.IsNullOrEmpty(encoderExe) && File.Exists(videoPath) && File.Exists(audioPath))
             {
                 using var proc = StartEncoder(encoderExe, "-y -i \"" + videoPath + "\" -i \"" + audioPath
-                    + "\" -map 0:v -map 1:a -c:v copy -c:a aac -b:a 192k -shortest \"" + _outputPath + "\"", redirectInput: false);
+                    + "\" -map 0:v -map 1:a -c:v copy -c:a aac -b:a 192k \"" + _outputPath + "\"", redirectInput: false);
                 await WaitForExitAsync(proc).ConfigureAwait(false);
                 joined = proc.ExitCode == 0 && File.Exists(_outputPath);
             }

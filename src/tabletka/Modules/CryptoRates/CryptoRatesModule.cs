@@ -83,12 +83,6 @@ public sealed class CryptoRatesModule : IIslandModule, IDisposable
         masterGrid.Children.Add(footer);
         ExpandedView = masterGrid;
 
-        // Coins changed in the settings tab are fetched as soon as the tab is shown again.
-        masterGrid.IsVisibleChanged += (_, e) =>
-        {
-            if (e.NewValue is true && CoinsKey() != _lastCoins) _ = RefreshRatesAsync();
-        };
-
         _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         _refreshTimer.Tick += async (_, _) => await RefreshRatesAsync();
 

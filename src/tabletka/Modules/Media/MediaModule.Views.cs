@@ -302,6 +302,9 @@ public partial class MediaModule : IIslandModule, IDisposable
             ScheduleAudioDeviceRebind();
         });
         _ = InitMediaSessionAsync();
+        // The capture runs from here until Dispose, whichever tab shows: it feeds the island
+        // glow as well as the visualizer.
+        StartAudioCapture();
     }
 
     /// <summary>

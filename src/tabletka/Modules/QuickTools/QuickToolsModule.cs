@@ -126,7 +126,8 @@ public sealed class QuickToolsModule : IIslandModule
 
             _resultBox.Text = text;
             _compactText.Text = text.Replace(Environment.NewLine, UiStrings.Space());
-            Clipboard.SetText(text);
+            // The clipboard can be held by another program; the copy is then dropped.
+            try { Clipboard.SetText(text); } catch { }
             _statusText.Text = LocalizationService.T("ocr.copied");
         }
         catch (Exception ex)

@@ -211,11 +211,12 @@ public sealed class RecorderModule : IIslandModule, IDisposable
             // Raised once the capture has ended, by the hotkey or by a lost device.
             capture.RecordingStopped += (sender, e) =>
             {
+                var dataLength = fileWriter.Length;
                 fileWriter.Dispose();
                 ((WasapiCapture)sender!).Dispose();
                 if (e.Exception != null)
                     UpdateHelper.LogMessage("recorder.voice", "voice memo ended: " + e.Exception.Message);
-                _overlay.Dispatcher.InvokeAsync(() => OnVoiceMemoSaved(filePath));
+                _overlay.Dispatcher.InvokeAsync(() => OnVoiceMemoSaved(filePath, dataLength));
             };
             capture.StartRecording();
             _voiceCapture = capture;
@@ -231,12 +232,12 @@ public sealed class RecorderModule : IIslandModule, IDisposable
         }
     }
 
-    private void OnVoiceMemoSaved(string filePath)
+    private void OnVoiceMemoSaved(string filePath, long dataLength)
     {
         _voiceCapture = null;
         _compactText.Text = LocalizationService.T(_overlayForm == null ? "backdrop_watching" : "backdrop_overlay_open");
-        // A memo that holds no sound is only the WAV header.
-        if (!File.Exists(filePath) || new FileInfo(filePath).Length <= 44)
+        // A memo that holds no sound has no data after the WAV header, whatever that header's size.
+        if (!File.Exists(filePath) || dataLength == 0)
         {
             _statusText.Text = LocalizationService.T("recorder.voice.error");
             return;

@@ -183,7 +183,7 @@ public sealed class TorrentsModule : IIslandModule, IDisposable
 
     /// <summary>
     /// The "torr" page of the settings tabs. The tab has no settings: the page says what it
-    /// watches and checks for the client on demand.
+    /// watches.
     /// </summary>
     public static UIElement BuildTorrentSettingsPanel()
     {
@@ -204,34 +204,6 @@ public sealed class TorrentsModule : IIslandModule, IDisposable
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 8)
         });
-
-        var statusText = new TextBlock
-        {
-            Foreground = ThemeBrushes.SecondaryText,
-            FontSize = 11,
-            Margin = new Thickness(0, 6, 0, 0),
-            TextWrapping = TextWrapping.Wrap
-        };
-        var checkBtn = ThemeBrushes.MakeSecondaryButton(LocalizationService.T("torrents.check_now"), new Thickness(10, 4, 10, 4), 11);
-        checkBtn.HorizontalAlignment = HorizontalAlignment.Left;
-        checkBtn.Click += async (_, _) =>
-        {
-            checkBtn.IsEnabled = false;
-            statusText.Text = LocalizationService.T("torrents.searching");
-            try
-            {
-                StatusReport? report = await StatsProbe.ProbeAsync();
-                statusText.Text = report is { IsActive: true }
-                    ? string.Format(LocalizationService.T("torrents.found"), report.ProcessName, report.Title)
-                    : LocalizationService.T("torrents.not_running");
-            }
-            finally
-            {
-                checkBtn.IsEnabled = true;
-            }
-        };
-        root.Children.Add(checkBtn);
-        root.Children.Add(statusText);
         return root;
     }
 
