@@ -227,17 +227,16 @@ public sealed class BluetoothDeviceCache
             {
                 using var device = await BluetoothLEDevice.FromIdAsync(info.Id);
                 if (device is null) continue;
+                var connected = device.ConnectionStatus == BluetoothConnectionStatus.Connected;
                 list.Add(new BluetoothDeviceEntry
                 {
                     Id = device.DeviceId,
                     Name = string.IsNullOrWhiteSpace(device.Name) ? info.Name : device.Name,
                     AddressHex = device.BluetoothAddress.ToString("X12"),
                     BluetoothAddress = device.BluetoothAddress,
-                    IsConnected = device.ConnectionStatus == BluetoothConnectionStatus.Connected,
+                    IsConnected = connected,
                     IsLowEnergy = true,
-                    BatteryPercent = device.ConnectionStatus == BluetoothConnectionStatus.Connected
-                        ? await ReadBatteryLevelAsync(device).ConfigureAwait(false)
-                        : null,
+                    BatteryPercent = connected ? await ReadBatteryLevelAsync(device).ConfigureAwait(false) : null,
                     Kind = LowEnergyKind(device.Appearance)
                 });
             }
