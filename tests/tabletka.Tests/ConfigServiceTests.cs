@@ -29,6 +29,21 @@ public class ConfigServiceTests
     }
 
     [Fact]
+    public void Load_LeavesAFileItCannotReadNowAsItIs()
+    {
+        ConfigService.FlushPendingSave();
+        const string saved = """{ "NewsCity": "Omsk" }""";
+        File.WriteAllText(ConfigPath, saved);
+        File.Delete(ConfigPath + Resources.UiStrings.gau());
+
+        // Another program holds the file open.
+        using (new FileStream(ConfigPath, FileMode.Open, FileAccess.Read, FileShare.None))
+            ConfigService.Load();
+
+        Assert.Equal(saved, File.ReadAllText(ConfigPath));
+    }
+
+    [Fact]
     public void SaveDebounced_WritesWhenFlushed()
     {
         ConfigService.Save();

@@ -12,11 +12,14 @@ public class DownloadQueueTests
         var input = "https://example.test/" + Guid.NewGuid();
 
         var first = DownloadQueuePersistence.Enqueue(input, "out-a", forceAudioOnly: false);
-        var again = DownloadQueuePersistence.Enqueue(input.ToUpperInvariant(), "out-b", forceAudioOnly: false, "title");
+        var again = DownloadQueuePersistence.Enqueue(input, "out-b", forceAudioOnly: false, "title");
         var audio = DownloadQueuePersistence.Enqueue(input, "out-a", forceAudioOnly: true);
+        // Links can differ in case alone, as video ids do.
+        var upper = DownloadQueuePersistence.Enqueue(input.ToUpperInvariant(), "out-a", forceAudioOnly: false);
 
         Assert.Equal(first, again);
         Assert.NotEqual(first, audio);
+        Assert.NotEqual(first, upper);
         Assert.Equal(2, DownloadQueuePersistence.GetPending().Count(x => x.Input == input));
 
         DownloadQueuePersistence.MarkCompleted(audio);
@@ -25,6 +28,8 @@ public class DownloadQueueTests
         DownloadQueuePersistence.Enqueue(input, "out-a", forceAudioOnly: true);
         DownloadQueuePersistence.MarkCompleted("", input);
         Assert.DoesNotContain(DownloadQueuePersistence.GetPending(), x => x.Input == input);
+        Assert.Contains(DownloadQueuePersistence.GetPending(), x => x.Id == upper);
+        DownloadQueuePersistence.MarkCompleted(upper);
     }
 
     [Fact]
@@ -104,20 +109,15 @@ public class MediaResolverTests
         // A stand-in for the downloader tool: it creates the file named by -o and prints its path,
         // in UTF-8 only when asked for it, else in the Windows Cyrillic code page, as the tool does
         // on a Windows pipe.
-        var toolDir = Directory.CreateDirectory(Path.Combine(TestProfile.Root, "tool-" + Guid.NewGuid().ToString("N"))).FullName;
-        var tool = Path.Combine(toolDir, Resources.UiStrings.kkp());
-        File.WriteAllText(tool, """
+        var path = InstallTool("""
             #!/bin/sh
             enc=cp1251; out=
             while [ $# -gt 0 ]; do case "$1" in --encoding) enc=$2; shift;; -o) out=$2; shift;; esac; shift; done
             path=$(printf '%s' "$out" | sed 's/\.%(ext)s$/.mp3/')
             : > "$path"
             printf '%s\n' "$path" | iconv -f utf-8 -t "$enc"
-            """.Replace("\r", ""));
-        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            """);
         var outDir = Directory.CreateDirectory(Path.Combine(TestProfile.Root, "Музыка")).FullName;
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", toolDir + Path.PathSeparator + path);
         try
         {
             var (ok, files) = await MediaResolver.SearchAndDownloadAsync("https://example.test/v", outDir, false, "Песня", null, null, CancellationToken.None);
@@ -129,5 +129,43 @@ public class MediaResolverTests
         {
             Environment.SetEnvironmentVariable("PATH", path);
         }
+    }
+
+    [Fact]
+    public async Task DownloadTrack_CancelledWhileTheToolRuns_StopsTheTool()
+    {
+        // The download service and duration lookup fail here (their addresses are hidden strings),
+        // so the track goes to the tool, a stand-in that writes its process id and waits.
+        var pidFile = Path.Combine(TestProfile.Root, "tool-" + Guid.NewGuid().ToString("N"));
+        var path = InstallTool($"#!/bin/sh\necho $$ > '{pidFile}.tmp' && mv '{pidFile}.tmp' '{pidFile}'\nexec sleep 30\n");
+        var targetDir = Path.Combine(TestProfile.Root, "tracks-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var cts = new CancellationTokenSource();
+            var download = MediaFetcher.DownloadTrackAsync("Artist", "Song", targetDir, null, cts.Token);
+            for (var i = 0; i < 200 && !File.Exists(pidFile); i++)
+                await Task.Delay(50);
+            cts.Cancel();
+
+            Assert.False((await download).success);
+            Assert.False(Directory.Exists("/proc/" + File.ReadAllText(pidFile).Trim()));
+            Assert.True(Directory.Exists(targetDir));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    /// <summary>Puts a stand-in for the downloader tool first on PATH; returns the PATH to restore.</summary>
+    private static string? InstallTool(string script)
+    {
+        var toolDir = Directory.CreateDirectory(Path.Combine(TestProfile.Root, "tool-" + Guid.NewGuid().ToString("N"))).FullName;
+        var tool = Path.Combine(toolDir, Resources.UiStrings.kkp());
+        File.WriteAllText(tool, script.Replace("\r", ""));
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", toolDir + Path.PathSeparator + path);
+        return path;
     }
 }

@@ -15,11 +15,20 @@ public class SubscriptionParserTests
     [Theory]
     [InlineData("https://add.happ.su/?url=https://sub.example/import/Ab_9?x=1&utm=2", "https://sub.example/import/Ab_9?x=1")]
     [InlineData("happ://import/https://sub.example/import/Ab_9#My VPN", "https://sub.example/import/Ab_9")]
+    [InlineData("https://add.happ.su/?url=https%3A%2F%2Fsub.example%2Fimport%2FAb_9", "https://sub.example/import/Ab_9")]
     [InlineData("Your key: https://sub.example/import/Ab_9.", "https://sub.example/import/Ab_9")]
     [InlineData("  vless://u@h.example:443#name  ", "vless://u@h.example:443#name")]
     public void NormalizeLink_UnwrapsDeepLinksAndFindsTheUrl(string input, string expected)
     {
         Assert.Equal(expected, SubscriptionParser.NormalizeLink(input));
+    }
+
+    [Fact]
+    public void BuildCandidateUrls_AddsTheApiEndpointsOfAnImportLinkAtTheRoot()
+    {
+        Assert.Equal(
+            ["https://sub.example/import/Ab_9", "https://sub.example/api/v1/client/subscribe", "https://sub.example/api/v1/client/subscription", "https://sub.example/api/v1/client/sub"],
+            SubscriptionParser.BuildCandidateUrls("https://sub.example/import/Ab_9"));
     }
 
     [Theory]

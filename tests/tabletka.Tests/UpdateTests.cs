@@ -120,6 +120,15 @@ public class UpdateTests
         }
     }
 
+    [Fact]
+    public void FormatChangelog_HeadsItsSectionsWithTheVersionAskedFor()
+    {
+        var text = ReleaseInfoService.FormatChangelog("1.2.3.4");
+
+        Assert.Contains("v1.2.3.4 ", text);
+        Assert.DoesNotContain(ReleaseInfoService.CurrentVersion, text);
+    }
+
     private static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value);
 
     /// <summary>Serves <see cref="Files"/> (path → body) on a free port of 127.0.0.1.</summary>

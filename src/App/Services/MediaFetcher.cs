@@ -28,7 +28,7 @@ namespace App.Services
             Action<string>? onProgress = null,
             CancellationToken ct = default)
         {
-            string audioDir = MediaStorageRouter.AudioDirectory;
+            string audioDir = targetDir;
             // An artist equal to this placeholder string is treated as no artist, so the query
             // becomes the title alone.
             var cleanArtist = artist == UiStrings.hcc() ? string.Empty : artist.Trim();
@@ -226,7 +226,19 @@ namespace App.Services
                     using (var proc = Process.Start(startInfo))
                     {
                         if (proc is not null)
-                            await proc.WaitForExitAsync(ct);
+                        {
+                            try
+                            {
+                                await proc.WaitForExitAsync(ct);
+                            }
+                            catch (OperationCanceledException)
+                            {
+                                // The tool is stopped before the temporary folder it writes into
+                                // is deleted below.
+                                try { proc.Kill(entireProcessTree: true); proc.WaitForExit(); } catch { }
+                                throw;
+                            }
+                        }
 
                         // tmpRoot is fresh for this call, so any file here came from these
                         // attempts; files ending in the two excluded suffixes and files of 10000

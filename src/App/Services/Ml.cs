@@ -111,7 +111,10 @@ public static class StatsProbe
                         WindowHandle: hwnd);
                 }
             }
-            catch { /* port not listening or API not ready */ }
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+            {
+                /* port not listening or API not ready */
+            }
         }
 
         // Last resort — read the process MainWindowTitle

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace App.Services;
@@ -36,7 +37,8 @@ public static class ProcessResourceReport
 
     /// <summary>
     /// Runs on the thread pool. Every view skips Ids up to 4, and any exception escaping a view
-    /// yields an empty list instead of a fault. The Cpu view takes at least the sampling delay.
+    /// yields an empty list instead of a fault. The Cpu and Gpu views take at least the sampling
+    /// delay.
     /// </summary>
     public static async Task<List<ProcessEntry>> GetTopProcessesAsync(MetricKind kind, int count = 5)
     {
@@ -133,6 +135,7 @@ public static class ProcessResourceReport
     private static List<ProcessEntry> GetTopGpuProcesses(int count)
     {
         Dictionary<int, double> dictionary = new Dictionary<int, double>();
+        List<(int Pid, PerformanceCounter Counter)> counters = new List<(int, PerformanceCounter)>();
         try
         {
             if (PerformanceCounterCategory.Exists(Resources.UiStrings.iaw()))
@@ -152,17 +155,29 @@ public static class ProcessResourceReport
                     {
                         try
                         {
-                            using PerformanceCounter counter = new PerformanceCounter(Resources.UiStrings.iaw(), Resources.UiStrings.ibb(), instanceName, true);
-                            // A counter created just now returns its first NextValue sample, which
-                            // for rate counters can be 0.
-                            float value = counter.NextValue();
-                            // Several counter instances can carry the same process Id, so their
-                            // values are summed per Id.
-                            dictionary[pid] = dictionary.GetValueOrDefault(pid) + value;
+                            PerformanceCounter counter = new PerformanceCounter(Resources.UiStrings.iaw(), Resources.UiStrings.ibb(), instanceName, true);
+                            // A rate counter's first NextValue sample is always 0; it only sets
+                            // the baseline that the sample after the pause below is measured from.
+                            counter.NextValue();
+                            counters.Add((pid, counter));
                         }
                         catch
                         {
                         }
+                    }
+                }
+                // The same sampling window as the Cpu view.
+                Thread.Sleep(260);
+                foreach (var (pid, counter) in counters)
+                {
+                    try
+                    {
+                        // Several counter instances can carry the same process Id, so their
+                        // values are summed per Id.
+                        dictionary[pid] = dictionary.GetValueOrDefault(pid) + counter.NextValue();
+                    }
+                    catch
+                    {
                     }
                 }
             }
@@ -170,6 +185,8 @@ public static class ProcessResourceReport
         catch
         {
         }
+        foreach (var (_, counter) in counters)
+            counter.Dispose();
         List<ProcessEntry> list = new List<ProcessEntry>();
         if (dictionary.Count > 0)
         {

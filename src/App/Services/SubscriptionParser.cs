@@ -55,9 +55,10 @@ public static class SubscriptionParser
             }
 
             // A wrapped URL arrives percent-encoded. Decoding happens only when it starts with an
-            // encoded slash; a decoding failure keeps the encoded text.
+            // encoded slash or an encoded scheme; a decoding failure keeps the encoded text.
             if (extracted.StartsWith("%2F%2F", StringComparison.OrdinalIgnoreCase) ||
-                extracted.StartsWith("%2F", StringComparison.OrdinalIgnoreCase))
+                extracted.StartsWith("%2F", StringComparison.OrdinalIgnoreCase) ||
+                Regex.IsMatch(extracted, "^https?%3A", RegexOptions.IgnoreCase))
             {
                 try
                 {
@@ -249,7 +250,7 @@ public static class SubscriptionParser
         var query = absolute.Query ?? string.Empty;
         var origin = absolute.Scheme + Uri.SchemeDelimiter + absolute.Authority;
         var importIndex = path.IndexOf("/import/", StringComparison.OrdinalIgnoreCase);
-        if (importIndex <= 0)
+        if (importIndex < 0)
             return result;
 
         var basePath = path[..importIndex].TrimEnd('/');

@@ -211,6 +211,7 @@ public static class UpdateManager2
             var totalMegabytes = totalBytes > 0 ? totalBytes / 1048576.0 : 0;
             // Starts at -1 so the very first report, even at 0 percent, always updates the window.
             var lastPercent = -1;
+            var progressSync = new object();
 
             // Progress<double> captures the synchronization context of the creating thread; after
             // the ConfigureAwait(false) awaits above that may be none, so callbacks can arrive on
@@ -220,59 +221,63 @@ public static class UpdateManager2
                 onProgress?.Report(percent);
 
                 var wholePercent = (int)Math.Floor(percent);
-                // Skips repeated reports within the same whole percent to avoid flooding the
-                // dispatcher; reports at 99.9 or above always pass so the finalizing state is
-                // shown.
-                if (wholePercent == lastPercent && percent < 99.9)
+                // Reports run on pool threads, side by side and in any order, so the check and the
+                // queued UI update are made one at a time. Skips repeated reports within the same
+                // whole percent, and stale lower ones, to avoid flooding the dispatcher; reports at
+                // 99.9 or above always pass so the finalizing state is shown.
+                lock (progressSync)
                 {
-                    return;
-                }
-
-                lastPercent = wholePercent;
-                // Copied to locals so the queued UI action uses the controls as they are now, and
-                // the null check covers the case where no window was built.
-                var bar = downloadBar;
-                var status = statusText;
-                var detail = detailText;
-                if (uiDispatcher != null && bar != null && status != null && detail != null)
-                {
-                    uiDispatcher.BeginInvoke(new Action(() =>
+                    if (wholePercent <= lastPercent && percent < 99.9)
                     {
-                        bar.Value = percent;
-                        // Floors elapsed time at 0.2 s so early speed figures don't divide by a
-                        // near-zero value.
-                        var elapsedSeconds = Math.Max(0.2, timer.Elapsed.TotalSeconds);
-                        if (percent >= 99.9)
+                        return;
+                    }
+
+                    lastPercent = wholePercent;
+                    // Copied to locals so the queued UI action uses the controls as they are now, and
+                    // the null check covers the case where no window was built.
+                    var bar = downloadBar;
+                    var status = statusText;
+                    var detail = detailText;
+                    if (uiDispatcher != null && bar != null && status != null && detail != null)
+                    {
+                        uiDispatcher.BeginInvoke(new Action(() =>
                         {
-                            // Past 99.9 the download is treated as done and the bar switches to
-                            // indeterminate while installation finishes.
-                            bar.IsIndeterminate = true;
-                            status.Text = UiStrings.ProgressFinalizingText;
-                            detail.Text = totalMegabytes > 0
-                                ? UiStrings.ProgressDownloadedPrefix + totalMegabytes.ToString(UiStrings.MegabytesFormat) + UiStrings.MegabytesSeparator + totalMegabytes.ToString(UiStrings.MegabytesFormat) + UiStrings.MegabytesSuffix
-                                : UiStrings.ProgressFinalizingDetail;
-                        }
-                        else
-                        {
-                            status.Text = UiStrings.ProgressDownloadingPrefix + package.Version + UiStrings.ProgressDownloadingSuffix;
-                            if (totalBytes > 0)
+                            bar.Value = percent;
+                            // Floors elapsed time at 0.2 s so early speed figures don't divide by a
+                            // near-zero value.
+                            var elapsedSeconds = Math.Max(0.2, timer.Elapsed.TotalSeconds);
+                            if (percent >= 99.9)
                             {
-                                // Downloaded amount is estimated from the percent, not counted
-                                // bytes; e.g. 40 percent of 50 MB gives 20 MB, and after 10 s that
-                                // shows 2 MB/s.
-                                var currentMb = totalMegabytes * (percent / 100d);
-                                var speedMb = currentMb / elapsedSeconds;
-                                detail.Text = percent.ToString(UiStrings.PercentFormat) + UiStrings.ProgressPercentSeparator + currentMb.ToString(UiStrings.MegabytesFormat) + UiStrings.MegabytesSeparator + totalMegabytes.ToString(UiStrings.MegabytesFormat) + UiStrings.SpeedSeparator + speedMb.ToString(UiStrings.MegabytesFormat) + UiStrings.SpeedSuffix;
+                                // Past 99.9 the download is treated as done and the bar switches to
+                                // indeterminate while installation finishes.
+                                bar.IsIndeterminate = true;
+                                status.Text = UiStrings.ProgressFinalizingText;
+                                detail.Text = totalMegabytes > 0
+                                    ? UiStrings.ProgressDownloadedPrefix + totalMegabytes.ToString(UiStrings.MegabytesFormat) + UiStrings.MegabytesSeparator + totalMegabytes.ToString(UiStrings.MegabytesFormat) + UiStrings.MegabytesSuffix
+                                    : UiStrings.ProgressFinalizingDetail;
                             }
                             else
                             {
-                                detail.Text = percent.ToString(UiStrings.PercentFormat) + UiStrings.PercentSign;
+                                status.Text = UiStrings.ProgressDownloadingPrefix + package.Version + UiStrings.ProgressDownloadingSuffix;
+                                if (totalBytes > 0)
+                                {
+                                    // Downloaded amount is estimated from the percent, not counted
+                                    // bytes; e.g. 40 percent of 50 MB gives 20 MB, and after 10 s that
+                                    // shows 2 MB/s.
+                                    var currentMb = totalMegabytes * (percent / 100d);
+                                    var speedMb = currentMb / elapsedSeconds;
+                                    detail.Text = percent.ToString(UiStrings.PercentFormat) + UiStrings.ProgressPercentSeparator + currentMb.ToString(UiStrings.MegabytesFormat) + UiStrings.MegabytesSeparator + totalMegabytes.ToString(UiStrings.MegabytesFormat) + UiStrings.SpeedSeparator + speedMb.ToString(UiStrings.MegabytesFormat) + UiStrings.SpeedSuffix;
+                                }
+                                else
+                                {
+                                    detail.Text = percent.ToString(UiStrings.PercentFormat) + UiStrings.PercentSign;
+                                }
                             }
-                        }
-                    }));
-                }
+                        }));
+                    }
 
-                onStatus?.Invoke(UiStrings.StatusDownloadingPrefix + package.Version + UiStrings.StatusPercentSeparator + percent.ToString(UiStrings.PercentFormat) + UiStrings.PercentSign);
+                    onStatus?.Invoke(UiStrings.StatusDownloadingPrefix + package.Version + UiStrings.StatusPercentSeparator + percent.ToString(UiStrings.PercentFormat) + UiStrings.PercentSign);
+                }
             });
 
             onStatus?.Invoke(UiStrings.StatusDownloadingPrefix + package.Version + UiStrings.StatusDownloadingSuffix);

@@ -421,6 +421,7 @@ public sealed class VpnManager
                 }
 
                 StopCoreProcess();
+                WindowsSystemProxyService.RestoreIfApplied();
                 SetStatus(VpnConnectionStatus.DownloadingCore, LocalizationService.T(UiStrings.ijl()));
                 Directory.CreateDirectory(dataDirectory);
                 var archivePath = Path.Combine(dataDirectory, $"{UiStrings.ijm()}{Guid.NewGuid().ToString(UiStrings.fzj())}{UiStrings.ijn()}");
@@ -608,6 +609,7 @@ public sealed class VpnManager
                 {
                     var lastError = GetLastCoreError();
                     StopCoreProcess();
+                    process.Dispose();
                     var message = string.IsNullOrWhiteSpace(lastError) ? LocalizationService.T(UiStrings.ijh()) : lastError;
                     SetStatus(VpnConnectionStatus.Error, null, message);
                     return (false, message);
@@ -657,6 +659,10 @@ public sealed class VpnManager
     {
         if (IsConnected || IsActive)
         {
+            // A connect or core download in progress holds the gate; it is let finish first, so
+            // it cannot go on with the process that Disconnect kills and overwrite its status.
+            await gate.WaitAsync().ConfigureAwait(false);
+            gate.Release();
             Disconnect();
             return;
         }
@@ -1138,6 +1144,10 @@ public sealed class VpnManager
             var lastError = GetLastCoreError();
             SetStatus(VpnConnectionStatus.Error, null, string.IsNullOrWhiteSpace(lastError) ? LocalizationService.T(UiStrings.gbh()) : lastError);
         }
+
+        // While connecting, ConnectAsync still reads this process and releases it itself.
+        if (status != VpnConnectionStatus.Connecting)
+            process.Dispose();
     }
 
     private void StopCoreProcess()

@@ -79,11 +79,13 @@ public static class ConfigService
         {
         }
 
-        // Reached when the file is missing, unreadable or deserializes to null; any broken file is
-        // overwritten with defaults by the save below.
+        // Reached when the file is missing, unreadable or deserializes to null. The defaults are
+        // saved only when there is no file, so a file that could not be read now is not
+        // overwritten by the load.
         _current = new AppConfig();
         ApplyInstallerMediaDirIfEmpty(_current);
-        SaveUnsafe();
+        if (!File.Exists(ConfigPath))
+            SaveUnsafe();
         return _current;
     }
 

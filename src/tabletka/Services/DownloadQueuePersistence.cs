@@ -30,7 +30,7 @@ public static class DownloadQueuePersistence
         lock (_sync)
         {
             var items = LoadUnsafe();
-            var existing = items.FirstOrDefault(x => string.Equals(x.Input, rawInput, StringComparison.OrdinalIgnoreCase) && x.ForceAudioOnly == forceAudioOnly);
+            var existing = items.FirstOrDefault(x => string.Equals(x.Input, rawInput, StringComparison.Ordinal) && x.ForceAudioOnly == forceAudioOnly);
             if (existing is not null)
             {
                 return existing.Id;
@@ -54,7 +54,7 @@ public static class DownloadQueuePersistence
             var items = LoadUnsafe();
             var removed = items.RemoveAll(x =>
                 (!string.IsNullOrEmpty(id) && x.Id == id) ||
-                (!string.IsNullOrEmpty(rawInput) && string.Equals(x.Input, rawInput, StringComparison.OrdinalIgnoreCase)));
+                (!string.IsNullOrEmpty(rawInput) && string.Equals(x.Input, rawInput, StringComparison.Ordinal)));
             if (removed > 0)
             {
                 SaveUnsafe(items);

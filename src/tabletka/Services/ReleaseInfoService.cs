@@ -41,9 +41,7 @@ public static class ReleaseInfoService
         if (AddedItems.Count > 0)
         {
             sb.AppendLine();
-            // The section headers carry a fixed version string that does not follow the ver
-            // argument.
-            sb.AppendLine("v0.9.8.64 Додано:");
+            sb.AppendLine($"v{ver} Додано:");
             foreach (var item in AddedItems)
                 sb.AppendLine($"  + {item}");
         }
@@ -51,7 +49,7 @@ public static class ReleaseInfoService
         if (FixedItems.Count > 0)
         {
             sb.AppendLine();
-            sb.AppendLine("v0.9.8.64 Виправлено:");
+            sb.AppendLine($"v{ver} Виправлено:");
             foreach (var item in FixedItems)
                 sb.AppendLine($"  + {item}");
         }
