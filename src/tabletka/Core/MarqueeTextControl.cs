@@ -34,7 +34,7 @@ public class MarqueeTextControl : Canvas
         set
         {
             _textBlock.FontSize = value;
-            RecalculateScroll();
+            RecalculateScroll(true);
         }
     }
 
@@ -44,7 +44,7 @@ public class MarqueeTextControl : Canvas
         set
         {
             _textBlock.FontWeight = value;
-            RecalculateScroll();
+            RecalculateScroll(true);
         }
     }
 

@@ -510,7 +510,9 @@ namespace tabletka.Core
                 if (!ConfigService.Current.DisabledModules.Contains(reg.Key))
                     ConfigService.Current.DisabledModules.Add(reg.Key);
 
-                if (reg.Instance != null)
+                // The active module is deactivated once, by RebuildActiveModules, when another
+                // takes its place.
+                if (reg.Instance != null && reg != current)
                 {
                     try { reg.Instance.OnDeactivate(); } catch { }
                 }

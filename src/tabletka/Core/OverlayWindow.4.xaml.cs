@@ -414,9 +414,9 @@ public partial class OverlayWindow : Window
                     msg = $"VPN: {live.ActiveNode?.Name ?? LocalizationService.T(LocalizationService.Keys.NoServerSelected)} | HTTP:{Vpn.Snapshot.HttpPort}";
                 }
 
-                // The banner uses the Success colour even on the failure branch, because the kind
-                // passed here is always Success.
-                Owner.Dispatcher.BeginInvoke(new Action(() => Owner.TriggerLiveEvent(msg, LiveEventKind.Success, 4, false)));
+                // A connected result shows as Success, any other status in the Critical colour.
+                var kind = live.Status == VpnConnectionStatus.Connected ? LiveEventKind.Success : LiveEventKind.Critical;
+                Owner.Dispatcher.BeginInvoke(new Action(() => Owner.TriggerLiveEvent(msg, kind, 4, false)));
             }
         }
     }

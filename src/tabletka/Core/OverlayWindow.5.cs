@@ -304,7 +304,7 @@ public partial class OverlayWindow : Window
         var portRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 7) };
         var httpLbl = new TextBlock
         {
-            Text = "vpn_http_port",
+            Text = LocalizationService.T("vpn_http_port"),
             FontSize = 10,
             Foreground = ui.textMuted,
             VerticalAlignment = VerticalAlignment.Center,
@@ -324,7 +324,7 @@ public partial class OverlayWindow : Window
         ui.AttachTextBoxHandlers(ui.httpPortBox);
         var socksLbl = new TextBlock
         {
-            Text = "vpn_socks_port",
+            Text = LocalizationService.T("vpn_socks_port"),
             FontSize = 10,
             Foreground = ui.textMuted,
             VerticalAlignment = VerticalAlignment.Center,

@@ -194,6 +194,18 @@ namespace tabletka.Core
                 AddCustomGame(customGameInput.Text);
             }
 
+            internal void OnRemoveCustomGameClick(object sender, RoutedEventArgs e)
+            {
+                // Removes the game named in the input box, matched the way AddCustomGame finds
+                // duplicates, then saves and refreshes like a chip's own remove button.
+                string normalized = NormalizeGameProcessEntry(customGameInput.Text);
+                ConfigService.Current.CustomGameProcesses?.RemoveAll(x => string.Equals(NormalizeGameProcessEntry(x), normalized, StringComparison.OrdinalIgnoreCase));
+                ConfigService.Save();
+                RebuildCustomGameChips();
+                Owner.EvaluateFullscreenState();
+                customGameInput.Text = string.Empty;
+            }
+
             internal void OnCustomGameKeyDown(object sender, KeyEventArgs e)
             {
                 // Marking Enter handled stops it from reaching other handlers after the add.
@@ -305,7 +317,12 @@ namespace tabletka.Core
                                 key?.SetValue(UiStrings.fxa(), selectedPath);
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            // A failed step is reported in a banner, shown even with live events
+                            // off since it answers the user's own choice.
+                            Owner.TriggerLiveEvent(LocalizationService.T("system.location") + ": " + ex.Message, LiveEventKind.Critical, 4, true);
+                        }
 
                         // The views refresh whether or not the writes succeeded, so they show
                         // whatever setting is now in effect.
@@ -720,7 +737,7 @@ namespace tabletka.Core
 
             internal void OnTrackMouseWheel(object sender, MouseWheelEventArgs e)
             {
-                AdjustVolume(e.Delta < 0 ? 0.02f : -0.02f);
+                AdjustVolume(e.Delta > 0 ? 0.02f : -0.02f);
                 e.Handled = true;
             }
 

@@ -14,9 +14,9 @@ namespace tabletka.Core
         {
             internal void OnOverlayMouseWheel(object sender, MouseWheelEventArgs e)
             {
-                // Scrolling down increases by 0.02 and scrolling up decreases; only the sign of
+                // Scrolling up increases by 0.02 and scrolling down decreases; only the sign of
                 // Delta is used, so any wheel step moves the same amount.
-                AdjustVolume(e.Delta < 0 ? 0.02f : -0.02f);
+                AdjustVolume(e.Delta > 0 ? 0.02f : -0.02f);
                 // Marking the event handled stops the wheel from also scrolling whatever lies
                 // under the overlay.
                 e.Handled = true;
@@ -479,8 +479,10 @@ namespace tabletka.Core
                     if (!string.IsNullOrWhiteSpace(key)) keyInput.Text = key;
                 }
 
-                // All three entry points are locked for the duration of the import so the same key
-                // cannot be submitted twice.
+                // All three entry points and the key box (Enter, and typing that re-enables
+                // Refresh) are locked for the duration of the import so the same key cannot be
+                // submitted twice.
+                keyInput.IsEnabled = false;
                 importBtn.IsEnabled = false;
                 pasteBtn.IsEnabled = false;
                 refreshBtn.IsEnabled = false;
@@ -501,6 +503,7 @@ namespace tabletka.Core
                 {
                     // Refresh is not re-enabled directly; RefreshState recomputes it from the
                     // stored state and the input text.
+                    keyInput.IsEnabled = true;
                     importBtn.IsEnabled = true;
                     pasteBtn.IsEnabled = true;
                     RefreshState();

@@ -69,10 +69,14 @@ namespace tabletka.Core
 
                 if (wasHidden)
                 {
+                    // The fade lets go of the opacity when it ends (FillBehavior.Stop) and the
+                    // base value is already the target, so later audio updates' writes show.
                     var revealAnim = new DoubleAnimation(0.0d, targetOp, TimeSpan.FromMilliseconds(140))
                     {
-                        EasingFunction = EaseOutCubic
+                        EasingFunction = EaseOutCubic,
+                        FillBehavior = FillBehavior.Stop
                     };
+                    OuterGlowBorder.Opacity = targetOp;
                     OuterGlowBorder.BeginAnimation(UIElement.OpacityProperty, revealAnim);
                 }
                 else

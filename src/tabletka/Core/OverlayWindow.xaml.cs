@@ -229,7 +229,7 @@ public partial class OverlayWindow
                 Background      = GetFrozenBrush(255, baseColor.R, baseColor.G, baseColor.B),
                 Margin          = new Thickness(4, 0, 0, 0),
                 Cursor          = Cursors.Hand,
-                ToolTip         = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? desc : newDesc
+                ToolTip         = LocalizationService.T(LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? desc : newDesc)
             };
             
             // The name is copied so that each swatch's click handler applies its own preset.
@@ -331,7 +331,7 @@ public partial class OverlayWindow
 
         // The handlers are wired after the field has been assigned, so the key handler can reach
         // the input box.
-        removeGameBtn.Click += OnAddCustomGameClick;
+        removeGameBtn.Click += OnRemoveCustomGameClick;
         customGameInput.KeyDown += OnCustomGameKeyDown;
         addGameBtn.Click    += BrowseForGameExecutable;
 

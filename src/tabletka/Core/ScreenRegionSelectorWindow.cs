@@ -64,9 +64,9 @@ namespace tabletka.Core
                 },
             };
             // Treats the hint as 420 DIP wide and centres it within the primary screen's width
-            // only.
-            Canvas.SetLeft(hint, (SystemParameters.PrimaryScreenWidth - 420) / 2);
-            Canvas.SetTop(hint, 28);
+            // only; the primary screen's origin lies at minus the virtual desktop's origin here.
+            Canvas.SetLeft(hint, (SystemParameters.PrimaryScreenWidth - 420) / 2 - SystemParameters.VirtualScreenLeft);
+            Canvas.SetTop(hint, 28 - SystemParameters.VirtualScreenTop);
             _canvas.Children.Add(hint);
 
             _selectionRect = new Rectangle
@@ -131,6 +131,8 @@ namespace tabletka.Core
             };
 
             MouseLeftButtonUp += OnMouseUp;
+            // Alt+F4 or any other close ends the task with null too, so the caller never hangs.
+            Closed += (_, _) => _tcs.TrySetResult(null);
         }
 
         private void UpdateRect(Point cur)
@@ -155,8 +157,8 @@ namespace tabletka.Core
         }
 
         /// <summary>
-        /// Must run on a WPF UI thread. The task ends with null on Escape or on a selection under
-        /// 24 DIP, otherwise with the region.
+        /// Must run on a WPF UI thread. The task ends with null on Escape, on any other close or
+        /// on a selection under 24 DIP, otherwise with the region.
         /// </summary>
         public static Task<Int32Rect?> SelectRegionAsync()
         {

@@ -113,12 +113,13 @@ public sealed class TraySettingsWindow : Window
     public const string NetTabKey = "relay";
 
     /// <summary>
-    /// This order drives Ctrl+Tab cycling.
+    /// This order drives Ctrl+Tab cycling; it is the rail's order.
     /// </summary>
     private static readonly string[] OrderedTabKeys = new[]
     {
         UiStrings.TabLauncher(),
         UiStrings.TabAudio(),
+        UiStrings.TabExtra(),
         UiStrings.TabYandexMusic(),
         UiStrings.TabDiscord(),
         UiStrings.TabTelegram(),
@@ -434,7 +435,7 @@ public sealed class TraySettingsWindow : Window
             // tab.
             if (currentIndex < 0) currentIndex = 0;
             // Adding Length before the modulo keeps the sum non-negative, so stepping back from
-            // index 0 wraps to the last tab: with 10 keys, (0 - 1 + 10) % 10 = 9.
+            // index 0 wraps to the last tab: with 11 keys, (0 - 1 + 11) % 11 = 10.
             var nextIndex = (currentIndex + (backward ? -1 : 1) + OrderedTabKeys.Length) % OrderedTabKeys.Length;
             SelectTab(OrderedTabKeys[nextIndex]);
         }
