@@ -45,6 +45,7 @@ public static class UiStrings
     public static string ContentTooltip() => nameof(ContentTooltip);
     public static string CopiedFormat() => nameof(CopiedFormat);
     public static string CopyDiagnosticsKey() => nameof(CopyDiagnosticsKey);
+    public static string CopyFailedFormat() => nameof(CopyFailedFormat);
     public static string CopyTooltipFormat() => nameof(CopyTooltipFormat);
     public static string DailyGoalLabelKey() => nameof(DailyGoalLabelKey);
     public static string DeleteTooltip() => nameof(DeleteTooltip);

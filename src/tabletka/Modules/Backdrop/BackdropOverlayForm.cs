@@ -96,6 +96,8 @@ public sealed class BackdropOverlayForm : Form
         _recUiTimer = new System.Windows.Forms.Timer { Interval = 80 };
         _recUiTimer.Tick += (_, _) => Invalidate();
         ContextMenuStrip = BuildContextMenu();
+        GeometryChanged += UpdateClickThroughRegion;
+        Resize += (_, _) => UpdateClickThroughRegion();
         LocalizationService.LanguageChanged += OnLanguageChanged;
         RefreshAudioDevicesCacheAsync();
     }
@@ -239,9 +241,9 @@ public sealed class BackdropOverlayForm : Form
         menu.Items.Add(PaddingMenu);
 
         var mSizePresets = new ToolStripMenuItem(Localize("backdrop.menu.size"));
-        foreach (var (key, Width, Height) in new[] { ("backdrop.size.16_9", 1280, 720), ("backdrop.size.4_3", 960, 540), ("backdrop.size.1_25", 960, 720), ("backdrop.size.1_1", 800, 800), ("backdrop.size.9_16", 540, 960) })
+        foreach (var (key, Width, Height) in new[] { ("backdrop.size.16_9", 1280, 720), ("backdrop.size.4_3", 960, 720), ("backdrop.size.1_25", 900, 720), ("backdrop.size.1_1", 800, 800), ("backdrop.size.9_16", 540, 960) })
         {
-            var item = new ToolStripMenuItem(key);
+            var item = new ToolStripMenuItem(Localize(key)) { Tag = key };
             item.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.WsWidth = Width; _cfg.WsHeight = Height; ApplyConfigChanges(true); };
             mSizePresets.DropDownItems.Add(item);
         }
@@ -428,6 +430,8 @@ public sealed class BackdropOverlayForm : Form
 
             mSizePresets.Text = Localize("backdrop.menu.size");
             mSizePresets.Enabled = !lockUi;
+            foreach (ToolStripMenuItem sizeItem in mSizePresets.DropDownItems)
+                sizeItem.Text = Localize((string)sizeItem.Tag!);
             RadiusMenu.Text = Localize("backdrop.menu.radius");
             OpacityMenu.Text = Localize("backdrop.menu.opacity");
             mFps.Text = Localize("backdrop.menu.fps");
@@ -929,8 +933,24 @@ public sealed class BackdropOverlayForm : Form
     private void ToggleClickThrough()
     {
         _clickThrough = !_clickThrough;
+        UpdateClickThroughRegion();
         UpdateWindowTitle();
         Invalidate();
+    }
+
+    // HTTRANSPARENT hands a click on only to windows of this thread, so with click-through on the
+    // inner frame is cut out of the window region: clicks there reach any program below, while the
+    // border band stays the form's for dragging, the menu and focus.
+    private void UpdateClickThroughRegion()
+    {
+        var innerRect = Rectangle.Inflate(_cfg.GetFrameRect(ClientSize.Width, ClientSize.Height), -ResizeBorder, -ResizeBorder);
+        Region? region = null;
+        if (_clickThrough && innerRect.Width > 0 && innerRect.Height > 0)
+        {
+            region = new Region(ClientRectangle);
+            region.Exclude(innerRect);
+        }
+        Region = region;
     }
 
     protected override void OnMouseUp(MouseEventArgs e)

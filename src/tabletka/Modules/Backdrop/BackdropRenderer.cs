@@ -144,6 +144,7 @@ public sealed class BackdropRenderer : IDisposable
             }
 
             _cachedWmImage?.Dispose();
+            _cachedWmImage = null;
             // FileShare.ReadWrite lets another program keep writing the file while it is read.
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var original = Image.FromStream(fs);
@@ -200,9 +201,9 @@ public sealed class BackdropRenderer : IDisposable
         var frame = customFrame ?? cfg.GetFrameRect(cw, ch);
         bool hasSafeMargin = frame.X > 0 || frame.Y > 0 || frame.Right < cw || frame.Bottom < ch;
 
-        // When the content fills the whole frame and there is no margin, the background would be
-        // completely covered, so it is not drawn.
-        if (hasSafeMargin || content is null)
+        // Only square-cornered content of the frame's exact size with no margin covers the whole
+        // background, so only then it is not drawn.
+        if (hasSafeMargin || content is null || cfg.Radius > 0 || content.Size != frame.Size)
         {
             // Фон пьедестала (кэшируем, если конфиг не менялся).
             var bgLayer = GetOrBuildBackgroundLayer(cfg, cw, ch, frame);

@@ -781,9 +781,10 @@ namespace tabletka.Modules.Hydration
         {
             var now = DateTime.UtcNow;
             var delta = now - _lastTickUtc;
-            // A negative gap or one longer than a tick, such as after sleep or a clock change, is
-            // treated as 10 s. This keeps the AFK shift below from jumping the reminder by hours.
-            if (delta < TimeSpan.Zero || delta > TimeSpan.FromSeconds(30)) delta = TimeSpan.FromSeconds(10);
+            // A negative gap or one longer than two ticks, such as after sleep or a clock change, is
+            // treated as 10 s. This keeps the AFK shift below from jumping the reminder by hours,
+            // while a tick that comes a little late still counts in full.
+            if (delta < TimeSpan.Zero || delta > TimeSpan.FromSeconds(60)) delta = TimeSpan.FromSeconds(10);
 
             if (_resetConfirmUntilUtc != DateTime.MinValue && now >= _resetConfirmUntilUtc)
             {

@@ -61,13 +61,15 @@ namespace tabletka.Modules.Media
             if (nextIdx < 0 || nextIdx >= _currentLyrics.SyncedLines.Count) return;
 
             TimeSpan jump = _currentLyrics.SyncedLines[nextIdx].Time;
-            // The local state and UI move before the session call, so the display jumps even if
-            // the player rejects or throws on the seek.
+            // The local state and UI move only once the player has taken the seek, so a rejected
+            // or failed seek leaves the display where playback still is.
+            bool ok = false;
+            try { ok = await session.TryChangePlaybackPositionAsync(jump.Ticks); } catch { }
+            if (!ok) return;
             _trackPosition = jump;
             _timelineAnchorTicks = System.Diagnostics.Stopwatch.GetTimestamp();
             UpdateSeekBarUi();
             UpdateLyricsSyncUi(force: true);
-            try { await session.TryChangePlaybackPositionAsync(jump.Ticks); } catch { }
         }
 
         private enum LyricsDisplayMode

@@ -269,7 +269,7 @@ public class NewsModule : IIslandModule, IDisposable
             var body = await _http.GetStringAsync("http://ip-api.com/json/?fields=status,countryCode,city", cts.Token);
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
-            if (root.TryGetProperty("status", out var st) && st.GetBoolean())
+            if (root.TryGetProperty("status", out var st) && st.GetString() == "success")
             {
                 var cc = root.TryGetProperty("countryCode", out var c) ? (c.GetString() ?? "").Trim().ToUpperInvariant() : "";
                 var city = root.TryGetProperty("city", out var ciy) ? (ciy.GetString() ?? "").Trim() : "";
@@ -708,7 +708,7 @@ public class NewsModule : IIslandModule, IDisposable
             else if (_items.Count > 0 && _lastNewsSuccessAt.HasValue)
             {
                 _compactText.Text = $"Обн. {_lastNewsSuccessAt.Value:dd.MM HH:mm}: {_items[0].Title}";
-                UpdateMarqueeText();
+                StartMarqueeAnimation();
             }
             else if (_items.Count == 0)
             {
@@ -721,7 +721,7 @@ public class NewsModule : IIslandModule, IDisposable
             if (_items.Count > 0 && _lastNewsSuccessAt.HasValue)
             {
                 _compactText.Text = $"Обн. {_lastNewsSuccessAt.Value:dd.MM HH:mm}: {_items[0].Title}";
-                UpdateMarqueeText();
+                StartMarqueeAnimation();
             }
             else if (_items.Count == 0)
             {

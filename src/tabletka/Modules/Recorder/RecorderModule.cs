@@ -346,12 +346,12 @@ public sealed class RecorderModule : IIslandModule, IDisposable
     public void Dispose()
     {
         _voiceCapture?.StopRecording();
-        // Close raises FormClosed, which already clears the field; disposing afterwards still
-        // frees the form's resources.
+        // Close raises FormClosed, which disposes the shown form and clears the field; Dispose
+        // still frees a form whose close was cancelled (a recording being stopped).
         if (_overlayForm != null && !_overlayForm.IsDisposed)
         {
             _overlayForm.Close();
-            _overlayForm.Dispose();
+            _overlayForm?.Dispose();
             _overlayForm = null;
         }
     }

@@ -199,10 +199,8 @@ public class ServerPulseModule : IIslandModule, IDisposable
             _nodesPanel.Children.Clear();
             for (int i = 0; i < results.Count; i++)
             {
-                // The captured index refers to the node's position at the time of this pass. The
-                // bounds check in the handler only prevents an out-of-range removal; if the config
-                // list changed since this pass, a different node may be removed.
-                int idx = i;
+                // The remove button captures the row's own node, not its index, so it removes that
+                // node even if the config list changed since this pass.
                 var res = results[i];
 
                 var row = ThemeBrushes.MakeCard(new Thickness(9, 5, 6, 5), new Thickness(0, 0, 0, 4), 9, false);
@@ -223,12 +221,10 @@ public class ServerPulseModule : IIslandModule, IDisposable
                 };
                 removeBtn.Click += async (_, _) =>
                 {
-                    if (idx >= 0 && idx < ConfigService.Current.ServerNodes.Count)
+                    if (ConfigService.Current.ServerNodes.Remove(res.config))
                     {
-                        ConfigService.Current.ServerNodes.RemoveAt(idx);
                         ConfigService.Save();
-                        // Re-polling rebuilds every row, so each remove button gets an index that
-                        // matches the new list.
+                        // Re-polling rebuilds every row from the new list.
                         await PollAllNodesAsync();
                     }
                 };
@@ -444,7 +440,7 @@ public class ServerPulseModule : IIslandModule, IDisposable
                 {
                     var parts = host.Split(':');
                     resHost = parts[0];
-                    int.TryParse(parts[1], out resPort);
+                    if (!int.TryParse(parts[1], out resPort)) resPort = 443;
                 }
 
                 // Inserting at index 0 makes the new node the one summarized in the compact pill.

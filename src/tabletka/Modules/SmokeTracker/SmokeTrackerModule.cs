@@ -669,6 +669,9 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
 
             var nextKey = nextDate.ToString("yyyy-MM-dd");
             _state.ActiveDateKey = nextKey;
+            // A stay-up-late extension ends with the New Day, or the next boundary check would
+            // put the active key back on yesterday.
+            _state.ExtendedPrevDateKey = null;
             // Seeding the new key with 0 gives it an entry right away, so it counts toward the
             // per-day average even before any smoke.
             _state.DailyCounts[nextKey] = 0;

@@ -325,7 +325,12 @@ namespace tabletka.Modules.Snippets
                         };
                         t.Start();
                     }
-                    catch { }
+                    catch
+                    {
+                        // Another program holding the clipboard makes SetText throw; the status
+                        // says so, so the old clipboard text is not pasted as this snippet.
+                        _statusText.Text = string.Format(tabletka.Services.LocalizationService.T(UiStrings.CopyFailedFormat()), entry.Title);
+                    }
                 };
 
                 var rowPanel = new DockPanel();

@@ -386,8 +386,11 @@ namespace tabletka.Modules.Timer
                                 _remaining = TimeSpan.FromMilliseconds(remMs);
                                 _targetEndUtc = DateTime.UtcNow.Add(_remaining);
                             }
-                            // A "running" snapshot whose end has already passed resets the timer
-                            // to full, stopped, instead of firing the alarm locally.
+                            else
+                                _remaining = TimeSpan.Zero;
+                            // A "running" snapshot whose end has already passed, or that gives no
+                            // time left, resets the timer to full, stopped, instead of starting
+                            // against an old end time and firing the alarm locally.
                             if (_remaining > TimeSpan.Zero)
                             {
                                 _isRunning = true;
