@@ -47,7 +47,7 @@ public static class StatsProbe
         // The handle is taken before probing, so an API report still carries the window of the
         // found process, or zero if none was found.
         IntPtr hwnd = proc?.MainWindowHandle ?? IntPtr.Zero;
-        var proc_name = proc?.ProcessName ?? UiStrings.iqy();
+        var processName = proc?.ProcessName ?? UiStrings.iqy();
 
         foreach (int port in _probePorts)
         {
@@ -128,18 +128,18 @@ public static class StatsProbe
                 var title = proc.MainWindowTitle ?? UiStrings.fxa();
                 if (!string.IsNullOrWhiteSpace(title))
                 {
-                    var tm = System.Text.RegularExpressions.Regex.Match(
+                    var amountMatch = System.Text.RegularExpressions.Regex.Match(
                         title,
                         UiStrings.irf(),
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-                    var pm = System.Text.RegularExpressions.Regex.Match(
+                    var percentMatch = System.Text.RegularExpressions.Regex.Match(
                         title, UiStrings.irg());
                     double pVal = 0;
                     // The decimal comma is changed to a dot so that invariant parsing accepts
                     // values like "12,5".
-                    if (pm.Success && double.TryParse(
-                            pm.Groups[1].Value.Replace(',', '.'),
+                    if (percentMatch.Success && double.TryParse(
+                            percentMatch.Groups[1].Value.Replace(',', '.'),
                             System.Globalization.NumberStyles.Any,
                             System.Globalization.CultureInfo.InvariantCulture,
                             out double p))
@@ -147,10 +147,10 @@ public static class StatsProbe
 
                     // If the amount pattern matches but its value is 0.05 or less, the
                     // percent-only branch is skipped and the method returns null.
-                    if (tm.Success)
+                    if (amountMatch.Success)
                     {
-                        var valStr = tm.Groups[1].Value.Replace(',', '.');
-                        var unit = NormalizeUnit(tm.Groups[2].Value);
+                        var valStr = amountMatch.Groups[1].Value.Replace(',', '.');
+                        var unit = NormalizeUnit(amountMatch.Groups[2].Value);
 
                         if (double.TryParse(valStr,
                                 System.Globalization.NumberStyles.Any,
@@ -159,7 +159,7 @@ public static class StatsProbe
                         {
                             return new StatusReport(
                                 IsActive: true,
-                                ProcessName: proc_name,
+                                ProcessName: processName,
                                 Title: CleanTitle(title),
                                 Percent: pVal,
                                 Message: $"{val.ToString(UiStrings.gij())}{UiStrings.fxg()}{unit}",
@@ -170,7 +170,7 @@ public static class StatsProbe
                     {
                         return new StatusReport(
                             IsActive: true,
-                            ProcessName: proc_name,
+                            ProcessName: processName,
                             Title: CleanTitle(title),
                             Percent: pVal,
                             Message: $"{pVal.ToString(UiStrings.gil())}{UiStrings.gtd()}",
