@@ -69,8 +69,8 @@ public static class ProcessResourceReport
 
     private static async Task<List<ProcessEntry>> GetTopCpuProcessesAsync(int count)
     {
-        Dictionary<int, (string Name, TimeSpan CpuTime)> dictionary = new Dictionary<int, (string, TimeSpan)>();
-        DateTime utcNow = DateTime.UtcNow;
+        Dictionary<int, (string Name, TimeSpan CpuTime)> firstSample = new Dictionary<int, (string, TimeSpan)>();
+        DateTime sampleStart = DateTime.UtcNow;
         Process[] processes = Process.GetProcesses();
         foreach (Process process in processes)
         {
@@ -83,7 +83,7 @@ public static class ProcessResourceReport
                     // Ids 0 through 4 are excluded here and in every other view.
                     if (process.Id > 4)
                     {
-                        dictionary[process.Id] = (process.ProcessName, process.TotalProcessorTime);
+                        firstSample[process.Id] = (process.ProcessName, process.TotalProcessorTime);
                     }
                 }
                 catch
@@ -96,8 +96,8 @@ public static class ProcessResourceReport
         await Task.Delay(260);
         // Wall time actually elapsed between the two snapshots, never below 1 ms so the division
         // below cannot be by zero.
-        double num = Math.Max(1.0, (DateTime.UtcNow - utcNow).TotalMilliseconds);
-        int num2 = Math.Max(1, Environment.ProcessorCount);
+        double elapsedMs = Math.Max(1.0, (DateTime.UtcNow - sampleStart).TotalMilliseconds);
+        int coreCount = Math.Max(1, Environment.ProcessorCount);
         List<ProcessEntry> list = new List<ProcessEntry>();
         processes = Process.GetProcesses();
         foreach (Process process2 in processes)
@@ -109,19 +109,19 @@ public static class ProcessResourceReport
                     // Processes started after the first snapshot have no baseline and are skipped;
                     // a reused Id with a new process can give a negative delta, which the clamp
                     // turns into 0.
-                    if (!dictionary.TryGetValue(process2.Id, out (string Name, TimeSpan CpuTime) value))
+                    if (!firstSample.TryGetValue(process2.Id, out (string Name, TimeSpan CpuTime) value))
                     {
                         continue;
                     }
                     // Share of all cores over the sample window, clamped to 0..100. Example: 520
                     // ms of processor time over a 260 ms window on 4 cores gives 520 / (260 * 4) *
                     // 100 = 50.
-                    double num3 = Math.Clamp((process2.TotalProcessorTime - value.CpuTime).TotalMilliseconds / (num * (double)num2) * 100.0, 0.0, 100.0);
+                    double cpuPercent = Math.Clamp((process2.TotalProcessorTime - value.CpuTime).TotalMilliseconds / (elapsedMs * coreCount) * 100.0, 0.0, 100.0);
                     // Entries under 0.1 percent are dropped, so an idle system can return an empty
                     // list.
-                    if (num3 >= 0.1)
+                    if (cpuPercent >= 0.1)
                     {
-                        list.Add(new ProcessEntry(value.Name, process2.Id, num3.ToString(Resources.UiStrings.gij()) + Resources.UiStrings.gtd(), num3));
+                        list.Add(new ProcessEntry(value.Name, process2.Id, cpuPercent.ToString(Resources.UiStrings.gij()) + Resources.UiStrings.gtd(), cpuPercent));
                     }
                 }
                 catch
@@ -134,7 +134,7 @@ public static class ProcessResourceReport
 
     private static List<ProcessEntry> GetTopGpuProcesses(int count)
     {
-        Dictionary<int, double> dictionary = new Dictionary<int, double>();
+        Dictionary<int, double> gpuByPid = new Dictionary<int, double>();
         List<(int Pid, PerformanceCounter Counter)> counters = new List<(int, PerformanceCounter)>();
         try
         {
@@ -174,7 +174,7 @@ public static class ProcessResourceReport
                     {
                         // Several counter instances can carry the same process Id, so their
                         // values are summed per Id.
-                        dictionary[pid] = dictionary.GetValueOrDefault(pid) + counter.NextValue();
+                        gpuByPid[pid] = gpuByPid.GetValueOrDefault(pid) + counter.NextValue();
                     }
                     catch
                     {
@@ -188,17 +188,17 @@ public static class ProcessResourceReport
         foreach (var (_, counter) in counters)
             counter.Dispose();
         List<ProcessEntry> list = new List<ProcessEntry>();
-        if (dictionary.Count > 0)
+        if (gpuByPid.Count > 0)
         {
             // Twice the requested count is taken, since some Ids may belong to processes that have
             // exited and are skipped below.
-            foreach (KeyValuePair<int, double> item in dictionary.OrderByDescending((KeyValuePair<int, double> k) => k.Value).Take(count * 2))
+            foreach (KeyValuePair<int, double> item in gpuByPid.OrderByDescending((KeyValuePair<int, double> k) => k.Value).Take(count * 2))
             {
                 try
                 {
                     using Process process = Process.GetProcessById(item.Key);
-                    double num = Math.Clamp(item.Value, 0.0, 100.0);
-                    list.Add(new ProcessEntry(process.ProcessName, item.Key, num.ToString(Resources.UiStrings.gij()) + Resources.UiStrings.gtd(), num));
+                    double gpuPercent = Math.Clamp(item.Value, 0.0, 100.0);
+                    list.Add(new ProcessEntry(process.ProcessName, item.Key, gpuPercent.ToString(Resources.UiStrings.gij()) + Resources.UiStrings.gtd(), gpuPercent));
                 }
                 catch
                 {
@@ -219,8 +219,8 @@ public static class ProcessResourceReport
                         continue;
                     }
                     // Working set in bytes converted to MB (1048576 = 1024 * 1024).
-                    double num2 = (double)process2.WorkingSet64 / 1048576.0;
-                    list.Add(new ProcessEntry(process2.ProcessName, process2.Id, string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibc()), num2.ToString(Resources.UiStrings.gil())), num2));
+                    double workingSetMb = process2.WorkingSet64 / 1048576.0;
+                    list.Add(new ProcessEntry(process2.ProcessName, process2.Id, string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibc()), workingSetMb.ToString(Resources.UiStrings.gil())), workingSetMb));
                 }
                 catch
                 {
@@ -247,11 +247,11 @@ public static class ProcessResourceReport
                 {
                     continue;
                 }
-                double num = (double)process.WorkingSet64 / 1048576.0;
+                double workingSetMb = process.WorkingSet64 / 1048576.0;
                 // At 1024 MB and above the caption switches to GB; sorting still uses MB, so a
                 // 2048 MB process shows 2 GB but ranks by 2048.
-                string subCaption = ((num >= 1024.0) ? string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibd()), (num / 1024.0).ToString(Resources.UiStrings.gih())) : string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibc()), num.ToString(Resources.UiStrings.gil())));
-                list.Add(new ProcessEntry(process.ProcessName, process.Id, subCaption, num));
+                string subCaption = ((workingSetMb >= 1024.0) ? string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibd()), (workingSetMb / 1024.0).ToString(Resources.UiStrings.gih())) : string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibc()), workingSetMb.ToString(Resources.UiStrings.gil())));
+                list.Add(new ProcessEntry(process.ProcessName, process.Id, subCaption, workingSetMb));
             }
             catch
             {
@@ -281,8 +281,8 @@ public static class ProcessResourceReport
                 int handleCount = process.HandleCount;
                 // Threads are weighted ten times a handle. Example: 20 threads and 300 handles
                 // score 20 * 10 + 300 = 500.
-                double num = (double)(threadCount * 10 + handleCount);
-                list.Add(new ProcessEntry(process.ProcessName, process.Id, string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibe()), threadCount, handleCount), num));
+                double score = threadCount * 10 + handleCount;
+                list.Add(new ProcessEntry(process.ProcessName, process.Id, string.Format(tabletka.Services.LocalizationService.T(Resources.UiStrings.ibe()), threadCount, handleCount), score));
             }
             catch
             {
