@@ -28,7 +28,6 @@ namespace App.Services
             Action<string>? onProgress = null,
             CancellationToken ct = default)
         {
-            string audioDir = targetDir;
             // An artist equal to this placeholder string is treated as no artist, so the query
             // becomes the title alone.
             var cleanArtist = artist == UiStrings.hcc() ? string.Empty : artist.Trim();
@@ -37,7 +36,7 @@ namespace App.Services
 
             // Strategy 1: download service
             onProgress?.Invoke(UiStrings.kkl());
-            var httpResult = await TryDownloadViaHttpAsync(cleanArtist, cleanTitle, audioDir, onProgress, ct);
+            var httpResult = await TryDownloadViaHttpAsync(cleanArtist, cleanTitle, targetDir, onProgress, ct);
             // A successful download-service result returns at once, so the external tool is never
             // started; this path hands back the enriched file without calling MediaStorageRouter.
             if (httpResult.success) return httpResult;
@@ -45,7 +44,7 @@ namespace App.Services
             // Strategy 2: external downloader tool
             int durationMs = await FetchTrackDurationAsync(query, ct);
             onProgress?.Invoke(UiStrings.kkn());
-            return await TryDownloadViaToolAsync(query, audioDir, onProgress, ct, durationMs);
+            return await TryDownloadViaToolAsync(query, targetDir, onProgress, ct, durationMs);
         }
 
         private static HttpClient Http => HttpCache.ApiClient();
