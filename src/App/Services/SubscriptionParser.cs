@@ -406,10 +406,10 @@ public static class SubscriptionParser
             var content = trimmed[8..];
             var hashIndex = content.IndexOf('#');
             var fragment = hashIndex >= 0 ? content[(hashIndex + 1)..] : string.Empty;
-            var aboveHash = hashIndex >= 0 ? content[..hashIndex] : content;
-            var queryIndex = aboveHash.IndexOf('?');
-            var authority = queryIndex >= 0 ? aboveHash[..queryIndex] : aboveHash;
-            var query = queryIndex >= 0 ? aboveHash[(queryIndex + 1)..] : string.Empty;
+            var beforeHash = hashIndex >= 0 ? content[..hashIndex] : content;
+            var queryIndex = beforeHash.IndexOf('?');
+            var authority = queryIndex >= 0 ? beforeHash[..queryIndex] : beforeHash;
+            var query = queryIndex >= 0 ? beforeHash[(queryIndex + 1)..] : string.Empty;
             var serverSection = authority.Trim().TrimEnd('/');
 
             // LastIndexOf keeps any '@' inside the UUID part with the user section; the host part
@@ -437,13 +437,13 @@ public static class SubscriptionParser
                 fingerprint = "chrome";
             var publicKey = GetQueryValue("pbk", "publicKey");
             var shortId = GetQueryValue("sid", "shortId");
-            var spx = GetQueryValue("spx", "spiderX");
+            var spiderX = GetQueryValue("spx", "spiderX");
             var headerType = GetQueryValue("headerType");
             if (string.IsNullOrEmpty(headerType))
                 headerType = "none";
             var alpn = GetQueryValue("alpn");
             var path = GetQueryValue("path");
-            var host2 = GetQueryValue("host");
+            var hostHeader = GetQueryValue("host");
             var serviceName = GetQueryValue("serviceName");
             var name = DecodeShareValue(fragment).Trim();
             var displayName = string.IsNullOrWhiteSpace(name) ? "VLESS Node " + host : name;
@@ -468,12 +468,12 @@ public static class SubscriptionParser
                 Fingerprint = fingerprint,
                 PublicKey = publicKey,
                 ShortId = shortId,
-                SpiderX = spx,
+                SpiderX = spiderX,
                 Network = network,
                 HeaderType = headerType,
                 Alpn = alpn,
                 Path = path,
-                HostHeader = host2,
+                HostHeader = hostHeader,
                 ServiceName = serviceName
             };
 
