@@ -526,9 +526,9 @@ public sealed class VpnManager
                 gate.Release();
             }
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            return (false, ex2.Message);
+            return (false, ex.Message);
         }
     }
 
@@ -642,9 +642,9 @@ public sealed class VpnManager
                 gate.Release();
             }
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            return (false, ex2.Message);
+            return (false, ex.Message);
         }
     }
 
@@ -713,8 +713,7 @@ public sealed class VpnManager
                 if ((int)response.StatusCode is >= 200 and < 400)
                 {
                     stopwatch.Stop();
-                    var elapsed = Math.Max(1, (int)stopwatch.ElapsedMilliseconds);
-                    pingMs = elapsed;
+                    pingMs = Math.Max(1, (int)stopwatch.ElapsedMilliseconds);
                 }
             }
             else
@@ -724,8 +723,7 @@ public sealed class VpnManager
                 cancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(3.0));
                 await tcpClient.ConnectAsync(node.Host, node.Port, cancellationTokenSource.Token).ConfigureAwait(false);
                 stopwatch.Stop();
-                var elapsed = Math.Max(1, (int)stopwatch.ElapsedMilliseconds);
-                pingMs = elapsed;
+                pingMs = Math.Max(1, (int)stopwatch.ElapsedMilliseconds);
             }
         }
         catch
