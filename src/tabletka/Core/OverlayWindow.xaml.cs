@@ -291,7 +291,7 @@ public partial class OverlayWindow
 
         var removeGameBtn = new Button
         {
-            Content    = tabletka.Services.AppServices.GetMinusIR(),
+            Content    = tabletka.Services.AppServices.CreateMinusIcon(),
             ToolTip    = LocalizationService.T("system.gaming.custom_remove"),
             Background = new SolidColorBrush(Color.FromRgb(248, 250, 252)),
             Foreground = new SolidColorBrush(Color.FromRgb(9, 10, 14)),
@@ -527,7 +527,7 @@ public partial class OverlayWindow
         var changelogPanel = new StackPanel();
         changelogPanel.Children.Add(new TextBlock
         {
-            Text       = string.Format(LocalizationService.T("system.changelog.title"), AppServices.BuildTimestamp()),
+            Text       = string.Format(LocalizationService.T("system.changelog.title"), AppServices.ReleaseDate()),
             Foreground = new SolidColorBrush(Color.FromRgb(96, 165, 250)),
             FontSize   = 10.5,
             FontWeight = FontWeights.SemiBold,
