@@ -494,7 +494,7 @@ public partial class OverlayWindow : Window
     {
         IntPtr hwnd = new WindowInteropHelper(this).Handle;
         // Needs the real HWND, so it runs on Loaded rather than in the constructor.
-        IdleDetector.ApplyGhostTransparencyFilter(hwnd);
+        IdleDetector.ApplyToolWindowNoActivate(hwnd);
 
         _hwndSource = HwndSource.FromHwnd(hwnd);
         _hwndSource?.AddHook(WndProc);

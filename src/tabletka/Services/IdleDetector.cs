@@ -86,7 +86,7 @@ public static class IdleDetector
     /// Keeps the overlay out of Alt+Tab and the taskbar (tool window) and stops clicks from
     /// activating it, so the pill never takes focus from the application in use.
     /// </summary>
-    public static void ApplyGhostTransparencyFilter(nint hwnd)
+    public static void ApplyToolWindowNoActivate(nint hwnd)
     {
         if (hwnd == IntPtr.Zero) return;
         SetLong(hwnd, GWL_EXSTYLE, GetLong(hwnd, GWL_EXSTYLE) | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
