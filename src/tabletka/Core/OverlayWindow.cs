@@ -369,7 +369,7 @@ namespace tabletka.Core
                 FontWeight = FontWeights.SemiBold,
                 Cursor = Cursors.Hand
             };
-            mediaSettingsButton.Click += (_, _) => BluetoothDeviceCache.OpenExternalLink();
+            mediaSettingsButton.Click += (_, _) => BluetoothDeviceCache.OpenBluetoothSettings();
 
             actionsPanel.Children.Add(ui.powerBtn);
             actionsPanel.Children.Add(ui.refreshBtn);

@@ -45,7 +45,7 @@ public sealed class BluetoothDeviceCache
     /// <summary>
     /// Opens the Windows Bluetooth settings page; a failed launch is ignored.
     /// </summary>
-    public static void OpenExternalLink()
+    public static void OpenBluetoothSettings()
     {
         try { Process.Start(new ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true }); } catch { }
     }
