@@ -250,7 +250,7 @@ public partial class App : Application
         }, DispatcherPriority.ContextIdle);
         // The hook runs a non-silent check, so the user sees a dialog even when already on the
         // latest version.
-        UpdateManager.BeforeInstallHook = () => UpdateManager2.UpdateAsync(cancellationToken: _appCts.Token);
+        UpdateManager.CheckAndInstallHook = () => UpdateManager2.UpdateAsync(cancellationToken: _appCts.Token);
         _ = RunStartupUpdateCheckSafeAsync(_appCts.Token);
     }
 

@@ -403,8 +403,8 @@ public partial class OverlayWindow
         lanyardOpenBtn.Click += async (_, _) =>
         {
             // The hook is optional. When no hook is set, clicking the button does nothing.
-            if (UpdateManager.BeforeInstallHook is not null)
-                await UpdateManager.BeforeInstallHook();
+            if (UpdateManager.CheckAndInstallHook is not null)
+                await UpdateManager.CheckAndInstallHook();
         };
         lanyardActionGroup.Children.Add(lanyardOpenBtn);
 

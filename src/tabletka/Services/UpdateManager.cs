@@ -27,7 +27,7 @@ public static class UpdateManager
     private static readonly JsonSerializerOptions ManifestJsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>Set by App to its whole check-and-install pass; the settings' update button runs it.</summary>
-    public static Func<Task>? BeforeInstallHook { get; set; }
+    public static Func<Task>? CheckAndInstallHook { get; set; }
 
     /// <summary>The last check's result; null before the first check.</summary>
     public static UpdatePackage? CurrentPackage { get; private set; }
