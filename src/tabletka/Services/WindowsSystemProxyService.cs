@@ -211,18 +211,18 @@ public static class WindowsSystemProxyService
             patterns.Add(UiStrings.FullVpnBypass3());
         }
 
-        foreach (var d in SubscriptionParser.ExtractHosts(customDirectDomains))
+        foreach (var host in SubscriptionParser.ExtractHosts(customDirectDomains))
         {
             // A host listed as both direct and proxied (or blocked) stays off the bypass list, so
             // the proxy or block rule wins.
-            if (customProxySet.Contains(d))
+            if (customProxySet.Contains(host))
                 continue;
 
-            patterns.Add(d);
+            patterns.Add(host);
             // Each plain host also gets the wildcard form so its subdomains bypass the proxy too,
             // for example "example.com" plus its wildcard variant.
-            if (!d.StartsWith(UiStrings.WildcardPrefix(), StringComparison.Ordinal))
-                patterns.Add(UiStrings.WildcardPrefix() + d);
+            if (!host.StartsWith(UiStrings.WildcardPrefix(), StringComparison.Ordinal))
+                patterns.Add(UiStrings.WildcardPrefix() + host);
         }
 
         // The local token is added last, after all other patterns.
