@@ -95,11 +95,11 @@ public static class DownloadQueuePersistence
                 Directory.CreateDirectory(outDir);
 
                 var result = await MediaResolver.SearchAndDownloadAsync(item.Input, outDir, item.ForceAudioOnly, item.ExplicitTitle, null, null, CancellationToken.None);
-                if (result.Item1 && result.Item2.Count > 0)
+                if (result.success && result.files.Count > 0)
                 {
                     MarkCompleted(item.Id, item.Input);
-                    DownloadHistory.AddFiles(result.Item2, item.ExplicitTitle);
-                    onFilesReady?.Invoke(result.Item2);
+                    DownloadHistory.AddFiles(result.files, item.ExplicitTitle);
+                    onFilesReady?.Invoke(result.files);
                 }
             }
             catch
