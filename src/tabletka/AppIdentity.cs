@@ -13,21 +13,21 @@ public static class AppIdentity
         public const string TrackerStateFile = "smoke_state.json";
 
         /// <summary>Kind of the state snapshot this device publishes, as the timer's "snapshot".</summary>
-        public const string TmokeTecumahKq = "snapshot";
+        public const string SnapshotKind = "snapshot";
 
         /// <summary>
         /// Topic of the published state, and the payload kind that registers one smoke.
         /// Lower case, because the received kind is compared after ToLowerInvariant.
         /// </summary>
-        public const string RelayPeerDesktop = "smoke";
+        public const string Topic = "smoke";
 
         /// <summary>Envelope kind of a delta event, the only kind that is published on again.</summary>
-        public const string TmokeTecumahEvent = "delta";
+        public const string DeltaKind = "delta";
     }
 
     public static class SmokeRelayAlias
     {
-        /// <summary>Second payload kind that registers one smoke; lower case like RelayPeerDesktop.</summary>
-        public const string TmokeCtomkrjtrfk = "tmoke.ctomkrjtrfk";
+        /// <summary>Second payload kind that registers one smoke; lower case like Smoke.Topic.</summary>
+        public const string PayloadKind = "tmoke.ctomkrjtrfk";
     }
 }

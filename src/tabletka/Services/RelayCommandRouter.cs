@@ -17,7 +17,7 @@ public static partial class RelayCommandRouter
     public const string ModuleWater = "water";
     public const string ModuleTimer = "timer";
     /// <summary>The topic the smoke tracker publishes under.</summary>
-    public const string ModuleSmoke = Tabletka.AppIdentity.Smoke.RelayPeerDesktop;
+    public const string ModuleSmoke = Tabletka.AppIdentity.Smoke.Topic;
     /// <summary>Commands for the island itself, such as show and expand.</summary>
     public const string ModuleOverlay = "overlay";
     /// <summary>Commands for the Media tab's player.</summary>

@@ -892,8 +892,8 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     {
         var todayCount = _state.DailyCounts.TryGetValue(_state.ActiveDateKey, out var c) ? c : 0;
         RelaySyncService.Instance.Enqueue(
-            AppIdentity.Smoke.TmokeTecumahKq,
-            AppIdentity.Smoke.RelayPeerDesktop,
+            AppIdentity.Smoke.SnapshotKind,
+            AppIdentity.Smoke.Topic,
             payload: new
             {
                 dayKey = _state.ActiveDateKey,
@@ -914,7 +914,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
 
         var isDeltaEvent = string.Equals(
             env.Kind,
-            AppIdentity.Smoke.TmokeTecumahEvent,
+            AppIdentity.Smoke.DeltaKind,
             StringComparison.OrdinalIgnoreCase);
 
         // Envelopes can arrive off the UI thread. State and control updates are marshalled onto
@@ -940,7 +940,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
                     // as it was.
                     if (delta > 0) _state.LastSmokeUtc = DateTime.UtcNow;
                 }
-                else if (kindStr == AppIdentity.Smoke.RelayPeerDesktop || kindStr == AppIdentity.SmokeRelayAlias.TmokeCtomkrjtrfk)
+                else if (kindStr == AppIdentity.Smoke.Topic || kindStr == AppIdentity.SmokeRelayAlias.PayloadKind)
                 {
                     var current = _state.DailyCounts.TryGetValue(_state.ActiveDateKey, out var cur) ? cur : 0;
                     _state.DailyCounts[_state.ActiveDateKey] = current + 1;
