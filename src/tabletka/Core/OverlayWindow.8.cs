@@ -458,7 +458,7 @@ namespace tabletka.Core
                         };
                         badge.Child = new TextBlock
                         {
-                            Text = UiStrings.FW_ACOUSTIC_PLAY_ON_GT + pct + "%",
+                            Text = UiStrings.CODE_FW_BT_BATTERY_PREFIX + pct + "%",
                             Foreground = badgeColor,
                             FontSize = 10,
                             FontWeight = FontWeights.Bold
@@ -489,7 +489,7 @@ namespace tabletka.Core
 
                     infoStack.Children.Add(new TextBlock
                     {
-                        Text = typeStr + UiStrings.CODE_ACOUSTIC_DEFAULT_INFO_LABEL + d.Name,
+                        Text = typeStr + UiStrings.CODE_FW_BT_KIND_SEPARATOR + d.Name,
                         Foreground = ThemeBrushes.PrimaryForeground,
                         FontSize = 11.5,
                         FontWeight = FontWeights.SemiBold,

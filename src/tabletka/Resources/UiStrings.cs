@@ -269,7 +269,7 @@ public static class UiStrings
     // Path data of the Bluetooth glyph; the art is missing, so it is a blank path.
     public static string BluetoothGlyphData() => "M 0,0";
     public static string BluetoothTitle() => "Bluetooth";
-    public static string CODE_ACOUSTIC_DEFAULT_INFO_LABEL => " · ";
+    public static string CODE_FW_BT_KIND_SEPARATOR => " · ";
     public static string CODE_FW_BT_KIND_AUDIO => "Audio";
     public static string CODE_FW_BT_KIND_COMPUTER => "Computer";
     public static string CODE_FW_BT_KIND_KEYBOARD => "Keyboard";
@@ -278,7 +278,7 @@ public static class UiStrings
     public static string CODE_FW_BT_KIND_PHONE => "Phone";
     public static string CODE_FW_BT_LE_BADGE => " · LE";
     public static string CODE_FW_BT_WAIT_ELLIPSIS => "…";
-    public static string FW_ACOUSTIC_PLAY_ON_GT => "🔋 ";
+    public static string CODE_FW_BT_BATTERY_PREFIX => "🔋 ";
 
     // ------------------------------------------------------------------ snippets
 
