@@ -396,7 +396,7 @@ public partial class App : Application
 
         // On the beta channel, every version and title shown gets the beta suffix. On release, the
         // suffix is empty.
-        var tabSuffix = string.Equals(check.GetUpdateChannel(), UpdateManager.ChannelBeta, StringComparison.OrdinalIgnoreCase)
+        var channelSuffix = string.Equals(check.GetUpdateChannel(), UpdateManager.ChannelBeta, StringComparison.OrdinalIgnoreCase)
             ? UiStrings.BetaChannelSuffix()
             : string.Empty;
         if (!check.HasUpdate)
@@ -404,8 +404,8 @@ public partial class App : Application
             if (!silentIfLatest)
             {
                 MessageBox.Show(
-                    string.Format(LocalizationService.T("UpdateNoneBody"), tabletka.AppVersion.Display + tabSuffix),
-                    LocalizationService.T("CheckUpdates") + tabSuffix,
+                    string.Format(LocalizationService.T("UpdateNoneBody"), tabletka.AppVersion.Display + channelSuffix),
+                    LocalizationService.T("CheckUpdates") + channelSuffix,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
             }
@@ -418,8 +418,8 @@ public partial class App : Application
             ? string.Empty
             : UiStrings.ChangelogHeader() + changelog;
         var shouldUpdate = MessageBox.Show(
-            string.Format(LocalizationService.T("UpdateAvailableBody"), check.Version + tabSuffix, tabletka.AppVersion.Display, changelogSuffix),
-            LocalizationService.T("CheckUpdates") + tabSuffix,
+            string.Format(LocalizationService.T("UpdateAvailableBody"), check.Version + channelSuffix, tabletka.AppVersion.Display, changelogSuffix),
+            LocalizationService.T("CheckUpdates") + channelSuffix,
             MessageBoxButton.YesNo,
             MessageBoxImage.Information) == MessageBoxResult.Yes;
         // Cancellation is checked again because the dialog can stay open while the app begins
@@ -505,7 +505,7 @@ public partial class App : Application
         // This handler resets the tooltip without a channel suffix. The `LanguageChanged` handler
         // added later calls `ApplyTrayMenuTexts`, which adds the suffix back, so the order of the
         // two subscriptions decides the final text.
-        void RefreshMenu()
+        void ResetTrayTooltip()
         {
             if (_trayIcon is not null)
             {
@@ -515,7 +515,7 @@ public partial class App : Application
             }
         }
 
-        LocalizationService.LanguageChanged += RefreshMenu;
+        LocalizationService.LanguageChanged += ResetTrayTooltip;
         var contextMenu = new System.Windows.Forms.ContextMenuStrip();
         var itemToggle = new System.Windows.Forms.ToolStripMenuItem(LocalizationService.T("TrayShowHide"), null, (_, _) => _overlay?.ToggleVisibility());
         var itemSettings = new System.Windows.Forms.ToolStripMenuItem(LocalizationService.T("TraySettings"), null, (_, _) => OpenTraySettingsWindow());
