@@ -513,7 +513,7 @@ public sealed class TraySettingsWindow : Window
         // Keys are lowercased and compared ignoring case so that they match the lowercased keys
         // passed to AddNavItem. Two tabs whose keys differ only by case would make ToDictionary
         // throw.
-        var rawTabs = tabs.ToDictionary(t => t.key.ToLowerInvariant(), t => CleanTabLabel(t.title), StringComparer.OrdinalIgnoreCase);
+        var overlayLabels = tabs.ToDictionary(t => t.key.ToLowerInvariant(), t => CleanTabLabel(t.title), StringComparer.OrdinalIgnoreCase);
         // The launcher badge shows total first, then enabled, joined by the separator string.
         var (totalModules, enabledModules) = _overlay.GetModulesCountSummary();
 
@@ -557,8 +557,8 @@ public sealed class TraySettingsWindow : Window
         {
             // The overlay's label wins when present and not blank; otherwise the built-in Russian
             // or English label is used.
-            var label = rawTabs.TryGetValue(key, out var rawLabelObj) && !string.IsNullOrWhiteSpace(rawLabelObj)
-                ? rawLabelObj
+            var label = overlayLabels.TryGetValue(key, out var overlayLabel) && !string.IsNullOrWhiteSpace(overlayLabel)
+                ? overlayLabel
                 : (ru ? fallbackRu : fallbackEn);
 
             // The launcher label is stripped of its count text because the count appears in the
@@ -574,7 +574,7 @@ public sealed class TraySettingsWindow : Window
             if (isSelected) activeLabel = label;
 
             // Inner Dock for icon + text + badge
-            var innerGrid = new DockPanel { LastChildFill = true };
+            var innerDock = new DockPanel { LastChildFill = true };
 
             // Right badge
             if (!string.IsNullOrWhiteSpace(rightBadge))
@@ -595,7 +595,7 @@ public sealed class TraySettingsWindow : Window
                     }
                 };
                 DockPanel.SetDock(badgeBorder, Dock.Right);
-                innerGrid.Children.Add(badgeBorder);
+                innerDock.Children.Add(badgeBorder);
             }
 
             // Icon
@@ -608,7 +608,7 @@ public sealed class TraySettingsWindow : Window
                 Child = BuildTabVectorIcon(key, isSelected ? AccentBrush : TextMuted)
             };
             DockPanel.SetDock(iconViewbox, Dock.Left);
-            innerGrid.Children.Add(iconViewbox);
+            innerDock.Children.Add(iconViewbox);
 
             // Label
             var navText = new TextBlock
@@ -620,7 +620,7 @@ public sealed class TraySettingsWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            innerGrid.Children.Add(navText);
+            innerDock.Children.Add(navText);
 
             var itemBorder = new Border
             {
@@ -631,7 +631,7 @@ public sealed class TraySettingsWindow : Window
                 BorderBrush = isSelected ? SelectedNavBorder : Brushes.Transparent,
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand,
-                Child = innerGrid
+                Child = innerDock
             };
 
             // Accent stripe for the active item
