@@ -166,12 +166,12 @@ public static class UiStrings
     public static string OverlaySettingsFooterDoneRu() => "Готово";
     public static string OverlaySettingsFooterHint() => "Changes are saved automatically";
     public static string OverlaySettingsFooterHintRu() => "Изменения сохраняются автоматически";
-    public static string SettingsSectionAudioSubEn() => string.Empty;
-    public static string SettingsSectionAudioSubRu() => string.Empty;
-    public static string SettingsSectionDiscordSubEn() => string.Empty;
-    public static string SettingsSectionDiscordSubRu() => string.Empty;
-    public static string SettingsSectionExtraSubEn() => string.Empty;
-    public static string SettingsSectionExtraSubRu() => string.Empty;
+    public static string SettingsSectionVpnSubEn() => string.Empty;
+    public static string SettingsSectionVpnSubRu() => string.Empty;
+    public static string SettingsSectionSmokeSubEn() => string.Empty;
+    public static string SettingsSectionSmokeSubRu() => string.Empty;
+    public static string SettingsSectionBluetoothSubEn() => string.Empty;
+    public static string SettingsSectionBluetoothSubRu() => string.Empty;
     public static string SettingsSectionGeneralEn() => "General";
     public static string SettingsSectionGeneralRu() => "Основное";
     public static string SettingsSectionInfoEn() => "Info";
@@ -180,52 +180,52 @@ public static class UiStrings
     public static string SettingsSectionIntegrationsRu() => "Интеграции";
     public static string SettingsSectionLauncherSubEn() => "Modules of the island";
     public static string SettingsSectionLauncherSubRu() => "Модули острова";
-    public static string SettingsSectionOperaSubEn() => string.Empty;
-    public static string SettingsSectionOperaSubRu() => string.Empty;
+    public static string SettingsSectionTorrentsSubEn() => string.Empty;
+    public static string SettingsSectionTorrentsSubRu() => string.Empty;
     public static string SettingsSectionSettingsSubEn() => "Program settings";
     public static string SettingsSectionSettingsSubRu() => "Настройки программы";
-    public static string SettingsSectionTelegramSubEn() => string.Empty;
-    public static string SettingsSectionTelegramSubRu() => string.Empty;
-    public static string SettingsSectionTheaterSubEn() => string.Empty;
-    public static string SettingsSectionTheaterSubRu() => string.Empty;
-    public static string SettingsSectionWhatsappSubEn() => string.Empty;
-    public static string SettingsSectionWhatsappSubRu() => string.Empty;
-    public static string SettingsSectionYandexSubEn() => string.Empty;
-    public static string SettingsSectionYandexSubRu() => string.Empty;
-    public static string SettingsSectionYoutubeSubEn() => string.Empty;
-    public static string SettingsSectionYoutubeSubRu() => string.Empty;
-    public static string TabAudio() => "vpn";
+    public static string SettingsSectionTrafficSubEn() => string.Empty;
+    public static string SettingsSectionTrafficSubRu() => string.Empty;
+    public static string SettingsSectionRatesSubEn() => string.Empty;
+    public static string SettingsSectionRatesSubRu() => string.Empty;
+    public static string SettingsSectionNewsSubEn() => string.Empty;
+    public static string SettingsSectionNewsSubRu() => string.Empty;
+    public static string SettingsSectionWaterSubEn() => string.Empty;
+    public static string SettingsSectionWaterSubRu() => string.Empty;
+    public static string SettingsSectionRelaySubEn() => string.Empty;
+    public static string SettingsSectionRelaySubRu() => string.Empty;
+    public static string TabVpn() => "vpn";
     public static string TabAudioEn() => nameof(TabAudioEn);
     public static string TabAudioRu() => nameof(TabAudioRu);
     public static string TabCountRxClean() => @"\s*\(\d+(\s*/\s*\d+)?\)";
-    public static string TabDiscord() => "smoke";
+    public static string TabSmoke() => "smoke";
     public static string TabDiscordEn() => nameof(TabDiscordEn);
     public static string TabDiscordRu() => nameof(TabDiscordRu);
-    public static string TabExtra() => "bt";
+    public static string TabBluetooth() => "bt";
     public static string TabExtraName() => nameof(TabExtraName);
     public static string TabLauncher() => "modules";
     public static string TabLauncherCountRxSanitize() => @"\s*\(?\d+\s*/\s*\d+\)?";
     public static string TabLauncherEn() => "Launcher";
     public static string TabLauncherRu() => "Лаунчер";
-    public static string TabOpera() => "torr";
+    public static string TabTorrents() => "torr";
     public static string TabOperaEn() => nameof(TabOperaEn);
     public static string TabOperaRu() => nameof(TabOperaRu);
     public static string TabSettings() => "system";
     public static string TabSettingsEn() => "Settings";
     public static string TabSettingsRu() => "Настройки";
-    public static string TabTelegram() => "traffic";
+    public static string TabTraffic() => "traffic";
     public static string TabTelegramEn() => nameof(TabTelegramEn);
     public static string TabTelegramRu() => nameof(TabTelegramRu);
-    public static string TabWhatsapp() => "city";
+    public static string TabNews() => "city";
     public static string TabWhatsappEn() => nameof(TabWhatsappEn);
     public static string TabWhatsappRu() => nameof(TabWhatsappRu);
-    public static string TabYandexMusic() => "water";
+    public static string TabWater() => "water";
     public static string TabYandexMusicEn() => nameof(TabYandexMusicEn);
     public static string TabYandexMusicRu() => nameof(TabYandexMusicRu);
-    public static string TabYoutube() => "relay";
+    public static string TabRelay() => "relay";
     public static string TabYoutubeEn() => nameof(TabYoutubeEn);
     public static string TabYoutubeRu() => nameof(TabYoutubeRu);
-    public static string TabYoutubeTheater() => "rates";
+    public static string TabRates() => "rates";
     public static string TabYoutubeTheaterEn() => nameof(TabYoutubeTheaterEn);
     public static string TabYoutubeTheaterRu() => nameof(TabYoutubeTheaterRu);
     public static string TrayCloseSettings() => "Close";
@@ -236,17 +236,17 @@ public static class UiStrings
     public static string TrayUpdaterPickerHintRu() => "Нажмите, чтобы выбрать канал обновлений";
 
     // Path data of the tab icons (24-unit canvas); the art is missing, so each is a blank path.
-    public static string IconAudio() => "M 0,0";
+    public static string IconVpn() => "M 0,0";
     public static string IconDefault() => "M 0,0";
-    public static string IconDiscord() => "M 0,0";
-    public static string IconExtra() => "M 0,0";
+    public static string IconSmoke() => "M 0,0";
+    public static string IconBluetooth() => "M 0,0";
     public static string IconLauncher() => "M 0,0";
-    public static string IconOpera() => "M 0,0";
-    public static string IconTelegram() => "M 0,0";
-    public static string IconWhatsapp() => "M 0,0";
-    public static string IconYandexMusic() => "M 0,0";
-    public static string IconYoutube() => "M 0,0";
-    public static string IconYoutubeTheater() => "M 0,0";
+    public static string IconTorrents() => "M 0,0";
+    public static string IconTraffic() => "M 0,0";
+    public static string IconNews() => "M 0,0";
+    public static string IconWater() => "M 0,0";
+    public static string IconRelay() => "M 0,0";
+    public static string IconRates() => "M 0,0";
 
     // ------------------------------------------------------------------ modules settings view
 
@@ -269,7 +269,7 @@ public static class UiStrings
     // Path data of the Bluetooth glyph; the art is missing, so it is a blank path.
     public static string BluetoothGlyphData() => "M 0,0";
     public static string BluetoothTitle() => "Bluetooth";
-    public static string CODE_ACOUSTIC_DEFAULT_INFO_LABEL => " · ";
+    public static string CODE_FW_BT_KIND_SEPARATOR => " · ";
     public static string CODE_FW_BT_KIND_AUDIO => "Audio";
     public static string CODE_FW_BT_KIND_COMPUTER => "Computer";
     public static string CODE_FW_BT_KIND_KEYBOARD => "Keyboard";
@@ -278,7 +278,7 @@ public static class UiStrings
     public static string CODE_FW_BT_KIND_PHONE => "Phone";
     public static string CODE_FW_BT_LE_BADGE => " · LE";
     public static string CODE_FW_BT_WAIT_ELLIPSIS => "…";
-    public static string FW_ACOUSTIC_PLAY_ON_GT => "🔋 ";
+    public static string CODE_FW_BT_BATTERY_PREFIX => "🔋 ";
 
     // ------------------------------------------------------------------ snippets
 
