@@ -272,10 +272,10 @@ public partial class MediaModule : IIslandModule, IDisposable
         var (visColor, visLight, _) = _overlay.GetActiveAudioVisualizerPalette();
         // The gradient brushes are rebuilt only when the palette changes. They are frozen so WPF
         // can share them without tracking changes.
-        if (_cachedBarGrad == null || _cachedCompactActiveBrush == null || visColor != _lastWinLight || visLight != _lastWinBase)
+        if (_cachedBarGrad == null || _cachedCompactActiveBrush == null || visColor != _lastVizColor || visLight != _lastVizLight)
         {
-            _lastWinLight = visColor;
-            _lastWinBase = visLight;
+            _lastVizColor = visColor;
+            _lastVizLight = visLight;
             var vizGrad = new LinearGradientBrush { StartPoint = new Point(0.5, 1), EndPoint = new Point(0.5, 0) };
             vizGrad.GradientStops.Add(new GradientStop(visLight, 0.0));
             vizGrad.GradientStops.Add(new GradientStop(visColor, 0.65));

@@ -163,8 +163,8 @@ namespace tabletka.Modules.Media
         private readonly MMDeviceEnumerator _audioEnum = new MMDeviceEnumerator();
         private MMDevice? _cachedEndpoint;
         private bool _isVizSleeping = false;
-        private Color _lastWinBase;
-        private Color _lastWinLight;
+        private Color _lastVizLight;
+        private Color _lastVizColor;
         private LinearGradientBrush? _cachedBarGrad;
         private SolidColorBrush? _cachedCompactActiveBrush;
 
