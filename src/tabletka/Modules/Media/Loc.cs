@@ -7,9 +7,9 @@ internal static class Loc
 {
     public static string Music => LocalizationService.T("media.music");
     /// <summary>Shown in the compact line while live lyrics are between lines.</summary>
-    public static string Lyric => "♪ ♪ ♪";
-    public static string LyricFallbackPrefix => "♪ ";
-    public static string P0 => "00:00";
+    public static string LyricGap => "♪ ♪ ♪";
+    public static string LyricPrefix => "♪ ";
+    public static string ZeroTime => "00:00";
     public static string DurPlaceholder => "--:--";
     public static string PercSuffix => "%";
     public static string MediaVolMutedLabel => LocalizationService.T("media.volume_muted");

@@ -29,8 +29,8 @@ namespace tabletka.Modules.Media
         {
             if (_compactVizPanel.Visibility != Visibility.Collapsed) _compactVizPanel.Visibility = Visibility.Collapsed;
             string newText = string.IsNullOrWhiteSpace(lyricLine)
-                ? Loc.Lyric
-                : $"{Loc.LyricFallbackPrefix}{lyricLine}";
+                ? Loc.LyricGap
+                : $"{Loc.LyricPrefix}{lyricLine}";
 
             if (_compactText.Text == newText) return;
             _compactText.Text = newText;
@@ -372,7 +372,7 @@ namespace tabletka.Modules.Media
             if (_trackDuration.TotalSeconds <= 0)
             {
                 _seekTrackFill.Width = 0;
-                _elapsedText.Text = current.TotalSeconds > 0 ? FormatTime(current) : Loc.P0;
+                _elapsedText.Text = current.TotalSeconds > 0 ? FormatTime(current) : Loc.ZeroTime;
                 _durationText.Text = Loc.DurPlaceholder;
                 return;
             }

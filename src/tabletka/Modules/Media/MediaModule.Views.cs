@@ -143,7 +143,7 @@ public partial class MediaModule : IIslandModule, IDisposable
         topRow.Children.Add(detailHost);
 
         // --- Seek bar ---
-        _elapsedText = new TextBlock { Text = Loc.P0, FontSize = 9.5, Foreground = ThemeBrushes.TextTertiary, VerticalAlignment = VerticalAlignment.Center };
+        _elapsedText = new TextBlock { Text = Loc.ZeroTime, FontSize = 9.5, Foreground = ThemeBrushes.TextTertiary, VerticalAlignment = VerticalAlignment.Center };
         _durationText = new TextBlock { Text = Loc.DurPlaceholder, FontSize = 9.5, Foreground = ThemeBrushes.TextTertiary, VerticalAlignment = VerticalAlignment.Center };
         _seekTrackFill = new Border { HorizontalAlignment = HorizontalAlignment.Left, Width = 0, CornerRadius = new CornerRadius(2), Background = ThemeBrushes.PlainWhite };
         _seekTrackBg = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = ThemeBrushes.ChipBackground, VerticalAlignment = VerticalAlignment.Center, Child = _seekTrackFill };
