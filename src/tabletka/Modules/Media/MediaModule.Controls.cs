@@ -608,8 +608,8 @@ namespace tabletka.Modules.Media
                 double f2 = minFreq * Math.Pow(maxFreq / minFreq, t2);
                 // The bin is f × 1024 / rate, clamped to 1–511, which skips DC. For example, 32 Hz
                 // at 48 kHz gives 0.68, which becomes bin 1.
-                int fStart = Math.Clamp((int)Math.Floor(f1 * 1024 / sampleRate), 1, 511);
-                int fEnd = Math.Clamp((int)Math.Ceiling(f2 * 1024 / sampleRate), fStart, 511);
+                int fStart = Math.Clamp((int)Math.Floor(f1 * FftSize / sampleRate), 1, 511);
+                int fEnd = Math.Clamp((int)Math.Ceiling(f2 * FftSize / sampleRate), fStart, 511);
                 // Lower bands get a heavier weight, up to 4.8 for the last bar, while the top bar
                 // stays near 1.
                 double weight = 1.0 + (1.0 - t1) * 3.8;

@@ -140,7 +140,7 @@ public partial class MediaModule : IIslandModule, IDisposable
             int bit = 512;
             // Bit-reversal permutation for a 1024-point transform. 512 is the top bit of a 10-bit
             // index, so this only works while FftSize is 1024. Changing the size means changing
-            // this constant together with the 1/1024 scaling below.
+            // this constant.
             while ((j & bit) != 0) { j ^= bit; bit >>= 1; }
             j ^= bit;
             // Swap each pair only once, from the lower index. Swapping again when i > j would undo
@@ -190,7 +190,7 @@ public partial class MediaModule : IIslandModule, IDisposable
             double e = 0;
             int count = endBin - startBin + 1;
             for (int k = startBin; k <= endBin; k++)
-                e += Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * (1.0 / 1024.0);
+                e += Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * (1.0 / FftSize);
             // The square root compresses the dynamic range, and 14 is a fixed boost. The result is
             // capped at 1.35 so that bar and glow code can clamp it further. For example, a mean
             // magnitude of 0.01 with a gain of 1 gives sqrt(0.14), about 0.37.
