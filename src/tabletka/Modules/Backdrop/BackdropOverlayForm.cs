@@ -223,56 +223,56 @@ public sealed class BackdropOverlayForm : Form
 
         menu.Items.Add(new ToolStripSeparator());
 
-        var PaddingMenu = new ToolStripMenuItem(Localize("backdrop.menu.padding"));
+        var mPadding = new ToolStripMenuItem(Localize("backdrop.menu.padding"));
         var padItems = new List<(ToolStripMenuItem item, int value)>();
         foreach (var val in new[] { 0, 24, 48, 64, 96 })
         {
-            var MenuItem = new ToolStripMenuItem(val != 0 ? $"{val}{Localize("backdrop.unit.px")}" : Localize("backdrop.menu.padding.none"))
+            var padItem = new ToolStripMenuItem(val != 0 ? $"{val}{Localize("backdrop.unit.px")}" : Localize("backdrop.menu.padding.none"))
             {
                 Tag = val,
                 Checked = _cfg.PadLeft == val && _cfg.PadTop == val && _cfg.PadRight == val && _cfg.PadBottom == val
             };
             // Presets that change the frame geometry are ignored while recording or stopping. This
             // repeats the menu disabling as a second guard.
-            MenuItem.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.PadLeft = _cfg.PadTop = _cfg.PadRight = _cfg.PadBottom = val; ApplyConfigChanges(); };
-            padItems.Add((MenuItem, val));
-            PaddingMenu.DropDownItems.Add(MenuItem);
+            padItem.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.PadLeft = _cfg.PadTop = _cfg.PadRight = _cfg.PadBottom = val; ApplyConfigChanges(); };
+            padItems.Add((padItem, val));
+            mPadding.DropDownItems.Add(padItem);
         }
-        menu.Items.Add(PaddingMenu);
+        menu.Items.Add(mPadding);
 
         var mSizePresets = new ToolStripMenuItem(Localize("backdrop.menu.size"));
-        foreach (var (key, Width, Height) in new[] { ("backdrop.size.16_9", 1280, 720), ("backdrop.size.4_3", 960, 720), ("backdrop.size.1_25", 900, 720), ("backdrop.size.1_1", 800, 800), ("backdrop.size.9_16", 540, 960) })
+        foreach (var (key, width, height) in new[] { ("backdrop.size.16_9", 1280, 720), ("backdrop.size.4_3", 960, 720), ("backdrop.size.1_25", 900, 720), ("backdrop.size.1_1", 800, 800), ("backdrop.size.9_16", 540, 960) })
         {
             var item = new ToolStripMenuItem(Localize(key)) { Tag = key };
-            item.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.WsWidth = Width; _cfg.WsHeight = Height; ApplyConfigChanges(true); };
+            item.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.WsWidth = width; _cfg.WsHeight = height; ApplyConfigChanges(true); };
             mSizePresets.DropDownItems.Add(item);
         }
         menu.Items.Add(mSizePresets);
 
-        var RadiusMenu = new ToolStripMenuItem(Localize("backdrop.menu.radius"));
+        var mRadius = new ToolStripMenuItem(Localize("backdrop.menu.radius"));
         foreach (var val in new[] { 0, 12, 20, 32, 48 })
         {
-            var RadiusItem = new ToolStripMenuItem($"{val}{Localize("backdrop.unit.px")}") { Tag = val, Checked = _cfg.Radius == val };
-            RadiusItem.Click += (_, _) => { _cfg.Radius = val; _cfg.Save(); foreach (ToolStripMenuItem child in RadiusMenu.DropDownItems) child.Checked = (int)child.Tag! == val; Invalidate(); };
-            RadiusMenu.DropDownItems.Add(RadiusItem);
+            var radiusItem = new ToolStripMenuItem($"{val}{Localize("backdrop.unit.px")}") { Tag = val, Checked = _cfg.Radius == val };
+            radiusItem.Click += (_, _) => { _cfg.Radius = val; _cfg.Save(); foreach (ToolStripMenuItem child in mRadius.DropDownItems) child.Checked = (int)child.Tag! == val; Invalidate(); };
+            mRadius.DropDownItems.Add(radiusItem);
         }
-        menu.Items.Add(RadiusMenu);
+        menu.Items.Add(mRadius);
 
-        var OpacityMenu = new ToolStripMenuItem(Localize("backdrop.menu.opacity"));
+        var mOpacity = new ToolStripMenuItem(Localize("backdrop.menu.opacity"));
         foreach (var val in new[] { 100, 92, 80, 65, 50 })
         {
-            var OpacityItem = new ToolStripMenuItem($"{val}{Localize("backdrop.unit.percent")}") { Tag = val, Checked = Math.Round(_cfg.OverlayOpacity * 100) == val };
-            OpacityItem.Click += (_, _) => { _cfg.OverlayOpacity = (double)val / 100; Opacity = _cfg.OverlayOpacity; _cfg.Save(); foreach (ToolStripMenuItem child in OpacityMenu.DropDownItems) child.Checked = (int)child.Tag! == val; };
-            OpacityMenu.DropDownItems.Add(OpacityItem);
+            var opacityItem = new ToolStripMenuItem($"{val}{Localize("backdrop.unit.percent")}") { Tag = val, Checked = Math.Round(_cfg.OverlayOpacity * 100) == val };
+            opacityItem.Click += (_, _) => { _cfg.OverlayOpacity = (double)val / 100; Opacity = _cfg.OverlayOpacity; _cfg.Save(); foreach (ToolStripMenuItem child in mOpacity.DropDownItems) child.Checked = (int)child.Tag! == val; };
+            mOpacity.DropDownItems.Add(opacityItem);
         }
-        menu.Items.Add(OpacityMenu);
+        menu.Items.Add(mOpacity);
 
         var mFps = new ToolStripMenuItem(Localize("backdrop.menu.fps"));
         foreach (var val in new[] { 30, 60 })
         {
-            var FpsItem = new ToolStripMenuItem($"{val} {Localize("backdrop.fps.suffix")}") { Tag = val, Checked = _cfg.VideoFps == val };
-            FpsItem.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.VideoFps = val; _cfg.Save(); foreach (ToolStripMenuItem child in mFps.DropDownItems) child.Checked = (int)child.Tag! == val; GeometryChanged?.Invoke(); };
-            mFps.DropDownItems.Add(FpsItem);
+            var fpsItem = new ToolStripMenuItem($"{val} {Localize("backdrop.fps.suffix")}") { Tag = val, Checked = _cfg.VideoFps == val };
+            fpsItem.Click += (_, _) => { if (_recorder.IsRecording || _isStopping) return; _cfg.VideoFps = val; _cfg.Save(); foreach (ToolStripMenuItem child in mFps.DropDownItems) child.Checked = (int)child.Tag! == val; GeometryChanged?.Invoke(); };
+            mFps.DropDownItems.Add(fpsItem);
         }
         menu.Items.Add(mFps);
 
@@ -375,15 +375,15 @@ public sealed class BackdropOverlayForm : Form
             if (devices.Count > 0)
                 mAudioDev.DropDownItems.Add(new ToolStripSeparator());
 
-            foreach (var (DeviceId, name) in devices)
+            foreach (var (deviceId, name) in devices)
             {
                 var mi = new ToolStripMenuItem(name)
                 {
-                    Checked = string.Equals(_cfg.SystemAudioDeviceId, DeviceId, StringComparison.OrdinalIgnoreCase)
+                    Checked = string.Equals(_cfg.SystemAudioDeviceId, deviceId, StringComparison.OrdinalIgnoreCase)
                 };
                 mi.Click += (_, _) =>
                 {
-                    _cfg.SystemAudioDeviceId = DeviceId;
+                    _cfg.SystemAudioDeviceId = deviceId;
                     _cfg.RecordSystemAudio = true;
                     _cfg.Save();
                     RecordingStateChanged?.Invoke();
@@ -420,8 +420,8 @@ public sealed class BackdropOverlayForm : Form
             mWmToggle.Text = Localize("backdrop.menu.watermark.show");
             mWmToggle.Checked = _cfg.WatermarkEnabled;
 
-            PaddingMenu.Text = Localize("backdrop.menu.padding");
-            PaddingMenu.Enabled = !lockUi;
+            mPadding.Text = Localize("backdrop.menu.padding");
+            mPadding.Enabled = !lockUi;
             foreach (var (item, val) in padItems)
             {
                 item.Text = val != 0 ? $"{val}{Localize("backdrop.unit.px")}" : Localize("backdrop.menu.padding.none");
@@ -432,8 +432,8 @@ public sealed class BackdropOverlayForm : Form
             mSizePresets.Enabled = !lockUi;
             foreach (ToolStripMenuItem sizeItem in mSizePresets.DropDownItems)
                 sizeItem.Text = Localize((string)sizeItem.Tag!);
-            RadiusMenu.Text = Localize("backdrop.menu.radius");
-            OpacityMenu.Text = Localize("backdrop.menu.opacity");
+            mRadius.Text = Localize("backdrop.menu.radius");
+            mOpacity.Text = Localize("backdrop.menu.opacity");
             mFps.Text = Localize("backdrop.menu.fps");
             mFps.Enabled = !lockUi;
 
