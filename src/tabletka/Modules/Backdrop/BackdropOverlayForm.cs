@@ -502,11 +502,11 @@ public sealed class BackdropOverlayForm : Form
 
     private string DetectHitZone(Point clientPt)
     {
-        int c = ClientSize.Width;
+        int w = ClientSize.Width;
         int h = ClientSize.Height;
 
         bool onLeft = clientPt.X <= ResizeBorder;
-        bool onRight = clientPt.X >= c - ResizeBorder;
+        bool onRight = clientPt.X >= w - ResizeBorder;
         bool onTop = clientPt.Y <= ResizeBorder;
         bool onBottom = clientPt.Y >= h - ResizeBorder;
 
@@ -526,7 +526,7 @@ public sealed class BackdropOverlayForm : Form
         if (onBottom && _cfg.PadBottom < ResizeBorder) return BackdropHotZone.ResizeS;
 
         // 3. Резинки - ресайз поля фрейма
-        var frame = _cfg.GetFrameRect(c, h);
+        var frame = _cfg.GetFrameRect(w, h);
         const int grip = ResizeBorder;
         // Each handle band is ResizeBorder wide on both sides of the frame edge and extends the
         // same amount past the frame's corners. Where two bands overlap, the diagonal checks below
@@ -682,7 +682,7 @@ public sealed class BackdropOverlayForm : Form
 
         if (_dragZone.StartsWith(BackdropHotZone.PadHandlePrefix, StringComparison.Ordinal))
         {
-            int c = ClientSize.Width;
+            int w = ClientSize.Width;
             int h = ClientSize.Height;
             int minGap = 32;
 
@@ -694,14 +694,14 @@ public sealed class BackdropOverlayForm : Form
                 // between itself and the opposite padding. Values of 5 or less snap to 0. For
                 // example, dragging the left pad to 4 makes it 0. On a 400-wide window with
                 // PadRight 64, the left pad is capped at 304.
-                int nextPl = Math.Max(0, Math.Min(c - _cfg.PadRight - minGap, _dragStartPadLeft + dx));
+                int nextPl = Math.Max(0, Math.Min(w - _cfg.PadRight - minGap, _dragStartPadLeft + dx));
                 _cfg.PadLeft = nextPl <= 5 ? 0 : nextPl;
             }
             if (_dragZone.Contains('R'))
             {
                 // The right and bottom pads grow when the mouse moves left or up, which is why dx
                 // and dy are subtracted here.
-                int nextPr = Math.Max(0, Math.Min(c - _cfg.PadLeft - minGap, _dragStartPadRight - dx));
+                int nextPr = Math.Max(0, Math.Min(w - _cfg.PadLeft - minGap, _dragStartPadRight - dx));
                 _cfg.PadRight = nextPr <= 5 ? 0 : nextPr;
             }
             if (_dragZone.Contains('T'))
@@ -715,7 +715,7 @@ public sealed class BackdropOverlayForm : Form
                 _cfg.PadBottom = nextPb <= 5 ? 0 : nextPb;
             }
 
-            var fr = _cfg.GetFrameRect(c, h);
+            var fr = _cfg.GetFrameRect(w, h);
             _interactBadge = $"{fr.Width}{LocalizationService.T("backdrop.unit.px")}" +
                              $"{LocalizationService.T("backdrop.badge.frameHeightPolitBreak")}{fr.Height} {LocalizationService.T("backdrop.badge.padding")}: " +
                              $"L={_cfg.PadLeft} T={_cfg.PadTop} R={_cfg.PadRight} B={_cfg.PadBottom}";
@@ -765,7 +765,7 @@ public sealed class BackdropOverlayForm : Form
         int oldPadX = _dragStartPadLeft + _dragStartPadRight;
         if (oldPadX > maxPadX && oldPadX > 0)
         {
-            double ratioX = (double)maxPadX / (double)oldPadX;
+            double ratioX = (double)maxPadX / oldPadX;
             _cfg.PadLeft = (int)Math.Floor(_dragStartPadLeft * ratioX);
             // The right pad takes the remainder rather than its own rounded share, so the two pads
             // sum exactly to maxPadX.
@@ -783,7 +783,7 @@ public sealed class BackdropOverlayForm : Form
         int oldPadY = _dragStartPadTop + _dragStartPadBottom;
         if (oldPadY > maxPadY && oldPadY > 0)
         {
-            double ratioY = (double)maxPadY / (double)oldPadY;
+            double ratioY = (double)maxPadY / oldPadY;
             _cfg.PadTop = (int)Math.Floor(_dragStartPadTop * ratioY);
             _cfg.PadBottom = Math.Max(0, maxPadY - _cfg.PadTop);
         }
