@@ -1202,10 +1202,10 @@ public sealed class BackdropOverlayForm : Form
 
         try
         {
-            var start = await _recorder.StartAsync(_cfg, _renderer, capture, outW, outH, innerRendRect);
+            var outputPath = await _recorder.StartAsync(_cfg, _renderer, capture, outW, outH, innerRendRect);
             // A start counts as successful only when a path came back and the recorder reports
             // that it is recording. The recorder's own error message is preferred when available.
-            if (string.IsNullOrWhiteSpace(start) || !_recorder.IsRecording)
+            if (string.IsNullOrWhiteSpace(outputPath) || !_recorder.IsRecording)
             {
                 ErrorOccurred?.Invoke(_recorder.LastError ?? LocalizationService.T("backdrop.error.captureEmpty"));
                 RecordingStateChanged?.Invoke();
