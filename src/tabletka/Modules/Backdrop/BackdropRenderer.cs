@@ -302,10 +302,10 @@ public sealed class BackdropRenderer : IDisposable
             }
             if (cfg.ShowGrid && frame.Width > 40 && frame.Height > 40)
             {
-                for (int khIdx = 1; khIdx <= 2; khIdx++)
+                for (int i = 1; i <= 2; i++)
                 {
-                    float gx = frame.Left + frame.Width * (khIdx / 3f);
-                    float gy = frame.Top + frame.Height * (khIdx / 3f);
+                    float gx = frame.Left + frame.Width * (i / 3f);
+                    float gy = frame.Top + frame.Height * (i / 3f);
                     g.DrawLine(_gridPen, gx, frame.Y, gx, frame.Bottom);
                     g.DrawLine(_gridPen, frame.X, gy, frame.Right, gy);
                 }
@@ -417,8 +417,8 @@ public sealed class BackdropRenderer : IDisposable
         // Opacity is clamped to alpha 20–255, so a watermark that is switched on is never fully
         // invisible.
         int alpha = Math.Clamp((int)Math.Round(cfg.WatermarkOpacity * 255), 20, 255);
-        var c = cfg.WatermarkColor;
-        var fgColor = Color.FromArgb(alpha, c.R, c.G, c.B);
+        var color = cfg.WatermarkColor;
+        var fgColor = Color.FromArgb(alpha, color.R, color.G, color.B);
         var shadowColor = Color.FromArgb(Math.Min(180, alpha), 0, 0, 0);
         float fontSize = Math.Clamp(cfg.WatermarkFontSize, 10, 48);
         using var font = new Font(LocalizationService.Font, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
