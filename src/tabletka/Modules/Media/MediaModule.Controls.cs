@@ -47,14 +47,14 @@ namespace tabletka.Modules.Media
 
         /// <summary>
         /// Skips all work when the text is unchanged and the width moved by less than 4 px, so
-        /// layout jitter does not restart the scroll. When the canvas has no real width yet (10 px
+        /// layout jitter does not restart the scroll. When the host has no real width yet (10 px
         /// or less), a fixed estimate is used instead: 235 with live lyrics, 190 otherwise.
         /// </summary>
         private void UpdateCompactMarquee(bool forceRestart = false)
         {
             string txt = _compactText.Text ?? Loc.Music;
-            double viewW = _compactMarqueeCanvas.ActualWidth > 10
-                ? _compactMarqueeCanvas.ActualWidth
+            double viewW = _compactMarqueeHost.ActualWidth > 10
+                ? _compactMarqueeHost.ActualWidth
                 : IsLiveLyricsActive ? 235 : 190;
 
             if (!forceRestart && txt == _lastCompactMarqueeText && Math.Abs(viewW - _lastCompactMarqueeWidth) < 4)

@@ -52,15 +52,15 @@ public partial class MediaModule : IIslandModule, IDisposable
         // the whole line; the grid around it clips to the visible width.
         var compactTextCanvas = new Canvas { Height = 17 };
         compactTextCanvas.Children.Add(_compactText);
-        _compactMarqueeCanvas = new Grid { ClipToBounds = true, Height = 17, VerticalAlignment = VerticalAlignment.Center };
-        _compactMarqueeCanvas.Children.Add(compactTextCanvas);
-        _compactMarqueeCanvas.SizeChanged += (_, _) => UpdateCompactMarquee();
+        _compactMarqueeHost = new Grid { ClipToBounds = true, Height = 17, VerticalAlignment = VerticalAlignment.Center };
+        _compactMarqueeHost.Children.Add(compactTextCanvas);
+        _compactMarqueeHost.SizeChanged += (_, _) => UpdateCompactMarquee();
         var compactRoot = new Grid { Width = 214, VerticalAlignment = VerticalAlignment.Center };
         compactRoot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         compactRoot.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        Grid.SetColumn(_compactMarqueeCanvas, 1);
+        Grid.SetColumn(_compactMarqueeHost, 1);
         compactRoot.Children.Add(_compactVizPanel);
-        compactRoot.Children.Add(_compactMarqueeCanvas);
+        compactRoot.Children.Add(_compactMarqueeHost);
         CompactView = compactRoot;
 
         // --- Expanded View: album art ---

@@ -103,7 +103,7 @@ namespace tabletka.Modules.Media
 
         private readonly StackPanel _vizPanel;
         private readonly StackPanel _compactVizPanel;
-        private readonly Grid _compactMarqueeCanvas;
+        private readonly Grid _compactMarqueeHost;
         private readonly TextBlock _compactText;
         private readonly TranslateTransform _compactMarqueeTransform;
         private readonly Image _albumArtImage;
