@@ -201,7 +201,7 @@ public partial class MediaModule : IIslandModule, IDisposable
         }
         // The five compact bands are the averages of bands 0 to 19 in groups of four, so
         // _bandTargets needs at least 20 entries.
-        for (int b = 0; b < 5; b++)
+        for (int b = 0; b < CompactVizBarCount; b++)
         {
             int start = b * 4;
             float avg = (_bandTargets[start] + _bandTargets[start + 1] + _bandTargets[start + 2] + _bandTargets[start + 3]) * 0.25f;
