@@ -103,7 +103,7 @@ namespace tabletka.Modules.Media
 
         private readonly StackPanel _vizPanel;
         private readonly StackPanel _compactVizPanel;
-        private readonly Grid _compactMarqueeCanvas;
+        private readonly Grid _compactMarqueeHost;
         private readonly TextBlock _compactText;
         private readonly TranslateTransform _compactMarqueeTransform;
         private readonly Image _albumArtImage;
@@ -163,8 +163,8 @@ namespace tabletka.Modules.Media
         private readonly MMDeviceEnumerator _audioEnum = new MMDeviceEnumerator();
         private MMDevice? _cachedEndpoint;
         private bool _isVizSleeping = false;
-        private Color _lastWinBase;
-        private Color _lastWinLight;
+        private Color _lastVizLight;
+        private Color _lastVizColor;
         private LinearGradientBrush? _cachedBarGrad;
         private SolidColorBrush? _cachedCompactActiveBrush;
 

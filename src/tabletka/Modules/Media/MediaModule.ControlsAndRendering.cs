@@ -29,8 +29,8 @@ namespace tabletka.Modules.Media
         {
             if (_compactVizPanel.Visibility != Visibility.Collapsed) _compactVizPanel.Visibility = Visibility.Collapsed;
             string newText = string.IsNullOrWhiteSpace(lyricLine)
-                ? Loc.Lyric
-                : $"{Loc.LyricFallbackPrefix}{lyricLine}";
+                ? Loc.LyricGap
+                : $"{Loc.LyricPrefix}{lyricLine}";
 
             if (_compactText.Text == newText) return;
             _compactText.Text = newText;
@@ -47,14 +47,14 @@ namespace tabletka.Modules.Media
 
         /// <summary>
         /// Skips all work when the text is unchanged and the width moved by less than 4 px, so
-        /// layout jitter does not restart the scroll. When the canvas has no real width yet (10 px
+        /// layout jitter does not restart the scroll. When the host has no real width yet (10 px
         /// or less), a fixed estimate is used instead: 235 with live lyrics, 190 otherwise.
         /// </summary>
         private void UpdateCompactMarquee(bool forceRestart = false)
         {
             string txt = _compactText.Text ?? Loc.Music;
-            double viewW = _compactMarqueeCanvas.ActualWidth > 10
-                ? _compactMarqueeCanvas.ActualWidth
+            double viewW = _compactMarqueeHost.ActualWidth > 10
+                ? _compactMarqueeHost.ActualWidth
                 : IsLiveLyricsActive ? 235 : 190;
 
             if (!forceRestart && txt == _lastCompactMarqueeText && Math.Abs(viewW - _lastCompactMarqueeWidth) < 4)
@@ -372,7 +372,7 @@ namespace tabletka.Modules.Media
             if (_trackDuration.TotalSeconds <= 0)
             {
                 _seekTrackFill.Width = 0;
-                _elapsedText.Text = current.TotalSeconds > 0 ? FormatTime(current) : Loc.P0;
+                _elapsedText.Text = current.TotalSeconds > 0 ? FormatTime(current) : Loc.ZeroTime;
                 _durationText.Text = Loc.DurPlaceholder;
                 return;
             }
@@ -608,8 +608,8 @@ namespace tabletka.Modules.Media
                 double f2 = minFreq * Math.Pow(maxFreq / minFreq, t2);
                 // The bin is f × 1024 / rate, clamped to 1–511, which skips DC. For example, 32 Hz
                 // at 48 kHz gives 0.68, which becomes bin 1.
-                int fStart = Math.Clamp((int)Math.Floor(f1 * 1024 / sampleRate), 1, 511);
-                int fEnd = Math.Clamp((int)Math.Ceiling(f2 * 1024 / sampleRate), fStart, 511);
+                int fStart = Math.Clamp((int)Math.Floor(f1 * FftSize / sampleRate), 1, 511);
+                int fEnd = Math.Clamp((int)Math.Ceiling(f2 * FftSize / sampleRate), fStart, 511);
                 // Lower bands get a heavier weight, up to 4.8 for the last bar, while the top bar
                 // stays near 1.
                 double weight = 1.0 + (1.0 - t1) * 3.8;

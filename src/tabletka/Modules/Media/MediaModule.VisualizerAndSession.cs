@@ -140,7 +140,7 @@ public partial class MediaModule : IIslandModule, IDisposable
             int bit = 512;
             // Bit-reversal permutation for a 1024-point transform. 512 is the top bit of a 10-bit
             // index, so this only works while FftSize is 1024. Changing the size means changing
-            // this constant together with the 1/1024 scaling below.
+            // this constant.
             while ((j & bit) != 0) { j ^= bit; bit >>= 1; }
             j ^= bit;
             // Swap each pair only once, from the lower index. Swapping again when i > j would undo
@@ -190,7 +190,7 @@ public partial class MediaModule : IIslandModule, IDisposable
             double e = 0;
             int count = endBin - startBin + 1;
             for (int k = startBin; k <= endBin; k++)
-                e += Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * (1.0 / 1024.0);
+                e += Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * (1.0 / FftSize);
             // The square root compresses the dynamic range, and 14 is a fixed boost. The result is
             // capped at 1.35 so that bar and glow code can clamp it further. For example, a mean
             // magnitude of 0.01 with a gain of 1 gives sqrt(0.14), about 0.37.
@@ -201,7 +201,7 @@ public partial class MediaModule : IIslandModule, IDisposable
         }
         // The five compact bands are the averages of bands 0 to 19 in groups of four, so
         // _bandTargets needs at least 20 entries.
-        for (int b = 0; b < 5; b++)
+        for (int b = 0; b < CompactVizBarCount; b++)
         {
             int start = b * 4;
             float avg = (_bandTargets[start] + _bandTargets[start + 1] + _bandTargets[start + 2] + _bandTargets[start + 3]) * 0.25f;
@@ -272,10 +272,10 @@ public partial class MediaModule : IIslandModule, IDisposable
         var (visColor, visLight, _) = _overlay.GetActiveAudioVisualizerPalette();
         // The gradient brushes are rebuilt only when the palette changes. They are frozen so WPF
         // can share them without tracking changes.
-        if (_cachedBarGrad == null || _cachedCompactActiveBrush == null || visColor != _lastWinLight || visLight != _lastWinBase)
+        if (_cachedBarGrad == null || _cachedCompactActiveBrush == null || visColor != _lastVizColor || visLight != _lastVizLight)
         {
-            _lastWinLight = visColor;
-            _lastWinBase = visLight;
+            _lastVizColor = visColor;
+            _lastVizLight = visLight;
             var vizGrad = new LinearGradientBrush { StartPoint = new Point(0.5, 1), EndPoint = new Point(0.5, 0) };
             vizGrad.GradientStops.Add(new GradientStop(visLight, 0.0));
             vizGrad.GradientStops.Add(new GradientStop(visColor, 0.65));
