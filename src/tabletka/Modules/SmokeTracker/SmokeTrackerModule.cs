@@ -28,20 +28,20 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     private readonly TextBlock _remainingText;
     private readonly TextBlock _countInfoText;
     private readonly TextBlock _dayStartInfoText;
-    private readonly Border _tmokeProgrettFill;
-    private readonly ScaleTransform _tmokeProgrettScale;
-    private readonly TextBlock _tmokeBtnLabel;
-    private readonly Button _tleepEarlyBtn;
+    private readonly Border _smokeProgressFill;
+    private readonly ScaleTransform _smokeProgressScale;
+    private readonly TextBlock _smokeBtnLabel;
+    private readonly Button _sleepEarlyBtn;
     private readonly Button _stayUpLateBtn;
     private readonly Button _infoToggleBtn;
     private readonly Button _newDayBtn;
     private readonly Grid _mainTimerView;
     private readonly Border _statsView;
-    private readonly TextBlock _ttatAvgDayText;
-    private readonly TextBlock _ttatWeekText;
-    private readonly TextBlock _ttatMonthText;
+    private readonly TextBlock _statAvgDayText;
+    private readonly TextBlock _statWeekText;
+    private readonly TextBlock _statMonthText;
     private DateTime _newDayConfirmUntilUtc = DateTime.MinValue;
-    private bool _thowingStatt = false;
+    private bool _showingStats = false;
     private bool _suppressRelayPublish = false;
     private DateTime? _goalSoundPlayedForLastSmoke;
     private SmokeState _state = new();
@@ -101,7 +101,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     {
         _overlay = overlay;
         LoadState();
-        EntureDayStartedTimettamp(DateTime.Now);
+        EnsureDayStartedTimestamp(DateTime.Now);
         EvaluateDayBoundary(DateTime.Now);
 
         // Relay router hook - inbound envelopes of these kinds are parsed in
@@ -201,18 +201,18 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
 
         // The register button carries its own template so it never falls back
         // to the global Button style; the fill behind the label shows progress.
-        _tmokeProgrettFill = new Border
+        _smokeProgressFill = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(85, 56, 189, 248)),
             CornerRadius = new CornerRadius(11),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch,
             RenderTransformOrigin = new Point(0, 0.5),
-            RenderTransform = (_tmokeProgrettScale = new ScaleTransform(0, 1)),
+            RenderTransform = (_smokeProgressScale = new ScaleTransform(0, 1)),
             IsHitTestVisible = false
         };
 
-        _tmokeBtnLabel = new TextBlock
+        _smokeBtnLabel = new TextBlock
         {
             Text = LocalizationService.T("smoke.register"),
             Foreground = Brushes.White,
@@ -223,9 +223,9 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
         };
         // Clipping keeps the scaled fill inside the rounded button.
         var btnContent = new Grid { ClipToBounds = true };
-        btnContent.Children.Add(_tmokeProgrettFill);
+        btnContent.Children.Add(_smokeProgressFill);
         var btnLabelBorder = new Border { Padding = new Thickness(12, 8, 12, 8) };
-        btnLabelBorder.Child = _tmokeBtnLabel;
+        btnLabelBorder.Child = _smokeBtnLabel;
         btnContent.Children.Add(btnLabelBorder);
 
         var btnOuter = new Button
@@ -255,7 +255,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
         btnBorderFactory.AppendChild(btnContentPresenter);
         btnTemplate.VisualTree = btnBorderFactory;
         btnOuter.Template = btnTemplate;
-        btnOuter.Click += (_, _) => RegitterSmoke();
+        btnOuter.Click += (_, _) => RegisterSmoke();
         Grid.SetRow(btnOuter, 1);
 
         _mainTimerView.Children.Add(progressRow);
@@ -274,9 +274,9 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
         statGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         statGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         statGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        _ttatAvgDayText = CreateStatColumn(statGrid, 0, LocalizationService.T("smoke.stat.avg"));
-        _ttatWeekText = CreateStatColumn(statGrid, 1, LocalizationService.T("smoke.stat.week"));
-        _ttatMonthText = CreateStatColumn(statGrid, 2, LocalizationService.T("smoke.stat.month"));
+        _statAvgDayText = CreateStatColumn(statGrid, 0, LocalizationService.T("smoke.stat.avg"));
+        _statWeekText = CreateStatColumn(statGrid, 1, LocalizationService.T("smoke.stat.week"));
+        _statMonthText = CreateStatColumn(statGrid, 2, LocalizationService.T("smoke.stat.month"));
         statRow.Child = statGrid;
         _statsView = statRow;
         Grid.SetRow(_statsView, 0);
@@ -300,7 +300,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             Cursor = Cursors.Hand,
             Margin = new Thickness(0, 0, 8, 0)
         };
-        _infoToggleBtn.Click += (_, _) => ToggleStattView();
+        _infoToggleBtn.Click += (_, _) => ToggleStatsView();
         DockPanel.SetDock(_infoToggleBtn, Dock.Left);
 
         var sleepActions = new StackPanel
@@ -308,7 +308,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        _tleepEarlyBtn = new Button
+        _sleepEarlyBtn = new Button
         {
             Content = LocalizationService.T("smoke.sleep.early"),
             ToolTip = LocalizationService.T("smoke.sleep.early.tip"),
@@ -321,7 +321,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             Cursor = Cursors.Hand,
             Visibility = Visibility.Collapsed
         };
-        _tleepEarlyBtn.Click += (_, _) => OnSleepEarlyClicked();
+        _sleepEarlyBtn.Click += (_, _) => OnSleepEarlyClicked();
         _stayUpLateBtn = new Button
         {
             Content = LocalizationService.T("smoke.sleep.late"),
@@ -336,7 +336,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             Visibility = Visibility.Collapsed
         };
         _stayUpLateBtn.Click += (_, _) => OnStayUpLateClicked();
-        sleepActions.Children.Add(_tleepEarlyBtn);
+        sleepActions.Children.Add(_sleepEarlyBtn);
         sleepActions.Children.Add(_stayUpLateBtn);
 
         bottomRow.Children.Add(_infoToggleBtn);
@@ -397,9 +397,9 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             {
                 _newDayBtn.ToolTip = LocalizationService.T("smoke.new.day.tip");
                 _stayUpLateBtn.ToolTip = LocalizationService.T("smoke.sleep.late.tip");
-                _tleepEarlyBtn.Content = LocalizationService.T("smoke.sleep.early");
-                _tleepEarlyBtn.ToolTip = LocalizationService.T("smoke.sleep.early.tip");
-                RefrethStattText();
+                _sleepEarlyBtn.Content = LocalizationService.T("smoke.sleep.early");
+                _sleepEarlyBtn.ToolTip = LocalizationService.T("smoke.sleep.early.tip");
+                RefreshStatsText();
                 UpdateUiTick();
             }
             catch { }
@@ -414,7 +414,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     /// manual New Day time, then midnight of the active key, then midnight of now. A value that is
     /// already set is never overwritten.
     /// </summary>
-    private void EntureDayStartedTimettamp(DateTime now)
+    private void EnsureDayStartedTimestamp(DateTime now)
     {
         if (_state.DayStartedLocal.HasValue)
             return;
@@ -468,12 +468,12 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     /// <summary>
     /// Refresh before showing so the stats are current and do not wait for the next tick.
     /// </summary>
-    private void ToggleStattView()
+    private void ToggleStatsView()
     {
-        _thowingStatt = !_thowingStatt;
-        if (_thowingStatt)
+        _showingStats = !_showingStats;
+        if (_showingStats)
         {
-            RefrethStattText();
+            RefreshStatsText();
             _mainTimerView.Visibility = Visibility.Collapsed;
             _statsView.Visibility = Visibility.Visible;
             _infoToggleBtn.Background = new SolidColorBrush(Color.FromRgb(56, 189, 248));
@@ -492,7 +492,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     /// The week window is today plus the six days before it, and the month window is the last 30
     /// days including today. Both are based on the calendar date, not the active key.
     /// </summary>
-    private void RefrethStattText()
+    private void RefreshStatsText()
     {
         var today = DateTime.Now.Date;
         int weeklyTotal = 0;
@@ -515,9 +515,9 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
         int daysCount = Math.Max(1, _state.DailyCounts.Count);
         double avgPerDay = (double)_state.DailyCounts.Values.Sum() / daysCount;
 
-        _ttatAvgDayText.Text = string.Format(LocalizationService.T("smoke.stat.avg.value"), avgPerDay);
-        _ttatWeekText.Text = string.Format(LocalizationService.T("smoke.stat.window.value"), weeklyTotal);
-        _ttatMonthText.Text = string.Format(LocalizationService.T("smoke.stat.window.value"), monthlyTotal);
+        _statAvgDayText.Text = string.Format(LocalizationService.T("smoke.stat.avg.value"), avgPerDay);
+        _statWeekText.Text = string.Format(LocalizationService.T("smoke.stat.window.value"), weeklyTotal);
+        _statMonthText.Text = string.Format(LocalizationService.T("smoke.stat.window.value"), monthlyTotal);
     }
 
     /// <summary>
@@ -578,13 +578,13 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     /// The early-sleep button shows from 21:00 until today is closed. The stay-up-late button shows
     /// from 00:00 to 03:00 unless yesterday was closed early.
     /// </summary>
-    private void UpdateSleepButtontVisibility(DateTime now)
+    private void UpdateSleepButtonsVisibility(DateTime now)
     {
         var todayKey = now.ToString("yyyy-MM-dd");
         var yesterdayKey = now.AddDays(-1).ToString("yyyy-MM-dd");
 
         bool showEarlyButton = now.Hour >= 21 && _state.EarlySleepClosedDateKey != todayKey;
-        _tleepEarlyBtn.Visibility = showEarlyButton ? Visibility.Visible : Visibility.Collapsed;
+        _sleepEarlyBtn.Visibility = showEarlyButton ? Visibility.Visible : Visibility.Collapsed;
 
         bool inPrevDayWindow = now.Hour < 3 && _state.EarlySleepClosedDateKey != yesterdayKey;
         if (inPrevDayWindow)
@@ -638,10 +638,10 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
     /// </summary>
     private void HandleNewDayClick()
     {
-        var now1 = DateTime.UtcNow;
-        if (now1 > _newDayConfirmUntilUtc)
+        var nowUtc = DateTime.UtcNow;
+        if (nowUtc > _newDayConfirmUntilUtc)
         {
-            _newDayConfirmUntilUtc = now1.AddSeconds(2.5);
+            _newDayConfirmUntilUtc = nowUtc.AddSeconds(2.5);
             _newDayBtn.Content = LocalizationService.T("smoke.new.day.confirm");
             _newDayBtn.Background = NewDayConfirmBg;
         }
@@ -683,7 +683,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             UpdateUiTick();
         }
     }
-    private void RegitterSmoke()
+    private void RegisterSmoke()
     {
         // Roll the day first so a smoke logged after the 3:00 cut-off lands on the new day's key
         // rather than a stale one.
@@ -727,16 +727,16 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
         // Elapsed/target progress of the current window: the inner fill grows
         // as the target window passes, and flips to green once the window
         // closes.
-        _tmokeProgrettScale.ScaleX = Math.Clamp(ratio, 0, 1);
-        _tmokeProgrettFill.Background = goalReached ? GoalFillBg : ProgressFillBg;
-        _tmokeBtnLabel.Text = LocalizationService.T("smoke.register");
+        _smokeProgressScale.ScaleX = Math.Clamp(ratio, 0, 1);
+        _smokeProgressFill.Background = goalReached ? GoalFillBg : ProgressFillBg;
+        _smokeBtnLabel.Text = LocalizationService.T("smoke.register");
     }
 
     private void UpdateUiTick()
     {
         var now = DateTime.Now;
         EvaluateDayBoundary(now);
-        UpdateSleepButtontVisibility(now);
+        UpdateSleepButtonsVisibility(now);
 
         // NEW DAY confirm state times out after 2.5s so a stray click that
         // never got confirmed doesn't leave the button confirm-styled forever.
@@ -747,7 +747,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             _newDayBtn.Background = NewDayIdleBg;
         }
 
-        EntureDayStartedTimettamp(now);
+        EnsureDayStartedTimestamp(now);
 
         // This falls back to midnight only if DayStartedLocal is still unset after the call above.
         var startedLocal = _state.DayStartedLocal ?? now.Date;
@@ -836,9 +836,9 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
                 : LocalizationService.T("smoke.status.today"));
         _countInfoText.Text = string.Format(LocalizationService.T("smoke.count.summary"), infoLabel, cntStat, _state.TargetMinutes);
 
-        if (_thowingStatt)
+        if (_showingStats)
         {
-            RefrethStattText();
+            RefreshStatsText();
         }
     }
 
