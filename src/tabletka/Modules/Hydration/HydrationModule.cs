@@ -32,9 +32,9 @@ namespace tabletka.Modules.Hydration
             var cfg = ConfigService.Current;
             var goal = cfg.DailyWaterGoalMl > 0 ? cfg.DailyWaterGoalMl : 2000;
             var sip = cfg.WaterSipMl > 0 ? cfg.WaterSipMl : 250;
-            var act = cfg.ActiveHoursPerDay > 0 ? cfg.ActiveHoursPerDay : 16;
+            var activeHours = cfg.ActiveHoursPerDay > 0 ? cfg.ActiveHoursPerDay : 16;
             var auto = cfg.WaterAutoSchedule;
-            var man = Math.Clamp(cfg.WaterReminderMinutes > 0 ? cfg.WaterReminderMinutes : 60, MinManualIntervalMinutes, MaxManualIntervalMinutes);
+            var manualMins = Math.Clamp(cfg.WaterReminderMinutes > 0 ? cfg.WaterReminderMinutes : 60, MinManualIntervalMinutes, MaxManualIntervalMinutes);
             var drank = Math.Max(0, cfg.DrankWaterMl);
 
             if (drank >= goal)
@@ -47,17 +47,17 @@ namespace tabletka.Modules.Hydration
             {
                 // The second figure shown is twice the manual interval, within 10..240. For
                 // example, 60 gives 120.
-                var nextM = Math.Clamp(man * 2, MinManualIntervalMinutes, MaxManualIntervalMinutes);
-                return string.Format(LocalizationService.T("hydration.summary.manual"), man, nextM);
+                var nextM = Math.Clamp(manualMins * 2, MinManualIntervalMinutes, MaxManualIntervalMinutes);
+                return string.Format(LocalizationService.T("hydration.summary.manual"), manualMins, nextM);
             }
 
-            var st = TryParseUtc(cfg.WaterDayStartUtcIso) ?? DateTime.UtcNow;
+            var dayStart = TryParseUtc(cfg.WaterDayStartUtcIso) ?? DateTime.UtcNow;
             var remMl = Math.Max(0, goal - drank);
             // Remaining sips are rounded up and shown as at least 1. For example, 1100 ml left
             // with 250 ml sips gives 5.
-            var liKalk = Math.Max(1, (int)Math.Ceiling(remMl / (double)Math.Max(1, sip)));
-            var bedzieMins = ComputeDynamicBaseIntervalMinutes(goal, drank, sip, act, st, DateTime.UtcNow);
-            return string.Format(LocalizationService.T("hydration.summary.auto"), bedzieMins, remMl, liKalk);
+            var sipsLeft = Math.Max(1, (int)Math.Ceiling(remMl / (double)Math.Max(1, sip)));
+            var intervalMins = ComputeDynamicBaseIntervalMinutes(goal, drank, sip, activeHours, dayStart, DateTime.UtcNow);
+            return string.Format(LocalizationService.T("hydration.summary.auto"), intervalMins, remMl, sipsLeft);
         }
 
         private readonly OverlayWindow _overlay;
@@ -653,7 +653,7 @@ namespace tabletka.Modules.Hydration
             // Every divisor and count is floored at 1, so a zero goal or zero sip cannot divide by
             // zero.
             var requiredSips = Math.Max(1.0, Math.Max(1, dailyGoalMl) / Math.Max(1.0, sipMl));
-            var raw = Math.Clamp(Math.Max(60.0, activeHoursPerDay * 60.0) / requiredSips, MinAutoIntervalMinutes, 180.0);
+            var raw = Math.Clamp(Math.Max(60.0, activeHoursPerDay * 60.0) / requiredSips, MinAutoIntervalMinutes, MaxSingleSipAutoMinutes);
             var min = Math.Clamp((int)Math.Round(raw * 0.65), MinAutoIntervalMinutes, MaxSingleSipAutoMinutes);
             var max = Math.Clamp((int)Math.Round(raw * 1.5), min, MaxSingleSipAutoMinutes);
             return (raw, min, max);
@@ -731,12 +731,12 @@ namespace tabletka.Modules.Hydration
 
             // Continuing the example, 144 * 2.0 = 288. Because the ratio is above 1.05 the upper
             // clamp rises to 240, so the next reminder comes in 240 min.
-            var adextended = baseInterval * sipRatio;
+            var scaledInterval = baseInterval * sipRatio;
             // For drinks smaller than a sip, the lower bound shrinks in proportion but never goes
             // below 35 min. For example, a ratio of 0.5 with min 78 gives a floor of 39.
             var minClamp = sipRatio < 1.0 ? Math.Max(MinAutoIntervalMinutes, (int)Math.Round(min * sipRatio)) : min;
             var maxClamp = sipRatio > 1.05 ? MaxScaledIntervalMinutes : max;
-            return Math.Clamp((int)Math.Round(adextended), minClamp, maxClamp);
+            return Math.Clamp((int)Math.Round(scaledInterval), minClamp, maxClamp);
         }
 
         /// <summary>
@@ -1147,14 +1147,14 @@ namespace tabletka.Modules.Hydration
 
             var remMl = Math.Max(0, _dailyGoalMl - _drankMl);
             // Rounded up, and 0 once the goal is met.
-            var liKalk = Math.Max(0, (int)Math.Ceiling(remMl / (double)Math.Max(1, _sipMl)));
-            var pctDzis = (int)Math.Round(_drankMl / (double)Math.Max(1, _dailyGoalMl) * 100.0);
+            var sipsLeft = Math.Max(0, (int)Math.Ceiling(remMl / (double)Math.Max(1, _sipMl)));
+            var donePct = (int)Math.Round(_drankMl / (double)Math.Max(1, _dailyGoalMl) * 100.0);
 
             if (isGoalMet)
             {
                 _goalBar.Foreground = GoalDoneBarBrush;
                 _nextReminderText.Foreground = GoalDoneTextBrush;
-                _nextReminderText.Text = string.Format(LocalizationService.T("hydration.summary.goal_done"), pctDzis);
+                _nextReminderText.Text = string.Format(LocalizationService.T("hydration.summary.goal_done"), donePct);
             }
             else if (_isAfkPaused)
             {
@@ -1177,7 +1177,7 @@ namespace tabletka.Modules.Hydration
                 var nextMins = _nextReminderUtc.HasValue 
                     ? Math.Max(1, (int)Math.Ceiling((_nextReminderUtc.Value - now).TotalMinutes)) 
                     : GetBaseIntervalMinutes(now);
-                _nextReminderText.Text = string.Format(LocalizationService.T("hydration.summary.next"), pctDzis, nextMins, remMl);
+                _nextReminderText.Text = string.Format(LocalizationService.T("hydration.summary.next"), donePct, nextMins, remMl);
             }
 
             _goalSettingVal.Text = string.Format(LocalizationService.T("hydration.value_ml"), _dailyGoalMl);
@@ -1200,12 +1200,12 @@ namespace tabletka.Modules.Hydration
 
             if (isGoalMet)
             {
-                _calcSummaryText.Text = string.Format(LocalizationService.T("hydration.summary.goal_done"), pctDzis);
+                _calcSummaryText.Text = string.Format(LocalizationService.T("hydration.summary.goal_done"), donePct);
             }
             else if (_autoSchedule)
             {
                 var baseInterval = GetBaseIntervalMinutes(now);
-                _calcSummaryText.Text = string.Format(LocalizationService.T("hydration.summary.auto"), baseInterval, remMl, liKalk);
+                _calcSummaryText.Text = string.Format(LocalizationService.T("hydration.summary.auto"), baseInterval, remMl, sipsLeft);
             }
             else
             {
