@@ -269,10 +269,10 @@ public class NewsModule : IIslandModule, IDisposable
             var body = await _http.GetStringAsync("http://ip-api.com/json/?fields=status,countryCode,city", cts.Token);
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
-            if (root.TryGetProperty("status", out var st) && st.GetString() == "success")
+            if (root.TryGetProperty("status", out var statusProp) && statusProp.GetString() == "success")
             {
-                var cc = root.TryGetProperty("countryCode", out var c) ? (c.GetString() ?? "").Trim().ToUpperInvariant() : "";
-                var city = root.TryGetProperty("city", out var ciy) ? (ciy.GetString() ?? "").Trim() : "";
+                var cc = root.TryGetProperty("countryCode", out var ccProp) ? (ccProp.GetString() ?? "").Trim().ToUpperInvariant() : "";
+                var city = root.TryGetProperty("city", out var cityProp) ? (cityProp.GetString() ?? "").Trim() : "";
                 if (cc.Length == 2)
                 {
                     // A city typed in the settings overrides the detected city, but the country
@@ -422,7 +422,7 @@ public class NewsModule : IIslandModule, IDisposable
         // The country inferred from the city, not the IP country, picks both the outlets and the
         // Google News edition. A Moscow city setting on a German IP therefore gets Russian feeds.
         var effectiveCc = DetectCountryCodeFromCity(cityInput, geo.CountryCode);
-        var l = GetGoogleNewsLocale(effectiveCc, LocalizationService.CurrentLanguage);
+        var locale = GetGoogleNewsLocale(effectiveCc, LocalizationService.CurrentLanguage);
         var cityList = new List<(string Name, string Url)>();
         var c = cityInput.ToLowerInvariant();
 
@@ -487,7 +487,7 @@ public class NewsModule : IIslandModule, IDisposable
             if (!string.IsNullOrWhiteSpace(cityInput))
             {
                 var escaped = Uri.EscapeDataString(cityInput);
-                cityList.Add((cityInput, $"https://news.google.com/rss/search?q={escaped}+news&hl={l.Hl}&gl={l.Gl}&ceid={l.CeId}"));
+                cityList.Add((cityInput, $"https://news.google.com/rss/search?q={escaped}+news&hl={locale.Hl}&gl={locale.Gl}&ceid={locale.CeId}"));
             }
             cityList.Add(("ТАСС", "https://tass.ru/rss/v2.xml"));
 
@@ -563,12 +563,12 @@ public class NewsModule : IIslandModule, IDisposable
         if (!string.IsNullOrWhiteSpace(cityInput))
         {
             var escaped = Uri.EscapeDataString(cityInput);
-            cityList.Add((cityInput, $"https://news.google.com/rss/search?q={escaped}+news&hl={l.Hl}&gl={l.Gl}&ceid={l.CeId}"));
+            cityList.Add((cityInput, $"https://news.google.com/rss/search?q={escaped}+news&hl={locale.Hl}&gl={locale.Gl}&ceid={locale.CeId}"));
         }
 
-        gCityNatUrl = $"https://news.google.com/rss?hl={l.Hl}&gl={l.Gl}&ceid={l.CeId}";
-        gWorldUrl = $"https://news.google.com/rss/search?q=world+war+politics+news&hl={l.Hl}&gl={l.Gl}&ceid={l.CeId}";
-        gTechUrl = $"https://news.google.com/rss/search?q=technology+gadgets+AI+news&hl={l.Hl}&gl={l.Gl}&ceid={l.CeId}";
+        gCityNatUrl = $"https://news.google.com/rss?hl={locale.Hl}&gl={locale.Gl}&ceid={locale.CeId}";
+        gWorldUrl = $"https://news.google.com/rss/search?q=world+war+politics+news&hl={locale.Hl}&gl={locale.Gl}&ceid={locale.CeId}";
+        gTechUrl = $"https://news.google.com/rss/search?q=technology+gadgets+AI+news&hl={locale.Hl}&gl={locale.Gl}&ceid={locale.CeId}";
 
         // With no known outlets and no city, the local slot uses the general Google News edition,
         // so the local fetch always has at least one URL.
@@ -670,14 +670,14 @@ public class NewsModule : IIslandModule, IDisposable
 
             var localTag = BuildLocalTag(geo.City);
             // The national tag is the effective country code itself, for example "RU" or "GB".
-            var contentLang = DetectCountryCodeFromCity(geo.City, geo.CountryCode);
+            var nationalTag = DetectCountryCodeFromCity(geo.City, geo.CountryCode);
             var worldTag = LocalizationService.T("ИНТ");
             if (worldTag.Length > 4) worldTag = worldTag.Substring(0, 4);
 
             // The per-category counts 1 + 2 + 2 + 1 add up to 6, matching the six grid rows and
             // the Take(6) below. Changing one count changes how many rows can fill.
             var localTask = FetchRssTopAsync(feeds.CitySources, 1, FeedCategory.Local, localTag);
-            var nationalTask = FetchRssTopAsync(feeds.NatSources, 2, FeedCategory.National, contentLang);
+            var nationalTask = FetchRssTopAsync(feeds.NatSources, 2, FeedCategory.National, nationalTag);
             var worldTask = FetchRssTopAsync(feeds.WorldSources, 2, FeedCategory.World, worldTag);
             var techTask = FetchRssTopAsync(feeds.TechSources, 1, FeedCategory.Tech, "ТЕХ");
 
@@ -737,8 +737,7 @@ public class NewsModule : IIslandModule, IDisposable
         {
             try
             {
-                string xml;
-                xml = await _http.GetStringAsync(url);
+                string xml = await _http.GetStringAsync(url);
                 // Responses that are blank or contain "CAPTCHA" are not put in the cache, but they
                 // are still parsed below. A parse failure only skips this feed.
                 if (!string.IsNullOrWhiteSpace(xml) && !xml.Contains("CAPTCHA", StringComparison.OrdinalIgnoreCase))
@@ -1107,7 +1106,7 @@ public class NewsModule : IIslandModule, IDisposable
             MaxHeight = 26,
             ClipToBounds = true
         };
-        var cityDict = new[] {
+        var knownCities = new[] {
             "Москва", "Санкт-Петербург", "Новосибирск", "Екатеринбург", "Нижний Новгород", "Казань", "Самара",
             "Челябинск", "Омск", "Ростов-на-Дону", "Уфа", "Красноярск", "Воронеж", "Пермь", "Волгоград", "Крым",
             "Киев", "Минск", "Алматы", "Токио", "Осака", "Сеул", "Пекин", "Ереван", "Стамбул", "Тифлис",
@@ -1124,10 +1123,10 @@ public class NewsModule : IIslandModule, IDisposable
             var q = (query ?? "").Trim();
             // Hint chips: when the box is empty, the first four cities are shown. Otherwise prefix
             // matches come first, then names containing the text, four in total.
-            foreach (var c in string.IsNullOrEmpty(q) ? cityDict.Take(4) : cityDict.Where(c => c.StartsWith(q, StringComparison.OrdinalIgnoreCase)).Concat(cityDict.Where(c => !c.StartsWith(q, StringComparison.OrdinalIgnoreCase) && c.Contains(q, StringComparison.OrdinalIgnoreCase))).Take(4))
+            foreach (var c in string.IsNullOrEmpty(q) ? knownCities.Take(4) : knownCities.Where(c => c.StartsWith(q, StringComparison.OrdinalIgnoreCase)).Concat(knownCities.Where(c => !c.StartsWith(q, StringComparison.OrdinalIgnoreCase) && c.Contains(q, StringComparison.OrdinalIgnoreCase))).Take(4))
             {
                 var cityVal = c;
-                var b = new Button
+                var chipBtn = new Button
                 {
                     Content = cityVal,
                     FontSize = 10,
@@ -1138,12 +1137,12 @@ public class NewsModule : IIslandModule, IDisposable
                     BorderThickness = new Thickness(0),
                     Cursor = Cursors.Hand
                 };
-                b.Click += (_, _) =>
+                chipBtn.Click += (_, _) =>
                 {
                     cityBox.Text = cityVal;
                     cityBox.CaretIndex = cityVal.Length;
                 };
-                chipsWrap.Children.Add(b);
+                chipsWrap.Children.Add(chipBtn);
             }
         };
         cityBox.TextChanged += (_, _) => renderCityHints(cityBox.Text);
