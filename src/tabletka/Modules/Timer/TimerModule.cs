@@ -105,9 +105,9 @@ namespace tabletka.Modules.Timer
             RelayCommandRouter.TimerSnapshotPublisher = PublishTimerStateToRelay;
 
             // --- Expanded View ---
-            var col = new Grid();
-            col.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Timer display & controls
-            col.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // Presets grid
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Timer display & controls
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // Presets grid
 
             var topControls = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
             
@@ -187,7 +187,7 @@ namespace tabletka.Modules.Timer
             int[] presets = { 5, 15, 25, 45, 60 };
             foreach (var targetMins in presets)
             {
-                var pb = new Button
+                var presetBtn = new Button
                 {
                     Content = string.Format(LocalizationService.T("timer_preset_format"), targetMins),
                     Background = new SolidColorBrush(Color.FromArgb(22, 226, 232, 240)),
@@ -199,14 +199,14 @@ namespace tabletka.Modules.Timer
                     Cursor = System.Windows.Input.Cursors.Hand,
                     ToolTip = string.Format(LocalizationService.T("timer_preset_tooltip_format"), targetMins)
                 };
-                pb.Click += (_, _) => SetMinutes(targetMins);
-                presetGrid.Children.Add(pb);
+                presetBtn.Click += (_, _) => SetMinutes(targetMins);
+                presetGrid.Children.Add(presetBtn);
             }
             Grid.SetRow(presetGrid, 1);
 
-            col.Children.Add(topControls);
-            col.Children.Add(presetGrid);
-            ExpandedView = col;
+            grid.Children.Add(topControls);
+            grid.Children.Add(presetGrid);
+            ExpandedView = grid;
 
             // The display is second-granular. At 200 ms each second change appears within a fifth
             // of a second, and the remaining time is recomputed from the end time on each tick
@@ -303,14 +303,14 @@ namespace tabletka.Modules.Timer
                 _suppressRelayPublish = true;
                 try
                 {
-                    var act = env.Payload.TryGetProperty("action", out var actEl)
-                        ? (actEl.GetString() ?? "").Trim().ToLowerInvariant()
+                    var action = env.Payload.TryGetProperty("action", out var actionEl)
+                        ? (actionEl.GetString() ?? "").Trim().ToLowerInvariant()
                         : "";
-                    var st = env.Payload.TryGetProperty("status", out var stEl)
-                        ? (stEl.GetString() ?? "").Trim().ToLowerInvariant()
+                    var status = env.Payload.TryGetProperty("status", out var statusEl)
+                        ? (statusEl.GetString() ?? "").Trim().ToLowerInvariant()
                         : "";
 
-                    if (act == "timer_start")
+                    if (action == "timer_start")
                     {
                         // A start command replaces the duration only when totalSecs is at least 10
                         // s. Otherwise it resumes the current remaining time, refilling it if it
@@ -328,7 +328,7 @@ namespace tabletka.Modules.Timer
                         _timer.Start();
                         _startPauseBtn.Content = LocalizationService.T("timer_pause");
                     }
-                    else if (act == "timer_pause")
+                    else if (action == "timer_pause")
                     {
                         // Pause is a no-op when the timer is already stopped, so a repeated pause
                         // keeps the stored remaining time.
@@ -340,14 +340,14 @@ namespace tabletka.Modules.Timer
                             _startPauseBtn.Content = LocalizationService.T("timer_start");
                         }
                     }
-                    else if (act == "timer_reset")
+                    else if (action == "timer_reset")
                     {
                         _isRunning = false;
                         _timer.Stop();
                         _remaining = _totalDuration;
                         _startPauseBtn.Content = LocalizationService.T("timer_start");
                     }
-                    else if (!string.IsNullOrEmpty(st))
+                    else if (!string.IsNullOrEmpty(status))
                     {
                         // Snapshot payloads accept durationMs first and fall back to totalSecs.
                         // Their minimums are 5 s, which is lower than the 10 s threshold used by
@@ -365,7 +365,7 @@ namespace tabletka.Modules.Timer
                             _totalDuration = TimeSpan.FromSeconds(ts);
                         }
 
-                        if (st == "running")
+                        if (status == "running")
                         {
                             // An absolute end time is preferred over remainingMs because it is not
                             // skewed by transport delay. remainingMs is used only when no positive
@@ -405,7 +405,7 @@ namespace tabletka.Modules.Timer
                                 _startPauseBtn.Content = LocalizationService.T("timer_start");
                             }
                         }
-                        else if (st == "paused")
+                        else if (status == "paused")
                         {
                             if (env.Payload.TryGetProperty("remainingMs", out var remMsEl)
                                 && remMsEl.TryGetInt64(out var remMs))
@@ -670,22 +670,22 @@ namespace tabletka.Modules.Timer
             // once the time is truly up.
             var displayRemaining = TimeSpan.FromSeconds(Math.Max(0, (int)Math.Ceiling(_remaining.TotalSeconds)));
 
-            string fmt;
+            string timeText;
             // The hours field appears only from one hour up. For example, 3600 s shows 01:00:00
             // and 3599 s shows 59:59.
             if (displayRemaining.TotalHours >= 1)
-                fmt = $"{(int)displayRemaining.TotalHours:D2}:{displayRemaining.Minutes:D2}:{displayRemaining.Seconds:D2}";
+                timeText = $"{(int)displayRemaining.TotalHours:D2}:{displayRemaining.Minutes:D2}:{displayRemaining.Seconds:D2}";
             else
-                fmt = $"{displayRemaining.Minutes:D2}:{displayRemaining.Seconds:D2}";
+                timeText = $"{displayRemaining.Minutes:D2}:{displayRemaining.Seconds:D2}";
 
-            _bigTimeText.Text = fmt;
+            _bigTimeText.Text = timeText;
 
             if (_isEditingMinutes)
-                _compactText.Text = string.Format(LocalizationService.T("timer_compact_edit"), fmt);
+                _compactText.Text = string.Format(LocalizationService.T("timer_compact_edit"), timeText);
             else
                 _compactText.Text = _isRunning
-                    ? LocalizationService.T("timer_compact_running_prefix") + fmt
-                    : LocalizationService.T("timer_compact_paused_prefix") + fmt;
+                    ? LocalizationService.T("timer_compact_running_prefix") + timeText
+                    : LocalizationService.T("timer_compact_paused_prefix") + timeText;
 
             // The compact pause button is shown only while running, so the "▶" content is never
             // visible there.
