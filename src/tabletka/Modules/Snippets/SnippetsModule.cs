@@ -70,9 +70,9 @@ namespace tabletka.Modules.Snippets
             CompactView = _compactText;
 
             // Expanded View
-            var stackPanel = new Grid();
-            stackPanel.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // List
-            stackPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Add Button
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // List
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Add Button
 
             // List Panel with scroll viewer
             var scrollViewer = new ScrollBarOnlyScrollViewer
@@ -104,9 +104,9 @@ namespace tabletka.Modules.Snippets
             footerRow.Children.Add(btnAdd);
             Grid.SetRow(footerRow, 1);
 
-            stackPanel.Children.Add(scrollViewer);
-            stackPanel.Children.Add(footerRow);
-            ExpandedView = stackPanel;
+            grid.Children.Add(scrollViewer);
+            grid.Children.Add(footerRow);
+            ExpandedView = grid;
 
             RenderSnippets();
         }
@@ -159,30 +159,30 @@ namespace tabletka.Modules.Snippets
         {
             for (int ri = 0; ri < _listPanel.Children.Count; ri++)
             {
-                if (_listPanel.Children[ri] is not Border b) continue;
+                if (_listPanel.Children[ri] is not Border row) continue;
                 if (_isDragging && ri == _dragFromIndex)
                 {
-                    b.Opacity = 0.55;
-                    b.Background = new SolidColorBrush(Color.FromArgb(48, 94, 234, 212));
+                    row.Opacity = 0.55;
+                    row.Background = new SolidColorBrush(Color.FromArgb(48, 94, 234, 212));
                 }
                 else if (_isDragging && ri == _dragHoverIndex)
                 {
-                    b.Opacity = 1.0;
-                    b.BorderBrush = new SolidColorBrush(Color.FromRgb(94, 234, 212));
-                    b.BorderThickness = new Thickness(1.5);
-                    b.Background = new SolidColorBrush(Color.FromArgb(50, 94, 234, 212));
+                    row.Opacity = 1.0;
+                    row.BorderBrush = new SolidColorBrush(Color.FromRgb(94, 234, 212));
+                    row.BorderThickness = new Thickness(1.5);
+                    row.Background = new SolidColorBrush(Color.FromArgb(50, 94, 234, 212));
                 }
                 else
                 {
-                    b.Opacity = 1.0;
+                    row.Opacity = 1.0;
                     // These brushes must stay identical to the ones set in RenderSnippets. Row 0
                     // has its own highlight, and a row leaving the hover or source state is styled
                     // from these values, not from the values it was built with.
-                    b.Background = new SolidColorBrush(ri == 0 ? Color.FromArgb(34, 94, 234, 212) : Color.FromArgb(20, 226, 232, 240));
-                    b.BorderBrush = ri == 0
+                    row.Background = new SolidColorBrush(ri == 0 ? Color.FromArgb(34, 94, 234, 212) : Color.FromArgb(20, 226, 232, 240));
+                    row.BorderBrush = ri == 0
                         ? new SolidColorBrush(Color.FromArgb(69, 94, 234, 212))
                         : Brushes.Transparent;
-                    b.BorderThickness = new Thickness(ri == 0 ? 1 : 0);
+                    row.BorderThickness = new Thickness(ri == 0 ? 1 : 0);
                 }
             }
         }
