@@ -77,7 +77,7 @@ public class ServerPulseModule : IIslandModule, IDisposable
         Grid.SetRow(listScroll, 0);
 
         // Footer row with monitoring status and Add button
-        var footerGrid = new DockPanel();
+        var footerRow = new DockPanel();
         _footerStatus = new TextBlock
         {
             Text = LocalizationService.T("serverpulse.checking"),
@@ -104,12 +104,12 @@ public class ServerPulseModule : IIslandModule, IDisposable
         footerBtns.Children.Add(pollBtn);
         footerBtns.Children.Add(addBtn);
 
-        footerGrid.Children.Add(_footerStatus);
-        footerGrid.Children.Add(footerBtns);
-        Grid.SetRow(footerGrid, 1);
+        footerRow.Children.Add(_footerStatus);
+        footerRow.Children.Add(footerBtns);
+        Grid.SetRow(footerRow, 1);
 
         masterGrid.Children.Add(listScroll);
-        masterGrid.Children.Add(footerGrid);
+        masterGrid.Children.Add(footerRow);
 
         ExpandedView = masterGrid;
 
@@ -205,7 +205,7 @@ public class ServerPulseModule : IIslandModule, IDisposable
 
                 var row = ThemeBrushes.MakeCard(new Thickness(9, 5, 6, 5), new Thickness(0, 0, 0, 4), 9, false);
 
-                var rowStack = new DockPanel();
+                var rowPanel = new DockPanel();
 
                 // Remove trash button
                 var removeBtn = new Button
@@ -259,10 +259,10 @@ public class ServerPulseModule : IIslandModule, IDisposable
                 // DockPanel docks children in order, so the remove button takes the far right, the
                 // status sits to its left, and the last child, the name text, fills the remaining
                 // space.
-                rowStack.Children.Add(removeBtn);
-                rowStack.Children.Add(statusInfo);
-                rowStack.Children.Add(textInfo);
-                row.Child = rowStack;
+                rowPanel.Children.Add(removeBtn);
+                rowPanel.Children.Add(statusInfo);
+                rowPanel.Children.Add(textInfo);
+                row.Child = rowPanel;
 
                 _nodesPanel.Children.Add(row);
             }
