@@ -195,17 +195,17 @@ namespace tabletka.Modules.Traffic
                 _summaryText.Text = LocalizationService.T("updating_route");
 
                 // Параллельно геокодируем оба адреса и получаем скор пробок
-                var geoTask1    = GeocodeOpenDataAsync(fromText);
-                var geoTask2    = GeocodeOpenDataAsync(toText);
+                var fromGeoTask = GeocodeOpenDataAsync(fromText);
+                var toGeoTask   = GeocodeOpenDataAsync(toText);
                 var yandexScoreTask = FetchYandexTrafficScoreAsync(fromText);
 
                 // The three lookups run concurrently. Each helper catches its own exceptions and
                 // returns null, so WhenAll waits for all three, and a failed geocode does not
                 // cancel the score request.
-                await Task.WhenAll(geoTask1, geoTask2, yandexScoreTask);
+                await Task.WhenAll(fromGeoTask, toGeoTask, yandexScoreTask);
 
-                var coord1     = geoTask1.Result;
-                var coord2     = geoTask2.Result;
+                var fromCoord  = fromGeoTask.Result;
+                var toCoord    = toGeoTask.Result;
                 var yandexInfo = yandexScoreTask.Result;
 
                 string scoreBadge = yandexInfo.HasValue
@@ -214,10 +214,10 @@ namespace tabletka.Modules.Traffic
 
                 // A route is attempted only when both addresses resolved. If either is missing, or
                 // OSRM returns nothing, control falls through to the score-only view below.
-                if (coord1.HasValue && coord2.HasValue)
+                if (fromCoord.HasValue && toCoord.HasValue)
                 {
                     // Есть маршрут (координаты обоих адресов) — пробуем OSRM
-                    var route = await QueryOsrmRouteAsync(coord1.Value.lat, coord1.Value.lon, coord2.Value.lat, coord2.Value.lon);
+                    var route = await QueryOsrmRouteAsync(fromCoord.Value.lat, fromCoord.Value.lon, toCoord.Value.lat, toCoord.Value.lon);
                     if (route.HasValue)
                     {
                         // Very short routes are shown as at least one minute. For example, 25
