@@ -754,14 +754,14 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
         _dayStartInfoText.Text = string.Format(LocalizationService.T("smoke.day.started"), startedLocal.ToString("dd MMM yyyy"));
 
         bool sleepingEarly = _state.EarlySleepClosedDateKey == _state.ActiveDateKey;
-        _state.DailyCounts.TryGetValue(_state.ActiveDateKey, out var cntStat);
+        _state.DailyCounts.TryGetValue(_state.ActiveDateKey, out var todayCount);
         if (sleepingEarly)
         {
             _elapsedText.Text = LocalizationService.T("smoke.sleeping");
             _remainingText.Text = LocalizationService.T("smoke.goal.reached");
-            _countInfoText.Text = string.Format(LocalizationService.T("smoke.count.info"), cntStat, _state.TargetMinutes);
+            _countInfoText.Text = string.Format(LocalizationService.T("smoke.count.info"), todayCount, _state.TargetMinutes);
             UpdateButtonProgress(0, goalReached: false);
-            _compactText.Text = string.Format(LocalizationService.T("smoke.compact.sleep"), cntStat);
+            _compactText.Text = string.Format(LocalizationService.T("smoke.compact.sleep"), todayCount);
             return;
         }
 
@@ -770,7 +770,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             _elapsedText.Text = "--";
             _remainingText.Text = string.Format(LocalizationService.T("smoke.next.wait"), TimeSpan.FromMinutes(_state.TargetMinutes));
             UpdateButtonProgress(0, goalReached: false);
-            _compactText.Text = string.Format(LocalizationService.T("smoke.compact.count"), cntStat);
+            _compactText.Text = string.Format(LocalizationService.T("smoke.compact.count"), todayCount);
         }
         else
         {
@@ -802,7 +802,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
                 var remainingCompact = (int)remaining.TotalHours <= 0
                     ? $"{remaining.Minutes:00}:{remaining.Seconds:00}"
                     : $"{(int)remaining.TotalHours}:{remaining.Minutes:00}:{remaining.Seconds:00}";
-                _compactText.Text = string.Format(LocalizationService.T("smoke.compact.elapsed"), cntStat, remainingCompact);
+                _compactText.Text = string.Format(LocalizationService.T("smoke.compact.elapsed"), todayCount, remainingCompact);
             }
             else
             {
@@ -817,7 +817,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
                 _remainingText.Text = LocalizationService.T("smoke.goal.reached");
                 _remainingText.Foreground = GoalTextFg;
                 UpdateButtonProgress(1, goalReached: true);
-                _compactText.Text = string.Format(LocalizationService.T("smoke.compact.count"), cntStat);
+                _compactText.Text = string.Format(LocalizationService.T("smoke.compact.count"), todayCount);
             }
         }
 
@@ -834,7 +834,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             : (dayBoundarySign > 0 && manualNewDay
                 ? LocalizationService.T("smoke.status.new")
                 : LocalizationService.T("smoke.status.today"));
-        _countInfoText.Text = string.Format(LocalizationService.T("smoke.count.summary"), infoLabel, cntStat, _state.TargetMinutes);
+        _countInfoText.Text = string.Format(LocalizationService.T("smoke.count.summary"), infoLabel, todayCount, _state.TargetMinutes);
 
         if (_showingStats)
         {
