@@ -414,7 +414,7 @@ namespace tabletka.Core
             // Ghost and fullscreen-hidden states are cleared first so Show and positioning act on
             // a normal window.
             if (_isGhostMode)
-                ExitGhottMode();
+                ExitGhostMode();
 
             if (_isHiddenByFullscreen)
                 SetFullscreenHiddenState(false, 0);

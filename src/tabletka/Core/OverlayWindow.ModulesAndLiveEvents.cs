@@ -33,7 +33,7 @@ namespace tabletka.Core
 {
     public partial class OverlayWindow : Window
     {
-        public void ExitGhottMode()
+        public void ExitGhostMode()
         {
             // Returning early keeps a second call from stopping the timer again or restarting the
             // fade-in animation.
@@ -51,7 +51,7 @@ namespace tabletka.Core
                 // input again; every other style bit read from the window is written back
                 // unchanged.
                 long exStyle = GetExStyle(hwnd).ToInt64();
-                SetExStyle(hwnd, new IntPtr(exStyle & ~0x20L));
+                SetExStyle(hwnd, new IntPtr(exStyle & ~WS_EX_TRANSPARENT));
             }
 
             // Animates opacity back to 1 over 220 ms. The animation keeps holding the property

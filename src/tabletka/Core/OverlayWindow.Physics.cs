@@ -809,7 +809,7 @@ public partial class OverlayWindow
     public void InitializeClickAndGhostBehavior()
     {
         _ghostTimer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(15) };
-        _ghostTimer.Tick += (_, _) => ExitGhottMode();
+        _ghostTimer.Tick += (_, _) => ExitGhostMode();
 
         SizeChanged += (_, e) =>
         {
