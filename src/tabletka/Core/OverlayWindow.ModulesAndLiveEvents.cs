@@ -193,7 +193,7 @@ namespace tabletka.Core
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                Margin = new Thickness(WindowGlowPad, 0, WindowGlowPad, 0)
+                Margin = new Thickness(12, 0, 12, 0)
             };
 
             _liveBannerOverlay = new Border

@@ -130,7 +130,7 @@ namespace tabletka.Core
 
             // The negative side margins offset the 4-pixel margin on each tile, so the tile edges
             // line up with the search box.
-            var grid = new UniformGrid { Columns = 2, Margin = new Thickness(-4, 0, -4, WindowGlowPad) };
+            var grid = new UniformGrid { Columns = 2, Margin = new Thickness(-4, 0, -4, 12) };
             var tileEntries = new List<(string Title, Button Tile)>(_allModules.Count);
 
             foreach (var r in _allModules)

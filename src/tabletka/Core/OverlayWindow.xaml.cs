@@ -624,7 +624,7 @@ public partial class OverlayWindow
         {
             Content         = autoStartEnabled ? LocalizationService.T("system.autostart.enabled") : LocalizationService.T("system.autostart.disabled"),
             Background      = autoStartEnabled ? new SolidColorBrush(Color.FromArgb(40, 52, 211, 153)) : new SolidColorBrush(Color.FromArgb(20, 226, 232, 240)),
-            BorderBrush     = autoStartEnabled ? new SolidColorBrush(Color.FromArgb(102, 52, 211, 153)) : new SolidColorBrush(Color.FromArgb((byte)WS_EX_TRANSPARENT_GHOST, 148, 163, 184)),
+            BorderBrush     = autoStartEnabled ? new SolidColorBrush(Color.FromArgb(102, 52, 211, 153)) : new SolidColorBrush(Color.FromArgb(32, 148, 163, 184)),
             Foreground      = autoStartEnabled ? new SolidColorBrush(Color.FromRgb(167, 243, 208)) : new SolidColorBrush(Color.FromRgb(148, 163, 184)),
             Padding         = new Thickness(9, 2.5, 9, 2.5),
             FontSize        = 10,
@@ -690,7 +690,7 @@ public partial class OverlayWindow
             Foreground   = ThemeBrushes.BodyForeground,
             FontSize     = 9.5,
             TextWrapping = TextWrapping.Wrap,
-            LineHeight   = WindowGlowPad
+            LineHeight   = 12
         });
         platformNoticeBorder.Child = platformNoticePanel;
         panel.Children.Add(platformNoticeBorder);
