@@ -345,9 +345,9 @@ public partial class OverlayWindow
         panel.Children.Add(gameDetectSection);
 
         // ---------------------------------------------------------------
-        // Lanyard section
+        // Live events section
         // ---------------------------------------------------------------
-        var lanyardToggle = new CheckBox
+        var liveEventsToggle = new CheckBox
         {
             Content      = LocalizationService.T("system.live_feed"),
             IsChecked    = ConfigService.Current.EnableLiveEvents,
@@ -357,25 +357,25 @@ public partial class OverlayWindow
             Cursor       = Cursors.Hand
         };
         // Turning live events on saves at once. Turning them off goes through its own handler.
-        lanyardToggle.Checked   += (_, _) => { ConfigService.Current.EnableLiveEvents = true;  ConfigService.Save(); };
-        lanyardToggle.Unchecked += DismissLiveEventClick;
-        panel.Children.Add(lanyardToggle);
+        liveEventsToggle.Checked   += (_, _) => { ConfigService.Current.EnableLiveEvents = true;  ConfigService.Save(); };
+        liveEventsToggle.Unchecked += DismissLiveEventClick;
+        panel.Children.Add(liveEventsToggle);
 
         // ---------------------------------------------------------------
         // Update channel section
         // ---------------------------------------------------------------
-        var lanyardSection = new DockPanel { Margin = new Thickness(0, 2, 0, 6) };
+        var updateChannelSection = new DockPanel { Margin = new Thickness(0, 2, 0, 6) };
 
-        var lanyardRowLabel = new TextBlock
+        var updateChannelLabel = new TextBlock
         {
             Text       = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianLanyardTitleLabel : EnglishLanyardTitleLabel,
             Foreground = new SolidColorBrush(Color.FromRgb(226, 232, 240)),
             FontSize   = 10.5,
             VerticalAlignment = VerticalAlignment.Center
         };
-        DockPanel.SetDock(lanyardRowLabel, Dock.Left);
+        DockPanel.SetDock(updateChannelLabel, Dock.Left);
 
-        var lanyardActionGroup = new StackPanel
+        var updateChannelButtons = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -385,10 +385,10 @@ public partial class OverlayWindow
         // The channel is read once, so exactly one of the two channel buttons starts highlighted.
         // The final flag marks the beta button.
         bool isBetaChannel = UpdateManager.IsBetaChannel();
-        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.config", EnglishDesc1, !isBetaChannel, false));
-        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.ready", EnglishDesc2, isBetaChannel, true));
+        updateChannelButtons.Children.Add(CreateUpdateChannelButton("common.config", EnglishDesc1, !isBetaChannel, false));
+        updateChannelButtons.Children.Add(CreateUpdateChannelButton("common.ready", EnglishDesc2, isBetaChannel, true));
 
-        var lanyardOpenBtn = new Button
+        var updateOpenBtn = new Button
         {
             Content = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianOpenBtnLabel : EnglishOpenBtnLabel,
             Padding = new Thickness(8, 2.5, 8, 2.5),
@@ -400,17 +400,17 @@ public partial class OverlayWindow
             Foreground = new SolidColorBrush(Color.FromRgb(147, 197, 253)),
             BorderBrush = new SolidColorBrush(Color.FromArgb(68, 96, 165, 250))
         };
-        lanyardOpenBtn.Click += async (_, _) =>
+        updateOpenBtn.Click += async (_, _) =>
         {
             // The hook is optional. When no hook is set, clicking the button does nothing.
             if (UpdateManager.BeforeInstallHook is not null)
                 await UpdateManager.BeforeInstallHook();
         };
-        lanyardActionGroup.Children.Add(lanyardOpenBtn);
+        updateChannelButtons.Children.Add(updateOpenBtn);
 
-        lanyardSection.Children.Add(lanyardRowLabel);
-        lanyardSection.Children.Add(lanyardActionGroup);
-        panel.Children.Add(lanyardSection);
+        updateChannelSection.Children.Add(updateChannelLabel);
+        updateChannelSection.Children.Add(updateChannelButtons);
+        panel.Children.Add(updateChannelSection);
 
         // ---------------------------------------------------------------
         // Language section
@@ -491,7 +491,7 @@ public partial class OverlayWindow
             ToolTip = MediaStorageRouter.BaseDirectory
         };
 
-        var exportDiagButton = new Button
+        var chooseFolderButton = new Button
         {
             Content    = LocalizationService.T("system.diagnostics"),
             Background = new SolidColorBrush(Color.FromArgb(20, 226, 232, 240)),
@@ -502,10 +502,10 @@ public partial class OverlayWindow
             FontWeight = FontWeights.SemiBold,
             Cursor     = Cursors.Hand
         };
-        exportDiagButton.Click += BrowseDownloadFolder;
+        chooseFolderButton.Click += BrowseDownloadFolder;
 
         dataButtonGroup.Children.Add(dataPathLabel);
-        dataButtonGroup.Children.Add(exportDiagButton);
+        dataButtonGroup.Children.Add(chooseFolderButton);
 
         dataSection.Children.Add(dataLabel);
         dataSection.Children.Add(dataButtonGroup);
