@@ -47,7 +47,7 @@ namespace tabletka.Core
         /// </summary>
         private UIElement BuildDesktopModulesSettingsView()
         {
-            bool poleRu = string.Equals(LocalizationService.CurrentLanguage, UiStrings.RussianLanguageCode(), StringComparison.OrdinalIgnoreCase);
+            bool isRussian = string.Equals(LocalizationService.CurrentLanguage, UiStrings.RussianLanguageCode(), StringComparison.OrdinalIgnoreCase);
             var root = new StackPanel { Margin = new Thickness(2) };
 
             var headerRow = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -56,7 +56,7 @@ namespace tabletka.Core
             {
                 var btnAll = new Button
                 {
-                    Content = poleRu ? UiStrings.EnableAllModulesRu() : UiStrings.EnableAllModulesEn(),
+                    Content = isRussian ? UiStrings.EnableAllModulesRu() : UiStrings.EnableAllModulesEn(),
                     FontSize = 11.5,
                     FontWeight = FontWeights.SemiBold,
                     Padding = new Thickness(12, 5, 12, 5),
@@ -85,7 +85,7 @@ namespace tabletka.Core
             }
             headerRow.Children.Add(new TextBlock
             {
-                Text = poleRu ? UiStrings.ModulesHeaderRu() : UiStrings.ModulesHeaderEn(),
+                Text = isRussian ? UiStrings.ModulesHeaderRu() : UiStrings.ModulesHeaderEn(),
                 Foreground = ModTitleOffFg,
                 FontSize = 12,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -103,10 +103,9 @@ namespace tabletka.Core
                 Margin = new Thickness(0, 0, 0, 10)
             };
             var searchGrid = new Grid();
-            TextBlock? searchPlaceholder = null;
-            searchPlaceholder = new TextBlock
+            var searchPlaceholder = new TextBlock
             {
-                Text = poleRu ? UiStrings.ModuleSearchPlaceholderRu() : UiStrings.ModuleSearchPlaceholderEn(),
+                Text = isRussian ? UiStrings.ModuleSearchPlaceholderRu() : UiStrings.ModuleSearchPlaceholderEn(),
                 Foreground = ModBadgeOffFg,
                 FontSize = 11.5,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -151,8 +150,8 @@ namespace tabletka.Core
                     Child = new TextBlock
                     {
                         Text = on
-                            ? (poleRu ? UiStrings.ModuleOnBadgeRu() : UiStrings.ModuleOnBadgeEn())
-                            : (poleRu ? UiStrings.ModuleOffBadgeRu() : UiStrings.ModuleOffBadgeEn()),
+                            ? (isRussian ? UiStrings.ModuleOnBadgeRu() : UiStrings.ModuleOnBadgeEn())
+                            : (isRussian ? UiStrings.ModuleOffBadgeRu() : UiStrings.ModuleOffBadgeEn()),
                         FontSize = 10,
                         FontWeight = FontWeights.Bold,
                         Foreground = on ? ModBadgeOnFg : ModBadgeOffFg
@@ -224,7 +223,7 @@ namespace tabletka.Core
                 _desktopModuleSearchQuery = searchInput.Text;
                 // The placeholder sits under the text box in the same grid cell and ignores hit
                 // tests, so clicks reach the box; it shows only while the query is null or empty.
-                searchPlaceholder!.Visibility = string.IsNullOrEmpty(_desktopModuleSearchQuery)
+                searchPlaceholder.Visibility = string.IsNullOrEmpty(_desktopModuleSearchQuery)
                     ? Visibility.Visible
                     : Visibility.Collapsed;
                 ApplyDesktopModulesFilter(_desktopModuleSearchQuery);
