@@ -231,7 +231,7 @@ namespace tabletka.Core
                 // module when the word is longer than the module count; e.g. 7 letters and 3
                 // modules send letter 6 to floor(6 * 3/7) = 2.
                 int mappedModuleIndex = Math.Clamp((int)Math.Floor(i * (totalModules / (double)pagerWord.Length)), 0, totalModules - 1);
-                char nextChar = pagerWord[i];
+                char letter = pagerWord[i];
                 // Skips any child that is not a Border holding a TextBlock with a PagerDotState
                 // tag, since only the loop above adds such children.
                 if (PageDotsPanel.Children[i] is not Border dot || dot.Child is not TextBlock glyph || dot.Tag is not PagerDotState dotState)
@@ -242,7 +242,7 @@ namespace tabletka.Core
                 dotState.MappedModuleIndex = mappedModuleIndex;
                 dotState.IsActive = isActive;
                 dotState.IsPinned = isPinnedLetter;
-                glyph.Text = isActive ? char.ToUpperInvariant(nextChar).ToString() : char.ToLowerInvariant(nextChar).ToString();
+                glyph.Text = isActive ? char.ToUpperInvariant(letter).ToString() : char.ToLowerInvariant(letter).ToString();
                 glyph.FontSize = isActive ? 14.0 : 11.0;
                 glyph.FontWeight = isActive ? FontWeights.ExtraBold : isPinnedLetter ? FontWeights.Bold : FontWeights.SemiBold;
                 glyph.Foreground = isActive ? activeBrush : isPinnedLetter ? PagerPinnedBrush : PagerIdleBrush;

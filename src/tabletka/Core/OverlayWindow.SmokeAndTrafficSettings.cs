@@ -106,7 +106,7 @@ public partial class OverlayWindow : Window
         toBox.GotKeyboardFocus += (_, _) => EnableKeyboardInput(true);
         toBox.LostKeyboardFocus += (_, _) => EnableKeyboardInput(false);
 
-        var panel2 = new DockPanel();
+        var statusRow = new DockPanel();
         var statusLbl = new TextBlock
         {
             Text = LocalizationService.T(LocKeys.SettingsTrafficStatus),
@@ -141,12 +141,12 @@ public partial class OverlayWindow : Window
             statusLbl.Text = LocalizationService.T(LocKeys.SettingsTrafficDone);
         };
 
-        panel2.Children.Add(statusLbl);
-        panel2.Children.Add(okButton);
+        statusRow.Children.Add(statusLbl);
+        statusRow.Children.Add(okButton);
 
         panel.Children.Add(fromBox);
         panel.Children.Add(toBox);
-        panel.Children.Add(panel2);
+        panel.Children.Add(statusRow);
 
         return panel;
     }

@@ -396,7 +396,7 @@ namespace tabletka.Core
             headerCard.Child = headerDock;
             stack.Children.Add(headerCard);
 
-            var fb = new TextBlock
+            var feedbackText = new TextBlock
             {
                 Foreground = ThemeBrushes.MutedText,
                 FontSize = 10.5,
@@ -404,8 +404,8 @@ namespace tabletka.Core
                 TextWrapping = TextWrapping.Wrap,
                 Visibility = Visibility.Collapsed
             };
-            ui.feedbackTxt = fb;
-            stack.Children.Add(fb);
+            ui.feedbackTxt = feedbackText;
+            stack.Children.Add(feedbackText);
 
             var devHost = new StackPanel();
             ui.devicesHost = devHost;
