@@ -161,10 +161,10 @@ namespace tabletka.Core
             _smoothedAudioGlow += (target - _smoothedAudioGlow) * factor;
             // The smoothed level is scaled by ten only for this test. Below 0.05 here means a
             // smoothed value under 0.005, which is treated as silence.
-            float idleThreshold = _smoothedAudioGlow * 10.0f;
+            float scaledLevel = _smoothedAudioGlow * 10.0f;
             // Silence snaps the level to exactly zero and hides the layers once. Later silent
             // calls return early and never touch the visuals again until sound comes back.
-            if (idleThreshold < 0.05f)
+            if (scaledLevel < 0.05f)
             {
                 _smoothedAudioGlow = 0.0f;
                 if (_isGlowIdleState)
@@ -192,16 +192,15 @@ namespace tabletka.Core
             if (currentTick - _lastAccentPaletteTick > 3000)
             {
                 _lastAccentPaletteTick = currentTick;
-                Color accentLight = GetActiveGlowPalette().Item3;
+                Color accentCore = GetActiveGlowPalette().Core;
                 // Rec. 709 luma weights. An accent brighter than 175 out of 255 swaps which
                 // palette end is drawn lit and which dark.
-                double lumAccent = (0.2126 * accentLight.R) + (0.7152 * accentLight.G) + (0.0722 * accentLight.B);
+                double lumAccent = (0.2126 * accentCore.R) + (0.7152 * accentCore.G) + (0.0722 * accentCore.B);
                 _invertAudioGradient = lumAccent > 175;
             }
 
-            var (paletteColorA, paletteMiddle, paletteColorB) = GetActiveGlowPalette();
+            var (paletteColorA, middle, paletteColorB) = GetActiveGlowPalette();
             Color litColor = _invertAudioGradient ? paletteColorB : paletteColorA;
-            Color middle = paletteMiddle;
             Color darkColor = _invertAudioGradient ? paletteColorA : paletteColorB;
             // The gradient turns 0.65 degrees per call plus up to 1.1 more at full level, so it
             // spins faster when louder. The modulo keeps the angle inside 0..360.
@@ -209,7 +208,7 @@ namespace tabletka.Core
             _glowOrbitTransform.Angle = _glowOrbitAngle;
 
             // This divides back by ten, so normalized equals the smoothed level in 0..1.
-            float normalized = idleThreshold / 10.0f;
+            float normalized = scaledLevel / 10.0f;
             // Edge stops run from alpha 150 at silence to 255 at full level. At 0.5 they are 150 +
             // 52.5, which truncates to 202.
             byte edgeAlpha = (byte)Math.Min(255, 150.0f + normalized * 105.0f);
