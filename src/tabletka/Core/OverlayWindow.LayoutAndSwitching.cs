@@ -65,8 +65,7 @@ namespace tabletka.Core
 
             var tabsPanel = new WrapPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
             
-            var allTabs = GetSettingsTabs();
-            foreach (var (id, title) in allTabs)
+            foreach (var (id, title) in GetSettingsTabs())
             {
                 // The tab id is copied per iteration, so each click handler keeps its own tab.
                 string targetTab = id;
@@ -710,8 +709,7 @@ namespace tabletka.Core
                 _returnFromTrackIndex = -1;
                 _trackTempReturnTimer.Stop();
 
-                var cfg = tabletka.Services.ConfigService.Current;
-                cfg.LastActiveModuleIndex = _currentIndex;
+                tabletka.Services.ConfigService.Current.LastActiveModuleIndex = _currentIndex;
                 tabletka.Services.ConfigService.SaveDebounced(400);
             }
         }
