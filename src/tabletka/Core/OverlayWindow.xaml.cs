@@ -134,32 +134,32 @@ public partial class OverlayWindow
         CreateAnchorButton(AnchorPosition.TopCenter, 0, 1, LocalizationService.T("system.grid.top_center_title"), LocalizationService.T("system.grid.top_center_desc"));
 
         // Bottom row: left
-        var bottomLeftLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
+        var bottomLeftStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
         // The bottom row stacks two anchor buttons per cell, so each bottom cell offers two
         // positions. The final argument is passed to each button alongside its labels.
-        bottomLeftLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart1, LocalizationService.T("system.grid.bottom1_title"), LocalizationService.T("system.grid.bottom1_desc"), 8));
-        bottomLeftLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart2, LocalizationService.T("system.grid.bottom2_title"), LocalizationService.T("system.grid.bottom2_desc"), 8));
+        bottomLeftStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart1, LocalizationService.T("system.grid.bottom1_title"), LocalizationService.T("system.grid.bottom1_desc"), 8));
+        bottomLeftStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart2, LocalizationService.T("system.grid.bottom2_title"), LocalizationService.T("system.grid.bottom2_desc"), 8));
         // Row 2 is the bottom row of the 3x3 grid, and each stack fills one column of it.
-        Grid.SetRow(bottomLeftLedStack, 2);
-        Grid.SetColumn(bottomLeftLedStack, 0);
-        mapGrid.Children.Add(bottomLeftLedStack);
+        Grid.SetRow(bottomLeftStack, 2);
+        Grid.SetColumn(bottomLeftStack, 0);
+        mapGrid.Children.Add(bottomLeftStack);
 
         // Bottom row: center
-        var bottomCenterLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-        bottomCenterLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart1, LocalizationService.T("system.grid.bottom4_title"), LocalizationService.T("system.grid.bottom4_desc"), 8.5));
-        bottomCenterLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart2, LocalizationService.T("system.grid.bottom5_title"), LocalizationService.T("system.grid.bottom5_desc"), 8.5));
-        Grid.SetRow(bottomCenterLedStack, 2);
-        Grid.SetColumn(bottomCenterLedStack, 1);
-        mapGrid.Children.Add(bottomCenterLedStack);
+        var bottomCenterStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+        bottomCenterStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart1, LocalizationService.T("system.grid.bottom4_title"), LocalizationService.T("system.grid.bottom4_desc"), 8.5));
+        bottomCenterStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart2, LocalizationService.T("system.grid.bottom5_title"), LocalizationService.T("system.grid.bottom5_desc"), 8.5));
+        Grid.SetRow(bottomCenterStack, 2);
+        Grid.SetColumn(bottomCenterStack, 1);
+        mapGrid.Children.Add(bottomCenterStack);
 
         // This is the right-hand stack of the bottom row. It aligns right so its buttons sit
         // against the grid's edge.
-        var bottomRightLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        bottomRightLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart1, LocalizationService.T("system.grid.bottom6_title"), LocalizationService.T("system.grid.bottom6_desc"), 8));
-        bottomRightLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart2, LocalizationService.T("system.grid.bottom7_title"), LocalizationService.T("system.grid.bottom7_desc"), 8));
-        Grid.SetRow(bottomRightLedStack, 2);
-        Grid.SetColumn(bottomRightLedStack, 2);
-        mapGrid.Children.Add(bottomRightLedStack);
+        var bottomRightStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        bottomRightStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart1, LocalizationService.T("system.grid.bottom6_title"), LocalizationService.T("system.grid.bottom6_desc"), 8));
+        bottomRightStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart2, LocalizationService.T("system.grid.bottom7_title"), LocalizationService.T("system.grid.bottom7_desc"), 8));
+        Grid.SetRow(bottomRightStack, 2);
+        Grid.SetColumn(bottomRightStack, 2);
+        mapGrid.Children.Add(bottomRightStack);
 
         gridCardBorder.Child = mapGrid;
         panel.Children.Add(gridCardBorder);
