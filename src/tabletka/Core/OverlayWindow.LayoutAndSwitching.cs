@@ -674,9 +674,9 @@ namespace tabletka.Core
 
             if (CompactRecorderActionHost != null)
             {
-                if (module is RecorderModule recM)
+                if (module is RecorderModule recorder)
                 {
-                    CompactRecorderActionHost.Content = recM.CompactActionsView;
+                    CompactRecorderActionHost.Content = recorder.CompactActionsView;
                     CompactRecorderActionHost.Visibility = Visibility.Visible;
                 }
                 else

@@ -751,7 +751,7 @@ public partial class OverlayWindow
         TriggerLiveEvent(turningOff ? "vpndisconnecting" + LocalizationService.T("tearingdown") : "vpnconnecting" + LocalizationService.T("establishingtunnel"), LiveEventKind.Tertiary, 3);
 
         // VpnToggleContext toggles and then reports the connect result in a banner.
-        _ = System.Threading.Tasks.Task.Run(new VpnToggleContext { Vpn = vpnSvc, turningOff = turningOff, Owner = this }.RefreshVpnStatusAsync);
+        _ = System.Threading.Tasks.Task.Run(new VpnToggleContext { Vpn = vpnSvc, turningOff = turningOff, Owner = this }.ToggleAndReportAsync);
     }
 
     private void HandleGlobalAudioCycleHotkey()

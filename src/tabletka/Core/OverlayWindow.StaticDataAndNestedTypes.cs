@@ -390,7 +390,7 @@ public partial class OverlayWindow : Window
         public bool turningOff;
         public OverlayWindow Owner = null!;
 
-        internal async Task RefreshVpnStatusAsync()
+        internal async Task ToggleAndReportAsync()
         {
             // ConfigureAwait(false) means the code after this may run off the UI thread, so any UI
             // work below must go through the Dispatcher.
