@@ -134,32 +134,32 @@ public partial class OverlayWindow
         CreateAnchorButton(AnchorPosition.TopCenter, 0, 1, LocalizationService.T("system.grid.top_center_title"), LocalizationService.T("system.grid.top_center_desc"));
 
         // Bottom row: left
-        var bottomLeftLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
+        var bottomLeftStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
         // The bottom row stacks two anchor buttons per cell, so each bottom cell offers two
         // positions. The final argument is passed to each button alongside its labels.
-        bottomLeftLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart1, LocalizationService.T("system.grid.bottom1_title"), LocalizationService.T("system.grid.bottom1_desc"), 8));
-        bottomLeftLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart2, LocalizationService.T("system.grid.bottom2_title"), LocalizationService.T("system.grid.bottom2_desc"), 8));
+        bottomLeftStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart1, LocalizationService.T("system.grid.bottom1_title"), LocalizationService.T("system.grid.bottom1_desc"), 8));
+        bottomLeftStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomLeftPart2, LocalizationService.T("system.grid.bottom2_title"), LocalizationService.T("system.grid.bottom2_desc"), 8));
         // Row 2 is the bottom row of the 3x3 grid, and each stack fills one column of it.
-        Grid.SetRow(bottomLeftLedStack, 2);
-        Grid.SetColumn(bottomLeftLedStack, 0);
-        mapGrid.Children.Add(bottomLeftLedStack);
+        Grid.SetRow(bottomLeftStack, 2);
+        Grid.SetColumn(bottomLeftStack, 0);
+        mapGrid.Children.Add(bottomLeftStack);
 
         // Bottom row: center
-        var bottomCenterLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-        bottomCenterLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart1, LocalizationService.T("system.grid.bottom4_title"), LocalizationService.T("system.grid.bottom4_desc"), 8.5));
-        bottomCenterLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart2, LocalizationService.T("system.grid.bottom5_title"), LocalizationService.T("system.grid.bottom5_desc"), 8.5));
-        Grid.SetRow(bottomCenterLedStack, 2);
-        Grid.SetColumn(bottomCenterLedStack, 1);
-        mapGrid.Children.Add(bottomCenterLedStack);
+        var bottomCenterStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+        bottomCenterStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart1, LocalizationService.T("system.grid.bottom4_title"), LocalizationService.T("system.grid.bottom4_desc"), 8.5));
+        bottomCenterStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomCenterPart2, LocalizationService.T("system.grid.bottom5_title"), LocalizationService.T("system.grid.bottom5_desc"), 8.5));
+        Grid.SetRow(bottomCenterStack, 2);
+        Grid.SetColumn(bottomCenterStack, 1);
+        mapGrid.Children.Add(bottomCenterStack);
 
         // This is the right-hand stack of the bottom row. It aligns right so its buttons sit
         // against the grid's edge.
-        var bottomRightLedStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        bottomRightLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart1, LocalizationService.T("system.grid.bottom6_title"), LocalizationService.T("system.grid.bottom6_desc"), 8));
-        bottomRightLedStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart2, LocalizationService.T("system.grid.bottom7_title"), LocalizationService.T("system.grid.bottom7_desc"), 8));
-        Grid.SetRow(bottomRightLedStack, 2);
-        Grid.SetColumn(bottomRightLedStack, 2);
-        mapGrid.Children.Add(bottomRightLedStack);
+        var bottomRightStack = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        bottomRightStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart1, LocalizationService.T("system.grid.bottom6_title"), LocalizationService.T("system.grid.bottom6_desc"), 8));
+        bottomRightStack.Children.Add(CreateAnchorButton(AnchorPosition.BottomRightPart2, LocalizationService.T("system.grid.bottom7_title"), LocalizationService.T("system.grid.bottom7_desc"), 8));
+        Grid.SetRow(bottomRightStack, 2);
+        Grid.SetColumn(bottomRightStack, 2);
+        mapGrid.Children.Add(bottomRightStack);
 
         gridCardBorder.Child = mapGrid;
         panel.Children.Add(gridCardBorder);
@@ -345,9 +345,9 @@ public partial class OverlayWindow
         panel.Children.Add(gameDetectSection);
 
         // ---------------------------------------------------------------
-        // Lanyard section
+        // Live events section
         // ---------------------------------------------------------------
-        var lanyardToggle = new CheckBox
+        var liveEventsToggle = new CheckBox
         {
             Content      = LocalizationService.T("system.live_feed"),
             IsChecked    = ConfigService.Current.EnableLiveEvents,
@@ -357,25 +357,25 @@ public partial class OverlayWindow
             Cursor       = Cursors.Hand
         };
         // Turning live events on saves at once. Turning them off goes through its own handler.
-        lanyardToggle.Checked   += (_, _) => { ConfigService.Current.EnableLiveEvents = true;  ConfigService.Save(); };
-        lanyardToggle.Unchecked += DismissLiveEventClick;
-        panel.Children.Add(lanyardToggle);
+        liveEventsToggle.Checked   += (_, _) => { ConfigService.Current.EnableLiveEvents = true;  ConfigService.Save(); };
+        liveEventsToggle.Unchecked += DismissLiveEventClick;
+        panel.Children.Add(liveEventsToggle);
 
         // ---------------------------------------------------------------
         // Update channel section
         // ---------------------------------------------------------------
-        var lanyardSection = new DockPanel { Margin = new Thickness(0, 2, 0, 6) };
+        var updateChannelSection = new DockPanel { Margin = new Thickness(0, 2, 0, 6) };
 
-        var lanyardRowLabel = new TextBlock
+        var updateChannelLabel = new TextBlock
         {
             Text       = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianLanyardTitleLabel : EnglishLanyardTitleLabel,
             Foreground = new SolidColorBrush(Color.FromRgb(226, 232, 240)),
             FontSize   = 10.5,
             VerticalAlignment = VerticalAlignment.Center
         };
-        DockPanel.SetDock(lanyardRowLabel, Dock.Left);
+        DockPanel.SetDock(updateChannelLabel, Dock.Left);
 
-        var lanyardActionGroup = new StackPanel
+        var updateChannelButtons = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -385,10 +385,10 @@ public partial class OverlayWindow
         // The channel is read once, so exactly one of the two channel buttons starts highlighted.
         // The final flag marks the beta button.
         bool isBetaChannel = UpdateManager.IsBetaChannel();
-        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.config", EnglishDesc1, !isBetaChannel, false));
-        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.ready", EnglishDesc2, isBetaChannel, true));
+        updateChannelButtons.Children.Add(CreateUpdateChannelButton("common.config", EnglishDesc1, !isBetaChannel, false));
+        updateChannelButtons.Children.Add(CreateUpdateChannelButton("common.ready", EnglishDesc2, isBetaChannel, true));
 
-        var lanyardOpenBtn = new Button
+        var updateOpenBtn = new Button
         {
             Content = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianOpenBtnLabel : EnglishOpenBtnLabel,
             Padding = new Thickness(8, 2.5, 8, 2.5),
@@ -400,17 +400,17 @@ public partial class OverlayWindow
             Foreground = new SolidColorBrush(Color.FromRgb(147, 197, 253)),
             BorderBrush = new SolidColorBrush(Color.FromArgb(68, 96, 165, 250))
         };
-        lanyardOpenBtn.Click += async (_, _) =>
+        updateOpenBtn.Click += async (_, _) =>
         {
             // The hook is optional. When no hook is set, clicking the button does nothing.
             if (UpdateManager.CheckAndInstallHook is not null)
                 await UpdateManager.CheckAndInstallHook();
         };
-        lanyardActionGroup.Children.Add(lanyardOpenBtn);
+        updateChannelButtons.Children.Add(updateOpenBtn);
 
-        lanyardSection.Children.Add(lanyardRowLabel);
-        lanyardSection.Children.Add(lanyardActionGroup);
-        panel.Children.Add(lanyardSection);
+        updateChannelSection.Children.Add(updateChannelLabel);
+        updateChannelSection.Children.Add(updateChannelButtons);
+        panel.Children.Add(updateChannelSection);
 
         // ---------------------------------------------------------------
         // Language section
@@ -491,7 +491,7 @@ public partial class OverlayWindow
             ToolTip = MediaStorageRouter.BaseDirectory
         };
 
-        var exportDiagButton = new Button
+        var chooseFolderButton = new Button
         {
             Content    = LocalizationService.T("system.diagnostics"),
             Background = new SolidColorBrush(Color.FromArgb(20, 226, 232, 240)),
@@ -502,10 +502,10 @@ public partial class OverlayWindow
             FontWeight = FontWeights.SemiBold,
             Cursor     = Cursors.Hand
         };
-        exportDiagButton.Click += BrowseDownloadFolder;
+        chooseFolderButton.Click += BrowseDownloadFolder;
 
         dataButtonGroup.Children.Add(dataPathLabel);
-        dataButtonGroup.Children.Add(exportDiagButton);
+        dataButtonGroup.Children.Add(chooseFolderButton);
 
         dataSection.Children.Add(dataLabel);
         dataSection.Children.Add(dataButtonGroup);
@@ -624,7 +624,7 @@ public partial class OverlayWindow
         {
             Content         = autoStartEnabled ? LocalizationService.T("system.autostart.enabled") : LocalizationService.T("system.autostart.disabled"),
             Background      = autoStartEnabled ? new SolidColorBrush(Color.FromArgb(40, 52, 211, 153)) : new SolidColorBrush(Color.FromArgb(20, 226, 232, 240)),
-            BorderBrush     = autoStartEnabled ? new SolidColorBrush(Color.FromArgb(102, 52, 211, 153)) : new SolidColorBrush(Color.FromArgb((byte)WS_EX_TRANSPARENT_GHOST, 148, 163, 184)),
+            BorderBrush     = autoStartEnabled ? new SolidColorBrush(Color.FromArgb(102, 52, 211, 153)) : new SolidColorBrush(Color.FromArgb(32, 148, 163, 184)),
             Foreground      = autoStartEnabled ? new SolidColorBrush(Color.FromRgb(167, 243, 208)) : new SolidColorBrush(Color.FromRgb(148, 163, 184)),
             Padding         = new Thickness(9, 2.5, 9, 2.5),
             FontSize        = 10,
@@ -690,7 +690,7 @@ public partial class OverlayWindow
             Foreground   = ThemeBrushes.BodyForeground,
             FontSize     = 9.5,
             TextWrapping = TextWrapping.Wrap,
-            LineHeight   = WindowGlowPad
+            LineHeight   = 12
         });
         platformNoticeBorder.Child = platformNoticePanel;
         panel.Children.Add(platformNoticeBorder);
