@@ -32,15 +32,15 @@ namespace tabletka.Core
         // ------------------------------------------------------------------
 
         private const string RussianGameGlowLabel = "Подсветка в играх";
-        private const string BuiltInGameGlowLabel = "Game glow";
-        private const string RussianLanyardTitleLabel = "Канал обновлений";
-        private const string EnglishLanyardTitleLabel = "Update channel";
+        private const string EnglishGameGlowLabel = "Game glow";
+        private const string RussianUpdateChannelLabel = "Канал обновлений";
+        private const string EnglishUpdateChannelLabel = "Update channel";
         private const string RussianOpenBtnLabel = "Открыть";
         private const string EnglishOpenBtnLabel = "Open";
 
         /// <summary>The update channel codes behind the two channel buttons: release, then beta.</summary>
-        private static string EnglishDesc1 => UpdateManager.ChannelRelease;
-        private static string EnglishDesc2 => UpdateManager.ChannelBeta;
+        private static string UpdateChannelRelease => UpdateManager.ChannelRelease;
+        private static string UpdateChannelBeta => UpdateManager.ChannelBeta;
 
         /// <summary>
         /// Audio glow modes as stored in AppConfig.AudioGlowMode. The mode buttons compare them

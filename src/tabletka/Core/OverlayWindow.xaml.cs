@@ -189,7 +189,7 @@ public partial class OverlayWindow
 
         var gameModeGlowToggle = new CheckBox
         {
-            Content      = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianGameGlowLabel : BuiltInGameGlowLabel,
+            Content      = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianGameGlowLabel : EnglishGameGlowLabel,
             IsChecked    = ConfigService.Current.EnableGameModeGlow,
             Foreground   = GetFrozenBrush(255, 226, 232, 240),
             FontSize     = 10.5,
@@ -368,7 +368,7 @@ public partial class OverlayWindow
 
         var lanyardRowLabel = new TextBlock
         {
-            Text       = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianLanyardTitleLabel : EnglishLanyardTitleLabel,
+            Text       = LocalizationService.CurrentLanguage == LocalizationService.LanguageRussian ? RussianUpdateChannelLabel : EnglishUpdateChannelLabel,
             Foreground = new SolidColorBrush(Color.FromRgb(226, 232, 240)),
             FontSize   = 10.5,
             VerticalAlignment = VerticalAlignment.Center
@@ -385,8 +385,8 @@ public partial class OverlayWindow
         // The channel is read once, so exactly one of the two channel buttons starts highlighted.
         // The final flag marks the beta button.
         bool isBetaChannel = UpdateManager.IsBetaChannel();
-        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.config", EnglishDesc1, !isBetaChannel, false));
-        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.ready", EnglishDesc2, isBetaChannel, true));
+        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.config", UpdateChannelRelease, !isBetaChannel, false));
+        lanyardActionGroup.Children.Add(CreateUpdateChannelButton("common.ready", UpdateChannelBeta, isBetaChannel, true));
 
         var lanyardOpenBtn = new Button
         {
