@@ -164,10 +164,10 @@ public partial class OverlayWindow : Window
     {
         InitializeComponent();
 
-        // The hotkey needs a window handle, so it is registered once the HWND exists and released
+        // The hotkeys need a window handle, so they are registered once the HWND exists and released
         // when the window closes.
-        SourceInitialized += delegate { InitGlobalScreenshotHotkey(); };
-        Closed += delegate { DisposeGlobalScreenshotHotkey(); };
+        SourceInitialized += delegate { RegisterGlobalHotkeys(); };
+        Closed += delegate { UnregisterGlobalHotkeys(); };
 
         // Makes an element a horizontal drag grip. The tag marks it so the island's own mouse-down
         // handler skips expanding when the press starts on a grip.

@@ -641,7 +641,7 @@ public partial class OverlayWindow
 
     // ▸ GLOBAL SHORTCUTS AND GHOST MODE [Implementation of hotkeys + right click / mouse wheel]
 
-    private void InitGlobalScreenshotHotkey()
+    private void RegisterGlobalHotkeys()
     {
         const uint ModCtrlShiftNoRepeat = 0x4006;
         const uint ModAltShiftNoRepeat = 0x4005;
@@ -668,7 +668,7 @@ public partial class OverlayWindow
         RegisterHotKey(handle, HOTKEY_ID_VOICE_RECORD, ModCtrlAltNoRepeat, VK_D);
     }
 
-    private void DisposeGlobalScreenshotHotkey()
+    private void UnregisterGlobalHotkeys()
     {
         var helper = new System.Windows.Interop.WindowInteropHelper(this);
         if (helper.Handle != IntPtr.Zero)
@@ -794,16 +794,16 @@ public partial class OverlayWindow
     private static IntPtr GetExStyle(IntPtr hwnd)
     {
         return IntPtr.Size == 8
-            ? GetWindowLongPtr64(hwnd, GWL_EXSTYLE_GHOST)
-            : new IntPtr(GetWindowLong32(hwnd, GWL_EXSTYLE_GHOST));
+            ? GetWindowLongPtr64(hwnd, GWL_EXSTYLE)
+            : new IntPtr(GetWindowLong32(hwnd, GWL_EXSTYLE));
     }
 
     private static void SetExStyle(IntPtr hwnd, IntPtr value)
     {
         if (IntPtr.Size == 8)
-            SetWindowLongPtr64(hwnd, GWL_EXSTYLE_GHOST, value);
+            SetWindowLongPtr64(hwnd, GWL_EXSTYLE, value);
         else
-            SetWindowLong32(hwnd, GWL_EXSTYLE_GHOST, value.ToInt32());
+            SetWindowLong32(hwnd, GWL_EXSTYLE, value.ToInt32());
     }
 
     public void InitializeClickAndGhostBehavior()
@@ -844,11 +844,11 @@ public partial class OverlayWindow
     {
         if (_isGhostMode || _isExpanded) return;
 
-        EnterGhottMode();
+        EnterGhostMode();
         e.Handled = true;
     }
 
-    public void EnterGhottMode()
+    public void EnterGhostMode()
     {
         if (_isGhostMode) return;
         _isGhostMode = true;
