@@ -21,8 +21,8 @@ public partial class OverlayWindow
         double? overridePillH = null,
         bool? subPillVisibleOverride = null)
     {
-        var alphaAnchor = ConfigService.Current.AnchorPoint;
-        SyncRootStackOrderForAnchor(alphaAnchor);
+        var anchor = ConfigService.Current.AnchorPoint;
+        SyncRootStackOrderForAnchor(anchor);
 
         double pillWidth = overridePillW
                            ?? ((IslandContainer != null && !double.IsNaN(IslandContainer.Width) && IslandContainer.Width > 0)
@@ -39,14 +39,14 @@ public partial class OverlayWindow
             pillHeight,
             subPillVisibleOverride);
 
-        double petalMarginAll = RootPillStack != null
+        double pillMargin = RootPillStack != null
             ? Math.Max(RootPillStack.Margin.Left,
                 Math.Max(RootPillStack.Margin.Top,
                     Math.Max(RootPillStack.Margin.Right, RootPillStack.Margin.Bottom)))
             : WindowGlowPad;
 
-        double targetW = Math.Max(pillWidth, targetVisualW - Math.Max(0, targetVisualW - (pillWidth + petalMarginAll * 2)));
-        double targetH = Math.Max(pillHeight, targetVisualH - Math.Max(0, targetVisualH - (pillHeight + petalMarginAll * 2)));
+        double targetW = Math.Max(pillWidth, targetVisualW - Math.Max(0, targetVisualW - (pillWidth + pillMargin * 2)));
+        double targetH = Math.Max(pillHeight, targetVisualH - Math.Max(0, targetVisualH - (pillHeight + pillMargin * 2)));
 
         var resolvedMonitor = ResolveTargetMonitor();
 
@@ -55,14 +55,14 @@ public partial class OverlayWindow
             // Fallback untuk mode Non-Connected
             var monitorRect = new Rect(0.0, 0.0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
             var workRect = SystemParameters.WorkArea;
-            var fallbackPoint = AnchorLayout.ComputeMonitorAnchorPosition(alphaAnchor, targetW, targetH, monitorRect, workRect, 10);
+            var fallbackPoint = AnchorLayout.ComputeMonitorAnchorPosition(anchor, targetW, targetH, monitorRect, workRect, 10);
 
             // ▸ Reset BeginAnimation berat pointer sebelum set manual
             BeginAnimation(Window.LeftProperty, null);
             BeginAnimation(Window.TopProperty, null);
 
-            Left = fallbackPoint.X - petalMarginAll;
-            Top = fallbackPoint.Y - petalMarginAll;
+            Left = fallbackPoint.X - pillMargin;
+            Top = fallbackPoint.Y - pillMargin;
             return;
         }
         else
@@ -82,7 +82,7 @@ public partial class OverlayWindow
             (resolvedMonitor.WorkRect.Right - resolvedMonitor.WorkRect.Left) / resolvedMonitor.ScaleX,
             (resolvedMonitor.WorkRect.Bottom - resolvedMonitor.WorkRect.Top) / resolvedMonitor.ScaleY);
 
-        var basePoint = AnchorLayout.ComputeMonitorAnchorPosition(alphaAnchor, targetW, targetH, monitorDipRect, workDipRect, 10);
+        var basePoint = AnchorLayout.ComputeMonitorAnchorPosition(anchor, targetW, targetH, monitorDipRect, workDipRect, 10);
 
         double horizontalRatio = Math.Clamp(ConfigService.Current.HorizontalOffsetRatio, -1.0, 1.0);
         const double sideMargin = 10;
@@ -96,8 +96,8 @@ public partial class OverlayWindow
         if (draggedCx < minCx) draggedCx = minCx;
         if (draggedCx > maxCx) draggedCx = maxCx;
 
-        double finalDipX = draggedCx - petalMarginAll;
-        double finalDipY = basePoint.Y - petalMarginAll;
+        double finalDipX = draggedCx - pillMargin;
+        double finalDipY = basePoint.Y - pillMargin;
 
         int physicalX = (int)Math.Round(resolvedMonitor.MonitorRect.Left + (finalDipX * resolvedMonitor.ScaleX));
         int physicalY = (int)Math.Round(resolvedMonitor.MonitorRect.Top + (finalDipY * resolvedMonitor.ScaleY));
