@@ -104,19 +104,19 @@ namespace tabletka.Core
                 // Nothing is saved unless both boxes parse as integers. A bad value in either box
                 // leaves both ports unchanged and shows no feedback. No range check is applied
                 // here, so any parsed int, including zero or a negative, is passed on.
-                if (int.TryParse(httpPortBox.Text.Trim(), out int hp) && int.TryParse(socksPortBox.Text.Trim(), out int sp))
+                if (int.TryParse(httpPortBox.Text.Trim(), out int httpPort) && int.TryParse(socksPortBox.Text.Trim(), out int socksPort))
                 {
                     Vpn.UpdateState(s =>
                     {
-                        s.HttpPort = hp;
-                        s.SocksPort = sp;
+                        s.HttpPort = httpPort;
+                        s.SocksPort = socksPort;
                     }, true);
                     ShowFeedback(LocalizationService.T(UiStrings.CODE_FW_PCVPN_SETTINGS_SAVED), false);
                 }
             }
 
             /// <summary>
-            /// Runs on button click, on Enter and on every focus loss, so the same text can be
+            /// Runs when any of the three apply buttons is clicked, so the same text can be
             /// saved several times in a row. Values are trimmed before saving, and a blank box is
             /// stored as an empty list.
             /// </summary>
@@ -134,17 +134,17 @@ namespace tabletka.Core
                 ShowFeedback(LocalizationService.T(UiStrings.CODE_FW_PCVPN_SETTINGS_SAVED), false);
             }
 
-            internal void OnDomainsSaveClick(object sender, RoutedEventArgs e)
+            internal void OnDirectDomainsSaveClick(object sender, RoutedEventArgs e)
             {
                 SaveCustomDomains();
             }
 
-            internal void OnDomainsEnterPressed(object sender, RoutedEventArgs e)
+            internal void OnProxyDomainsSaveClick(object sender, RoutedEventArgs e)
             {
                 SaveCustomDomains();
             }
 
-            internal void OnDomainsLostFocus(object sender, RoutedEventArgs e)
+            internal void OnBlockDomainsSaveClick(object sender, RoutedEventArgs e)
             {
                 SaveCustomDomains();
             }

@@ -352,8 +352,8 @@ public partial class OverlayWindow : Window
         portRow.Children.Add(ui.socksPortBox);
         portRow.Children.Add(portApplyBtn);
 
-        var routeDayRow = new DockPanel { Margin = new Thickness(0, 2, 0, 5) };
-        var routeDayLabel = new TextBlock
+        var domainListsRow = new DockPanel { Margin = new Thickness(0, 2, 0, 5) };
+        var domainListsLabel = new TextBlock
         {
             Text = LocalizationService.T("vpn_routing_day"),
             FontSize = 10.5,
@@ -361,13 +361,13 @@ public partial class OverlayWindow : Window
             Foreground = ui.textPrimary,
             VerticalAlignment = VerticalAlignment.Center
         };
-        var routeDayBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_open_logs_btn"), ui.glassBtnBg, ui.accentCyan);
-        routeDayBtn.Margin = new Thickness(4, 0, 0, 0);
-        routeDayBtn.ToolTip = LocalizationService.T("vpn_open_logs_tip");
+        var resetDomainsBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_open_logs_btn"), ui.glassBtnBg, ui.accentCyan);
+        resetDomainsBtn.Margin = new Thickness(4, 0, 0, 0);
+        resetDomainsBtn.ToolTip = LocalizationService.T("vpn_open_logs_tip");
         // Docked right before the label is added, so the label fills the rest of the row.
-        DockPanel.SetDock(routeDayBtn, Dock.Right);
-        routeDayRow.Children.Add(routeDayBtn);
-        routeDayRow.Children.Add(routeDayLabel);
+        DockPanel.SetDock(resetDomainsBtn, Dock.Right);
+        domainListsRow.Children.Add(resetDomainsBtn);
+        domainListsRow.Children.Add(domainListsLabel);
 
         // Direct + Proxy + Block domain lists
         var directLabel = new TextBlock
@@ -449,7 +449,7 @@ public partial class OverlayWindow : Window
         settingsStack.Children.Add(ui.allowLanCheck);
         settingsStack.Children.Add(ui.bypassBtCheck);
         settingsStack.Children.Add(portRow);
-        settingsStack.Children.Add(routeDayRow);
+        settingsStack.Children.Add(domainListsRow);
         settingsStack.Children.Add(directLabel);
         settingsStack.Children.Add(directActions);
         settingsStack.Children.Add(proxyLabel);
@@ -502,10 +502,10 @@ public partial class OverlayWindow : Window
         portApplyBtn.Click += ui.OnApplyPortsClick;
 
         // Domain lists
-        directApplyBtn.Click += ui.OnDomainsSaveClick;
-        proxyApplyBtn.Click += ui.OnDomainsEnterPressed;
-        blockApplyBtn.Click += ui.OnDomainsLostFocus;
-        routeDayBtn.Click += ui.ResetDomainsToDefaults;
+        directApplyBtn.Click += ui.OnDirectDomainsSaveClick;
+        proxyApplyBtn.Click += ui.OnProxyDomainsSaveClick;
+        blockApplyBtn.Click += ui.OnBlockDomainsSaveClick;
+        resetDomainsBtn.Click += ui.ResetDomainsToDefaults;
 
         // Core
         ui.installCoreBtn.Click += ui.OnInstallCoreClick;
