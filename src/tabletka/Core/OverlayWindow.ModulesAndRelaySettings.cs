@@ -140,19 +140,17 @@ namespace tabletka.Core
             };
 
             // Hold the three accepted values for the highlight pass.
-            int[] all = { 1, 2, 5 };
+            int[] intervals = { 1, 2, 5 };
             // The list is filled in display order 1, 2, 5. Each entry pairs the value with its
             // chip and label so the highlight pass can restyle them together.
             selector.buttons = new System.Collections.Generic.List<(int, Border, TextBlock)>();
 
-            foreach (int seconds in all)
+            foreach (int seconds in intervals)
             {
                 IntervalButtonContext buttonContext = new() { SensorButtons = selector };
-                // This copy gives each chip its own value instead of sharing the loop variable.
-                int captured = seconds;
                 TextBlock badge = new()
                 {
-                    Text = captured switch
+                    Text = seconds switch
                     {
                         1 => LocalizationService.T(LocKey.o_1_s),
                         2 => LocalizationService.T(LocKey.o_2_s),
@@ -175,9 +173,9 @@ namespace tabletka.Core
                 };
                 // The interval is stored on the per-chip context, so the click handler knows which
                 // value this chip stands for.
-                buttonContext.captured = captured;
+                buttonContext.seconds = seconds;
                 chip.MouseLeftButtonUp += buttonContext.OnSensorButtonClick;
-                selector.buttons.Add((captured, chip, badge));
+                selector.buttons.Add((seconds, chip, badge));
                 row.Children.Add(chip);
             }
             // The chips are highlighted once here so the current interval shows before any click.

@@ -321,13 +321,13 @@ public partial class OverlayWindow : Window
 
     private sealed class IntervalButtonContext
     {
-        public int captured;
+        public int seconds;
         public SensorIntervalContext SensorButtons;
 
         internal void OnSensorButtonClick(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;
-            SetSensorIntervalSeconds(captured);
+            SetSensorIntervalSeconds(seconds);
             SensorButtons.RefreshSensorButtons();
         }
     }
