@@ -233,7 +233,7 @@ namespace tabletka.Core
             }
         }
 
-        #region OutputDevicePickerPanel
+        #region BluetoothPanel
         private sealed class BluetoothPanel
         {
             public TextBlock feedbackTxt;
@@ -382,10 +382,6 @@ namespace tabletka.Core
 
                 foreach (var d in list)
                 {
-                    // A per-iteration local that the click handler's closure uses to reach this
-                    // row's device.
-                    var capturedDev = d;
-
                     Border row = new Border
                     {
                         Background = d.IsConnected ? ThemeBrushes.ActiveCardBackground : ThemeBrushes.CardBackground,
@@ -421,9 +417,9 @@ namespace tabletka.Core
                         actionBtn.Content = UiStrings.CODE_FW_BT_WAIT_ELLIPSIS;
                         ShowFeedback(null, false);
 
-                        var res = capturedDev.IsConnected
-                            ? await Bluetooth.DisconnectAsync(capturedDev)
-                            : await Bluetooth.ConnectAsync(capturedDev);
+                        var res = d.IsConnected
+                            ? await Bluetooth.DisconnectAsync(d)
+                            : await Bluetooth.ConnectAsync(d);
 
                         // Feedback appears only when the call failed and came with a message. A
                         // silent failure just re-renders.
@@ -434,7 +430,7 @@ namespace tabletka.Core
 
                         RenderSnapshot(Bluetooth.CurrentState);
                     }
-                    actionBtn.Click += async (s_, e_) => await Act();
+                    actionBtn.Click += async (_, _) => await Act();
                     DockPanel.SetDock(actionBtn, Dock.Right);
 
                     // Battery badge, if available

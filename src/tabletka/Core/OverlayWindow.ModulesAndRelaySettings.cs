@@ -204,13 +204,10 @@ namespace tabletka.Core
 
             foreach (ModuleRegistration reg in _allModules)
             {
-                // This local copy gives each button's click handler its own registration rather
-                // than the shared loop variable.
-                ModuleRegistration targetReg = reg; // Capture closure
                 // The enabled state is read once when the view is built. The button's look changes
                 // only when the views are rebuilt after a toggle.
-                bool enabled = IsModuleEnabled(targetReg);
-                string label = targetReg.GetDisplayName();
+                bool enabled = IsModuleEnabled(reg);
+                string label = reg.GetDisplayName();
 
                 Button btn = new()
                 {
@@ -239,7 +236,7 @@ namespace tabletka.Core
                 // the updated enabled state.
                 btn.Click += (_, _) =>
                 {
-                    ToggleModuleEnabled(targetReg);
+                    ToggleModuleEnabled(reg);
                     // Refresh every settings view so the toggle state
                     // updates without reopening the page.
                     RefreshAllSettingsViews();
