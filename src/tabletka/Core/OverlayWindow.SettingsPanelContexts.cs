@@ -389,7 +389,7 @@ public partial class OverlayWindow : Window
             diagBtn.IsEnabled = false;
             try
             {
-                await UpdateHelper.CheckForUpdateAsync((Window)null);
+                await UpdateHelper.CheckForUpdateAsync(null);
             }
             finally
             {
@@ -529,7 +529,7 @@ public partial class OverlayWindow : Window
                 Padding = new Thickness(7d, 2.5, 7d, 2.5),
                 Margin = new Thickness(0d, 0d, 4d, 4d),
                 Cursor = Cursors.Hand,
-                Background = selected ? CreateWindowsAccentGradient(255) : (Brush)new SolidColorBrush(Color.FromArgb(34, 226, 232, 240)),
+                Background = selected ? CreateWindowsAccentGradient(255) : new SolidColorBrush(Color.FromArgb(34, 226, 232, 240)),
                 Foreground = new SolidColorBrush(selected ? Color.FromRgb(9, 10, 14) : Color.FromRgb(203, 213, 225)),
                 FontWeight = selected ? FontWeights.Bold : FontWeights.Normal
             };
@@ -571,7 +571,7 @@ public partial class OverlayWindow : Window
                 Padding = new Thickness(4d, 1d, 4d, 1d),
                 Margin = new Thickness(2d),
                 Cursor = Cursors.Hand,
-                Background = selected ? CreateWindowsAccentGradient(255) : (Brush)new SolidColorBrush(Color.FromArgb(34, 226, 232, 240)),
+                Background = selected ? CreateWindowsAccentGradient(255) : new SolidColorBrush(Color.FromArgb(34, 226, 232, 240)),
                 Foreground = new SolidColorBrush(selected ? Color.FromRgb(9, 10, 14) : Color.FromRgb(203, 213, 225)),
                 FontWeight = selected ? FontWeights.Bold : FontWeights.Normal
             };
