@@ -105,7 +105,7 @@ public partial class OverlayWindow : Window
 
     private string _settingsTab = UiStrings.hlg();
     private Point _cachedPillOrigin = new Point(24, 24);
-    private Size _cachedPillSize = new Size(296, 38);
+    private Size _cachedPillSize = new Size(CompactWidth, CompactHeight);
     private int _returnFromTrackIndex = -1;
     private double _cachedDpiX = 1;
     private double _cachedDpiY = 1;

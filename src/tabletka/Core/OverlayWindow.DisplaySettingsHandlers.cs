@@ -116,12 +116,12 @@ namespace tabletka.Core
                     entry.Panel = this;
                     // Each chip keeps the stored string as it is. Removal matches on that exact
                     // text, ignoring case.
-                    entry.itemCopy = game;
+                    entry.gameEntry = game;
                     // The suffix is added for display only when the stored name lacks it. The
                     // stored value is not changed.
-                    string displayName = entry.itemCopy.EndsWith(UiStrings.hdr(), StringComparison.OrdinalIgnoreCase)
-                        ? entry.itemCopy
-                        : entry.itemCopy + UiStrings.hdr();
+                    string displayName = entry.gameEntry.EndsWith(UiStrings.hdr(), StringComparison.OrdinalIgnoreCase)
+                        ? entry.gameEntry
+                        : entry.gameEntry + UiStrings.hdr();
 
                     Border chip = new Border
                     {
@@ -506,7 +506,7 @@ namespace tabletka.Core
 
         private sealed class CustomGameEntryHandler
         {
-            public string itemCopy;
+            public string gameEntry;
             public DisplaySettingsBuilder Panel;
             public Predicate<string> CachedMatcher;
 
@@ -523,7 +523,7 @@ namespace tabletka.Core
 
             internal bool MatchesItem(string x)
             {
-                return string.Equals(x, itemCopy, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(x, gameEntry, StringComparison.OrdinalIgnoreCase);
             }
         }
 

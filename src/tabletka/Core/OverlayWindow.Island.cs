@@ -250,7 +250,7 @@ public partial class OverlayWindow
         return Environment.ProcessPath ?? "tablatka.exe";
     }
 
-    private static void SetAutoStart(bool e)
+    private static void SetAutoStart(bool enabled)
     {
         try
         {
@@ -258,7 +258,7 @@ public partial class OverlayWindow
                 .CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
             if (key == null) return;
 
-            if (e)
+            if (enabled)
             {
                 var exePath = ResolveAutoStartExecutablePath();
                 // The path is quoted so that a path containing spaces still starts correctly from

@@ -246,7 +246,7 @@ namespace tabletka.Core
             }
 
             // Button that opens the product web page in the default browser.
-            Button restartButton = new()
+            Button websiteButton = new()
             {
                 Content = LocalizationService.T(LocKey.GLOBAL_RESTART_SCENE),
                 FontSize = 10.5,
@@ -260,7 +260,7 @@ namespace tabletka.Core
                 BorderBrush = new SolidColorBrush(Color.FromArgb(85, 168, 85, 247)),
                 BorderThickness = new Thickness(1),
             };
-            restartButton.Click += (_, _) =>
+            websiteButton.Click += (_, _) =>
             {
                 try
                 {
@@ -274,7 +274,7 @@ namespace tabletka.Core
                 catch { }
             };
 
-            moduleToggles.Children.Add(restartButton);
+            moduleToggles.Children.Add(websiteButton);
 
             // Runs the update check; the button stays disabled until it finishes.
             Button sendDiagBtn = new()
