@@ -8,16 +8,6 @@ using App.Services;
 using tabletka.Models;
 using tabletka.Modules.HardwareHud;
 using tabletka.Services;
-using Window = System.Windows.Window;
-using BorderBrush = System.Windows.Media.Brush;
-using Color = System.Windows.Media.Color;
-using Control = System.Windows.Controls.Control;
-using UIElement = System.Windows.UIElement;
-using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
-using UserControl = System.Windows.Controls.UserControl;
-using FrameworkElement = System.Windows.FrameworkElement;
-using Button = System.Windows.Controls.Button;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace tabletka.Core
 {
