@@ -52,12 +52,12 @@ public partial class OverlayWindow
 
         if (resolvedMonitor == null)
         {
-            // Fallback untuk mode Non-Connected
+            // Fallback when no display could be read
             var monitorRect = new Rect(0.0, 0.0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
             var workRect = SystemParameters.WorkArea;
             var fallbackPoint = AnchorLayout.ComputeMonitorAnchorPosition(anchor, targetW, targetH, monitorRect, workRect, 10);
 
-            // ▸ Reset BeginAnimation berat pointer sebelum set manual
+            // ▸ Clear any Left/Top animation before the position is set directly
             BeginAnimation(Window.LeftProperty, null);
             BeginAnimation(Window.TopProperty, null);
 
@@ -102,7 +102,7 @@ public partial class OverlayWindow
         int physicalX = (int)Math.Round(resolvedMonitor.MonitorRect.Left + (finalDipX * resolvedMonitor.ScaleX));
         int physicalY = (int)Math.Round(resolvedMonitor.MonitorRect.Top + (finalDipY * resolvedMonitor.ScaleY));
 
-        // ▸ Reset BeginAnimation berat pointer sebelum set manual
+        // ▸ Clear any Left/Top animation before the position is set directly
         BeginAnimation(Window.LeftProperty, null);
         BeginAnimation(Window.TopProperty, null);
 
@@ -205,7 +205,7 @@ public partial class OverlayWindow
         base.OnClosing(e);
     }
 
-    // ▸ GAME DETECTION ENGINE - [Implementation of Fullscreen/GamingMode]
+    // ▸ FULLSCREEN AND GAME DETECTION
 
     public static bool IsHiddenByFullscreen { get => _isHiddenByFullscreen; private set => _isHiddenByFullscreen = value; }
 
@@ -639,7 +639,7 @@ public partial class OverlayWindow
         }
     }
 
-    // ▸ GLOBAL SHORTCUTS AND GHOST MODE [Implementation of hotkeys + right click / mouse wheel]
+    // ▸ GLOBAL HOTKEYS AND GHOST MODE
 
     private void RegisterGlobalHotkeys()
     {

@@ -47,7 +47,7 @@ public partial class OverlayWindow : Window
             FlowDirection = LocalizationService.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
         };
 
-        // ── Status banner (TopBarBar) ──
+        // ── Status banner ──
         var statusBarCard = new Border
         {
             Background = connectBarBrush,
@@ -95,7 +95,7 @@ public partial class OverlayWindow : Window
         statusBarDock.Children.Add(ui.connectBtn);
         statusBarDock.Children.Add(statusTextStack);
 
-        // Akční řádek (test pingu, kontrola IP, HTTP a SOCKS proxy)
+        // Action row (ping test, IP check, HTTP and SOCKS proxy)
         var actionsRow = new WrapPanel { Orientation = Orientation.Horizontal };
         // These buttons sit in a WrapPanel, so they keep this order and drop to a second line when
         // the overlay is too narrow for all four.
@@ -147,7 +147,7 @@ public partial class OverlayWindow : Window
         // subscription further down.
         ui.AttachTextBoxHandlers(ui.keyInput);
 
-        // Tlačítka akcí subscription karty
+        // Subscription card action buttons
         var subActionsRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
         ui.importBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_connect"), ui.whiteBg, ui.darkFg, isBold: true);
         ui.pasteBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_paste"), ui.glassBtnBg, ui.textPrimary);
@@ -161,7 +161,7 @@ public partial class OverlayWindow : Window
         subActionsRow.Children.Add(profileBtn);
         subActionsRow.Children.Add(ui.clearBtn);
 
-        // Remaining-days odznak (ve výchozím stavu skrytý)
+        // Remaining-days badge (hidden by default)
         ui.remainingBadge = new Border
         {
             Background = ui.emeraldBg,
@@ -191,7 +191,7 @@ public partial class OverlayWindow : Window
             TextWrapping = TextWrapping.Wrap
         };
 
-        // Feedback text (ve výchozím stavu skrytý)
+        // Feedback text (hidden by default)
         ui.feedbackText = new TextBlock
         {
             FontSize = 10,
@@ -210,7 +210,7 @@ public partial class OverlayWindow : Window
         subCard.Child = subStack;
         vpnRoot.Children.Add(subCard);
 
-        // ── Nodes card (ve výchozím stavu skrytá) ──
+        // ── Nodes card (hidden by default) ──
         ui.nodesCard = new Border
         {
             Background = connectBarBrush,
@@ -460,7 +460,7 @@ public partial class OverlayWindow : Window
         settingsCard.Child = settingsStack;
         vpnRoot.Children.Add(settingsCard);
 
-        // ── Event handlery ──
+        // ── Event handlers ──
         ui.suppressToggleEvents = false;
 
         // Status banner
