@@ -307,9 +307,9 @@ namespace tabletka.Core
                             // write happens only if every earlier step succeeded.
                             System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppContext.BaseDirectory, UiStrings.hch()), selectedPath + System.Environment.NewLine);
 
-                            string roamingDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), UiStrings.hci(), UiStrings.fuy());
-                            System.IO.Directory.CreateDirectory(roamingDir);
-                            System.IO.File.WriteAllText(System.IO.Path.Combine(roamingDir, UiStrings.hch()), selectedPath + System.Environment.NewLine);
+                            string localAppDataDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), UiStrings.hci(), UiStrings.fuy());
+                            System.IO.Directory.CreateDirectory(localAppDataDir);
+                            System.IO.File.WriteAllText(System.IO.Path.Combine(localAppDataDir, UiStrings.hch()), selectedPath + System.Environment.NewLine);
 
                             using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UiStrings.hcj()))
                             {

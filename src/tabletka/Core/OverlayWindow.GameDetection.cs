@@ -259,11 +259,10 @@ public partial class OverlayWindow
     {
         var fg = InspectForegroundWindowWin32();
         bool isFullscreenWindow = fg.exclusive;
-        bool isGamingActive = fg.gaming;
         int fgPid = fg.pid;
 
         // Session-wide gaming mode.
-        bool newGamingMode = isGamingActive;
+        bool newGamingMode = fg.gaming;
         if (newGamingMode != _isGamingModeActive)
         {
             _isGamingModeActive = newGamingMode;

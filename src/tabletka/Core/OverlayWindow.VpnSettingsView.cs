@@ -25,7 +25,7 @@ public partial class OverlayWindow : Window
         ui.Owner = this;
         ui.Vpn = VpnManager.Instance;
 
-        var connectBarBrush = ThemeBrushes.TopBarBrush;
+        var cardBackground = ThemeBrushes.TopBarBrush;
         ui.textPrimary = ThemeBrushes.TextPrimary;
         ui.textMuted = ThemeBrushes.TextMuted;
         ui.accentCyan = ThemeBrushes.AccentCyan;
@@ -50,7 +50,7 @@ public partial class OverlayWindow : Window
         // ── Status banner ──
         var statusBarCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 8)
@@ -116,7 +116,7 @@ public partial class OverlayWindow : Window
         // ── Subscription (config key) card ──
         var subCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 8)
@@ -213,7 +213,7 @@ public partial class OverlayWindow : Window
         // ── Nodes card (hidden by default) ──
         ui.nodesCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 7, 10, 7),
             Margin = new Thickness(0, 0, 0, 8),
@@ -237,7 +237,7 @@ public partial class OverlayWindow : Window
         // ── Settings card ──
         var settingsCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 8)
