@@ -104,19 +104,19 @@ namespace tabletka.Core
                 // Nothing is saved unless both boxes parse as integers. A bad value in either box
                 // leaves both ports unchanged and shows no feedback. No range check is applied
                 // here, so any parsed int, including zero or a negative, is passed on.
-                if (int.TryParse(httpPortBox.Text.Trim(), out int hp) && int.TryParse(socksPortBox.Text.Trim(), out int sp))
+                if (int.TryParse(httpPortBox.Text.Trim(), out int httpPort) && int.TryParse(socksPortBox.Text.Trim(), out int socksPort))
                 {
                     Vpn.UpdateState(s =>
                     {
-                        s.HttpPort = hp;
-                        s.SocksPort = sp;
+                        s.HttpPort = httpPort;
+                        s.SocksPort = socksPort;
                     }, true);
                     ShowFeedback(LocalizationService.T(UiStrings.CODE_FW_PCVPN_SETTINGS_SAVED), false);
                 }
             }
 
             /// <summary>
-            /// Runs on button click, on Enter and on every focus loss, so the same text can be
+            /// Runs when any of the three apply buttons is clicked, so the same text can be
             /// saved several times in a row. Values are trimmed before saving, and a blank box is
             /// stored as an empty list.
             /// </summary>
@@ -134,17 +134,17 @@ namespace tabletka.Core
                 ShowFeedback(LocalizationService.T(UiStrings.CODE_FW_PCVPN_SETTINGS_SAVED), false);
             }
 
-            internal void OnDomainsSaveClick(object sender, RoutedEventArgs e)
+            internal void OnDirectDomainsSaveClick(object sender, RoutedEventArgs e)
             {
                 SaveCustomDomains();
             }
 
-            internal void OnDomainsEnterPressed(object sender, RoutedEventArgs e)
+            internal void OnProxyDomainsSaveClick(object sender, RoutedEventArgs e)
             {
                 SaveCustomDomains();
             }
 
-            internal void OnDomainsLostFocus(object sender, RoutedEventArgs e)
+            internal void OnBlockDomainsSaveClick(object sender, RoutedEventArgs e)
             {
                 SaveCustomDomains();
             }
@@ -233,7 +233,7 @@ namespace tabletka.Core
             }
         }
 
-        #region OutputDevicePickerPanel
+        #region BluetoothPanel
         private sealed class BluetoothPanel
         {
             public TextBlock feedbackTxt;
@@ -382,10 +382,6 @@ namespace tabletka.Core
 
                 foreach (var d in list)
                 {
-                    // A per-iteration local that the click handler's closure uses to reach this
-                    // row's device.
-                    var capturedDev = d;
-
                     Border row = new Border
                     {
                         Background = d.IsConnected ? ThemeBrushes.ActiveCardBackground : ThemeBrushes.CardBackground,
@@ -421,9 +417,9 @@ namespace tabletka.Core
                         actionBtn.Content = UiStrings.CODE_FW_BT_WAIT_ELLIPSIS;
                         ShowFeedback(null, false);
 
-                        var res = capturedDev.IsConnected
-                            ? await Bluetooth.DisconnectAsync(capturedDev)
-                            : await Bluetooth.ConnectAsync(capturedDev);
+                        var res = d.IsConnected
+                            ? await Bluetooth.DisconnectAsync(d)
+                            : await Bluetooth.ConnectAsync(d);
 
                         // Feedback appears only when the call failed and came with a message. A
                         // silent failure just re-renders.
@@ -434,7 +430,7 @@ namespace tabletka.Core
 
                         RenderSnapshot(Bluetooth.CurrentState);
                     }
-                    actionBtn.Click += async (s_, e_) => await Act();
+                    actionBtn.Click += async (_, _) => await Act();
                     DockPanel.SetDock(actionBtn, Dock.Right);
 
                     // Battery badge, if available

@@ -21,8 +21,8 @@ public partial class OverlayWindow
         double? overridePillH = null,
         bool? subPillVisibleOverride = null)
     {
-        var alphaAnchor = ConfigService.Current.AnchorPoint;
-        SyncRootStackOrderForAnchor(alphaAnchor);
+        var anchor = ConfigService.Current.AnchorPoint;
+        SyncRootStackOrderForAnchor(anchor);
 
         double pillWidth = overridePillW
                            ?? ((IslandContainer != null && !double.IsNaN(IslandContainer.Width) && IslandContainer.Width > 0)
@@ -39,30 +39,30 @@ public partial class OverlayWindow
             pillHeight,
             subPillVisibleOverride);
 
-        double petalMarginAll = RootPillStack != null
+        double pillMargin = RootPillStack != null
             ? Math.Max(RootPillStack.Margin.Left,
                 Math.Max(RootPillStack.Margin.Top,
                     Math.Max(RootPillStack.Margin.Right, RootPillStack.Margin.Bottom)))
             : WindowGlowPad;
 
-        double targetW = Math.Max(pillWidth, targetVisualW - Math.Max(0, targetVisualW - (pillWidth + petalMarginAll * 2)));
-        double targetH = Math.Max(pillHeight, targetVisualH - Math.Max(0, targetVisualH - (pillHeight + petalMarginAll * 2)));
+        double targetW = Math.Max(pillWidth, targetVisualW - Math.Max(0, targetVisualW - (pillWidth + pillMargin * 2)));
+        double targetH = Math.Max(pillHeight, targetVisualH - Math.Max(0, targetVisualH - (pillHeight + pillMargin * 2)));
 
         var resolvedMonitor = ResolveTargetMonitor();
 
         if (resolvedMonitor == null)
         {
-            // Fallback untuk mode Non-Connected
+            // Fallback when no display could be read
             var monitorRect = new Rect(0.0, 0.0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
             var workRect = SystemParameters.WorkArea;
-            var fallbackPoint = AnchorLayout.ComputeMonitorAnchorPosition(alphaAnchor, targetW, targetH, monitorRect, workRect, 10);
+            var fallbackPoint = AnchorLayout.ComputeMonitorAnchorPosition(anchor, targetW, targetH, monitorRect, workRect, 10);
 
-            // ▸ Reset BeginAnimation berat pointer sebelum set manual
+            // ▸ Clear any Left/Top animation before the position is set directly
             BeginAnimation(Window.LeftProperty, null);
             BeginAnimation(Window.TopProperty, null);
 
-            Left = fallbackPoint.X - petalMarginAll;
-            Top = fallbackPoint.Y - petalMarginAll;
+            Left = fallbackPoint.X - pillMargin;
+            Top = fallbackPoint.Y - pillMargin;
             return;
         }
         else
@@ -82,7 +82,7 @@ public partial class OverlayWindow
             (resolvedMonitor.WorkRect.Right - resolvedMonitor.WorkRect.Left) / resolvedMonitor.ScaleX,
             (resolvedMonitor.WorkRect.Bottom - resolvedMonitor.WorkRect.Top) / resolvedMonitor.ScaleY);
 
-        var basePoint = AnchorLayout.ComputeMonitorAnchorPosition(alphaAnchor, targetW, targetH, monitorDipRect, workDipRect, 10);
+        var basePoint = AnchorLayout.ComputeMonitorAnchorPosition(anchor, targetW, targetH, monitorDipRect, workDipRect, 10);
 
         double horizontalRatio = Math.Clamp(ConfigService.Current.HorizontalOffsetRatio, -1.0, 1.0);
         const double sideMargin = 10;
@@ -96,13 +96,13 @@ public partial class OverlayWindow
         if (draggedCx < minCx) draggedCx = minCx;
         if (draggedCx > maxCx) draggedCx = maxCx;
 
-        double finalDipX = draggedCx - petalMarginAll;
-        double finalDipY = basePoint.Y - petalMarginAll;
+        double finalDipX = draggedCx - pillMargin;
+        double finalDipY = basePoint.Y - pillMargin;
 
         int physicalX = (int)Math.Round(resolvedMonitor.MonitorRect.Left + (finalDipX * resolvedMonitor.ScaleX));
         int physicalY = (int)Math.Round(resolvedMonitor.MonitorRect.Top + (finalDipY * resolvedMonitor.ScaleY));
 
-        // ▸ Reset BeginAnimation berat pointer sebelum set manual
+        // ▸ Clear any Left/Top animation before the position is set directly
         BeginAnimation(Window.LeftProperty, null);
         BeginAnimation(Window.TopProperty, null);
 
@@ -205,7 +205,7 @@ public partial class OverlayWindow
         base.OnClosing(e);
     }
 
-    // ▸ GAME DETECTION ENGINE - [Implementation of Fullscreen/GamingMode]
+    // ▸ FULLSCREEN AND GAME DETECTION
 
     public static bool IsHiddenByFullscreen { get => _isHiddenByFullscreen; private set => _isHiddenByFullscreen = value; }
 
@@ -259,11 +259,10 @@ public partial class OverlayWindow
     {
         var fg = InspectForegroundWindowWin32();
         bool isFullscreenWindow = fg.exclusive;
-        bool isGamingActive = fg.gaming;
         int fgPid = fg.pid;
 
         // Session-wide gaming mode.
-        bool newGamingMode = isGamingActive;
+        bool newGamingMode = fg.gaming;
         if (newGamingMode != _isGamingModeActive)
         {
             _isGamingModeActive = newGamingMode;
@@ -639,9 +638,9 @@ public partial class OverlayWindow
         }
     }
 
-    // ▸ GLOBAL SHORTCUTS AND GHOST MODE [Implementation of hotkeys + right click / mouse wheel]
+    // ▸ GLOBAL HOTKEYS AND GHOST MODE
 
-    private void InitGlobalScreenshotHotkey()
+    private void RegisterGlobalHotkeys()
     {
         const uint ModCtrlShiftNoRepeat = 0x4006;
         const uint ModAltShiftNoRepeat = 0x4005;
@@ -668,7 +667,7 @@ public partial class OverlayWindow
         RegisterHotKey(handle, HOTKEY_ID_VOICE_RECORD, ModCtrlAltNoRepeat, VK_D);
     }
 
-    private void DisposeGlobalScreenshotHotkey()
+    private void UnregisterGlobalHotkeys()
     {
         var helper = new System.Windows.Interop.WindowInteropHelper(this);
         if (helper.Handle != IntPtr.Zero)
@@ -794,16 +793,16 @@ public partial class OverlayWindow
     private static IntPtr GetExStyle(IntPtr hwnd)
     {
         return IntPtr.Size == 8
-            ? GetWindowLongPtr64(hwnd, GWL_EXSTYLE_GHOST)
-            : new IntPtr(GetWindowLong32(hwnd, GWL_EXSTYLE_GHOST));
+            ? GetWindowLongPtr64(hwnd, GWL_EXSTYLE)
+            : new IntPtr(GetWindowLong32(hwnd, GWL_EXSTYLE));
     }
 
     private static void SetExStyle(IntPtr hwnd, IntPtr value)
     {
         if (IntPtr.Size == 8)
-            SetWindowLongPtr64(hwnd, GWL_EXSTYLE_GHOST, value);
+            SetWindowLongPtr64(hwnd, GWL_EXSTYLE, value);
         else
-            SetWindowLong32(hwnd, GWL_EXSTYLE_GHOST, value.ToInt32());
+            SetWindowLong32(hwnd, GWL_EXSTYLE, value.ToInt32());
     }
 
     public void InitializeClickAndGhostBehavior()
@@ -844,11 +843,11 @@ public partial class OverlayWindow
     {
         if (_isGhostMode || _isExpanded) return;
 
-        EnterGhottMode();
+        EnterGhostMode();
         e.Handled = true;
     }
 
-    public void EnterGhottMode()
+    public void EnterGhostMode()
     {
         if (_isGhostMode) return;
         _isGhostMode = true;

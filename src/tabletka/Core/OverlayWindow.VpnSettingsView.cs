@@ -25,7 +25,7 @@ public partial class OverlayWindow : Window
         ui.Owner = this;
         ui.Vpn = VpnManager.Instance;
 
-        var connectBarBrush = ThemeBrushes.TopBarBrush;
+        var cardBackground = ThemeBrushes.TopBarBrush;
         ui.textPrimary = ThemeBrushes.TextPrimary;
         ui.textMuted = ThemeBrushes.TextMuted;
         ui.accentCyan = ThemeBrushes.AccentCyan;
@@ -47,10 +47,10 @@ public partial class OverlayWindow : Window
             FlowDirection = LocalizationService.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
         };
 
-        // ── Status banner (TopBarBar) ──
+        // ── Status banner ──
         var statusBarCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 8)
@@ -95,7 +95,7 @@ public partial class OverlayWindow : Window
         statusBarDock.Children.Add(ui.connectBtn);
         statusBarDock.Children.Add(statusTextStack);
 
-        // Akční řádek (test pingu, kontrola IP, HTTP a SOCKS proxy)
+        // Action row (ping test, IP check, HTTP and SOCKS proxy)
         var actionsRow = new WrapPanel { Orientation = Orientation.Horizontal };
         // These buttons sit in a WrapPanel, so they keep this order and drop to a second line when
         // the overlay is too narrow for all four.
@@ -116,7 +116,7 @@ public partial class OverlayWindow : Window
         // ── Subscription (config key) card ──
         var subCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 8)
@@ -147,7 +147,7 @@ public partial class OverlayWindow : Window
         // subscription further down.
         ui.AttachTextBoxHandlers(ui.keyInput);
 
-        // Tlačítka akcí subscription karty
+        // Subscription card action buttons
         var subActionsRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
         ui.importBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_connect"), ui.whiteBg, ui.darkFg, isBold: true);
         ui.pasteBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_paste"), ui.glassBtnBg, ui.textPrimary);
@@ -161,7 +161,7 @@ public partial class OverlayWindow : Window
         subActionsRow.Children.Add(profileBtn);
         subActionsRow.Children.Add(ui.clearBtn);
 
-        // Remaining-days odznak (ve výchozím stavu skrytý)
+        // Remaining-days badge (hidden by default)
         ui.remainingBadge = new Border
         {
             Background = ui.emeraldBg,
@@ -191,7 +191,7 @@ public partial class OverlayWindow : Window
             TextWrapping = TextWrapping.Wrap
         };
 
-        // Feedback text (ve výchozím stavu skrytý)
+        // Feedback text (hidden by default)
         ui.feedbackText = new TextBlock
         {
             FontSize = 10,
@@ -210,10 +210,10 @@ public partial class OverlayWindow : Window
         subCard.Child = subStack;
         vpnRoot.Children.Add(subCard);
 
-        // ── Nodes card (ve výchozím stavu skrytá) ──
+        // ── Nodes card (hidden by default) ──
         ui.nodesCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 7, 10, 7),
             Margin = new Thickness(0, 0, 0, 8),
@@ -237,7 +237,7 @@ public partial class OverlayWindow : Window
         // ── Settings card ──
         var settingsCard = new Border
         {
-            Background = connectBarBrush,
+            Background = cardBackground,
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 8)
@@ -352,8 +352,8 @@ public partial class OverlayWindow : Window
         portRow.Children.Add(ui.socksPortBox);
         portRow.Children.Add(portApplyBtn);
 
-        var routeDayRow = new DockPanel { Margin = new Thickness(0, 2, 0, 5) };
-        var routeDayLabel = new TextBlock
+        var domainListsRow = new DockPanel { Margin = new Thickness(0, 2, 0, 5) };
+        var domainListsLabel = new TextBlock
         {
             Text = LocalizationService.T("vpn_routing_day"),
             FontSize = 10.5,
@@ -361,13 +361,13 @@ public partial class OverlayWindow : Window
             Foreground = ui.textPrimary,
             VerticalAlignment = VerticalAlignment.Center
         };
-        var routeDayBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_open_logs_btn"), ui.glassBtnBg, ui.accentCyan);
-        routeDayBtn.Margin = new Thickness(4, 0, 0, 0);
-        routeDayBtn.ToolTip = LocalizationService.T("vpn_open_logs_tip");
+        var resetDomainsBtn = CreateVpnSmallBtn(LocalizationService.T("vpn_open_logs_btn"), ui.glassBtnBg, ui.accentCyan);
+        resetDomainsBtn.Margin = new Thickness(4, 0, 0, 0);
+        resetDomainsBtn.ToolTip = LocalizationService.T("vpn_open_logs_tip");
         // Docked right before the label is added, so the label fills the rest of the row.
-        DockPanel.SetDock(routeDayBtn, Dock.Right);
-        routeDayRow.Children.Add(routeDayBtn);
-        routeDayRow.Children.Add(routeDayLabel);
+        DockPanel.SetDock(resetDomainsBtn, Dock.Right);
+        domainListsRow.Children.Add(resetDomainsBtn);
+        domainListsRow.Children.Add(domainListsLabel);
 
         // Direct + Proxy + Block domain lists
         var directLabel = new TextBlock
@@ -449,7 +449,7 @@ public partial class OverlayWindow : Window
         settingsStack.Children.Add(ui.allowLanCheck);
         settingsStack.Children.Add(ui.bypassBtCheck);
         settingsStack.Children.Add(portRow);
-        settingsStack.Children.Add(routeDayRow);
+        settingsStack.Children.Add(domainListsRow);
         settingsStack.Children.Add(directLabel);
         settingsStack.Children.Add(directActions);
         settingsStack.Children.Add(proxyLabel);
@@ -460,7 +460,7 @@ public partial class OverlayWindow : Window
         settingsCard.Child = settingsStack;
         vpnRoot.Children.Add(settingsCard);
 
-        // ── Event handlery ──
+        // ── Event handlers ──
         ui.suppressToggleEvents = false;
 
         // Status banner
@@ -502,10 +502,10 @@ public partial class OverlayWindow : Window
         portApplyBtn.Click += ui.OnApplyPortsClick;
 
         // Domain lists
-        directApplyBtn.Click += ui.OnDomainsSaveClick;
-        proxyApplyBtn.Click += ui.OnDomainsEnterPressed;
-        blockApplyBtn.Click += ui.OnDomainsLostFocus;
-        routeDayBtn.Click += ui.ResetDomainsToDefaults;
+        directApplyBtn.Click += ui.OnDirectDomainsSaveClick;
+        proxyApplyBtn.Click += ui.OnProxyDomainsSaveClick;
+        blockApplyBtn.Click += ui.OnBlockDomainsSaveClick;
+        resetDomainsBtn.Click += ui.ResetDomainsToDefaults;
 
         // Core
         ui.installCoreBtn.Click += ui.OnInstallCoreClick;

@@ -8,16 +8,6 @@ using App.Services;
 using tabletka.Models;
 using tabletka.Modules.HardwareHud;
 using tabletka.Services;
-using Window = System.Windows.Window;
-using BorderBrush = System.Windows.Media.Brush;
-using Color = System.Windows.Media.Color;
-using Control = System.Windows.Controls.Control;
-using UIElement = System.Windows.UIElement;
-using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
-using UserControl = System.Windows.Controls.UserControl;
-using FrameworkElement = System.Windows.FrameworkElement;
-using Button = System.Windows.Controls.Button;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace tabletka.Core
 {
@@ -140,19 +130,17 @@ namespace tabletka.Core
             };
 
             // Hold the three accepted values for the highlight pass.
-            int[] all = { 1, 2, 5 };
+            int[] intervals = { 1, 2, 5 };
             // The list is filled in display order 1, 2, 5. Each entry pairs the value with its
             // chip and label so the highlight pass can restyle them together.
             selector.buttons = new System.Collections.Generic.List<(int, Border, TextBlock)>();
 
-            foreach (int seconds in all)
+            foreach (int seconds in intervals)
             {
                 IntervalButtonContext buttonContext = new() { SensorButtons = selector };
-                // This copy gives each chip its own value instead of sharing the loop variable.
-                int captured = seconds;
                 TextBlock badge = new()
                 {
-                    Text = captured switch
+                    Text = seconds switch
                     {
                         1 => LocalizationService.T(LocKey.o_1_s),
                         2 => LocalizationService.T(LocKey.o_2_s),
@@ -175,9 +163,9 @@ namespace tabletka.Core
                 };
                 // The interval is stored on the per-chip context, so the click handler knows which
                 // value this chip stands for.
-                buttonContext.captured = captured;
+                buttonContext.seconds = seconds;
                 chip.MouseLeftButtonUp += buttonContext.OnSensorButtonClick;
-                selector.buttons.Add((captured, chip, badge));
+                selector.buttons.Add((seconds, chip, badge));
                 row.Children.Add(chip);
             }
             // The chips are highlighted once here so the current interval shows before any click.
@@ -206,13 +194,10 @@ namespace tabletka.Core
 
             foreach (ModuleRegistration reg in _allModules)
             {
-                // This local copy gives each button's click handler its own registration rather
-                // than the shared loop variable.
-                ModuleRegistration targetReg = reg; // Capture closure
                 // The enabled state is read once when the view is built. The button's look changes
                 // only when the views are rebuilt after a toggle.
-                bool enabled = IsModuleEnabled(targetReg);
-                string label = targetReg.GetDisplayName();
+                bool enabled = IsModuleEnabled(reg);
+                string label = reg.GetDisplayName();
 
                 Button btn = new()
                 {
@@ -241,7 +226,7 @@ namespace tabletka.Core
                 // the updated enabled state.
                 btn.Click += (_, _) =>
                 {
-                    ToggleModuleEnabled(targetReg);
+                    ToggleModuleEnabled(reg);
                     // Refresh every settings view so the toggle state
                     // updates without reopening the page.
                     RefreshAllSettingsViews();
@@ -251,7 +236,7 @@ namespace tabletka.Core
             }
 
             // Button that opens the product web page in the default browser.
-            Button restartButton = new()
+            Button websiteButton = new()
             {
                 Content = LocalizationService.T(LocKey.GLOBAL_RESTART_SCENE),
                 FontSize = 10.5,
@@ -265,7 +250,7 @@ namespace tabletka.Core
                 BorderBrush = new SolidColorBrush(Color.FromArgb(85, 168, 85, 247)),
                 BorderThickness = new Thickness(1),
             };
-            restartButton.Click += (_, _) =>
+            websiteButton.Click += (_, _) =>
             {
                 try
                 {
@@ -279,7 +264,7 @@ namespace tabletka.Core
                 catch { }
             };
 
-            moduleToggles.Children.Add(restartButton);
+            moduleToggles.Children.Add(websiteButton);
 
             // Runs the update check; the button stays disabled until it finishes.
             Button sendDiagBtn = new()
