@@ -118,15 +118,15 @@ public sealed class TraySettingsWindow : Window
     private static readonly string[] OrderedTabKeys = new[]
     {
         UiStrings.TabLauncher(),
-        UiStrings.TabVpn(),
-        UiStrings.TabBluetooth(),
-        UiStrings.TabWater(),
-        UiStrings.TabSmoke(),
-        UiStrings.TabTraffic(),
-        UiStrings.TabNews(),
-        UiStrings.TabTorrents(),
-        UiStrings.TabRates(),
-        UiStrings.TabRelay(),
+        UiStrings.TabAudio(),
+        UiStrings.TabExtra(),
+        UiStrings.TabYandexMusic(),
+        UiStrings.TabDiscord(),
+        UiStrings.TabTelegram(),
+        UiStrings.TabWhatsapp(),
+        UiStrings.TabOpera(),
+        UiStrings.TabYoutubeTheater(),
+        UiStrings.TabYoutube(),
         UiStrings.TabSettings()
     };
 
@@ -525,17 +525,17 @@ public sealed class TraySettingsWindow : Window
 
         AddNavSectionHeader(UiStrings.SettingsSectionGeneralRu(), UiStrings.SettingsSectionGeneralEn(), first: true);
         AddNavItem(UiStrings.TabLauncher(), UiStrings.TabLauncherRu(), UiStrings.TabLauncherEn(), $"{totalModules}{UiStrings.ModulesCountSeparator()}{enabledModules}");
-        AddNavItem(UiStrings.TabVpn(), UiStrings.TabAudioRu(), UiStrings.TabAudioEn());
-        AddNavItem(UiStrings.TabBluetooth(), UiStrings.TabExtraName(), UiStrings.TabExtraName());
-        AddNavItem(UiStrings.TabWater(), UiStrings.TabYandexMusicRu(), UiStrings.TabYandexMusicEn());
+        AddNavItem(UiStrings.TabAudio(), UiStrings.TabAudioRu(), UiStrings.TabAudioEn());
+        AddNavItem(UiStrings.TabExtra(), UiStrings.TabExtraName(), UiStrings.TabExtraName());
+        AddNavItem(UiStrings.TabYandexMusic(), UiStrings.TabYandexMusicRu(), UiStrings.TabYandexMusicEn());
 
         AddNavSectionHeader(UiStrings.SettingsSectionIntegrationsRu(), UiStrings.SettingsSectionIntegrationsEn());
-        AddNavItem(UiStrings.TabSmoke(), UiStrings.TabDiscordRu(), UiStrings.TabDiscordEn());
-        AddNavItem(UiStrings.TabTraffic(), UiStrings.TabTelegramRu(), UiStrings.TabTelegramEn());
-        AddNavItem(UiStrings.TabNews(), UiStrings.TabWhatsappRu(), UiStrings.TabWhatsappEn());
-        AddNavItem(UiStrings.TabTorrents(), UiStrings.TabOperaRu(), UiStrings.TabOperaEn());
-        AddNavItem(UiStrings.TabRates(), UiStrings.TabYoutubeTheaterRu(), UiStrings.TabYoutubeTheaterEn());
-        AddNavItem(UiStrings.TabRelay(), UiStrings.TabYoutubeRu(), UiStrings.TabYoutubeEn());
+        AddNavItem(UiStrings.TabDiscord(), UiStrings.TabDiscordRu(), UiStrings.TabDiscordEn());
+        AddNavItem(UiStrings.TabTelegram(), UiStrings.TabTelegramRu(), UiStrings.TabTelegramEn());
+        AddNavItem(UiStrings.TabWhatsapp(), UiStrings.TabWhatsappRu(), UiStrings.TabWhatsappEn());
+        AddNavItem(UiStrings.TabOpera(), UiStrings.TabOperaRu(), UiStrings.TabOperaEn());
+        AddNavItem(UiStrings.TabYoutubeTheater(), UiStrings.TabYoutubeTheaterRu(), UiStrings.TabYoutubeTheaterEn());
+        AddNavItem(UiStrings.TabYoutube(), UiStrings.TabYoutubeRu(), UiStrings.TabYoutubeEn());
 
         AddNavSectionHeader(UiStrings.SettingsSectionInfoRu(), UiStrings.SettingsSectionInfoEn());
         AddNavItem(UiStrings.TabSettings(), UiStrings.TabSettingsRu(), UiStrings.TabSettingsEn());
@@ -684,7 +684,7 @@ public sealed class TraySettingsWindow : Window
         }
         // Uniform slight zoom (12%) for every tab except the two that manage
         // their own layout.
-        if (_activeTab != UiStrings.TabLauncher() && _activeTab != UiStrings.TabWater()
+        if (_activeTab != UiStrings.TabLauncher() && _activeTab != UiStrings.TabYandexMusic()
             && tabBody is FrameworkElement tabFrame)
         {
             // LayoutTransform is applied before layout, so the scroll extent grows with the 1.12
@@ -728,15 +728,15 @@ public sealed class TraySettingsWindow : Window
         return key switch
         {
             _ when key == UiStrings.TabLauncher() => ru ? UiStrings.SettingsSectionLauncherSubRu() : UiStrings.SettingsSectionLauncherSubEn(),
-            _ when key == UiStrings.TabVpn() => ru ? UiStrings.SettingsSectionVpnSubRu() : UiStrings.SettingsSectionVpnSubEn(),
-            _ when key == UiStrings.TabBluetooth() => ru ? UiStrings.SettingsSectionBluetoothSubRu() : UiStrings.SettingsSectionBluetoothSubEn(),
-            _ when key == UiStrings.TabWater() => ru ? UiStrings.SettingsSectionWaterSubRu() : UiStrings.SettingsSectionWaterSubEn(),
-            _ when key == UiStrings.TabSmoke() => ru ? UiStrings.SettingsSectionSmokeSubRu() : UiStrings.SettingsSectionSmokeSubEn(),
-            _ when key == UiStrings.TabTraffic() => ru ? UiStrings.SettingsSectionTrafficSubRu() : UiStrings.SettingsSectionTrafficSubEn(),
-            _ when key == UiStrings.TabNews() => ru ? UiStrings.SettingsSectionNewsSubRu() : UiStrings.SettingsSectionNewsSubEn(),
-            _ when key == UiStrings.TabTorrents() => ru ? UiStrings.SettingsSectionTorrentsSubRu() : UiStrings.SettingsSectionTorrentsSubEn(),
-            _ when key == UiStrings.TabRates() => ru ? UiStrings.SettingsSectionRatesSubRu() : UiStrings.SettingsSectionRatesSubEn(),
-            _ when key == UiStrings.TabRelay() => ru ? UiStrings.SettingsSectionRelaySubRu() : UiStrings.SettingsSectionRelaySubEn(),
+            _ when key == UiStrings.TabAudio() => ru ? UiStrings.SettingsSectionAudioSubRu() : UiStrings.SettingsSectionAudioSubEn(),
+            _ when key == UiStrings.TabExtra() => ru ? UiStrings.SettingsSectionExtraSubRu() : UiStrings.SettingsSectionExtraSubEn(),
+            _ when key == UiStrings.TabYandexMusic() => ru ? UiStrings.SettingsSectionYandexSubRu() : UiStrings.SettingsSectionYandexSubEn(),
+            _ when key == UiStrings.TabDiscord() => ru ? UiStrings.SettingsSectionDiscordSubRu() : UiStrings.SettingsSectionDiscordSubEn(),
+            _ when key == UiStrings.TabTelegram() => ru ? UiStrings.SettingsSectionTelegramSubRu() : UiStrings.SettingsSectionTelegramSubEn(),
+            _ when key == UiStrings.TabWhatsapp() => ru ? UiStrings.SettingsSectionWhatsappSubRu() : UiStrings.SettingsSectionWhatsappSubEn(),
+            _ when key == UiStrings.TabOpera() => ru ? UiStrings.SettingsSectionOperaSubRu() : UiStrings.SettingsSectionOperaSubEn(),
+            _ when key == UiStrings.TabYoutubeTheater() => ru ? UiStrings.SettingsSectionTheaterSubRu() : UiStrings.SettingsSectionTheaterSubEn(),
+            _ when key == UiStrings.TabYoutube() => ru ? UiStrings.SettingsSectionYoutubeSubRu() : UiStrings.SettingsSectionYoutubeSubEn(),
             _ when key == UiStrings.TabSettings() => ru ? UiStrings.SettingsSectionSettingsSubRu() : UiStrings.SettingsSectionSettingsSubEn(),
             _ => string.Empty
         };
@@ -749,15 +749,15 @@ public sealed class TraySettingsWindow : Window
         var pathData = key switch
         {
             _ when key == UiStrings.TabLauncher() => UiStrings.IconLauncher(),
-            _ when key == UiStrings.TabVpn() => UiStrings.IconVpn(),
-            _ when key == UiStrings.TabBluetooth() => UiStrings.IconBluetooth(),
-            _ when key == UiStrings.TabWater() => UiStrings.IconWater(),
-            _ when key == UiStrings.TabSmoke() => UiStrings.IconSmoke(),
-            _ when key == UiStrings.TabTraffic() => UiStrings.IconTraffic(),
-            _ when key == UiStrings.TabNews() => UiStrings.IconNews(),
-            _ when key == UiStrings.TabTorrents() => UiStrings.IconTorrents(),
-            _ when key == UiStrings.TabRates() => UiStrings.IconRates(),
-            _ when key == UiStrings.TabRelay() => UiStrings.IconRelay(),
+            _ when key == UiStrings.TabAudio() => UiStrings.IconAudio(),
+            _ when key == UiStrings.TabExtra() => UiStrings.IconExtra(),
+            _ when key == UiStrings.TabYandexMusic() => UiStrings.IconYandexMusic(),
+            _ when key == UiStrings.TabDiscord() => UiStrings.IconDiscord(),
+            _ when key == UiStrings.TabTelegram() => UiStrings.IconTelegram(),
+            _ when key == UiStrings.TabWhatsapp() => UiStrings.IconWhatsapp(),
+            _ when key == UiStrings.TabOpera() => UiStrings.IconOpera(),
+            _ when key == UiStrings.TabYoutubeTheater() => UiStrings.IconYoutubeTheater(),
+            _ when key == UiStrings.TabYoutube() => UiStrings.IconYoutube(),
             _ => UiStrings.IconDefault()
         };
 
