@@ -515,7 +515,7 @@ public sealed class TraySettingsWindow : Window
         // throw.
         var overlayLabels = tabs.ToDictionary(t => t.key.ToLowerInvariant(), t => CleanTabLabel(t.title), StringComparer.OrdinalIgnoreCase);
         // The launcher badge shows total first, then enabled, joined by the separator string.
-        var (totalModules, enabledModules) = _overlay.GetModulesCountSummary();
+        var (enabledModules, totalModules) = _overlay.GetModulesCountSummary();
 
         // The whole rail is rebuilt on every call; per-item handlers capture isSelected, so items
         // are never updated in place.
@@ -524,7 +524,7 @@ public sealed class TraySettingsWindow : Window
         string activeLabel = cleanFallback;
 
         AddNavSectionHeader(UiStrings.SettingsSectionGeneralRu(), UiStrings.SettingsSectionGeneralEn(), first: true);
-        AddNavItem(UiStrings.TabLauncher(), UiStrings.TabLauncherRu(), UiStrings.TabLauncherEn(), $"{totalModules}{UiStrings.ModulesCountSeparator()}{enabledModules}");
+        AddNavItem(UiStrings.TabLauncher(), UiStrings.TabLauncherRu(), UiStrings.TabLauncherEn(), $"{enabledModules}{UiStrings.ModulesCountSeparator()}{totalModules}");
         AddNavItem(UiStrings.TabAudio(), UiStrings.TabAudioRu(), UiStrings.TabAudioEn());
         AddNavItem(UiStrings.TabExtra(), UiStrings.TabExtraName(), UiStrings.TabExtraName());
         AddNavItem(UiStrings.TabYandexMusic(), UiStrings.TabYandexMusicRu(), UiStrings.TabYandexMusicEn());
