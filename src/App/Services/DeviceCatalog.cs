@@ -7,8 +7,8 @@ namespace App.Services;
 
 public sealed class DeviceCatalog
 {
-    public bool IsDiscoveryActive { get; set; }
-    public bool IsRefreshPending { get; set; }
+    public bool HasRadio { get; set; }
+    public bool IsRadioOn { get; set; }
     public bool IsFromCache { get; set; }
     public List<BluetoothDeviceEntry> Devices { get; set; } = new List<BluetoothDeviceEntry>();
     /// <summary>

@@ -265,15 +265,15 @@ namespace tabletka.Core
 
             /// <summary>
             /// The list is cleared first, so every call rebuilds it from the snapshot. The panel
-            /// has three states. If discovery is inactive, it shows "no adapter" and disables the
-            /// power button. If IsRefreshPending is false, it shows the radio as off with a hint.
+            /// has three states. With no radio, it shows "no adapter" and disables the
+            /// power button. If IsRadioOn is false, it shows the radio as off with a hint.
             /// Otherwise it shows the radio as on and lists the devices.
             /// </summary>
             internal void RenderSnapshot(DeviceCatalog snap)
             {
                 devicesHost.Children.Clear();
 
-                if (!snap.IsDiscoveryActive)
+                if (!snap.HasRadio)
                 {
                     headerCard.Background = ThemeBrushes.CardBackground;
                     headerCard.BorderBrush = ThemeBrushes.CardBorder;
@@ -290,7 +290,7 @@ namespace tabletka.Core
                 powerBtn.IsEnabled = true;
                 powerBtn.Opacity = 1.0;
 
-                if (!snap.IsRefreshPending)
+                if (!snap.IsRadioOn)
                 {
                     headerCard.Background = ThemeBrushes.CardBackground;
                     headerCard.BorderBrush = ThemeBrushes.CardBorder;
@@ -524,7 +524,7 @@ namespace tabletka.Core
                 // Asks for the opposite of what the panel currently shows: off when it is rendered
                 // as on, and on when it is rendered as off. The button is re-enabled by the
                 // RenderSnapshot call below, not here.
-                var res = await Bluetooth.SetRadioEnabledAsync(!snap.IsRefreshPending);
+                var res = await Bluetooth.SetRadioEnabledAsync(!snap.IsRadioOn);
                 if (!res.Item1 && !string.IsNullOrWhiteSpace(res.Item2))
                 {
                     ShowFeedback(res.Item2, true);

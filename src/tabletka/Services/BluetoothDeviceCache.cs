@@ -52,8 +52,8 @@ public sealed class BluetoothDeviceCache
 
     /// <summary>
     /// Without force, a snapshot already read is handed back as is. Refreshes do not overlap: a
-    /// second caller waits for the first and then reads again. In the snapshot IsDiscoveryActive
-    /// tells that a Bluetooth radio exists and IsRefreshPending that it is on; devices are listed
+    /// second caller waits for the first and then reads again. In the snapshot HasRadio
+    /// tells that a Bluetooth radio exists and IsRadioOn that it is on; devices are listed
     /// only while it is on.
     /// </summary>
     public async Task<DeviceCatalog> RefreshAsync(bool force, CancellationToken ct)
@@ -68,9 +68,9 @@ public sealed class BluetoothDeviceCache
             try
             {
                 var radio = await FindRadioAsync().ConfigureAwait(false);
-                snap.IsDiscoveryActive = radio is not null;
-                snap.IsRefreshPending = radio?.State == RadioState.On;
-                if (snap.IsRefreshPending)
+                snap.HasRadio = radio is not null;
+                snap.IsRadioOn = radio?.State == RadioState.On;
+                if (snap.IsRadioOn)
                 {
                     await AddClassicDevicesAsync(snap.Devices).ConfigureAwait(false);
                     await AddLowEnergyDevicesAsync(snap.Devices).ConfigureAwait(false);
