@@ -140,7 +140,7 @@ public static class ConfigService
     }
 
     /// <summary>
-    /// Jeśli w configu nie ustawiono FolderMultimediów, używa wartości z instalatora (rejestr).
+    /// When the config sets no media folder, uses the installer's value (registry).
     /// </summary>
     private static bool ApplyInstallerMediaDirIfEmpty(AppConfig cfg)
     {
@@ -166,7 +166,7 @@ public static class ConfigService
         }
     }
 
-    /// <summary>Zapisuje wybrany folder do rejestru, żeby instalator mógł wczytać tę samą ścieżkę przy następnej instalacji.</summary>
+    /// <summary>Writes the chosen folder to the registry, so the installer can read the same path at the next install.</summary>
     private static void SyncMediaDirToRegistry(string? mediaDir)
     {
         if (string.IsNullOrWhiteSpace(mediaDir))
@@ -183,7 +183,7 @@ public static class ConfigService
 
     private static void NormalizeDailyState(AppConfig cfg)
     {
-        // "Dzień" w aplikacji wodowej rozumiany jako data lokalna kalendarzowa.
+        // A water "day" is the local calendar date.
         var today = DateTime.Today.ToString("yyyy-MM-dd");
         // A date change resets the counter to 0 and sets all three reminder timestamps to now in
         // round-trip "O" format.

@@ -471,7 +471,7 @@ namespace tabletka.Modules.Media
             _volFillRow.Height = new GridLength(Math.Max(0.0001, 1.0 * visualScalar), GridUnitType.Star);
             _volTrackFill.Background = muted ? _volMutedBrush : _volActiveBrush;
         }
-        /// <summary>Zwischenstand aus SetSystemVolume wird oft sofort gelesen; anderes Tool (Master-Lautstärke) ändert nur Windows → Overlay nach kurzer Pause mit echtem Endpoint synchronisieren.</summary>
+        /// <summary>An intermediate value from SetSystemVolume is often read back at once; another tool (master volume) changes only Windows → the overlay syncs with the real endpoint after a short pause.</summary>
         public void RefreshSystemVolumeUi()
         {
             // During a drag the local value wins; reading the endpoint here would make the slider

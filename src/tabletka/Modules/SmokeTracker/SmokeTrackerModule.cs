@@ -651,7 +651,7 @@ public sealed class SmokeTrackerModule : IIslandModule, IDisposable
             _newDayBtn.Content = LocalizationService.T("smoke.new.day");
             _newDayBtn.Background = new SolidColorBrush(Color.FromArgb(34, 226, 232, 240));
 
-            // Tarihi bir gun ileri al
+            // Move the date one day forward
             DateTime currentDate;
             // An unparsable stored key falls back to today, so the jump below still lands on
             // tomorrow.

@@ -429,7 +429,7 @@ namespace tabletka.Modules.Timer
                     }
                     else
                     {
-                        // timer_set alebo pole bez "action" (len totalSecs + remainingSecs + isRunning)
+                        // timer_set, or a payload without "action" (only totalSecs + remainingSecs + isRunning)
                         if (env.Payload.TryGetProperty("totalSecs", out var tsEl) && tsEl.TryGetDouble(out var ts) && ts >= 10)
                             _totalDuration = TimeSpan.FromSeconds(ts);
                         // In the generic set path, remainingSecs is clamped to the possibly
